@@ -1,0 +1,8 @@
+namespace Krill.Data.Hlod
+{
+    public enum KrillMomentOrder
+    {
+        Mean = 1,
+        SecondMoment = 2
+    }
+}

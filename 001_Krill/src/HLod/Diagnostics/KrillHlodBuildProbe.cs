@@ -1,0 +1,39 @@
+namespace Krill.Runtime.Hlod
+{
+    /// <summary>
+    /// Build-scoped probe counters captured by the builder during one HLOD build pass.
+    /// </summary>
+    public struct KrillHlodBuildProbe
+    {
+        public bool BudgetPassRan;
+        public int FrontierInstanceCount;
+        public int PlannedRegionCount;
+        public long PlannedTotal;
+        public long PostTotal;
+        public long FitBudget;
+        public long RelaxThreshold;
+        public bool FullRelax;
+        public int StickyCleared;
+        public int StickyReapplied;
+        public int StickyDecayed;
+        public int StickyProtectDropped;
+        public int ForcedRegionCount;
+        public int StickyMapCount;
+        public int CoarsenSweeps;
+        // Last-flip telemetry latch.
+        public int PathFlipCount;
+        public int LevelFlipCount;
+        public byte LastFlipFromPath;
+        public byte LastFlipToPath;
+        public short LastFlipFromLevel;
+        public short LastFlipToLevel;
+        public float LastFlipDistance;
+        public bool CameraValid;
+        public int Path0Instances;
+        public int Path0LeafInstances;
+        public long Path0Emitted;
+        public int FullSpanFallbackInstances;
+        public long FullSpanFallbackEmitted;
+        public long PreviewEmitted;
+    }
+}

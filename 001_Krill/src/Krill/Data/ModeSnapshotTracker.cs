@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using App.Resources;
+using Krill.Diagnostics;
+using Rhino;
+using Rhino.DocObjects;
+
+namespace App.Mathematics
+{
+    internal sealed class ModeSnapshotTracker
+    {
+        private readonly List<ModeEntry> hidden = new List<ModeEntry>();
+
+        private readonly struct ModeEntry
+        {
+            public readonly Guid ObjectId;
+            public readonly ObjectMode Mode;
+            public ModeEntry(Guid id, ObjectMode mode) { ObjectId = id; Mode = mode; }
+        }
+
+        public int EntryCount => hidden.Count;
+
+        public void CaptureModes(RhinoDoc doc)
+        {
+            hidden.Clear();
+            if (doc == null) return;
+            try
+            {
+                var settings = new ObjectEnumeratorSettings
+                {
+                    HiddenObjects = true,
+                    LockedObjects = true,
+                    NormalObjects = true,
+                    IncludeLights = false,
+                    IncludeGrips = false,
+                    DeletedObjects = false,
+                };
+                foreach (var obj in doc.Objects.GetObjectList(settings))
+                {
+                    if (obj == null || obj.IsDeleted || obj.Attributes == null) continue;
+                    if (!LooksLikeInsertedKrillBlock(obj)) continue;
+                    hidden.Add(new ModeEntry(obj.Id, obj.Attributes.Mode));
+                }
+                if (KrillLogger.IsDebugEnabled)
+                    KrillLogger.Debug($"{StringTable.QN()}{hidden.Count}{StringTable.Qn()}");
+            }
+            catch (Exception ex)
+            {
+                KrillLogger.Warn(StringTable.QO() + ex.Message);
+                hidden.Clear();
+            }
+        }
+
+        public void RestoreModes(RhinoDoc doc)
+        {
+            if (doc == null) return;
+            int restored = 0;
+            try
+            {
+                foreach (var entry in hidden)
+                {
+                    var obj = doc.Objects.FindId(entry.ObjectId);
+                    if (obj == null || obj.IsDeleted || obj.Attributes == null) continue;
+                    if (obj.Attributes.Mode == entry.Mode) continue;
+                    var attr = obj.Attributes.Duplicate();
+                    attr.Mode = entry.Mode;
+                    if (doc.Objects.ModifyAttributes(obj, attr, true)) restored++;
+                }
+                if (KrillLogger.IsDebugEnabled)
+                    KrillLogger.Debug($"{StringTable.Qo()}{restored}{StringTable.GetText548()}{hidden.Count}{StringTable.Qn()}");
+            }
+            catch (Exception ex)
+            {
+                KrillLogger.Warn(StringTable.QP() + ex.Message);
+            }
+        }
+
+        public void Clear()
+        {
+            hidden.Clear();
+        }
+
+        private static bool LooksLikeInsertedKrillBlock(RhinoObject obj)
+        {
+            try
+            {
+                var iref = obj as InstanceObject;
+                if (iref != null)
+                {
+                    var idef = iref.InstanceDefinition;
+                    if (idef == null || idef.IsDeleted) return false;
+                    var type = Krill.Data.KrillUserStringKeys.ReadKrillBlockType(idef);
+                    return type != null;
+                }
+                if (obj.Attributes == null) return false;
+                if (!string.IsNullOrEmpty(obj.Attributes.GetUserString(StringTable.GetText501()))) return true;
+                if (string.Equals(obj.Attributes.GetUserString(StringTable.GetText533()), StringTable.GetString51(), StringComparison.OrdinalIgnoreCase)) return true;
+                return false;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System.Runtime.InteropServices;
+
+namespace Clipping;
+
+internal unsafe struct SurfaceFrame
+{
+    public void* Data;
+    public uint Width;
+    public uint Height;
+    public uint Stride;
+    public ulong Timestamp;
+}
+
+internal struct Vector3d2
+{
+    public double X;
+    public double Y;
+    public double Z;
+}
+
+[StructLayout(LayoutKind.Sequential, Pack = 8)]
+internal struct RecordEntry
+{
+    public EntryHeader Header;
+    public int Index;
+    public uint Count;
+    public uint Offset;
+    public uint Size;
+    public EntryPayload Payload;
+}
+
+internal enum RenderVariant : uint
+{
+    Default = 0,
+    Alternate = 1,
+    Extended = 2,
+    Legacy = 3
+}
+
+internal enum ShadowMode
+{
+    Off = 0,
+    Low = 1,
+    High = 2,
+    Ultra = 3
+}
+
+[StructLayout(LayoutKind.Sequential, Pack = 8)]
+internal struct SceneDesc
+{
+    public EntryHeader Header;
+    public int Flags;
+    public int Level;
+    public uint Version;
+    public int Depth;
+    public uint Width;
+    public uint Height;
+    public uint Count;
+    public uint Origin;
+    public SceneBounds Bounds;
+    public EntryPayload Extra;
+}

@@ -1,0 +1,17 @@
+using System.Runtime.InteropServices;
+using Clipping;
+
+namespace App.Mathematics;
+
+[StructLayout(LayoutKind.Sequential, Pack = 8, Size = 144)]
+internal struct ChunkBlock
+{
+    public MatrixConverter Origin;
+    public BoundingBoxF Table;
+    public BoundingBoxF SecondaryTable;
+    public PlaneF Matrix;
+    public uint Offset;
+    public uint Length;
+    public uint Flags;
+    public uint Stride;
+}

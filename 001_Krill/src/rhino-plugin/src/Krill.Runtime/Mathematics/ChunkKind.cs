@@ -1,0 +1,8 @@
+namespace App.Mathematics;
+
+internal enum ChunkKind
+{
+    First = 0,
+    Second = 1,
+    Third = 2,
+}

@@ -1,0 +1,10 @@
+using System.Runtime.InteropServices;
+using Clipping;
+
+namespace App.Mathematics;
+
+[StructLayout(LayoutKind.Sequential, Pack = 16, Size = 16)]
+internal struct ChunkRef
+{
+    public PlaneF Matrix;
+}

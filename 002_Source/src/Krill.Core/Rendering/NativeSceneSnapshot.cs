@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using System.Numerics;
+using Krill.Data;
+
+namespace Krill.Rendering;
+
+public readonly struct NativeSceneSnapshot
+{
+    public NativeSceneSnapshot(
+        ulong generation,
+        PackedSplatData[]? packedSplats,
+        IReadOnlyList<ObjectDescriptor>? objectDescriptors,
+        Vector3 posMin,
+        Vector3 posMax,
+        Vector3 scaleMin,
+        Vector3 scaleMax,
+        byte[]? shRest = null)
+    {
+        Generation = generation;
+        PackedSplats = packedSplats;
+        ObjectDescriptors = objectDescriptors;
+        PosMin = posMin;
+        PosMax = posMax;
+        ScaleMin = scaleMin;
+        ScaleMax = scaleMax;
+        ShRest = shRest;
+    }
+
+    public ulong Generation { get; }
+    public PackedSplatData[]? PackedSplats { get; }
+    public IReadOnlyList<ObjectDescriptor>? ObjectDescriptors { get; }
+    public Vector3 PosMin { get; }
+    public Vector3 PosMax { get; }
+    public Vector3 ScaleMin { get; }
+    public Vector3 ScaleMax { get; }
+    /// <summary>Optional merged SH payload.</summary>
+    public byte[]? ShRest { get; }
+    public int SplatCount => PackedSplats?.Length ?? 0;
+    public int ObjectCount => ObjectDescriptors?.Count ?? 0;
+}

@@ -1,0 +1,8 @@
+namespace Licensing;
+
+internal interface IStringChannel
+{
+    void Send(string message);
+
+    string Receive();
+}

@@ -1,0 +1,7 @@
+namespace Krill.Domain;
+
+public enum KrillVolumeMode : uint
+{
+    Cut = 0,
+    Crop = 1,
+}

@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+namespace Krill.Packed;
+
+[StructLayout(LayoutKind.Sequential, Pack = 8)]
+internal struct IndexBlock
+{
+    public MatrixPacker Transform;
+
+    public BoundsBox Pivot;
+
+    public uint Tag;
+
+    public uint Stamp;
+}

@@ -1,0 +1,8 @@
+namespace Krill.Packed;
+
+internal interface IRefreshable
+{
+    bool IsReady();
+
+    void Refresh();
+}
