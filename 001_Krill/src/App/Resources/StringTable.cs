@@ -1,0 +1,5 @@
+namespace App.Resources;
+
+internal static class StringTable
+{
+}
