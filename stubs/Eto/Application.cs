@@ -29,7 +29,7 @@ namespace Eto.Forms
         private static readonly List<UITimer> s_started = new List<UITimer>();
 
         public double Interval { get; set; } = 1;
-        public bool Started => s_started.Contains(this);
+        private bool Started => s_started.Contains(this);
 
         public event EventHandler<EventArgs> Elapsed;
 
@@ -82,12 +82,10 @@ namespace Eto.Forms
     {
         None = 0,
         Enter = 0x0D,
-        Escape = 0x1B,
         Delete = 0x2E,
         Shift = 0x10000,
-        Alt = 0x20000,
         Control = 0x40000,
-        ModifierMask = Shift | Alt | Control
+        ModifierMask = Shift | Control
     }
 
     public class KeyEventArgs : EventArgs

@@ -35,7 +35,7 @@ namespace Eto.Forms
             get => _size;
             set
             {
-                if (_size == value) return;
+                if (_size.Equals(value)) return;
                 _size = value;
                 SizeChanged?.Invoke(this, EventArgs.Empty);
             }
@@ -395,12 +395,28 @@ namespace Eto.Forms
 
     public class Drawable : Control
     {
+        private bool _painting;
+
         public event EventHandler<PaintEventArgs> Paint;
 
         protected virtual void OnPaint(PaintEventArgs e) => Paint?.Invoke(this, e);
 
         // Invalidating repaints at once: Paint gets a Graphics on a bitmap of the control's size.
         public override void Invalidate()
+        {
+            if (_painting) return;
+            _painting = true;
+            try
+            {
+                Repaint();
+            }
+            finally
+            {
+                _painting = false;
+            }
+        }
+
+        private void Repaint()
         {
             int w = Math.Max(1, Width), h = Math.Max(1, Height);
             using var bitmap = new Bitmap(w, h, PixelFormat.Format32bppRgba);

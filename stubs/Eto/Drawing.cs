@@ -5,7 +5,7 @@ using SD2 = System.Drawing.Drawing2D;
 
 namespace Eto.Drawing
 {
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float R { get; set; }
         public float G { get; set; }
@@ -33,11 +33,6 @@ namespace Eto.Drawing
 
         internal static Color FromSD(SD.Color c) => FromArgb(c.R, c.G, c.B, c.A);
 
-        public bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
-        public override bool Equals(object obj) => obj is Color c && Equals(c);
-        public override int GetHashCode() => HashCode.Combine(R, G, B, A);
-        public static bool operator ==(Color a, Color b) => a.Equals(b);
-        public static bool operator !=(Color a, Color b) => !a.Equals(b);
         public override string ToString() => $"#{ToSD().ToArgb():X8}";
     }
 
@@ -116,7 +111,6 @@ namespace Eto.Drawing
         public int X { get; set; }
         public int Y { get; set; }
         public Point(int x, int y) { X = x; Y = y; }
-        public static implicit operator PointF(Point p) => new PointF(p.X, p.Y);
     }
 
     public struct PointF
@@ -126,17 +120,11 @@ namespace Eto.Drawing
         public PointF(float x, float y) { X = x; Y = y; }
     }
 
-    public struct Size : IEquatable<Size>
+    public struct Size
     {
         public int Width { get; set; }
         public int Height { get; set; }
         public Size(int width, int height) { Width = width; Height = height; }
-        public bool Equals(Size other) => Width == other.Width && Height == other.Height;
-        public override bool Equals(object obj) => obj is Size s && Equals(s);
-        public override int GetHashCode() => HashCode.Combine(Width, Height);
-        public static bool operator ==(Size a, Size b) => a.Equals(b);
-        public static bool operator !=(Size a, Size b) => !a.Equals(b);
-        public static implicit operator SizeF(Size s) => new SizeF(s.Width, s.Height);
     }
 
     public struct SizeF
@@ -154,9 +142,6 @@ namespace Eto.Drawing
         public float Height { get; set; }
         public RectangleF(float x, float y, float width, float height) { X = x; Y = y; Width = width; Height = height; }
         public float Top => Y;
-        public float Left => X;
-        public float Bottom => Y + Height;
-        public float Right => X + Width;
     }
 
     public struct Padding
@@ -311,17 +296,15 @@ namespace Eto.Drawing
         public void Dispose() => Path.Dispose();
     }
 
-    public enum PixelFormat { Format24bppRgb, Format32bppRgb, Format32bppRgba }
+    public enum PixelFormat { Format32bppRgba }
 
-    public enum ImageFormat { Png, Jpeg, Bitmap, Tiff, Gif }
+    public enum ImageFormat { Png }
 
     public enum ImageInterpolation { Default, None, Low, Medium, High }
 
     public abstract class Image : Widget
     {
         public abstract Size Size { get; }
-        public int Width => Size.Width;
-        public int Height => Size.Height;
     }
 
     public class Bitmap : Image
@@ -330,12 +313,7 @@ namespace Eto.Drawing
 
         public Bitmap(int width, int height, PixelFormat pixelFormat)
         {
-            Native = new SD.Bitmap(width, height, pixelFormat switch
-            {
-                PixelFormat.Format24bppRgb => SD.Imaging.PixelFormat.Format24bppRgb,
-                PixelFormat.Format32bppRgb => SD.Imaging.PixelFormat.Format32bppRgb,
-                _ => SD.Imaging.PixelFormat.Format32bppArgb
-            });
+            Native = new SD.Bitmap(width, height, SD.Imaging.PixelFormat.Format32bppArgb);
         }
 
         public Bitmap(Stream stream)
@@ -348,17 +326,7 @@ namespace Eto.Drawing
 
         public BitmapData Lock() => new BitmapData(this);
 
-        public void Save(Stream stream, ImageFormat format)
-        {
-            Native.Save(stream, format switch
-            {
-                ImageFormat.Jpeg => SD.Imaging.ImageFormat.Jpeg,
-                ImageFormat.Bitmap => SD.Imaging.ImageFormat.Bmp,
-                ImageFormat.Tiff => SD.Imaging.ImageFormat.Tiff,
-                ImageFormat.Gif => SD.Imaging.ImageFormat.Gif,
-                _ => SD.Imaging.ImageFormat.Png
-            });
-        }
+        public void Save(Stream stream, ImageFormat format) => Native.Save(stream, SD.Imaging.ImageFormat.Png);
 
         public override void Dispose()
         {
