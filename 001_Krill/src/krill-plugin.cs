@@ -584,7 +584,7 @@ namespace Krill
         {
             if (_startupScanHandler != null) return;
             _startupScanHandler = ScanOpenDocuments;
-            EulaGate.AddAccepted(_startupScanHandler);
+            EulaGate.Accepted += _startupScanHandler;
         }
 
         private static void ScanOpenDocuments(object sender, EventArgs e)

@@ -103,7 +103,7 @@ public sealed class KrillForceLodCommand : Command
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
         const int maxLevel = 6;
-        var current = KrillActivePacketListBuilder.ForcedLodMode;
+        var current = KrillActivePacketListBuilder.ForcedLevel;
         int next;
         if (current == -1)
             next = 0;
@@ -114,7 +114,7 @@ public sealed class KrillForceLodCommand : Command
         else
             next = -1;
 
-        KrillActivePacketListBuilder.ForcedLodMode = next;
+        KrillActivePacketListBuilder.ForcedLevel = next;
         var description = DescribeMode(next, maxLevel);
         KrillLogger.Info("HLOD LOD override is now " + description + ".");
         Rhino.RhinoApp.WriteLine("Krill: HLOD LOD override is now " + description + " (applies on the next redraw / camera move; KrillForceLod again to cycle).");

@@ -429,7 +429,7 @@ public static class KrillRelightProxyManager
 			variant.ConfigHash = configHash;
 			variant.BuildResult = result;
 			variant.InstanceHash = 0;
-			if (result == VolumeClipping.ClipResult.Clipped)
+			if (result == VolumeClipping.ClipResult.Partial)
 			{
 				string countFormat = StringTable.GetString319();
 				KrillLogger.Info($"{StringTable.GetText561()}{splatObject.DisplayName}{StringTable.GetString89()}{(clippedIndices.Length / 3).ToString(countFormat)}{StringTable.GetText548()}{(indices.Length / 3).ToString(countFormat)}{StringTable.GetText562()}{StringTable.GetText563()}{volumes.Count}{StringTable.GetText564()}{stopwatch.Elapsed.TotalMilliseconds.ToString(StringTable.GetString321())}{StringTable.GetText565()}");
@@ -471,7 +471,7 @@ public static class KrillRelightProxyManager
 			}
 			AppendTransform(transforms, in transform);
 			break;
-		case VolumeClipping.ClipResult.Clipped:
+		case VolumeClipping.ClipResult.Partial:
 		{
 			List<float> list = new List<float>(16);
 			AppendTransform(list, in transform);

@@ -15,6 +15,9 @@ namespace Krill.Data.Selection
 {
     public static class KrillSplatMaskEditor
     {
+        /// <summary>Raised with the splat id after any mask edit reaches the conduit.</summary>
+        public static event Action<Guid> MaskChanged;
+
         public static int HideSplats(RhinoDoc doc, SplatObject splat, IReadOnlyCollection<uint> sourceIndices)
         {
             if (doc == null || splat == null || sourceIndices == null || sourceIndices.Count == 0)
@@ -102,6 +105,8 @@ namespace Krill.Data.Selection
                 conduit?.InvalidateMergedContentForMaskEdit();
             SnapPointManager.Reset();
             doc?.Views.Redraw();
+            if (splat != null)
+                MaskChanged?.Invoke(splat.Id);
         }
 
         /// <summary>Build a Rhino undo event with the prior / new mask states captured in the tag;

@@ -325,8 +325,8 @@ public static class KrillSplatProxyMaskSync
             if (obj?.Geometry is not PointCloud) continue;
             if (obj.Attributes == null) continue;
             if (obj.Id == splat.ProxyObjectId) continue;
-            if (!string.Equals(obj.Attributes.GetUserString(ImportPlyCommand.KeyObjectType), ImportPlyCommand.ObjectTypeValue, StringComparison.OrdinalIgnoreCase)) continue;
-            if (!string.Equals(obj.Attributes.GetUserString(ImportPlyCommand.KeyFilePath), splat.FilePath, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!string.Equals(obj.Attributes.GetUserString(KrillInternalKeys.KrillKindKey), KrillInternalKeys.KrillKindSplat, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!string.Equals(obj.Attributes.GetUserString(KrillInternalKeys.FilePathKey), splat.FilePath, StringComparison.OrdinalIgnoreCase)) continue;
             proxy = obj;
             break;
         }

@@ -215,7 +215,7 @@ namespace Krill.Commands
                 SetMissingState(obj, false);
 
                 // Re-import with same GUID (will replace geometry)
-                return ImportPlyCommand.ImportPlyFile(fullPath, doc, proxyId, enabled, sourceUnits, updateTransform: false, allowFolderResolution: false);
+                return ImportPlyCommand.ImportPlyFile(fullPath, doc, proxyId, enabled, sourceUnits, skipAutoFolder: true, skipAutoZoom: true);
             }
             catch (Exception ex)
             {

@@ -297,7 +297,7 @@ internal static class SnapPointManager
 				return false;
 			}
 		}
-		if (SplatSelectionManager.IsActive)
+		if (SplatSelectionManager.IsActive())
 		{
 			return false;
 		}

@@ -1462,7 +1462,7 @@ namespace Krill.Commands
 
             // Convert in place — the parser just allocated this array exclusively for this import.
             var splats = parseResult.Splats;
-            SplatCoordinateConversion.ThreeDGSToRhino(splats.AsSpan(), sourceUnits, targetUnits);
+            SplatCoordinateConversion.ThreeDGSToRhino(splats.AsSpan(), (Krill.Host.KrillUnitSystem)(int)sourceUnits, (Krill.Host.KrillUnitSystem)(int)targetUnits);
             shRest = parseResult.ShRest;
             if (parseResult.ShClampedCoeffCount > 0)
             {

@@ -38,14 +38,14 @@ namespace Krill.Data
         /// <summary>
         /// Create a new SplatData with specified values
         /// </summary>
-        public static SplatData Create(float posX, float posY, float posZ, 
+        public static SplatData Create(float x, float y, float z, 
                                       float rotX, float rotY, float rotZ, float rotW,
                                       float scaleX, float scaleY, float scaleZ,
                                       float colorR, float colorG, float colorB, float opacity)
         {
             return new SplatData
             {
-                PositionX = posX, PositionY = posY, PositionZ = posZ,
+                PositionX = x, PositionY = y, PositionZ = z,
                 RotationX = rotX, RotationY = rotY, RotationZ = rotZ, RotationW = rotW,
                 ScaleX = scaleX, ScaleY = scaleY, ScaleZ = scaleZ,
                 ColorR = colorR, ColorG = colorG, ColorB = colorB, Opacity = opacity
