@@ -161,7 +161,7 @@ namespace Clipping
         private static void UploadTextureCore(uint texture, int width, int height, uint memory, uint format)
         {
             if (textureImage == null) throw new System.InvalidOperationException(StringTable.CachedString793());
-            GlApi.F(3553u, texture);
+            Licensing.GlLoader.BindTextureCall(3553u, texture);
             textureImage(3553u, 1, format, width, height, memory, 0uL);
         }
 

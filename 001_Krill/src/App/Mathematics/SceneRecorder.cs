@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using H = Krill.Packed.ViewState;
+using KrillStatus = Krill.Packed.RenderState;
 
 namespace App.Mathematics;
 

@@ -14,6 +14,9 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using FrameParams = Krill.Packed.ViewState;
+using GeometryFrameInput = Licensing.SceneRenderParams;
+using KrillStatus = Krill.Packed.RenderState;
 
 namespace App.Mathematics
 {
@@ -54,7 +57,7 @@ namespace App.Mathematics
 
         internal EngineCreateOptions? CachedPlan() => executionView;
 
-        public FrameCacheState ResolveFrame(RenderBackend renderer, RenderFrame renderFrame, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot, ChunkPlan? chunkPlan = default(ChunkPlan?), uint minimumChunkCapacity = 0U)
+        public FrameCacheState ResolveFrame(RenderBackend renderer, RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, ChunkPlan? chunkPlan = default(ChunkPlan?), uint minimumChunkCapacity = 0U)
         {
             ArgumentNullException.ThrowIfNull(renderer, "renderer");
             ArgumentNullException.ThrowIfNull(renderFrame, "renderFrame");
@@ -169,7 +172,7 @@ namespace App.Mathematics
         /// <summary>
         /// Packages the already uploaded per-splat ranges as an execution view.
         /// </summary>
-        private EngineCreateOptions? BuildExecutionView(RenderFrame renderFrame, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot)
+        private EngineCreateOptions? BuildExecutionView(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
         {
             IReadOnlyList<ObjectDescriptor>? objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
             if (objectDescriptors == null || objectDescriptors.Count == 0)
@@ -343,7 +346,7 @@ namespace App.Mathematics
             KrillLogger.Info(stringBuilder.ToString());
         }
 
-        private void VerifyAssetSourceRanges(RenderFrame renderFrame, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot)
+        private void VerifyAssetSourceRanges(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
         {
             IReadOnlyList<KrillAssetSourceMap> assetSources = renderFrame.AssetSourceMaps;
             IReadOnlyList<ObjectDescriptor> objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
@@ -523,7 +526,7 @@ namespace App.Mathematics
             return hash;
         }
 
-        private static void LogHistoryContext(RenderFrame renderFrame, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot, bool generationChanged)
+        private static void LogHistoryContext(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, bool generationChanged)
         {
             ReadOnlySpan<RecordEntry> ranges = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
             IReadOnlyList<KrillAssetSourceMap> sources = renderFrame.AssetSourceMaps;
@@ -605,7 +608,7 @@ namespace App.Mathematics
             return true;
         }
 
-        private (bool Sorted, int Count) CopyPackedSplats(RenderFrame phase3Feed, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot)
+        private (bool Sorted, int Count) CopyPackedSplats(RenderFrame phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
         {
             int splatCount = nativeSceneSnapshot.SplatCount;
             if (splatCount <= 0)
@@ -637,7 +640,7 @@ namespace App.Mathematics
             return (Sorted: sorted, Count: splatCount);
         }
 
-        private void CopyShCoefficients(RenderFrame phase3Feed, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot, (bool Sorted, int Count) packedCopy)
+        private void CopyShCoefficients(RenderFrame phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, (bool Sorted, int Count) packedCopy)
         {
             byte[] shRest = nativeSceneSnapshot.ShRest;
             int count = packedSplats?.Count() ?? 0;
@@ -689,7 +692,7 @@ namespace App.Mathematics
             return true;
         }
 
-        private static bool CopyShPreserved(RenderFrame renderFrame, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot, byte[] shSource, Span<byte> destination)
+        private static bool CopyShPreserved(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, byte[] shSource, Span<byte> destination)
         {
             IReadOnlyList<KrillAssetSourceMap> assetSources = renderFrame.AssetSourceMaps;
             if (assetSources.Count == 0)
@@ -744,7 +747,7 @@ namespace App.Mathematics
             return true;
         }
 
-        private static bool TryMeasurePreservedCount(RenderFrame renderFrame, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot, out int preservedCount, out string blockReason)
+        private static bool TryMeasurePreservedCount(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, out int preservedCount, out string blockReason)
         {
             preservedCount = 0;
             blockReason = null;
@@ -796,7 +799,7 @@ namespace App.Mathematics
             return true;
         }
 
-        private static bool TryCopyPreservedSplats(RenderFrame phase3Feed, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot, Span<PackedSplatData> destination, out string? blockReason)
+        private static bool TryCopyPreservedSplats(RenderFrame phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, Span<PackedSplatData> destination, out string? blockReason)
         {
             blockReason = null;
             IReadOnlyList<KrillAssetSourceMap> sources = phase3Feed.AssetSourceMaps;

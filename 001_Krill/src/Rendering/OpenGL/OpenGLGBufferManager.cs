@@ -4,6 +4,7 @@ using Rhino.Display;
 using Clipping;
 using App.Resources;
 using Krill.Diagnostics;
+using Licensing;
 
 namespace App.Mathematics
 {
@@ -69,7 +70,7 @@ namespace App.Mathematics
                 return;
             }
 
-            try { GlApi.EnsureInitialized(); } catch (Exception ex) { KrillLogger.Warn("OpenGLGBufferManager.Rebuild skipping. Loader init failed: " + ex.Message); return; }
+            try { GlLoader.Load(); } catch (Exception ex) { KrillLogger.Warn("OpenGLGBufferManager.Rebuild skipping. Loader init failed: " + ex.Message); return; }
 
             cw = e.Display.FrameSize.Width;
             ch = e.Display.FrameSize.Height;
@@ -94,23 +95,23 @@ namespace App.Mathematics
                     if (!_loggedPartialFailure)
                     {
                         _loggedPartialFailure = true;
-                        KrillLogger.Warn("OpenGLGBufferManager.Rebuild could not create G-buffer. Size=" + cw + "x" + ch + " LastError=0x" + GlApi.GetError().ToString("X"));
+                        KrillLogger.Warn("OpenGLGBufferManager.Rebuild could not create G-buffer. Size=" + cw + "x" + ch + " LastError=0x" + GlLoader.GetError().ToString("X"));
                     }
                     return;
                 }
                 PerViewport[viewportId] = existing;
             }
 
-            bindingRead = (uint)Math.Max(0, GlApi.GetInteger(GL_READ_FRAMEBUFFER_BINDING));
-            bindingDraw = (uint)Math.Max(0, GlApi.GetInteger(GL_DRAW_FRAMEBUFFER_BINDING));
+            bindingRead = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_READ_FRAMEBUFFER_BINDING));
+            bindingDraw = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_DRAW_FRAMEBUFFER_BINDING));
             existing.PreviousFramebufferId = bindingDraw;
-            existing.IsMultisampled = GlApi.GetInteger(GL_SAMPLES) > 1;
+            existing.IsMultisampled = GlLoader.ErrorCodeM(GL_SAMPLES) > 1;
 
             try
             {
-                GlApi.BindFramebuffer(GL_READ_FRAMEBUFFER, bindingDraw);
-                GlApi.BindFramebuffer(GL_DRAW_FRAMEBUFFER, existing.FramebufferId);
-                GlApi.BlitFramebuffer(
+                GlLoader.PairCall5(GL_READ_FRAMEBUFFER, bindingDraw);
+                GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, existing.FramebufferId);
+                GlLoader.TenArgCall2(
                     0,
                     0,
                     cw,
@@ -125,8 +126,8 @@ namespace App.Mathematics
             }
             finally
             {
-                GlApi.BindFramebuffer(GL_READ_FRAMEBUFFER, bindingRead);
-                GlApi.BindFramebuffer(GL_DRAW_FRAMEBUFFER, bindingDraw);
+                GlLoader.PairCall5(GL_READ_FRAMEBUFFER, bindingRead);
+                GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, bindingDraw);
             }
         }
 
@@ -154,19 +155,19 @@ namespace App.Mathematics
                 return;
             }
 
-            uint bindingRead = (uint)Math.Max(0, GlApi.GetInteger(GL_READ_FRAMEBUFFER_BINDING));
-            uint bindingDraw = (uint)Math.Max(0, GlApi.GetInteger(GL_DRAW_FRAMEBUFFER_BINDING));
+            uint bindingRead = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_READ_FRAMEBUFFER_BINDING));
+            uint bindingDraw = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_DRAW_FRAMEBUFFER_BINDING));
             uint target = frame.PreviousFramebufferId;
             try
             {
-                GlApi.BindFramebuffer(GL_READ_FRAMEBUFFER, frame.FramebufferId);
-                GlApi.BindFramebuffer(GL_DRAW_FRAMEBUFFER, target);
-                GlApi.BlitFramebuffer(0, 0, cw, ch, 0, 0, cw, ch, GL_DEPTH_BUFFER_BIT, GL_NEAREST);
+                GlLoader.PairCall5(GL_READ_FRAMEBUFFER, frame.FramebufferId);
+                GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, target);
+                GlLoader.TenArgCall2(0, 0, cw, ch, 0, 0, cw, ch, GL_DEPTH_BUFFER_BIT, GL_NEAREST);
             }
             finally
             {
-                GlApi.BindFramebuffer(GL_READ_FRAMEBUFFER, bindingRead);
-                GlApi.BindFramebuffer(GL_DRAW_FRAMEBUFFER, bindingDraw);
+                GlLoader.PairCall5(GL_READ_FRAMEBUFFER, bindingRead);
+                GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, bindingDraw);
                 frame.IsValid = false;
             }
         }
@@ -190,41 +191,41 @@ namespace App.Mathematics
 
             try
             {
-                GlApi.GenTextures(1, ids);
+                GlLoader.GenTexturesCall(1, ids);
                 tex = ids[0];
                 if (tex == 0) return null;
 
-                GlApi.BindTexture(GL_TEXTURE_2D, tex);
-                GlApi.TexImage2D(GL_TEXTURE_2D, 0, GL_DEPTH_COMPONENT24, width, height, 0, GL_DEPTH_COMPONENT, GL_UNSIGNED_INT, IntPtr.Zero);
-                GlApi.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_MIN_FILTER, GL_NEAREST_PARAM);
-                GlApi.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_MAG_FILTER, GL_NEAREST_PARAM);
-                GlApi.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_WRAP_S, GL_CLAMP_TO_EDGE);
-                GlApi.TexParameteri(GL_TEXTURE_2D, GL_TEXTURE_WRAP_T, GL_CLAMP_TO_EDGE);
-                GlApi.BindTexture(GL_TEXTURE_2D, 0);
+                GlLoader.BindTextureCall(GL_TEXTURE_2D, tex);
+                GlLoader.NineArgCall(GL_TEXTURE_2D, 0, GL_DEPTH_COMPONENT24, width, height, 0, GL_DEPTH_COMPONENT, GL_UNSIGNED_INT, IntPtr.Zero);
+                GlLoader.PairIntCall(GL_TEXTURE_2D, GL_TEXTURE_MIN_FILTER, GL_NEAREST_PARAM);
+                GlLoader.PairIntCall(GL_TEXTURE_2D, GL_TEXTURE_MAG_FILTER, GL_NEAREST_PARAM);
+                GlLoader.PairIntCall(GL_TEXTURE_2D, GL_TEXTURE_WRAP_S, GL_CLAMP_TO_EDGE);
+                GlLoader.PairIntCall(GL_TEXTURE_2D, GL_TEXTURE_WRAP_T, GL_CLAMP_TO_EDGE);
+                GlLoader.BindTextureCall(GL_TEXTURE_2D, 0);
 
-                GlApi.GenFramebuffers(1, ids1);
+                GlLoader.IntArrayCall9(1, ids1);
                 fbo = ids1[0];
-                if (fbo == 0) { GlApi.DeleteTextures(1, ids); return null; }
+                if (fbo == 0) { GlLoader.IntArrayCallE(1, ids); return null; }
 
-                uint bindingRead = (uint)Math.Max(0, GlApi.GetInteger(GL_READ_FRAMEBUFFER_BINDING));
-                uint bindingDraw = (uint)Math.Max(0, GlApi.GetInteger(GL_DRAW_FRAMEBUFFER_BINDING));
+                uint bindingRead = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_READ_FRAMEBUFFER_BINDING));
+                uint bindingDraw = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_DRAW_FRAMEBUFFER_BINDING));
                 try
                 {
-                    GlApi.BindFramebuffer(GL_FRAMEBUFFER, fbo);
-                    GlApi.FramebufferTexture2D(GL_FRAMEBUFFER, GL_DEPTH_ATTACHMENT, GL_TEXTURE_2D, tex, 0);
-                    GlApi.DrawBuffer(GL_NONE);
-                    GlApi.ReadBuffer(GL_NONE);
-                    if (GlApi.CheckFramebufferStatus(GL_FRAMEBUFFER) != GL_FRAMEBUFFER_COMPLETE)
+                    GlLoader.PairCall5(GL_FRAMEBUFFER, fbo);
+                    GlLoader.SignalCall5(GL_FRAMEBUFFER, GL_DEPTH_ATTACHMENT, GL_TEXTURE_2D, tex, 0);
+                    GlLoader.MCall(GL_NONE);
+                    GlLoader.LCall(GL_NONE);
+                    if (GlLoader.QueryCallL(GL_FRAMEBUFFER) != GL_FRAMEBUFFER_COMPLETE)
                     {
-                        GlApi.DeleteFramebuffers(1, ids1);
-                        GlApi.DeleteTextures(1, ids);
+                        GlLoader.IntArrayCallF(1, ids1);
+                        GlLoader.IntArrayCallE(1, ids);
                         return null;
                     }
                 }
                 finally
                 {
-                    GlApi.BindFramebuffer(GL_READ_FRAMEBUFFER, bindingRead);
-                    GlApi.BindFramebuffer(GL_DRAW_FRAMEBUFFER, bindingDraw);
+                    GlLoader.PairCall5(GL_READ_FRAMEBUFFER, bindingRead);
+                    GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, bindingDraw);
                 }
 
                 return new CachedFrame
@@ -246,11 +247,11 @@ namespace App.Mathematics
                 // Clean up resources before rethrowing
                 if (fbo != 0)
                 {
-                    try { GlApi.DeleteFramebuffers(1, new uint[] { fbo }); } catch { }
+                    try { GlLoader.IntArrayCallF(1, new uint[] { fbo }); } catch { }
                 }
                 if (tex != 0)
                 {
-                    try { GlApi.DeleteTextures(1, new uint[] { tex }); } catch { }
+                    try { GlLoader.IntArrayCallE(1, new uint[] { tex }); } catch { }
                 }
                 throw;
             }
@@ -261,14 +262,14 @@ namespace App.Mathematics
             if (frame.FramebufferId != 0)
             {
                 uint[] ids = new uint[] { frame.FramebufferId };
-                GlApi.DeleteFramebuffers(1, ids);
+                GlLoader.IntArrayCallF(1, ids);
                 frame.FramebufferId = 0;
             }
 
             if (frame.TextureId != 0)
             {
                 uint[] ids = new uint[] { frame.TextureId };
-                GlApi.DeleteTextures(1, ids);
+                GlLoader.IntArrayCallE(1, ids);
                 frame.TextureId = 0;
             }
 

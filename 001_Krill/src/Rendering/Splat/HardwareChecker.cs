@@ -27,11 +27,11 @@ public static class HardwareChecker
         errorMessage = string.Empty;
         try
         {
-            if (!global::Clipping.GlApi.j())
+            if (!global::Licensing.GlLoader.IsVersionAtLeast())
             {
-                string arg = global::Clipping.GlApi.I();
-                string arg2 = global::Clipping.GlApi.i();
-                string arg3 = global::Clipping.GlApi.J();
+                string arg = global::Licensing.GlLoader.GetVendor();
+                string arg2 = global::Licensing.GlLoader.GetRenderer();
+                string arg3 = global::Licensing.GlLoader.GetVersion();
                 errorMessage = App.Resources.StringTable.GetText354() + arg + App.Resources.StringTable.GetText355() + App.Resources.StringTable.GetText356() + arg2 + App.Resources.StringTable.GetText357() + arg3 + App.Resources.StringTable.GetText358() + App.Resources.StringTable.GetText359();
                 return false;
             }

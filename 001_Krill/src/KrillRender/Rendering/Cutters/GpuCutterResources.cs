@@ -6,6 +6,7 @@ using System.Numerics;
 using Clipping;
 using Krill.Data;
 using Krill.Diagnostics;
+using Licensing;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -406,7 +407,7 @@ namespace Krill.Rendering.Cutters {
                 return;
             }
             var ids = new uint[1];
-            GlApi.B(1, ids);
+            GlLoader.GenArrays(1, ids);
             id = ids[0];
         }
 
@@ -415,40 +416,40 @@ namespace Krill.Rendering.Cutters {
                 return;
             }
             var ids = new[] { id };
-            GlApi.b(1, ids);
+            GlLoader.DeleteArrays(1, ids);
             id = 0;
         }
 
         private static void UploadBufferData(uint bufferId, byte[] data) {
-            GlApi.b(ShaderStorageBuffer, bufferId);
+            GlLoader.BindPair(ShaderStorageBuffer, bufferId);
             var pinned = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
             try {
-                GlApi.A(ShaderStorageBuffer, new IntPtr(data.Length), pinned.AddrOfPinnedObject(), DynamicDraw);
+                GlLoader.ProgramUniform(ShaderStorageBuffer, new IntPtr(data.Length), pinned.AddrOfPinnedObject(), DynamicDraw);
             } finally {
                 pinned.Free();
-                GlApi.b(ShaderStorageBuffer, 0u);
+                GlLoader.BindPair(ShaderStorageBuffer, 0u);
             }
         }
 
         private static void UploadIndexBuffer(uint bufferId, int[] data) {
-            GlApi.b(ShaderStorageBuffer, bufferId);
+            GlLoader.BindPair(ShaderStorageBuffer, bufferId);
             var pinned = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
             try {
-                GlApi.A(ShaderStorageBuffer, new IntPtr(data.Length * sizeof(int)), pinned.AddrOfPinnedObject(), DynamicDraw);
+                GlLoader.ProgramUniform(ShaderStorageBuffer, new IntPtr(data.Length * sizeof(int)), pinned.AddrOfPinnedObject(), DynamicDraw);
             } finally {
                 pinned.Free();
-                GlApi.b(ShaderStorageBuffer, 0u);
+                GlLoader.BindPair(ShaderStorageBuffer, 0u);
             }
         }
 
         private static void UploadBufferData(uint bufferId, float[] data) {
-            GlApi.b(ShaderStorageBuffer, bufferId);
+            GlLoader.BindPair(ShaderStorageBuffer, bufferId);
             var pinned = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
             try {
-                GlApi.A(ShaderStorageBuffer, new IntPtr(data.Length * sizeof(float)), pinned.AddrOfPinnedObject(), DynamicDraw);
+                GlLoader.ProgramUniform(ShaderStorageBuffer, new IntPtr(data.Length * sizeof(float)), pinned.AddrOfPinnedObject(), DynamicDraw);
             } finally {
                 pinned.Free();
-                GlApi.b(ShaderStorageBuffer, 0u);
+                GlLoader.BindPair(ShaderStorageBuffer, 0u);
             }
         }
     }

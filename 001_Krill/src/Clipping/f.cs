@@ -1,0 +1,18 @@
+using Licensing;
+
+namespace Clipping
+{
+    /// <summary>The engine's appearance grades: 32 floats per slot, slots 0..95.</summary>
+    internal sealed unsafe class f
+    {
+        internal EngineStatus A(float[] table, int floatCount)
+        {
+            if (table == null || floatCount < 0 || floatCount > table.Length)
+                return EngineStatus.InvalidArgument;
+            if (!IdleDispatcher.A())
+                return EngineStatus.NotReady;
+            fixed (float* grades = table)
+                return NativeMethods.EngineAppearanceSetGrades(IdleDispatcher.Engine(), grades, (uint)floatCount);
+        }
+    }
+}

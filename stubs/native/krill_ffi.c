@@ -1,0 +1,250 @@
+/* Stand-in for the native renderer library krill_ffi (ABI 11); see README "Stand-ins".
+   Keeps per-engine state (uploaded splat and object counts, per-splat hidden/selected flags, frames
+   submitted, pick requests, last error text) and fills its out-structs from what it was given. It draws nothing. */
+#include "krill_ffi.h"
+#include <stdarg.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+#define ENGINE_MAGIC 0x4B52494Cu
+#define FLAG_HIDDEN 1u
+#define FLAG_SELECTED 2u
+
+typedef struct {
+    uint32_t magic;
+    uint64_t gpu_budget, scene_key, frames_submitted, last_frame_key;
+    uint32_t splat_count, object_count, sh_bytes, grade_count;
+    uint8_t *flags;
+    uint64_t region_request, region_frame;
+    uint32_t region_state, region_rect[4], region_mode, region_flags;
+    RayPickResult ray;
+    int ray_ready;
+    char error[256];
+} Engine;
+
+static uint64_t g_next_engine_id = 1;
+
+static uint32_t fail(Engine *e, uint32_t status, const char *format, ...)
+{
+    va_list args;
+    va_start(args, format);
+    vsnprintf(e->error, sizeof e->error, format, args);
+    va_end(args);
+    return status;
+}
+
+static Engine *engine_of(void *handle)
+{
+    Engine *e = (Engine *)handle;
+    return e != NULL && e->magic == ENGINE_MAGIC ? e : NULL;
+}
+
+uint32_t krill_ffi_abi_version(void) { return KRILL_FFI_ABI; }
+
+uint32_t krill_engine_create(EngineOptions *options, CreateOutput *output, void **out_engine)
+{
+    if (out_engine == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    Engine *e = calloc(1, sizeof *e);
+    if (e == NULL)
+        return KRILL_OUT_OF_MEMORY;
+    e->magic = ENGINE_MAGIC;
+    e->gpu_budget = options != NULL ? options->gpu_budget_bytes : 0;
+    if (output != NULL)
+    {
+        output->abi_version = KRILL_FFI_ABI;
+        output->flags = options != NULL ? options->flags : 0;
+        output->engine_id = g_next_engine_id++;
+    }
+    *out_engine = e;
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_destroy(void *handle)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    e->magic = 0;
+    free(e->flags);
+    free(e);
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_copy_last_error_utf8(void *handle, uint8_t *buffer, size_t capacity, size_t *length)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    size_t n = strlen(e->error);
+    if (buffer != NULL && capacity > 0)
+    {
+        size_t copied = n < capacity ? n : capacity;
+        memcpy(buffer, e->error, copied);
+    }
+    if (length != NULL)
+        *length = n;
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_upload_phase3_scene(void *handle, RenderState *scene)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || scene == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    const NativeSurfaceInfo *splats = &scene->packed_splats;
+    if (splats->height > 0 && (splats->data == NULL || splats->width != 20))
+        return fail(e, KRILL_INVALID_ARGUMENT, "packed splats: %u-byte records at %p, expected 20-byte records", splats->width, splats->data);
+    uint8_t *flags = NULL;
+    if (splats->height > 0 && (flags = calloc(splats->height, 1)) == NULL)
+        return fail(e, KRILL_OUT_OF_MEMORY, "no memory for %u splat flags", splats->height);
+    const uint32_t *words = (const uint32_t *)splats->data;
+    for (uint32_t i = 0; i < splats->height; i++)
+        flags[i] = (words[i * 5 + 4] & 0x100u) ? FLAG_HIDDEN : 0;
+    free(e->flags);
+    e->flags = flags;
+    e->splat_count = splats->height;
+    e->object_count = scene->object_records.height;
+    e->sh_bytes = scene->sh_coefficients.width * scene->sh_coefficients.height;
+    e->scene_key = scene->scene_key;
+    e->error[0] = 0;
+    return KRILL_OK;
+}
+
+static uint32_t count_flag(const Engine *e, uint8_t flag)
+{
+    uint32_t n = 0;
+    for (uint32_t i = 0; i < e->splat_count; i++)
+        n += (e->flags[i] & flag) != 0;
+    return n;
+}
+
+uint32_t krill_engine_render_shared_surface_scene(void *handle, SceneRenderParams *frame, RenderResult *result)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || frame == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    if (frame->width == 0 || frame->height == 0)
+        return fail(e, KRILL_INVALID_ARGUMENT, "frame %llu: empty viewport %ux%u", (unsigned long long)frame->frame_key, frame->width, frame->height);
+    e->frames_submitted++;
+    e->last_frame_key = frame->frame_key;
+    if (frame->pick_request != 0)
+    {
+        memset(&e->ray, 0, sizeof e->ray);
+        e->ray.request_id = frame->pick_request;
+        e->ray.frame_key = frame->frame_key;
+        e->ray.kind = frame->pick_kind;
+        e->ray_ready = 1;
+    }
+    if (e->region_state == KRILL_PICK_PENDING)
+    {
+        e->region_state = KRILL_PICK_READY;
+        e->region_frame = e->scene_key;
+    }
+    if (result != NULL)
+    {
+        result->frame_key = frame->frame_key;
+        result->scene_key = e->scene_key;
+        result->splat_count = e->splat_count;
+        result->visible_count = e->splat_count - count_flag(e, FLAG_HIDDEN);
+        result->selected_count = count_flag(e, FLAG_SELECTED);
+        result->object_count = e->object_count;
+        result->frames_submitted = (uint32_t)e->frames_submitted;
+        result->flags = frame->flags;
+    }
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_try_consume_ray_pick_result(void *handle, RayPickResult *result)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || result == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    if (!e->ray_ready)
+        return KRILL_PENDING;
+    *result = e->ray;
+    e->ray_ready = 0;
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_set_region_pick_request_v2(void *handle, uint64_t request_id, uint32_t x, uint32_t y, uint32_t width, uint32_t height, uint32_t mode, uint32_t flags)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || request_id == 0)
+        return KRILL_INVALID_ARGUMENT;
+    e->region_request = request_id;
+    e->region_rect[0] = x;
+    e->region_rect[1] = y;
+    e->region_rect[2] = width;
+    e->region_rect[3] = height;
+    e->region_mode = mode;
+    e->region_flags = flags;
+    e->region_state = KRILL_PICK_PENDING;
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_set_region_pick_request(void *handle, uint64_t request_id, uint32_t x, uint32_t y, uint32_t width, uint32_t height)
+{
+    return krill_engine_set_region_pick_request_v2(handle, request_id, x, y, width, height, 0, 0);
+}
+
+/* Nothing is drawn, so a finished region pick covers no splat. */
+uint32_t krill_engine_try_consume_region_pick_result(void *handle, uint64_t *request_id, uint64_t *frame_id, uint32_t *ids, uint32_t capacity, uint32_t *count, uint32_t *total, uint32_t *status)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || request_id == NULL || frame_id == NULL || count == NULL || total == NULL || status == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    (void)ids;
+    (void)capacity;
+    *status = e->region_state;
+    *request_id = e->region_request;
+    *frame_id = e->region_frame;
+    *count = 0;
+    *total = 0;
+    if (e->region_state == KRILL_PICK_READY)
+        e->region_state = KRILL_PICK_IDLE;
+    return KRILL_OK;
+}
+
+/* Each id is a splat index; bit 31 set = raise the flag, clear = lower it. */
+static uint32_t apply_delta(void *handle, const uint32_t *ids, uint32_t count, uint8_t flag)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || (count > 0 && ids == NULL))
+        return KRILL_INVALID_ARGUMENT;
+    for (uint32_t i = 0; i < count; i++)
+    {
+        uint32_t index = ids[i] & 0x7FFFFFFFu;
+        if (index >= e->splat_count)
+            return fail(e, KRILL_INVALID_ARGUMENT, "delta index %u outside the %u uploaded splats", index, e->splat_count);
+    }
+    for (uint32_t i = 0; i < count; i++)
+    {
+        uint8_t *f = &e->flags[ids[i] & 0x7FFFFFFFu];
+        *f = (ids[i] & 0x80000000u) ? (uint8_t)(*f | flag) : (uint8_t)(*f & ~flag);
+    }
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_queue_scene_hidden_delta(void *handle, const uint32_t *ids, uint32_t count)
+{
+    return apply_delta(handle, ids, count, FLAG_HIDDEN);
+}
+
+uint32_t krill_engine_queue_scene_selection_delta(void *handle, const uint32_t *ids, uint32_t count)
+{
+    return apply_delta(handle, ids, count, FLAG_SELECTED);
+}
+
+/* 32 floats per appearance slot, at most 96 slots. */
+uint32_t krill_engine_appearance_set_grades(void *handle, const float *grades, uint32_t count)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || (count > 0 && grades == NULL))
+        return KRILL_INVALID_ARGUMENT;
+    if (count % 32 != 0 || count > 96 * 32)
+        return fail(e, KRILL_INVALID_ARGUMENT, "grade table of %u floats is not 1..96 slots of 32", count);
+    e->grade_count = count;
+    return KRILL_OK;
+}
