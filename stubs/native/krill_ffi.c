@@ -156,6 +156,18 @@ uint32_t krill_engine_render_shared_surface_scene(void *handle, SceneRenderParam
     return KRILL_OK;
 }
 
+uint32_t krill_engine_submit_phase3_frame(void *handle, ViewState *frame)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || frame == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    if (frame->scene_key != e->scene_key)
+        return fail(e, KRILL_NOT_READY, "frame for scene %llu, engine holds scene %llu", (unsigned long long)frame->scene_key, (unsigned long long)e->scene_key);
+    e->frames_submitted++;
+    e->last_frame_key = frame->frame_key;
+    return KRILL_OK;
+}
+
 uint32_t krill_engine_try_consume_ray_pick_result(void *handle, RayPickResult *result)
 {
     Engine *e = engine_of(handle);
