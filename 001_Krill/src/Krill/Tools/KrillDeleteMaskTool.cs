@@ -1416,7 +1416,7 @@ namespace App.Mathematics
                 try
                 {
                     bool keyDown = ((long)lParam & 0x80000000L) == 0L;
-                    if (nCode == HC_ACTION && keyDown && IsActive() && RhinoApp.InCommand() <= 0)
+                    if (nCode == HC_ACTION && keyDown && IsActive() && RhinoApp.InCommand <= 0)
                     {
                         int key = (int)wParam;
                         if (key == VK_DELETE)
@@ -1464,7 +1464,7 @@ namespace App.Mathematics
                     base.OnMouseDown(e);
                     if (!IsActive() || e?.View == null || e.MouseButton != MouseButton.Left)
                         return;
-                    if (RhinoApp.InCommand() > 0)
+                    if (RhinoApp.InCommand > 0)
                     {
                         if (KrillLogger.IsDebugEnabled)
                             KrillLogger.Debug(StringTable.GetString2515());

@@ -1,0 +1,173 @@
+// Stand-in for Rhino's RhinoCommon API (the host program that loads Krill); see README "Stand-ins".
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Rhino.Commands;
+using Rhino.PlugIns;
+
+namespace Rhino
+{
+    // A plug-in's settings, kept in memory for the session.
+    public class PersistentSettings
+    {
+        readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        public IEnumerable<string> Keys => _values.Keys.ToList();
+
+        public bool TryGetString(string key, out string value) => TryGet(key, out value);
+        public string GetString(string key) => TryGet(key, out string v) ? v : throw new KeyNotFoundException(key);
+        public string GetString(string key, string defaultValue) => TryGet(key, out string v) ? v : defaultValue;
+        public void SetString(string key, string value) => _values[key] = value;
+
+        public bool TryGetBool(string key, out bool value) => TryGet(key, out value);
+        public bool GetBool(string key, bool defaultValue) => TryGet(key, out bool v) ? v : defaultValue;
+        public void SetBool(string key, bool value) => _values[key] = value;
+
+        public void DeleteItem(string key) => _values.Remove(key);
+
+        bool TryGet<T>(string key, out T value)
+        {
+            if (key != null && _values.TryGetValue(key, out var o) && o is T t)
+            {
+                value = t;
+                return true;
+            }
+            value = default;
+            return false;
+        }
+    }
+}
+
+namespace Rhino.PlugIns
+{
+    public enum LoadReturnCode
+    {
+        Success = 1,
+        ErrorShowDialog = 0,
+        ErrorNoDialog = -1,
+    }
+
+    public enum PlugInLoadTime
+    {
+        Disabled = 0,
+        AtStartup = 1,
+        WhenNeeded = 2,
+        WhenNeededIgnoreDockingBars = 6,
+        WhenNeededOrOptionsDialog = 10,
+        WhenNeededOrTabbedDockBar = 18,
+    }
+
+    public abstract class PlugIn
+    {
+        static readonly List<PlugIn> _loaded = new List<PlugIn>();
+
+        protected PlugIn()
+        {
+            var guid = GetType().GetCustomAttribute<GuidAttribute>();
+            Id = guid != null && Guid.TryParse(guid.Value, out var g) ? g : Guid.Empty;
+        }
+
+        public Guid Id { get; }
+        public string Name => GetType().Assembly.GetName().Name;
+        public string Version => GetType().Assembly.GetName().Version?.ToString() ?? "0.0.0.0";
+        public Assembly Assembly => GetType().Assembly;
+        public PersistentSettings Settings { get; } = new PersistentSettings();
+        public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
+        public Command[] GetCommands() => Command.GetCommands().Where(c => c.PlugIn == this).ToArray();
+
+        protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
+        protected virtual void OnShutdown() { }
+
+        // Installed plug-ins (id -> name): the ones this host loaded.
+        public static Dictionary<Guid, string> GetInstalledPlugIns() => _loaded.ToDictionary(p => p.Id, p => p.Name);
+
+        public static bool PlugInExists(Guid id, out bool loaded, out bool loadProtected)
+        {
+            loadProtected = false;
+            loaded = _loaded.Any(p => p.Id == id);
+            return loaded;
+        }
+
+        public static PlugIn Find(Guid plugInId) => _loaded.FirstOrDefault(p => p.Id == plugInId);
+
+        internal LoadReturnCode Load(out string errorMessage)
+        {
+            errorMessage = string.Empty;
+            string message = string.Empty;
+            var code = OnLoad(ref message);
+            errorMessage = message;
+            if (code == LoadReturnCode.Success) _loaded.Add(this);
+            return code;
+        }
+
+        internal static void ShutdownAll()
+        {
+            foreach (var p in _loaded.ToList())
+            {
+                _loaded.Remove(p);
+                p.OnShutdown();
+            }
+        }
+    }
+}
+
+namespace Rhino.Runtime
+{
+    public static class HostUtils
+    {
+        static readonly HashSet<Assembly> _resolverInstalled = new HashSet<Assembly>();
+        static readonly string[] _standInNames = { "krill_ffi", "opengl32", "kernel32" };
+
+        public static LoadReturnCode LoadPlugIn(string assemblyPath) => LoadPlugIn(Assembly.LoadFrom(Path.GetFullPath(assemblyPath)), out _);
+
+        // Loads a plug-in as Rhino does: native-library resolver, the PlugIn subclass, its commands, then OnLoad.
+        public static LoadReturnCode LoadPlugIn(Assembly assembly, out PlugIn plugIn)
+        {
+            InstallNativeResolver(assembly);
+            var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract)
+                ?? throw new InvalidOperationException($"{assembly.GetName().Name} holds no PlugIn class.");
+            plugIn = (PlugIn)Activator.CreateInstance(type, true);
+            var commands = new List<Command>();
+            foreach (var t in assembly.GetTypes())
+            {
+                if (!typeof(Command).IsAssignableFrom(t) || t.IsAbstract || t.ContainsGenericParameters
+                    || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) == null)
+                    continue;
+                var command = (Command)Activator.CreateInstance(t, true);
+                if (Command.Find(command.EnglishName) != null)
+                {
+                    Console.Error.WriteLine($"Unable to create command {command.EnglishName} ({t.FullName}): a command with that name exists.");
+                    continue;
+                }
+                command.PlugIn = plugIn;
+                Command.Register(command);
+                commands.Add(command);
+            }
+            var code = plugIn.Load(out string error);
+            if (code != LoadReturnCode.Success)
+            {
+                foreach (var c in commands) Command.Unregister(c);
+                RhinoApp.WriteLine($"Unable to load {assembly.GetName().Name} plug-in: {error}");
+            }
+            return code;
+        }
+
+        // Calls OnShutdown of every loaded plug-in, as Rhino does when it closes.
+        public static void ShutdownPlugIns() => PlugIn.ShutdownAll();
+
+        // On Linux the native names Krill imports resolve to libkrill_ffi.so beside the plug-in assembly.
+        static void InstallNativeResolver(Assembly assembly)
+        {
+            if (!_resolverInstalled.Add(assembly)) return;
+            string dir = Path.GetDirectoryName(assembly.Location) ?? AppContext.BaseDirectory;
+            NativeLibrary.SetDllImportResolver(assembly, (name, asm, searchPath) =>
+            {
+                string bare = Path.GetFileNameWithoutExtension(name).ToLowerInvariant();
+                if (bare.StartsWith("lib")) bare = bare.Substring(3);
+                if (!_standInNames.Contains(bare)) return IntPtr.Zero;
+                if (OperatingSystem.IsWindows()) return IntPtr.Zero;
+                string path = Path.Combine(dir, "libkrill_ffi.so");
+                return File.Exists(path) && NativeLibrary.TryLoad(path, out var handle) ? handle : IntPtr.Zero;
+            });
+        }
+    }
+}
