@@ -45,18 +45,11 @@ public class CommandEventArgs : EventArgs
     internal CommandEventArgs(Command command, RhinoDoc doc, Result result)
     {
         CommandEnglishName = command.EnglishName;
-        CommandLocalName = command.LocalName;
-        CommandId = command.Id;
-        CommandPluginName = command.PlugIn?.Name ?? string.Empty;
         Document = doc;
         CommandResult = result;
     }
     public string CommandEnglishName { get; }
-    public string CommandLocalName { get; }
-    public Guid CommandId { get; }
-    public string CommandPluginName { get; }
     public RhinoDoc Document { get; }
-    public uint DocumentSerialNumber => Document?.RuntimeSerialNumber ?? 0;
     public Result CommandResult { get; }
 }
 
@@ -64,27 +57,17 @@ public class UndoRedoEventArgs : EventArgs
 {
     internal enum Kind { BeginUndo, EndUndo, BeginRedo, EndRedo }
     readonly Kind _kind;
-    internal UndoRedoEventArgs(RhinoDoc doc, uint serial, Kind kind) { Document = doc; UndoSerialNumber = serial; _kind = kind; }
+    internal UndoRedoEventArgs(RhinoDoc doc, Kind kind) { Document = doc; _kind = kind; }
     public RhinoDoc Document { get; }
-    public uint UndoSerialNumber { get; }
-    public Guid CommandId => Guid.Empty;
-    public bool IsBeginUndo => _kind == Kind.BeginUndo;
     public bool IsEndUndo => _kind == Kind.EndUndo;
-    public bool IsBeginRedo => _kind == Kind.BeginRedo;
     public bool IsEndRedo => _kind == Kind.EndRedo;
 }
 
 public class CustomUndoEventArgs : EventArgs
 {
-    internal CustomUndoEventArgs(RhinoDoc doc, string description, object tag, uint serial, bool createdByRedo)
-    {
-        Document = doc; ActionDescription = description; Tag = tag; UndoSerialNumber = serial; CreatedByRedo = createdByRedo;
-    }
+    internal CustomUndoEventArgs(RhinoDoc doc, object tag) { Document = doc; Tag = tag; }
     public RhinoDoc Document { get; }
-    public string ActionDescription { get; }
     public object Tag { get; }
-    public uint UndoSerialNumber { get; }
-    public bool CreatedByRedo { get; }
 }
 
 public abstract class Command
@@ -98,10 +81,9 @@ public abstract class Command
     }
 
     public abstract string EnglishName { get; }
-    public virtual string LocalName => EnglishName;
     public Guid Id { get; }
     public PlugIn PlugIn { get; internal set; }
-    public Style Styles => GetType().GetCustomAttribute<CommandStyleAttribute>()?.Styles ?? Style.None;
+    internal Style Styles => GetType().GetCustomAttribute<CommandStyleAttribute>()?.Styles ?? Style.None;
 
     protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
@@ -112,12 +94,6 @@ public abstract class Command
     internal static void RaiseUndoRedo(UndoRedoEventArgs e) => UndoRedo?.Invoke(null, e);
 
     internal static int Depth { get; private set; }
-
-    public static Command[] GetCommands() => _registry.ToArray();
-
-    public static bool IsCommand(string name) => Find(name) != null;
-
-    public static Guid LookupCommandId(string name, bool searchForEnglishName) => Find(name)?.Id ?? Guid.Empty;
 
     internal static void Register(Command command)
     {
@@ -162,12 +138,14 @@ public abstract class Command
 }
 
 // Rhino's own Undo and Redo commands.
+[CommandStyle(Style.NotUndoable)]
 sealed class UndoCommand : Command
 {
     public override string EnglishName => "Undo";
     protected override Result RunCommand(RhinoDoc doc, RunMode mode) => doc != null && doc.Undo() ? Result.Success : Result.Nothing;
 }
 
+[CommandStyle(Style.NotUndoable)]
 sealed class RedoCommand : Command
 {
     public override string EnglishName => "Redo";

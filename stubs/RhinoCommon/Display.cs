@@ -99,15 +99,12 @@ namespace Rhino.Display
         public RhinoView ParentView { get; }
         public Size Size { get; set; } = new Size(1200, 800);
         public bool IsParallelProjection { get; private set; }
-        public bool IsPerspectiveProjection => !IsParallelProjection;
         public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.FindByName("Shaded");
 
         public Point3d CameraLocation => _location;
         public Vector3d CameraDirection => _direction;
         public Point3d CameraTarget => _location + _direction * _target;
         public Vector3d CameraX => Vector3d.CrossProduct(_direction, _up);
-        public Vector3d CameraY => _up;
-        public Vector3d CameraZ => -_direction;
 
         public Vector3d CameraUp
         {
@@ -138,27 +135,10 @@ namespace Rhino.Display
             SetUp(_up.IsZero ? Vector3d.ZAxis : _up);
         }
 
-        public void SetCameraLocation(Point3d cameraLocation, bool updateTargetLocation) =>
-            SetCameraLocations(CameraTarget, cameraLocation);
-
-        public void SetCameraDirection(Vector3d cameraDirection, bool updateTargetLocation)
-        {
-            if (!cameraDirection.Unitize()) return;
-            _direction = cameraDirection;
-            SetUp(_up);
-        }
-
         public bool ChangeToParallelProjection(bool symmetricFrustum)
         {
             _parallelHalfHeight = _target * Math.Tan(_halfVertical);
             IsParallelProjection = true;
-            return true;
-        }
-
-        public bool ChangeToPerspectiveProjection(bool symmetricFrustum, double lensLength)
-        {
-            IsParallelProjection = false;
-            if (lensLength > 0) _halfVertical = Math.Atan(12.0 / lensLength);
             return true;
         }
 
@@ -184,21 +164,6 @@ namespace Rhino.Display
             return true;
         }
 
-        public double FrustumNear => _near;
-        public double FrustumFar => _far;
-
-        public bool GetFrustumNearPlane(out Plane plane)
-        {
-            plane = new Plane(_location + _direction * _near, CameraX, _up);
-            return true;
-        }
-
-        public bool GetFrustumFarPlane(out Plane plane)
-        {
-            plane = new Plane(_location + _direction * _far, CameraX, _up);
-            return true;
-        }
-
         // Fits near and far around a box (the view's content), as Rhino does before each frame.
         internal void SetClippingFromBox(BoundingBox box)
         {
@@ -217,7 +182,7 @@ namespace Rhino.Display
 
         Transform WorldToCamera()
         {
-            var x = CameraX; var y = _up; var z = CameraZ;
+            var x = CameraX; var y = _up; var z = -_direction;
             var t = Transform.Identity;
             t.M00 = x.X; t.M01 = x.Y; t.M02 = x.Z; t.M03 = -(x * (Vector3d)_location);
             t.M10 = y.X; t.M11 = y.Y; t.M12 = y.Z; t.M13 = -(y * (Vector3d)_location);
@@ -273,12 +238,6 @@ namespace Rhino.Display
         {
             var p = GetTransform(CoordinateSystem.World, CoordinateSystem.Screen) * worldPoint;
             return new Point2d(p.X, p.Y);
-        }
-
-        public Line ClientToWorld(Point2d clientPoint)
-        {
-            GetFrustumLine(clientPoint.X, clientPoint.Y, out var line);
-            return line;
         }
 
         // The world line that projects to the screen point: from the far plane to the near plane.
@@ -371,12 +330,30 @@ namespace Rhino.Display
         public bool InDynamicViewChange { get; set; }
         public bool IsMouseCaptured { get; set; }
         public bool MouseCaptured() => IsMouseCaptured;
-        public int RedrawCount { get; private set; }
+        bool _drawing, _pending;
 
         // The pipeline of the last drawn frame, with the draw calls the conduits and handlers made.
         public DisplayPipeline LastFrame { get; private set; }
 
-        public void Redraw() => LastFrame = DisplayPipeline.DrawFrame(this, ++RedrawCount);
+        // Draws a frame now; a redraw asked for while a frame is drawing follows it (once).
+        public void Redraw()
+        {
+            if (_drawing) { _pending = true; return; }
+            _drawing = true;
+            try
+            {
+                LastFrame = DisplayPipeline.DrawFrame(this);
+                if (_pending)
+                {
+                    _pending = false;
+                    LastFrame = DisplayPipeline.DrawFrame(this);
+                }
+            }
+            finally
+            {
+                _drawing = _pending = false;
+            }
+        }
     }
 
     public class RhinoPageView : RhinoView
@@ -402,17 +379,11 @@ namespace Rhino.DocObjects.Tables
         }
 
         public RhinoView ActiveView { get; set; }
-        public int Count => _views.Count;
-        public bool RedrawEnabled { get; set; } = true;
 
         public void Redraw()
         {
-            if (!RedrawEnabled) return;
             foreach (var v in _views.ToList()) v.Redraw();
         }
-
-        public RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews) =>
-            _views.Where(v => v is RhinoPageView ? includePageViews : includeStandardViews).ToArray();
 
         public IEnumerator<RhinoView> GetEnumerator() => _views.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -474,7 +445,6 @@ namespace Rhino.Display
         public RhinoViewport Viewport { get; }
         public Size FrameSize { get; }
         public bool IsOpenGL => true;
-        public int FrameNumber { get; private set; }
         public IReadOnlyList<DrawCall> DrawCalls => _calls;
 
         void Record(string method, params object[] args) => _calls.Add(new DrawCall(method, args));
@@ -483,7 +453,6 @@ namespace Rhino.Display
         public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Record(nameof(DrawPoint), point, style, radius, color);
         public void DrawPoints(IEnumerable<Point3d> points, PointStyle style, int radius, Color color) =>
             Record(nameof(DrawPoints), points.ToArray(), style, radius, color);
-        public void DrawPointCloud(PointCloud cloud, int size) => Record(nameof(DrawPointCloud), cloud, size);
         public void DrawLine(Line line, Color color, int thickness) => Record(nameof(DrawLine), line, color, thickness);
         public void DrawLine(Line line, Color color) => Record(nameof(DrawLine), line, color, 1);
         public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => DrawLine(new Line(from, to), color, thickness);
@@ -492,7 +461,6 @@ namespace Rhino.Display
         public void DrawCircle(Circle circle, Color color, int thickness) => Record(nameof(DrawCircle), circle, color, thickness);
         public void DrawDot(Point3d worldPosition, string text) => Record(nameof(DrawDot), worldPosition, text);
         public void DrawMeshWires(Mesh mesh, Color color) => Record(nameof(DrawMeshWires), mesh, color);
-        public void DrawMeshShaded(Mesh mesh, object material) => Record(nameof(DrawMeshShaded), mesh, material);
         public void Draw2dLine(PointF from, PointF to, Color color, float thickness) => Record(nameof(Draw2dLine), from, to, color, thickness);
         public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified, int height) =>
             Record(nameof(Draw2dText), text, color, screenCoordinate, middleJustified, height);
@@ -511,10 +479,10 @@ namespace Rhino.Display
         }
 
         // One frame, in Rhino's order: bounding box, pre-draw, objects, transparent pass, post-draw, foreground, overlay.
-        internal static DisplayPipeline DrawFrame(RhinoView view, int frame)
+        internal static DisplayPipeline DrawFrame(RhinoView view)
         {
             var vp = view.MainViewport;
-            var dp = new DisplayPipeline(vp) { FrameNumber = frame };
+            var dp = new DisplayPipeline(vp);
             var objects = view.Document?.Objects.Where(o => o.Visible).ToList() ?? new List<RhinoObject>();
 
             var box = BoundingBox.Empty;

@@ -91,9 +91,7 @@ namespace Rhino.DocObjects
             return true;
         }
 
-        public void DeleteAllUserStrings() => _userStrings.Clear();
         public NameValueCollection GetUserStrings() => new NameValueCollection(_userStrings);
-        public int UserStringCount => _userStrings.Count;
 
         public bool SetDisplayModeOverride(DisplayModeDescription mode)
         {
@@ -103,10 +101,8 @@ namespace Rhino.DocObjects
         }
 
         public void RemoveDisplayModeOverride() => _displayModeOverride = Guid.Empty;
-        public bool HasDisplayModeOverride(Guid viewportId) => _displayModeOverride != Guid.Empty;
         public bool HasHideInDetailOverrideSet(Guid detailId) => _hideInDetail.Contains(detailId);
         public bool AddHideInDetailOverride(Guid detailId) => _hideInDetail.Add(detailId);
-        public bool RemoveHideInDetailOverride(Guid detailId) => _hideInDetail.Remove(detailId);
 
         internal bool SameAs(ObjectAttributes other)
         {
@@ -147,8 +143,6 @@ namespace Rhino.DocObjects
         public string Name => Attributes.Name;
         public ObjectType ObjectType => Geometry?.ObjectType ?? ObjectType.None;
         public bool IsHidden => Attributes.Mode == ObjectMode.Hidden;
-        public bool IsLocked => Attributes.Mode == ObjectMode.Locked;
-        public bool IsNormal => Attributes.Mode == ObjectMode.Normal;
 
         public bool Visible
         {
@@ -181,7 +175,7 @@ namespace Rhino.DocObjects
 
         public bool IsSelectable(bool ignoreSelectionState, bool ignoreGripsState, bool ignoreLayerLocking, bool ignoreLayerVisibility)
         {
-            if (IsDeleted || IsInstanceDefinitionGeometry || IsLocked || IsHidden || !Attributes.Visible) return false;
+            if (IsDeleted || IsInstanceDefinitionGeometry || Attributes.Mode != ObjectMode.Normal || !Attributes.Visible) return false;
             if (!ignoreSelectionState && SelectionState > 0) return false;
             var layer = Document?.Layers[Attributes.LayerIndex];
             if (layer != null && !ignoreLayerVisibility && !layer.IsVisible) return false;
@@ -248,7 +242,6 @@ namespace Rhino.DocObjects
         internal Guid InstanceDefinitionId => ((InstanceReferenceGeometry)Geometry).ParentIdefId;
         public Transform InstanceXform => ((InstanceReferenceGeometry)Geometry).Xform;
         public InstanceDefinition InstanceDefinition => Document?.InstanceDefinitions.FindId(InstanceDefinitionId);
-        public Point3d InsertionPoint => InstanceXform * Point3d.Origin;
     }
 
     public sealed class DetailViewObject : RhinoObject
@@ -295,7 +288,6 @@ namespace Rhino.DocObjects
         public bool HasPerViewportSettings(Guid viewportId) => _perViewportVisible.ContainsKey(viewportId);
         public bool PerViewportIsVisible(Guid viewportId) => _perViewportVisible.TryGetValue(viewportId, out var v) ? v : IsVisible;
         public void SetPerViewportVisible(Guid viewportId, bool visible) => _perViewportVisible[viewportId] = visible;
-        public void DeletePerViewportSettings(Guid viewportId) => _perViewportVisible.Remove(viewportId);
         public override string ToString() => FullPath;
     }
 
@@ -312,11 +304,9 @@ namespace Rhino.DocObjects
 
         internal RhinoObject[] Members { get; set; } = Array.Empty<RhinoObject>();
         public bool IsDeleted { get; internal set; }
-        public int ObjectCount => Members.Length;
 
         public RhinoObject[] GetObjects() => Members.ToArray();
         public Guid[] GetObjectIds() => Members.Select(m => m.Id).ToArray();
-        public RhinoObject Object(int index) => index >= 0 && index < Members.Length ? Members[index] : null;
 
         // wheretoLook: 0 = top level references, 1 = top level and nested, 2 = all (nested included).
         public InstanceObject[] GetReferences(int wheretoLook)
@@ -333,8 +323,6 @@ namespace Rhino.DocObjects
         public InstanceDefinition[] GetContainers() =>
             _doc.InstanceDefinitions.Where(d => d != this && d.Members.Any(m =>
                 m is InstanceObject io && io.InstanceDefinitionId == Id)).ToArray();
-
-        public bool InUse(int wheretoLook) => GetReferences(wheretoLook).Length > 0 || GetContainers().Length > 0;
 
         internal InstanceDefinitionGeometry Snapshot()
         {
@@ -365,13 +353,6 @@ namespace Rhino.DocObjects
         public bool DeletedObjects { get; set; }
         public bool IncludeLights { get; set; }
         public bool IncludeGrips { get; set; }
-        public bool IncludePhantoms { get; set; }
-        public bool ActiveObjects { get; set; } = true;
-        public bool ReferenceObjects { get; set; } = true;
-        public bool SelectedObjectsFilter { get; set; }
-        public bool VisibleFilter { get; set; }
-        public string NameFilter { get; set; }
-        public int LayerIndexFilter { get; set; } = -1;
         public ObjectType ObjectTypeFilter { get; set; } = ObjectType.AnyObject;
     }
 
@@ -379,32 +360,21 @@ namespace Rhino.DocObjects
     {
         readonly RhinoObject _object;
         public ObjRef(RhinoObject rhinoObject) { _object = rhinoObject; }
-        public ObjRef(RhinoDoc doc, Guid id) { _object = doc?.Objects.FindId(id); }
         public Guid ObjectId => _object?.Id ?? Guid.Empty;
         public RhinoObject Object() => _object;
-        public GeometryBase Geometry() => _object?.Geometry;
-        public PointCloud PointCloud() => _object?.Geometry as PointCloud;
-        public Mesh Mesh() => _object?.Geometry as Mesh;
-        public Brep Brep() => _object?.Geometry as Brep;
-        public RhinoDoc Document => _object?.Document;
     }
 
     public class RhinoObjectEventArgs : EventArgs
     {
         internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
         public RhinoObject TheObject { get; }
-        public Guid ObjectId => TheObject?.Id ?? Guid.Empty;
     }
 
     public class RhinoReplaceObjectEventArgs : EventArgs
     {
-        internal RhinoReplaceObjectEventArgs(RhinoDoc doc, RhinoObject oldObj, RhinoObject newObj)
-        {
-            Document = doc; OldRhinoObject = oldObj; NewRhinoObject = newObj;
-        }
+        internal RhinoReplaceObjectEventArgs(RhinoDoc doc, RhinoObject newObj) { Document = doc; NewRhinoObject = newObj; }
         public RhinoDoc Document { get; }
         public Guid ObjectId => NewRhinoObject.Id;
-        public RhinoObject OldRhinoObject { get; }
         public RhinoObject NewRhinoObject { get; }
     }
 
@@ -434,25 +404,17 @@ namespace Rhino.DocObjects
 
     public class RhinoAfterTransformObjectsEventArgs : EventArgs
     {
-        internal RhinoAfterTransformObjectsEventArgs(RhinoObject[] objects, Transform xform, bool copied)
-        {
-            Objects = objects; Transform = xform; ObjectsWereCopied = copied;
-        }
+        internal RhinoAfterTransformObjectsEventArgs(RhinoObject[] objects, Transform xform) { Objects = objects; Transform = xform; }
         public RhinoObject[] Objects { get; }
         public int ObjectCount => Objects.Length;
         public Transform Transform { get; }
-        public bool ObjectsWereCopied { get; }
     }
 
     public class RhinoObjectSelectionEventArgs : EventArgs
     {
-        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, RhinoObject[] objects, bool selected)
-        {
-            Document = doc; RhinoObjects = objects; Selected = selected;
-        }
+        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, RhinoObject[] objects) { Document = doc; RhinoObjects = objects; }
         public RhinoDoc Document { get; }
         public RhinoObject[] RhinoObjects { get; }
-        public bool Selected { get; }
     }
 
     public class RhinoDeselectAllObjectsEventArgs : EventArgs

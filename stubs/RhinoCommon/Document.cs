@@ -13,7 +13,6 @@ namespace Rhino
     {
         internal DocumentEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber => Document?.RuntimeSerialNumber ?? 0;
     }
 
     public class DocumentOpenEventArgs : DocumentEventArgs
@@ -29,12 +28,8 @@ namespace Rhino
 
     public class DocumentSaveEventArgs : DocumentEventArgs
     {
-        internal DocumentSaveEventArgs(RhinoDoc doc, string fileName, bool exportSelected) : base(doc)
-        {
-            FileName = fileName; ExportSelected = exportSelected;
-        }
+        internal DocumentSaveEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
         public string FileName { get; }
-        public bool ExportSelected { get; }
     }
 
     public sealed class RhinoDoc
@@ -53,7 +48,7 @@ namespace Rhino
             Strings = new DocumentStringTable(this);
             Views = new ViewTable(this);
             Lights = new LightTable(this);
-            Layers.Add(new Layer { Name = "Default" });
+            Layers.AddDefault(new Layer { Name = "Default" });
         }
 
         public static event EventHandler<DocumentEventArgs> NewDocument;
@@ -61,7 +56,6 @@ namespace Rhino
         public static event EventHandler<DocumentOpenEventArgs> BeginOpenDocument;
         public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
         public static event EventHandler<DocumentSaveEventArgs> BeginSaveDocument;
-        public static event EventHandler<DocumentSaveEventArgs> EndSaveDocument;
         public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
@@ -82,9 +76,6 @@ namespace Rhino
         }
 
         public static RhinoDoc[] OpenDocuments() => _openDocs.ToArray();
-
-        public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) =>
-            _openDocs.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
 
         // Host side: a new, empty, active document (raises NewDocument).
         public static RhinoDoc Create(string modelTemplateFileName = null)
@@ -110,14 +101,13 @@ namespace Rhino
             EndOpenDocument?.Invoke(this, new DocumentOpenEventArgs(this, path, merge, reference));
         }
 
-        // Host side: raises BeginSaveDocument/EndSaveDocument and takes the path as the document's path.
+        // Host side: raises BeginSaveDocument and takes the path as the document's path (nothing is written).
         public void Save(string path)
         {
-            BeginSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this, path, false));
+            BeginSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this, path));
             Path = path;
             Name = System.IO.Path.GetFileName(path);
             Modified = false;
-            EndSaveDocument?.Invoke(this, new DocumentSaveEventArgs(this, path, false));
         }
 
         // Host side: raises CloseDocument and removes the document from the open documents.
@@ -161,7 +151,6 @@ namespace Rhino
         public bool UndoRecordingEnabled { get; set; } = true;
         public bool UndoActive { get; private set; }
         public bool RedoActive { get; private set; }
-        public bool UndoRecordingIsActive => _recording != null;
 
         public uint BeginUndoRecord(string description)
         {
@@ -192,13 +181,9 @@ namespace Rhino
         public bool AddCustomUndoEvent(string description, EventHandler<CustomUndoEventArgs> undoEvent, object tag)
         {
             if (undoEvent == null || _recording == null || !UndoRecordingEnabled) return false;
-            var serial = _recording.Serial;
-            _recording.Steps.Add(() => undoEvent(this, new CustomUndoEventArgs(this, description, tag, serial, RedoActive)));
+            _recording.Steps.Add(() => undoEvent(this, new CustomUndoEventArgs(this, tag)));
             return true;
         }
-
-        public bool AddCustomUndoEvent(string description, EventHandler<CustomUndoEventArgs> undoEvent) =>
-            AddCustomUndoEvent(description, undoEvent, null);
 
         // Called by the tables for every change they make while an undo record is open.
         internal void RecordUndoStep(Action undo)
@@ -214,7 +199,7 @@ namespace Rhino
             if (from.Count == 0 || _recording != null) return false;
             var rec = from[from.Count - 1];
             from.RemoveAt(from.Count - 1);
-            Command.RaiseUndoRedo(new UndoRedoEventArgs(this, rec.Serial, undo ? UndoRedoEventArgs.Kind.BeginUndo : UndoRedoEventArgs.Kind.BeginRedo));
+            Command.RaiseUndoRedo(new UndoRedoEventArgs(this, undo ? UndoRedoEventArgs.Kind.BeginUndo : UndoRedoEventArgs.Kind.BeginRedo));
             if (undo) UndoActive = true; else RedoActive = true;
             var inverse = new UndoRecord { Serial = ++_nextUndoSerial, Description = rec.Description };
             _recording = inverse;
@@ -230,15 +215,9 @@ namespace Rhino
                 UndoActive = RedoActive = false;
             }
             if (inverse.Steps.Count > 0) to.Add(inverse);
-            Command.RaiseUndoRedo(new UndoRedoEventArgs(this, rec.Serial, undo ? UndoRedoEventArgs.Kind.EndUndo : UndoRedoEventArgs.Kind.EndRedo));
+            Command.RaiseUndoRedo(new UndoRedoEventArgs(this, undo ? UndoRedoEventArgs.Kind.EndUndo : UndoRedoEventArgs.Kind.EndRedo));
             Views.Redraw();
             return true;
-        }
-
-        public void ClearUndoRecords(bool purgeDeletedObjects)
-        {
-            _undo.Clear();
-            _redo.Clear();
         }
 
         // ---- event raising for the tables ----
@@ -248,7 +227,7 @@ namespace Rhino
         internal void RaiseReplace(RhinoObject oldObj, RhinoObject newObj)
         {
             Modified = true;
-            ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(this, oldObj, newObj));
+            ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(this, newObj));
         }
         internal void RaiseModifyAttributes(RhinoObject o, ObjectAttributes oldAttrs, ObjectAttributes newAttrs)
         {
@@ -258,10 +237,10 @@ namespace Rhino
         internal void RaiseBeforeTransform(RhinoObject[] objs, Transform xform, bool copy) =>
             BeforeTransformObjects?.Invoke(this, new RhinoTransformObjectsEventArgs(objs, xform, copy));
         internal void RaiseAfterTransform(RhinoObject[] objs, Transform xform, bool copy) =>
-            AfterTransformObjects?.Invoke(this, new RhinoAfterTransformObjectsEventArgs(objs, xform, copy));
+            AfterTransformObjects?.Invoke(this, new RhinoAfterTransformObjectsEventArgs(objs, xform));
         internal void RaiseSelect(RhinoObject[] objs, bool selected)
         {
-            var args = new RhinoObjectSelectionEventArgs(this, objs, selected);
+            var args = new RhinoObjectSelectionEventArgs(this, objs);
             (selected ? SelectObjects : DeselectObjects)?.Invoke(this, args);
         }
         internal void RaiseDeselectAll(int count) => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this, count));
@@ -381,12 +360,6 @@ namespace Rhino.DocObjects.Tables
             return AddObject(new RhinoObject(cloud.Duplicate(), PrepareAttributes(attributes)));
         }
 
-        public Guid AddPoint(Point3d point) => Add(new Point(point));
-        public Guid AddMesh(Mesh mesh) => AddMesh(mesh, null);
-        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => mesh == null ? Guid.Empty : Add(mesh.Duplicate(), attributes);
-        public Guid AddBrep(Brep brep) => AddBrep(brep, null);
-        public Guid AddBrep(Brep brep, ObjectAttributes attributes) => brep == null ? Guid.Empty : Add(brep.Duplicate(), attributes);
-        public Guid AddExtrusion(Extrusion extrusion) => extrusion == null ? Guid.Empty : Add(extrusion.Duplicate(), null);
 
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform) =>
             AddInstanceObject(instanceDefinitionIndex, instanceXform, null);
@@ -401,14 +374,8 @@ namespace Rhino.DocObjects.Tables
 
         public RhinoObject FindId(Guid id) => id != Guid.Empty && _byId.TryGetValue(id, out var o) ? o : null;
 
-        public RhinoObject Find(Guid id) => FindId(id);
-
         public RhinoObject[] FindByObjectType(ObjectType filter) =>
             Active.Where(o => (o.ObjectType & filter) != 0).ToArray();
-
-        public RhinoObject[] FindByUserString(string key, string value, bool caseSensitive) =>
-            Active.Where(o => string.Equals(o.Attributes.GetUserString(key), value,
-                caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase)).ToArray();
 
         public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter) =>
             Active.Where(o => (o.ObjectType & typeFilter) != 0).ToList();
@@ -421,22 +388,12 @@ namespace Rhino.DocObjects.Tables
             {
                 var o = _byId[id];
                 if (o.IsInstanceDefinitionGeometry) continue;
-                if (o.IsDeleted ? !settings.DeletedObjects : settings.DeletedObjects && !settings.NormalObjects && !settings.HiddenObjects && !settings.LockedObjects)
+                if (o.IsDeleted && !settings.DeletedObjects) continue;
+                var mode = o.Attributes.Mode;
+                bool hidden = mode == ObjectMode.Hidden || !o.Attributes.Visible;
+                if (hidden ? !settings.HiddenObjects : mode == ObjectMode.Locked ? !settings.LockedObjects : !settings.NormalObjects)
                     continue;
-                if (!o.IsDeleted)
-                {
-                    var mode = o.Attributes.Mode;
-                    bool hidden = mode == ObjectMode.Hidden || !o.Attributes.Visible;
-                    if (hidden && !settings.HiddenObjects) continue;
-                    if (mode == ObjectMode.Locked && !settings.LockedObjects) continue;
-                    if (!hidden && mode != ObjectMode.Locked && !settings.NormalObjects) continue;
-                }
-                if (settings.ObjectTypeFilter != ObjectType.None && settings.ObjectTypeFilter != ObjectType.AnyObject
-                    && (o.ObjectType & settings.ObjectTypeFilter) == 0) continue;
-                if (settings.SelectedObjectsFilter && o.IsSelected(false) == 0) continue;
-                if (settings.VisibleFilter && !o.Visible) continue;
-                if (settings.NameFilter != null && !string.Equals(o.Attributes.Name, settings.NameFilter, StringComparison.OrdinalIgnoreCase)) continue;
-                if (settings.LayerIndexFilter >= 0 && o.Attributes.LayerIndex != settings.LayerIndexFilter) continue;
+                if ((o.ObjectType & settings.ObjectTypeFilter) == 0) continue;
                 list.Add(o);
             }
             return list;
@@ -565,7 +522,6 @@ namespace Rhino.DocObjects.Tables
         public bool Hide(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Hidden);
         public bool Show(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Normal);
         public bool Lock(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Locked);
-        public bool Unlock(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Normal);
 
         bool SetMode(Guid objectId, ObjectMode mode)
         {
@@ -610,8 +566,6 @@ namespace Rhino.DocObjects.Tables
         internal LayerTable(RhinoDoc doc) { _doc = doc; }
 
         public int Count => _layers.Count;
-        public int CurrentLayerIndex { get; set; }
-        public Layer CurrentLayer => _layers[CurrentLayerIndex];
         public Layer this[int index] => index >= 0 && index < _layers.Count ? _layers[index] : null;
         public IEnumerator<Layer> GetEnumerator() => _layers.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -631,6 +585,14 @@ namespace Rhino.DocObjects.Tables
             return string.Join("::", parts);
         }
 
+        internal void AddDefault(Layer layer)
+        {
+            layer.Id = Guid.NewGuid();
+            layer.Owner = this;
+            layer.Index = 0;
+            _layers.Add(layer);
+        }
+
         public int Add(Layer layer)
         {
             if (layer == null || string.IsNullOrEmpty(layer.Name)) return -1;
@@ -648,12 +610,10 @@ namespace Rhino.DocObjects.Tables
             return copy.Index;
         }
 
-        public int Add(string layerName, System.Drawing.Color layerColor) => Add(new Layer { Name = layerName, Color = layerColor });
-
-        public bool Delete(int layerIndex, bool quiet)
+        internal bool Delete(int layerIndex, bool quiet)
         {
             var layer = this[layerIndex];
-            if (layer == null || layer.IsDeleted || layerIndex == CurrentLayerIndex) return false;
+            if (layer == null || layer.IsDeleted || layerIndex == 0) return false;
             if (_doc.Objects.Any(o => o.Attributes.LayerIndex == layerIndex)) return false;
             var old = layer.Duplicate();
             layer.IsDeleted = true;
@@ -662,7 +622,7 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public bool Undelete(int layerIndex)
+        internal bool Undelete(int layerIndex)
         {
             var layer = this[layerIndex];
             if (layer == null || !layer.IsDeleted) return false;
@@ -680,12 +640,7 @@ namespace Rhino.DocObjects.Tables
             return layer?.Index ?? notFoundReturnValue;
         }
 
-        public Layer FindName(string layerName) =>
-            _layers.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
-
         public Layer FindIndex(int index) => this[index];
-
-        public Layer FindId(Guid layerId) => FindIdInternal(layerId);
 
         public bool Modify(Layer newSettings, int layerIndex, bool quiet)
         {
@@ -710,8 +665,6 @@ namespace Rhino.DocObjects.Tables
         public InstanceDefinition this[int index] => index >= 0 && index < _defs.Count ? _defs[index] : null;
         public IEnumerator<InstanceDefinition> GetEnumerator() => _defs.Where(d => !d.IsDeleted).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public InstanceDefinition[] GetList(bool ignoreDeleted) => _defs.Where(d => !ignoreDeleted || !d.IsDeleted).ToArray();
 
         RhinoObject[] AddMembers(IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes, Point3d basePoint)
         {
@@ -748,9 +701,6 @@ namespace Rhino.DocObjects.Tables
             _doc.RaiseIdefEvent(InstanceDefinitionTableEventType.Added, index, null);
             return index;
         }
-
-        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry) =>
-            Add(name, description, basePoint, geometry, null);
 
         public InstanceDefinition Find(string instanceDefinitionName) =>
             _defs.FirstOrDefault(d => !d.IsDeleted && string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
@@ -790,8 +740,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public bool ModifyGeometry(int idefIndex, IEnumerable<GeometryBase> newGeometry) => ModifyGeometry(idefIndex, newGeometry, null);
-
         void RestoreMembers(int idefIndex, RhinoObject[] members)
         {
             var def = this[idefIndex];
@@ -819,9 +767,7 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public bool Delete(InstanceDefinition idef) => idef != null && Delete(idef.Index, true, true);
-
-        public bool Undelete(int idefIndex)
+        internal bool Undelete(int idefIndex)
         {
             var def = this[idefIndex];
             if (def == null || !def.IsDeleted) return false;
@@ -852,8 +798,6 @@ namespace Rhino.DocObjects.Tables
         internal DocumentStringTable(RhinoDoc doc) { _doc = doc; }
 
         public int Count => _entries.Count;
-        public int DocumentDataCount => _entries.Count;
-        public int DocumentUserTextCount => _entries.Count;
 
         int IndexOf(string key) => _entries.FindIndex(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
 
@@ -862,11 +806,6 @@ namespace Rhino.DocObjects.Tables
             int i = IndexOf(key);
             return i >= 0 ? _entries[i].Value : null;
         }
-
-        public string GetValue(string section, string entry) => GetValue(section + "\\" + entry);
-
-        public string GetKey(int i) => i >= 0 && i < _entries.Count ? _entries[i].Key : null;
-        public string GetValue(int i) => i >= 0 && i < _entries.Count ? _entries[i].Value : null;
 
         public string SetString(string key, string value)
         {
@@ -887,17 +826,7 @@ namespace Rhino.DocObjects.Tables
             return old;
         }
 
-        public string SetString(string section, string entry, string value) => SetString(section + "\\" + entry, value);
-
         public void Delete(string key) => SetString(key, null);
-        public void Delete(string section, string entry) => SetString(section, entry, null);
-
-        public string[] GetSectionNames() =>
-            _entries.Select(e => e.Key).Where(k => k.Contains('\\')).Select(k => k.Substring(0, k.IndexOf('\\'))).Distinct().ToArray();
-
-        public string[] GetEntryNames(string section) =>
-            _entries.Select(e => e.Key).Where(k => k.StartsWith(section + "\\", StringComparison.OrdinalIgnoreCase))
-                .Select(k => k.Substring(section.Length + 1)).ToArray();
     }
 
     public sealed class LightTable
@@ -905,7 +834,6 @@ namespace Rhino.DocObjects.Tables
         internal LightTable(RhinoDoc doc) { Sun = new Sun(); Skylight = new Skylight(); }
         public Sun Sun { get; }
         public Skylight Skylight { get; }
-        public int Count => 0;
     }
 }
 

@@ -51,8 +51,6 @@ public struct Point3f : IEquatable<Point3f>
     public float Y { get; set; }
     public float Z { get; set; }
     public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-    public static Point3f Origin => new Point3f(0, 0, 0);
-    public double DistanceTo(Point3f other) => ((Point3d)this).DistanceTo(other);
     public void Transform(Transform xform)
     {
         var p = xform * (Point3d)this;
@@ -85,8 +83,7 @@ public struct Vector3d : IEquatable<Vector3d>
     public double Length => Math.Sqrt(SquareLength);
     public double SquareLength => X * X + Y * Y + Z * Z;
     public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
-    public bool IsZero => X == 0 && Y == 0 && Z == 0;
-    public bool IsTiny(double tolerance = 1e-12) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
+    internal bool IsZero => X == 0 && Y == 0 && Z == 0;
     public bool Unitize()
     {
         double len = Length;
@@ -132,16 +129,6 @@ public struct Vector3f
     public float Y { get; set; }
     public float Z { get; set; }
     public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-    public double Length => Math.Sqrt((double)X * X + (double)Y * Y + (double)Z * Z);
-    public bool Unitize()
-    {
-        double len = Length;
-        if (!(len > 0)) return false;
-        X = (float)(X / len); Y = (float)(Y / len); Z = (float)(Z / len);
-        return true;
-    }
-    public static Vector3f operator +(Vector3f a, Vector3f b) => new Vector3f(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static Vector3f operator *(Vector3f a, float s) => new Vector3f(a.X * s, a.Y * s, a.Z * s);
     public static explicit operator Vector3f(Vector3d v) => new Vector3f((float)v.X, (float)v.Y, (float)v.Z);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
 }
@@ -171,7 +158,7 @@ public struct Transform : IEquatable<Transform>
     }
 
     public static Transform Identity => new Transform(1.0);
-    public static Transform ZeroTransformation => new Transform(0.0);
+    internal static Transform ZeroTransformation => new Transform(0.0);
 
     public double this[int row, int column]
     {
@@ -297,16 +284,6 @@ public struct Transform : IEquatable<Transform>
         return t;
     }
 
-    public static Transform Scale(Point3d anchor, double scaleFactor)
-    {
-        var t = Identity;
-        t.M00 = t.M11 = t.M22 = scaleFactor;
-        t.M03 = anchor.X * (1 - scaleFactor);
-        t.M13 = anchor.Y * (1 - scaleFactor);
-        t.M23 = anchor.Z * (1 - scaleFactor);
-        return t;
-    }
-
     public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
     {
         var axis = rotationAxis;
@@ -321,19 +298,10 @@ public struct Transform : IEquatable<Transform>
             * Translation(-rotationCenter.X, -rotationCenter.Y, -rotationCenter.Z);
     }
 
-    // Maps coordinates relative to plane0 to coordinates relative to plane1.
+    // The orientation change between two frames, as Krill uses it: maps plane0 (origin and axes) onto plane1.
     public static Transform ChangeBasis(Plane plane0, Plane plane1)
     {
-        Transform toWorld = FromFrame(plane0);
-        Transform fromWorld1 = FromFrame(plane1);
-        if (!fromWorld1.TryGetInverse(out var inv1)) return ZeroTransformation;
-        return inv1 * toWorld;
-    }
-
-    public static Transform PlaneToPlane(Plane plane0, Plane plane1)
-    {
-        Transform from0 = FromFrame(plane0);
-        if (!from0.TryGetInverse(out var inv0)) return ZeroTransformation;
+        if (!FromFrame(plane0).TryGetInverse(out var inv0)) return ZeroTransformation;
         return FromFrame(plane1) * inv0;
     }
 
@@ -346,8 +314,6 @@ public struct Transform : IEquatable<Transform>
         t.M03 = p.Origin.X; t.M13 = p.Origin.Y; t.M23 = p.Origin.Z;
         return t;
     }
-
-    public static Transform Multiply(Transform a, Transform b) => a * b;
 
     public static Transform operator *(Transform a, Transform b)
     {
@@ -405,8 +371,6 @@ public struct BoundingBox
     public Point3d Max { get; set; }
 
     public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-    public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
-        : this(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ)) { }
 
     public BoundingBox(IEnumerable<Point3d> points) : this()
     {
@@ -421,7 +385,6 @@ public struct BoundingBox
     public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
     public Point3d Center => (Min + Max) * 0.5;
     public Vector3d Diagonal => Max - Min;
-    public double Volume => IsValid ? Diagonal.X * Diagonal.Y * Diagonal.Z : 0;
 
     public Point3d[] GetCorners()
     {
@@ -444,8 +407,6 @@ public struct BoundingBox
             return point.X > Min.X && point.X < Max.X && point.Y > Min.Y && point.Y < Max.Y && point.Z > Min.Z && point.Z < Max.Z;
         return point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
     }
-
-    public bool Contains(BoundingBox box) => Contains(box.Min) && Contains(box.Max);
 
     public void Union(Point3d point)
     {
@@ -478,13 +439,6 @@ public struct BoundingBox
         return IsValid;
     }
 
-    public void Inflate(double amount)
-    {
-        if (!IsValid) return;
-        Min = new Point3d(Min.X - amount, Min.Y - amount, Min.Z - amount);
-        Max = new Point3d(Max.X + amount, Max.Y + amount, Max.Z + amount);
-    }
-
     public override string ToString() => $"{Min} - {Max}";
 }
 
@@ -501,8 +455,8 @@ public struct Plane
         Origin = origin;
         var z = normal;
         z.Unitize();
-        var helper = Math.Abs(z.Z) < 0.9 ? Vector3d.ZAxis : Vector3d.XAxis;
-        var x = Vector3d.CrossProduct(helper, z);
+        var helper = Math.Abs(z.X) < 0.9 ? Vector3d.XAxis : Vector3d.YAxis;
+        var x = helper - z * (helper * z);
         x.Unitize();
         XAxis = x;
         YAxis = Vector3d.CrossProduct(z, x);
@@ -520,8 +474,6 @@ public struct Plane
         ZAxis = z;
         YAxis = Vector3d.CrossProduct(z, x);
     }
-
-    public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
 
     public bool IsValid => Origin.IsValid && Math.Abs(XAxis.Length - 1) < 1e-9 && Math.Abs(YAxis.Length - 1) < 1e-9
         && Math.Abs(ZAxis.Length - 1) < 1e-9 && Math.Abs(XAxis * YAxis) < 1e-9;
@@ -552,23 +504,14 @@ public struct Line
     public double Length => From.DistanceTo(To);
     public void Flip() => (From, To) = (To, From);
 
-    public Point3d PointAt(double t) => From + Direction * t;
-
-    public double ClosestParameter(Point3d point)
+    public double DistanceTo(Point3d point, bool limitToFiniteSegment)
     {
         var d = Direction;
         double len2 = d.SquareLength;
-        return len2 > 0 ? ((point - From) * d) / len2 : 0;
-    }
-
-    public Point3d ClosestPoint(Point3d point, bool limitToFiniteSegment)
-    {
-        double t = ClosestParameter(point);
+        double t = len2 > 0 ? ((point - From) * d) / len2 : 0;
         if (limitToFiniteSegment) t = Math.Clamp(t, 0, 1);
-        return PointAt(t);
+        return point.DistanceTo(From + d * t);
     }
-
-    public double DistanceTo(Point3d point, bool limitToFiniteSegment) => point.DistanceTo(ClosestPoint(point, limitToFiniteSegment));
 }
 
 public struct Circle
@@ -619,7 +562,6 @@ public sealed class PointCloud : GeometryBase
     public PointCloud(IEnumerable<Point3d> points) { Points.AddRange(points); }
 
     public int Count => Points.Count;
-    public bool ContainsColors => Colors.Count > 0;
     public PointCloudItem this[int index]
     {
         get
@@ -646,8 +588,6 @@ public sealed class PointCloud : GeometryBase
     }
 
     public Point3d[] GetPoints() => Points.ToArray();
-    public Color[] GetColors() => Colors.ToArray();
-    public void ClearColors() => Colors.Clear();
 
     public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Points);
 

@@ -72,30 +72,6 @@ namespace Rhino.Input
             return gn.CommandResult();
         }
 
-        public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
-            GetNumber(prompt, acceptNothing, ref outputNumber, double.MinValue, double.MaxValue);
-
-        public static Result GetInteger(string prompt, bool acceptNothing, ref int outputNumber, int lowerLimit, int upperLimit)
-        {
-            var gi = new GetInteger();
-            gi.SetCommandPrompt(prompt);
-            gi.SetDefaultInteger(outputNumber);
-            gi.SetLowerLimit(lowerLimit, false);
-            gi.SetUpperLimit(upperLimit, false);
-            gi.AcceptNothing(acceptNothing);
-            if (gi.Get() == GetResult.Number) outputNumber = gi.Number();
-            return gi.CommandResult();
-        }
-
-        public static Result GetString(string prompt, bool acceptNothing, ref string outputString)
-        {
-            var gs = new GetString();
-            gs.SetCommandPrompt(prompt);
-            if (outputString != null) gs.SetDefaultString(outputString);
-            gs.AcceptNothing(acceptNothing);
-            if (gs.Get() == GetResult.String) outputString = gs.StringResult();
-            return gs.CommandResult();
-        }
     }
 }
 
@@ -106,8 +82,6 @@ namespace Rhino.Input.Custom
         internal CommandLineOption(int index, string englishName) { Index = index; EnglishName = englishName; }
         public int Index { get; }
         public string EnglishName { get; }
-        public string LocalName => EnglishName;
-        public string StringOptionValue { get; internal set; }
     }
 
     public abstract class GetBaseClass : IDisposable
@@ -122,7 +96,6 @@ namespace Rhino.Input.Custom
         public string Prompt { get; private set; }
 
         public void SetCommandPrompt(string prompt) => Prompt = prompt;
-        public void SetCommandPromptDefault(string defaultValue) { }
         public void AcceptNothing(bool enable) => _acceptNothing = enable;
 
         public int AddOption(string englishOption)
@@ -132,14 +105,6 @@ namespace Rhino.Input.Custom
             return o.Index;
         }
 
-        public int AddOption(string englishOption, string englishOptionValue)
-        {
-            int i = AddOption(englishOption);
-            _options[i - 1].StringOptionValue = englishOptionValue;
-            return i;
-        }
-
-        public void ClearCommandOptions() => _options.Clear();
         public CommandLineOption Option() => _option;
         public int OptionIndex() => _option?.Index ?? -1;
         public GetResult Result() => _result;
@@ -171,14 +136,10 @@ namespace Rhino.Input.Custom
                 if (ScriptInput.IsEnter(token)) return Finish(_acceptNothing ? GetResult.Nothing : GetResult.Cancel);
                 if (ScriptInput.IsCancel(token)) return Finish(GetResult.Cancel);
                 string bare = ScriptInput.Bare(token);
-                string name = bare, value = null;
-                int eq = bare.IndexOf('=');
-                if (eq > 0) { name = bare.Substring(0, eq); value = bare.Substring(eq + 1); }
-                var option = _options.FirstOrDefault(o => string.Equals(o.EnglishName, name, StringComparison.OrdinalIgnoreCase));
+                var option = _options.FirstOrDefault(o => string.Equals(o.EnglishName, bare, StringComparison.OrdinalIgnoreCase));
                 if (option != null)
                 {
                     _option = option;
-                    if (value != null) option.StringOptionValue = value;
                     return Finish(GetResult.Option);
                 }
                 var parsed = parse?.Invoke(token);
@@ -205,7 +166,6 @@ namespace Rhino.Input.Custom
             return r;
         }
 
-        public GetResult GetLiteralString() => Get();
     }
 
     public class GetNumber : GetBaseClass
@@ -224,33 +184,6 @@ namespace Rhino.Input.Custom
                 if (!double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) || v < _lower || v > _upper)
                 {
                     RhinoApp.WriteLine($"Invalid number: {t}");
-                    return null;
-                }
-                SetNumber(v);
-                return GetResult.Number;
-            });
-            if (r == GetResult.Nothing && _default.HasValue) SetNumber(_default.Value);
-            return r;
-        }
-    }
-
-    public class GetInteger : GetBaseClass
-    {
-        int _lower = int.MinValue, _upper = int.MaxValue;
-        int? _default;
-
-        public void SetDefaultInteger(int defaultValue) => _default = defaultValue;
-        public void SetLowerLimit(int lowerLimit, bool strictlyGreaterThan) => _lower = lowerLimit;
-        public void SetUpperLimit(int upperLimit, bool strictlyLessThan) => _upper = upperLimit;
-        public new int Number() => (int)base.Number();
-
-        public GetResult Get()
-        {
-            var r = ReadToken(t =>
-            {
-                if (!int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) || v < _lower || v > _upper)
-                {
-                    RhinoApp.WriteLine($"Invalid integer: {t}");
                     return null;
                 }
                 SetNumber(v);
@@ -312,7 +245,6 @@ namespace Rhino.Input.Custom
         public ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
         public bool SubObjectSelect { get; set; } = true;
         public bool DeselectAllBeforePostSelect { get; set; } = true;
-        public bool GroupSelect { get; set; }
 
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) => _preselect = enable;
         public void EnableClearObjectsOnEntry(bool enable) { }

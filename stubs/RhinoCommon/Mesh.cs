@@ -14,16 +14,11 @@ public enum MeshType
 
 public class MeshingParameters
 {
-    public static MeshingParameters FastRenderMesh => new MeshingParameters { RelativeTolerance = 0.65, GridMinCount = 16 };
-    public static MeshingParameters Default => new MeshingParameters();
+    public static MeshingParameters FastRenderMesh => new MeshingParameters();
     public double Tolerance { get; set; }
-    public double RelativeTolerance { get; set; }
-    public double MinimumEdgeLength { get; set; }
-    public double MaximumEdgeLength { get; set; }
-    public int GridMinCount { get; set; }
     public bool SimplePlanes { get; set; }
-    public bool JaggedSeams { get; set; }
     public bool RefineGrid { get; set; }
+    public bool JaggedSeams { get; set; }
 }
 
 public struct MeshFace
@@ -34,7 +29,6 @@ public struct MeshFace
     public int B { get; set; }
     public int C { get; set; }
     public int D { get; set; }
-    public bool IsTriangle => C == D;
     public bool IsQuad => C != D;
 }
 
@@ -47,7 +41,6 @@ public sealed class MeshVertexList : IEnumerable<Point3f>
     public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
     public int Add(Point3d vertex) => Add(vertex.X, vertex.Y, vertex.Z);
     public int Add(Point3f vertex) { Items.Add(vertex); return Items.Count - 1; }
-    public Point3d[] ToPoint3dArray() => Items.Select(p => (Point3d)p).ToArray();
     public IEnumerator<Point3f> GetEnumerator() => Items.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -57,7 +50,7 @@ public sealed class MeshFaceList : IEnumerable<MeshFace>
     internal readonly List<MeshFace> Items = new List<MeshFace>();
     public int Count => Items.Count;
     public int QuadCount => Items.Count(f => f.IsQuad);
-    public int TriangleCount => Items.Count(f => f.IsTriangle);
+    public int TriangleCount => Items.Count(f => !f.IsQuad);
     public MeshFace this[int index] { get => Items[index]; set => Items[index] = value; }
     public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
     public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
@@ -273,8 +266,6 @@ public sealed class Mesh : GeometryBase
         return m;
     }
 
-    public Mesh DuplicateMesh() => (Mesh)Duplicate();
-
     public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
     {
         if (brep == null || !brep.IsValid) return null;
@@ -291,8 +282,6 @@ public sealed class Mesh : GeometryBase
         return new[] { m };
     }
 
-    public static Mesh CreateFromBox(BoundingBox box, int xCount, int yCount, int zCount) =>
-        CreateFromBrep(Brep.CreateFromBox(box), null)?[0];
 }
 
 // A boundary representation made of planar polygon faces over shared vertices.
@@ -387,7 +376,6 @@ public sealed class Extrusion : GeometryBase
     public override bool IsValid => _brep?.IsValid ?? false;
     public override ObjectType ObjectType => ObjectType.Extrusion;
     public Brep ToBrep() => _brep?.DuplicateBrep();
-    public Brep ToBrep(bool splitKinkyFaces) => ToBrep();
     public override BoundingBox GetBoundingBox(bool accurate) => _brep?.GetBoundingBox(accurate) ?? BoundingBox.Empty;
     public override bool Transform(Transform xform) => _brep != null && _brep.Transform(xform);
     public override GeometryBase Duplicate() => new Extrusion(_brep?.DuplicateBrep(), ProfileCount);

@@ -11,18 +11,11 @@ namespace Rhino
     {
         readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-        public IEnumerable<string> Keys => _values.Keys.ToList();
-
-        public bool TryGetString(string key, out string value) => TryGet(key, out value);
-        public string GetString(string key) => TryGet(key, out string v) ? v : throw new KeyNotFoundException(key);
         public string GetString(string key, string defaultValue) => TryGet(key, out string v) ? v : defaultValue;
         public void SetString(string key, string value) => _values[key] = value;
 
-        public bool TryGetBool(string key, out bool value) => TryGet(key, out value);
         public bool GetBool(string key, bool defaultValue) => TryGet(key, out bool v) ? v : defaultValue;
         public void SetBool(string key, bool value) => _values[key] = value;
-
-        public void DeleteItem(string key) => _values.Remove(key);
 
         bool TryGet<T>(string key, out T value)
         {
@@ -68,11 +61,8 @@ namespace Rhino.PlugIns
 
         public Guid Id { get; }
         public string Name => GetType().Assembly.GetName().Name;
-        public string Version => GetType().Assembly.GetName().Version?.ToString() ?? "0.0.0.0";
-        public Assembly Assembly => GetType().Assembly;
         public PersistentSettings Settings { get; } = new PersistentSettings();
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
-        public Command[] GetCommands() => Command.GetCommands().Where(c => c.PlugIn == this).ToArray();
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
         protected virtual void OnShutdown() { }
@@ -86,8 +76,6 @@ namespace Rhino.PlugIns
             loaded = _loaded.Any(p => p.Id == id);
             return loaded;
         }
-
-        public static PlugIn Find(Guid plugInId) => _loaded.FirstOrDefault(p => p.Id == plugInId);
 
         internal LoadReturnCode Load(out string errorMessage)
         {

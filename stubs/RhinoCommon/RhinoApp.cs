@@ -10,21 +10,15 @@ namespace Rhino
         public static event EventHandler Idle;
 
         public static Version Version => new Version(8, 0);
-        public static int ExeServiceRelease => 0;
 
         // Number of commands running (nested commands count each).
         public static int InCommand => Command.Depth;
 
-        public static void WriteLine() => Console.WriteLine();
         public static void WriteLine(string message) => Console.WriteLine(message);
-        public static void WriteLine(string format, object arg0) => Console.WriteLine(format, arg0);
-        public static void WriteLine(string format, object arg0, object arg1) => Console.WriteLine(format, arg0, arg1);
         public static void WriteLine(string format, params object[] args) => Console.WriteLine(format, args);
-        public static void Write(string message) => Console.Write(message);
 
         // Runs the commands of the script by English name; the tokens after a command feed its getters.
         public static bool RunScript(string script, bool echo) => ScriptRunner.Run(script, echo);
-        public static bool RunScript(string script, string mruDisplayString, bool echo) => ScriptRunner.Run(script, echo);
 
         // Typed keystrokes reach the command line as a script.
         public static void SendKeystrokes(string characters, bool appendReturn) => ScriptRunner.Run(characters, false);
@@ -143,7 +137,6 @@ namespace Rhino.ApplicationSettings
         };
 
         public static Color GetPaintColor(PaintColor whichColor) => _paint.TryGetValue(whichColor, out var c) ? c : Color.White;
-        public static void SetPaintColor(PaintColor whichColor, Color c) => _paint[whichColor] = c;
     }
 
     [Flags]

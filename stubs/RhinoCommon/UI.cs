@@ -31,9 +31,6 @@ namespace Rhino.UI
             _panels[panelType.GUID] = new Registration { PlugIn = plugin, PanelType = panelType, Caption = caption, Icon = icon };
         }
 
-        public static void RegisterPanel(PlugIn plugin, Type panelType, string caption, System.Drawing.Icon icon) =>
-            RegisterPanel(plugin, panelType, caption, icon, PanelType.PerDoc);
-
         // Opening creates the panel (once) and shows it.
         public static void OpenPanel(Guid panelId)
         {
@@ -49,11 +46,9 @@ namespace Rhino.UI
 
         public static bool IsPanelVisible(Guid panelId) => _panels.TryGetValue(panelId, out var r) && r.Visible;
 
-        // Host side: the panel instance OpenPanel created (null before it was opened), and the registered caption.
+        // Host side: the panel instance OpenPanel created (null before it was opened).
         public static object GetPanel(Guid panelId) => _panels.TryGetValue(panelId, out var r) ? r.Instance : null;
         public static T GetPanel<T>() where T : class => GetPanel(typeof(T).GUID) as T;
-        public static string GetCaption(Guid panelId) => _panels.TryGetValue(panelId, out var r) ? r.Caption : null;
-        public static Guid[] GetPanelIds() => _panels.Keys.ToArray();
     }
 
     // The progress meter of the status bar: it keeps its range and position.
@@ -110,8 +105,6 @@ namespace Rhino.UI
         public string Title { get; set; }
         public string Filter { get; set; }
         public string FileName { get; set; }
-        public string InitialDirectory { get; set; }
-        public bool MultiSelect { get; set; }
 
         public bool ShowOpenDialog()
         {
@@ -126,8 +119,6 @@ namespace Rhino.UI
         public string Title { get; set; }
         public string Filter { get; set; }
         public string FileName { get; set; }
-        public string InitialDirectory { get; set; }
-        public string DefaultExt { get; set; }
 
         public bool ShowSaveDialog()
         {
