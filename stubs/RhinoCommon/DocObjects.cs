@@ -332,17 +332,6 @@ namespace Rhino.DocObjects
             s.CopyUserStrings(this);
             return s;
         }
-
-        public override bool SetUserString(string key, string value)
-        {
-            var old = Snapshot();
-            string oldValue = GetUserString(key);
-            if (!base.SetUserString(key, value)) return false;
-            if (oldValue != value) _doc.InstanceDefinitions.NotifyUserStringChanged(this, old, key, oldValue);
-            return true;
-        }
-
-        public override bool DeleteUserString(string key) => GetUserString(key) != null && SetUserString(key, null);
     }
 
     public class ObjectEnumeratorSettings
@@ -436,15 +425,13 @@ namespace Rhino.Geometry
 
         public string GetUserString(string key) => key == null ? null : _userStrings[key];
 
-        public virtual bool SetUserString(string key, string value)
+        public bool SetUserString(string key, string value)
         {
             if (string.IsNullOrEmpty(key)) return false;
             if (value == null) _userStrings.Remove(key); else _userStrings[key] = value;
             return true;
         }
 
-        public virtual bool DeleteUserString(string key) => SetUserString(key, null);
-        public NameValueCollection GetUserStrings() => new NameValueCollection(_userStrings);
         internal void CopyUserStrings(InstanceDefinitionGeometry other) => _userStrings = new NameValueCollection(other._userStrings);
     }
 

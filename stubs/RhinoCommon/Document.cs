@@ -777,16 +777,6 @@ namespace Rhino.DocObjects.Tables
             _doc.RaiseIdefEvent(InstanceDefinitionTableEventType.Undeleted, idefIndex, old);
             return true;
         }
-
-        // Called by InstanceDefinition.SetUserString/DeleteUserString (Rhino reports them as a modification).
-        internal void NotifyUserStringChanged(InstanceDefinition def, InstanceDefinitionGeometry old, string key, string oldValue)
-        {
-            _doc.RecordUndoStep(() =>
-            {
-                if (oldValue == null) def.DeleteUserString(key); else def.SetUserString(key, oldValue);
-            });
-            _doc.RaiseIdefEvent(InstanceDefinitionTableEventType.Modified, def.Index, old);
-        }
     }
 
     // The document's user strings (RhinoDoc.Strings).

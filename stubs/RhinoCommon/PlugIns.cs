@@ -111,16 +111,25 @@ namespace Rhino.Runtime
         public static LoadReturnCode LoadPlugIn(Assembly assembly, out PlugIn plugIn)
         {
             InstallNativeResolver(assembly);
-            var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract)
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            var type = types.FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract)
                 ?? throw new InvalidOperationException($"{assembly.GetName().Name} holds no PlugIn class.");
             plugIn = (PlugIn)Activator.CreateInstance(type, true);
             var commands = new List<Command>();
-            foreach (var t in assembly.GetTypes())
+            foreach (var t in types)
             {
                 if (!typeof(Command).IsAssignableFrom(t) || t.IsAbstract || t.ContainsGenericParameters
                     || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) == null)
                     continue;
-                var command = (Command)Activator.CreateInstance(t, true);
+                Command command;
+                try { command = (Command)Activator.CreateInstance(t, true); }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine($"Unable to create command {t.FullName}: {ex.InnerException?.Message ?? ex.Message}");
+                    continue;
+                }
                 if (Command.Find(command.EnglishName) != null)
                 {
                     Console.Error.WriteLine($"Unable to create command {command.EnglishName} ({t.FullName}): a command with that name exists.");
