@@ -114,8 +114,13 @@ namespace Rhino.Runtime
             Type[] types;
             try { types = assembly.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
-            var type = types.FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract)
-                ?? throw new InvalidOperationException($"{assembly.GetName().Name} holds no PlugIn class.");
+            var type = types.FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
+            plugIn = null;
+            if (type == null)
+            {
+                RhinoApp.WriteLine($"Unable to load {assembly.GetName().Name} plug-in: it holds no PlugIn class.");
+                return LoadReturnCode.ErrorNoDialog;
+            }
             plugIn = (PlugIn)Activator.CreateInstance(type, true);
             var commands = new List<Command>();
             foreach (var t in types)
