@@ -28,8 +28,12 @@ namespace Rhino
         public static void SetFocusToMainWindow() { }
         public static void Wait() { }
 
-        // Host side: Rhino is idle (raises Idle).
-        public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
+        // Host side: Rhino is idle: raises Idle, and the Eto timers of Rhino's UI loop elapse.
+        public static void RaiseIdle()
+        {
+            Idle?.Invoke(null, EventArgs.Empty);
+            Eto.Forms.UITimer.TickAll();
+        }
     }
 
     public class GpuDeviceInfo
