@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Krill.Adapters;
+using Adapters = Krill.Data;
 using Krill.Diagnostics;
 using Rhino;
 using Rhino.DocObjects;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LocalizedStrings = App.Resources;
 namespace Krill.Data.Hlod;
 public readonly struct KrillMomentChannelHandle
 {

@@ -1,6 +1,7 @@
 namespace Krill.Runtime.Hlod;
 
 using App.Resources;
+using LocalizedStrings = App.Resources;
 using Krill.Diagnostics;
 using Krill.Domain;
 using Krill.Runtime.Scene;

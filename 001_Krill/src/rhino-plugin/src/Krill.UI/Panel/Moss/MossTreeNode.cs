@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using Krill.Core.Abstractions;
 using Krill.Domain;
 
 namespace Krill.UI;
