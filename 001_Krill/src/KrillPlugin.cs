@@ -415,6 +415,22 @@ public sealed class KrillSplatEditCommand : Command
 {
     public override string EnglishName => "KrillSplatEdit";
 
+    /// <summary>True while splat selection runs on an edited Krill block.</summary>
+    internal static bool IsSessionActive() => SplatSelectionManager.IsActive();
+
+    /// <summary>The splat object of the running selection session, or null.</summary>
+    internal static SplatObject ActiveSelectedObject
+    {
+        get
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            System.Guid defId = SplatSelectionManager.ActiveDefId();
+            if (doc == null || defId == System.Guid.Empty) return null;
+            return SplatObjectManager.ForDoc(doc).GetAllObjects()
+                .FirstOrDefault(o => o != null && !o.IsDeleted && o.DefId == defId && o.SplatData is { Length: > 0 });
+        }
+    }
+
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
         if (doc == null) return Result.Failure;
