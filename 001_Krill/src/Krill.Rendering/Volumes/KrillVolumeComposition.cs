@@ -15,6 +15,11 @@ namespace Krill.Rendering.Volumes;
 /// </summary>
 public static class KrillVolumeComposition
 {
+    private const long MaxConvexTestWork = 4_000_000;
+    private const int MaxCachedShapes = 256;
+
+    private static readonly Dictionary<(Guid, uint), Shape> _shapes = new();
+
     public static void AppendGlobalCropVolumes(RhinoDoc doc, Action<KrillVolume> add)
     {
         foreach (Guid id in CropVolumeAssignmentHelper.GetGlobalCropIds(doc))
@@ -134,20 +139,49 @@ public static class KrillVolumeComposition
         Guid ownerId, Transform localToScope, Guid volumeId, RhinoDoc doc)
     {
         if (obj == null || obj.IsDeleted) return;
-        Mesh mesh = ToClosedMesh(obj.Geometry, doc);
-        if (mesh == null) return;
-        var volume = new KrillVolume
+        Shape shape = GetShape(obj, doc);
+        if (shape == null) return;
+        add(new KrillVolume
         {
             VolumeId = volumeId,
             Name = KrillUserStringKeys.ReadVolumeName(obj),
             Mode = mode,
             ScopeKind = scope,
             ScopeOwnerId = ownerId,
+            ShapeKind = shape.ShapeKind,
+            EvalKind = shape.EvalKind,
             LocalToScope = ToMatrix(localToScope),
+            LocalBounds = shape.Bounds,
+            LocalOrientedBounds = KrillObb.FromAabb(shape.Bounds),
+            ConvexPieces = shape.Pieces,
             ViewportMask = KrillUserStringKeys.ReadViewportMask(obj),
-        };
-        if (!Decompose(mesh, volume)) return;
-        add(volume);
+        });
+    }
+
+    // Decompositions by object and geometry version: volumes are composed for every instance and frame.
+    private static Shape GetShape(RhinoObject obj, RhinoDoc doc)
+    {
+        var key = (obj.Id, obj.RuntimeSerialNumber);
+        lock (_shapes)
+        {
+            if (_shapes.TryGetValue(key, out Shape cached)) return cached;
+        }
+        Mesh mesh = ToClosedMesh(obj.Geometry, doc);
+        Shape shape = mesh != null ? Decompose(mesh) : null;
+        lock (_shapes)
+        {
+            if (_shapes.Count >= MaxCachedShapes) _shapes.Clear();
+            _shapes[key] = shape;
+        }
+        return shape;
+    }
+
+    private sealed class Shape
+    {
+        public KrillAabb Bounds;
+        public KrillConvexPiece[] Pieces;
+        public KrillVolumeShapeKind ShapeKind;
+        public KrillVolumeEvalKind EvalKind;
     }
 
     private static Mesh ToClosedMesh(GeometryBase geometry, RhinoDoc doc)
@@ -168,10 +202,11 @@ public static class KrillVolumeComposition
     }
 
     /// <summary>
-    /// Fills the bounds and the convex pieces of a closed mesh: one piece of its face planes when it is convex (an
-    /// axis-aligned box evaluates as its AABB), otherwise one tetrahedron per triangle fanned from the centroid.
+    /// The bounds and convex pieces of a closed mesh: one piece of its face planes when it is convex (an axis-aligned
+    /// box evaluates as its AABB), otherwise one tetrahedron per triangle fanned from the vertex centroid, which is
+    /// exact for meshes star-shaped about that point.
     /// </summary>
-    private static bool Decompose(Mesh mesh, KrillVolume volume)
+    private static Shape Decompose(Mesh mesh)
     {
         var v = new List<Point3d>(mesh.Vertices.Count);
         for (int i = 0; i < mesh.Vertices.Count; i++) v.Add(mesh.Vertices[i]);
@@ -182,24 +217,25 @@ public static class KrillVolumeComposition
             tris.Add((f.A, f.B, f.C));
             if (f.IsQuad) tris.Add((f.A, f.C, f.D));
         }
-        if (v.Count < 4 || tris.Count < 4) return false;
+        if (v.Count < 4 || tris.Count < 4) return null;
 
         var bounds = new BoundingBox(v);
         double tol = Math.Max(bounds.Diagonal.Length * 1e-6, 1e-9);
         Point3d c = bounds.Center;
         double signedVolume = 0;
         foreach (var t in tris) signedVolume += Vector3d.CrossProduct(v[t.A] - c, v[t.B] - c) * (v[t.C] - c);
-        if (Math.Abs(signedVolume) <= tol * tol * tol) return false;
+        if (Math.Abs(signedVolume) <= tol * tol * tol) return null;
         double orientation = signedVolume > 0 ? 1 : -1;
 
-        volume.LocalBounds = ToAabb(v);
-        volume.LocalOrientedBounds = KrillObb.FromAabb(volume.LocalBounds);
-        volume.ShapeKind = KrillVolumeShapeKind.Mesh;
+        var shape = new Shape { Bounds = ToAabb(v), ShapeKind = KrillVolumeShapeKind.Mesh, EvalKind = KrillVolumeEvalKind.ConvexPieceUnion };
 
+        // The convexity test costs vertices × triangles; large meshes go straight to the fan, which is exact for
+        // convex meshes too.
         var facePlanes = new List<KrillPlane>();
-        bool convex = true;
+        bool convex = (long)v.Count * tris.Count <= MaxConvexTestWork;
         foreach (var t in tris)
         {
+            if (!convex) break;
             if (!TryPlane(v[t.A], v[t.B], v[t.C], orientation, out Vector3d n, out double d)) continue;
             foreach (Point3d p in v)
             {
@@ -211,12 +247,15 @@ public static class KrillVolumeComposition
 
         if (convex)
         {
-            volume.ConvexPieces = new[] { new KrillConvexPiece { Planes = facePlanes.ToArray(), LocalBounds = volume.LocalBounds } };
+            shape.Pieces = new[] { new KrillConvexPiece { Planes = facePlanes.ToArray(), LocalBounds = shape.Bounds } };
             bool axisBox = facePlanes.Count == 6 && facePlanes.TrueForAll(p =>
                 Math.Abs(Math.Abs(p.Normal.X) + Math.Abs(p.Normal.Y) + Math.Abs(p.Normal.Z) - 1f) < 1e-5f);
-            volume.ShapeKind = axisBox ? KrillVolumeShapeKind.Aabb : KrillVolumeShapeKind.Mesh;
-            volume.EvalKind = axisBox ? KrillVolumeEvalKind.Aabb : KrillVolumeEvalKind.ConvexPieceUnion;
-            return true;
+            if (axisBox)
+            {
+                shape.ShapeKind = KrillVolumeShapeKind.Aabb;
+                shape.EvalKind = KrillVolumeEvalKind.Aabb;
+            }
+            return shape;
         }
 
         double cx = 0, cy = 0, cz = 0;
@@ -231,6 +270,8 @@ public static class KrillVolumeComposition
         foreach (var t in tris)
         {
             Point3d a = v[t.A], b = v[t.B], e = v[t.C];
+            // A face that turns its back on the centroid would subtract volume, which a union cannot express.
+            if (!TryPlane(a, b, e, orientation, out Vector3d fn, out double fd) || fn * (centroid - Point3d.Origin) + fd >= 0) continue;
             var planes = new List<KrillPlane>(4);
             if (!AddTetraPlane(planes, a, b, e, centroid, tol)
                 || !AddTetraPlane(planes, centroid, a, b, e, tol)
@@ -239,9 +280,8 @@ public static class KrillVolumeComposition
                 continue;
             pieces.Add(new KrillConvexPiece { Planes = planes.ToArray(), LocalBounds = ToAabb(new[] { a, b, e, centroid }) });
         }
-        volume.ConvexPieces = pieces.ToArray();
-        volume.EvalKind = KrillVolumeEvalKind.ConvexPieceUnion;
-        return pieces.Count > 0;
+        shape.Pieces = pieces.ToArray();
+        return pieces.Count > 0 ? shape : null;
     }
 
     // The plane through p, q, r facing away from the opposite corner.
