@@ -35,7 +35,7 @@ namespace Krill.Data
             if (string.IsNullOrWhiteSpace(value))
                 return ids;
 
-            foreach (string token in value.Split(','))
+            foreach (string token in value.Split(',', ';'))
             {
                 if (Guid.TryParse(token.Trim(), out Guid id) && id != Guid.Empty)
                     ids.Add(id);
