@@ -25,7 +25,7 @@ namespace Krill.UI
         /// <summary>False while text is being typed, no session is active or a command is running.</summary>
         public static bool TryBeginDocumentMutation()
         {
-            return !_textEntryActive && Session != null && RhinoApp.InCommand() <= 0;
+            return !_textEntryActive && Session != null && RhinoApp.InCommand <= 0;
         }
     }
 }

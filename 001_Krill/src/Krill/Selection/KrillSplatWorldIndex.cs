@@ -38,7 +38,8 @@ namespace Krill.Data.Selection
                     if (DistanceSquared(p, centre) <= r2 && !visit(p)) return;
                 return;
             }
-            _tree.Search(new Sphere(centre, radius), (sender, e) =>
+            var box = new BoundingBox(centre.X - radius, centre.Y - radius, centre.Z - radius, centre.X + radius, centre.Y + radius, centre.Z + radius);
+            _tree.Search(box, (sender, e) =>
             {
                 var p = _centres[e.Id];
                 if (DistanceSquared(p, centre) <= r2 && !visit(p)) e.Cancel = true;
