@@ -150,7 +150,7 @@ public static class KrillVolumeComposition
             ScopeOwnerId = ownerId,
             ShapeKind = shape.ShapeKind,
             EvalKind = shape.EvalKind,
-            LocalToScope = ToMatrix(localToScope),
+            LocalToScope = localToScope,
             LocalBounds = shape.Bounds,
             LocalOrientedBounds = KrillObb.FromAabb(shape.Bounds),
             ConvexPieces = shape.Pieces,
@@ -328,10 +328,4 @@ public static class KrillVolumeComposition
     }
 
     private static KrillVector3 ToVector(Vector3d v) => new KrillVector3((float)v.X, (float)v.Y, (float)v.Z);
-
-    private static KrillMatrix4x4 ToMatrix(Transform t) => new KrillMatrix4x4(
-        (float)t.M00, (float)t.M01, (float)t.M02, (float)t.M03,
-        (float)t.M10, (float)t.M11, (float)t.M12, (float)t.M13,
-        (float)t.M20, (float)t.M21, (float)t.M22, (float)t.M23,
-        (float)t.M30, (float)t.M31, (float)t.M32, (float)t.M33);
 }
