@@ -38,7 +38,8 @@ namespace Krill.Data.Selection
                     if (DistanceSquared(p, centre) <= r2 && !visit(p)) return;
                 return;
             }
-            var box = new BoundingBox(centre.X - radius, centre.Y - radius, centre.Z - radius, centre.X + radius, centre.Y + radius, centre.Z + radius);
+            var box = new BoundingBox(new Point3d(centre.X - radius, centre.Y - radius, centre.Z - radius),
+                new Point3d(centre.X + radius, centre.Y + radius, centre.Z + radius));
             _tree.Search(box, (sender, e) =>
             {
                 var p = _centres[e.Id];
