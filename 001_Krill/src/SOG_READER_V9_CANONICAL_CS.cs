@@ -85,12 +85,12 @@ sealed class SogFileReader : IDisposable
     private readonly long fileLength;
     private readonly long lastWriteTicks;
     private readonly KrillSogHeaderVNext header;
-    private readonly ChunkHeader.NativeBuffer<KrillSogStreamDirectoryRecord> streamDirectory;
-    private readonly ChunkHeader.NativeBuffer<KrillSogBlockRecord> blockDirectory;
-    private readonly ChunkHeader.NativeBuffer<KrillSogPacketRecord> packetDirectory;
-    private readonly ChunkHeader.NativeBuffer<ChunkTransform> renderPackets;
+    private readonly NativeBuffer<KrillSogStreamDirectoryRecord> streamDirectory;
+    private readonly NativeBuffer<KrillSogBlockRecord> blockDirectory;
+    private readonly NativeBuffer<KrillSogPacketRecord> packetDirectory;
+    private readonly NativeBuffer<ChunkTransform> renderPackets;
 
-    private SogFileReader(string path, long fileLength, long lastWriteTicks, KrillSogHeaderVNext header, ChunkHeader.NativeBuffer<KrillSogStreamDirectoryRecord> streamDirectory, ChunkHeader.NativeBuffer<KrillSogBlockRecord> blockDirectory, ChunkHeader.NativeBuffer<KrillSogPacketRecord> packetDirectory, ChunkHeader.NativeBuffer<ChunkTransform> renderPackets)
+    private SogFileReader(string path, long fileLength, long lastWriteTicks, KrillSogHeaderVNext header, NativeBuffer<KrillSogStreamDirectoryRecord> streamDirectory, NativeBuffer<KrillSogBlockRecord> blockDirectory, NativeBuffer<KrillSogPacketRecord> packetDirectory, NativeBuffer<ChunkTransform> renderPackets)
     {
         this.path = path; this.fileLength = fileLength; this.lastWriteTicks = lastWriteTicks; this.header = header; this.streamDirectory = streamDirectory; this.blockDirectory = blockDirectory; this.packetDirectory = packetDirectory; this.renderPackets = renderPackets;
     }
@@ -99,10 +99,10 @@ sealed class SogFileReader : IDisposable
     public long GetFileLength() => this.fileLength;
     public long GetLastWriteTicks() => this.lastWriteTicks;
     public KrillSogHeaderVNext GetHeader() => this.header;
-    public ChunkHeader.NativeBuffer<KrillSogStreamDirectoryRecord> GetStreamDirectory() => this.streamDirectory;
-    public ChunkHeader.NativeBuffer<KrillSogBlockRecord> GetBlockDirectory() => this.blockDirectory;
-    public ChunkHeader.NativeBuffer<KrillSogPacketRecord> GetPacketDirectory() => this.packetDirectory;
-    public ChunkHeader.NativeBuffer<ChunkTransform> GetRenderPackets() => this.renderPackets;
+    public NativeBuffer<KrillSogStreamDirectoryRecord> GetStreamDirectory() => this.streamDirectory;
+    public NativeBuffer<KrillSogBlockRecord> GetBlockDirectory() => this.blockDirectory;
+    public NativeBuffer<KrillSogPacketRecord> GetPacketDirectory() => this.packetDirectory;
+    public NativeBuffer<ChunkTransform> GetRenderPackets() => this.renderPackets;
     public ReadOnlySpan<KrillSogPacketRecord> PacketSpan { get { this.ThrowIfDisposed(); return this.GetPacketDirectory().AsSpan(); } }
     public ReadOnlySpan<ChunkTransform> RenderPacketSpan { get { this.ThrowIfDisposed(); return this.GetRenderPackets().AsSpan(); } }
 
@@ -112,10 +112,10 @@ sealed class SogFileReader : IDisposable
         var header = ReadStruct<KrillSogHeaderVNext>(fileHandle, 0L);
         ValidateHeader(in header, fileLength);
 
-        ChunkHeader.NativeBuffer<KrillSogStreamDirectoryRecord>? streams = null;
-        ChunkHeader.NativeBuffer<KrillSogBlockRecord>? blocks = null;
-        ChunkHeader.NativeBuffer<KrillSogPacketRecord>? packets = null;
-        ChunkHeader.NativeBuffer<ChunkTransform>? renderPackets = null;
+        NativeBuffer<KrillSogStreamDirectoryRecord>? streams = null;
+        NativeBuffer<KrillSogBlockRecord>? blocks = null;
+        NativeBuffer<KrillSogPacketRecord>? packets = null;
+        NativeBuffer<ChunkTransform>? renderPackets = null;
         try
         {
             streams = ReadArray<KrillSogStreamDirectoryRecord>(fileHandle, header.StreamDirectoryOffset, KrillSogVNext.StreamDirectoryRecordCount);
@@ -202,9 +202,9 @@ sealed class SogFileReader : IDisposable
         }
     }
 
-    private static ChunkHeader.NativeBuffer<ChunkTransform> BuildRenderPackets(ReadOnlySpan<KrillSogPacketRecord> packets)
+    private static NativeBuffer<ChunkTransform> BuildRenderPackets(ReadOnlySpan<KrillSogPacketRecord> packets)
     {
-        var renderPackets = new ChunkHeader.NativeBuffer<ChunkTransform>(packets.Length, 16);
+        var renderPackets = new NativeBuffer<ChunkTransform>(packets.Length, 16);
         var target = renderPackets.AsSpan();
         for (var index = 0; index < packets.Length; index++)
         {
@@ -220,7 +220,7 @@ sealed class SogFileReader : IDisposable
                 Col = packet.SourceCount,
                 Flags = (ushort)packet.SortClass,
                 Mask = (ushort)packet.Flags,
-                Table = ChunkHeader.BoundingBoxF.FromAabb(in packet.LocalBounds),
+                Table = Clipping.BoundingBoxF.FromAabb(in packet.LocalBounds),
                 M11 = packet.ErrorMetric,
             };
         }
@@ -234,10 +234,10 @@ sealed class SogFileReader : IDisposable
         return MemoryMarshal.Read<T>(buffer);
     }
 
-    private static ChunkHeader.NativeBuffer<T> ReadArray<T>(SafeFileHandle fileHandle, long offset, int count) where T : unmanaged
+    private static NativeBuffer<T> ReadArray<T>(SafeFileHandle fileHandle, long offset, int count) where T : unmanaged
     {
         if (count < 0) throw new InvalidDataException(StringTable.GetNegativeCountPrefix() + typeof(T).Name + StringTable.GetNegativeCountSuffix());
-        var buffer = new ChunkHeader.NativeBuffer<T>(count, 16);
+        var buffer = new NativeBuffer<T>(count, 16);
         if (count == 0) return buffer;
         ReadExactly(fileHandle, offset, MemoryMarshal.AsBytes(buffer.AsSpan()));
         return buffer;

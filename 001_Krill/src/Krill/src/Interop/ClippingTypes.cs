@@ -21,12 +21,12 @@ internal struct Vector3d2
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct RecordEntry
 {
-    public EntryHeader Header;
+    public Vector3d2 Header;
     public int Index;
     public uint Count;
     public uint Offset;
     public uint Size;
-    public EntryPayload Payload;
+    public BoundingBoxF Payload;
 }
 
 internal enum RenderVariant : uint
@@ -48,7 +48,7 @@ internal enum ShadowMode
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct SceneDesc
 {
-    public EntryHeader Header;
+    public Vector3d2 Header;
     public int Flags;
     public int Level;
     public uint Version;
@@ -57,6 +57,6 @@ internal struct SceneDesc
     public uint Height;
     public uint Count;
     public uint Origin;
-    public SceneBounds Bounds;
-    public EntryPayload Extra;
+    public MatrixConverter Bounds;
+    public BoundingBoxF Extra;
 }

@@ -6,8 +6,8 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct ChunkDescriptor
 {
-    public NativeHandle Source;
-    public NativeHandle Target;
+    public Vector3d2 Source;
+    public Vector3d2 Target;
     public uint Kind;
     public uint Level;
     public uint Width;

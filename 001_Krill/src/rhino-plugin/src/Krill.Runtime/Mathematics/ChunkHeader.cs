@@ -6,8 +6,8 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct ChunkHeader
 {
-    public NativeHandle PrimaryHandle;
-    public NativeHandle SecondaryHandle;
+    public Vector3d2 PrimaryHandle;
+    public Vector3d2 SecondaryHandle;
     public int FirstCount;
     public int SecondCount;
     public int Flags;

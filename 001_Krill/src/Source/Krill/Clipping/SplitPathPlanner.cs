@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using App.Mathematics;
+using Krill.Domain;
+using Krill.Runtime.Hlod;
+using Krill.Runtime.Scene;
+
+namespace Clipping;
+
+/// <summary>
+/// Turns a runtime snapshot and its visible packets into the GPU tables of a <see cref="SplitPathPlan"/>.
+/// </summary>
+internal static class SplitPathPlanner
+{
+    /// <summary>
+    /// Fills <paramref name="plan"/>. Chunk transform i describes runtime packet i (Y = owning asset); an asset whose
+    /// SOG sidecar opens with one render packet per runtime packet takes them from the sidecar. Object record i spans
+    /// asset i's transforms (Index/Count) and its splats in the merged buffer (Offset/Size). Chunk meta k is visible
+    /// packet k (Index = instance, Count = packet, Capacity/Mask = its volume range).
+    /// </summary>
+    public static void Populate(
+        IReadOnlyDictionary<Guid, string> assetSidecarPaths,
+        KrillRuntimeSnapshot snapshot,
+        KrillActivePacketList activePackets,
+        SogFileCache sogFiles,
+        SplitPathPlan plan,
+        ulong frameNumber)
+    {
+        ArgumentNullException.ThrowIfNull(snapshot);
+        ArgumentNullException.ThrowIfNull(activePackets);
+        ArgumentNullException.ThrowIfNull(plan);
+        plan.Clear();
+        ReadOnlySpan<RuntimePacketRecord> packets = snapshot.Packets.AsReadOnlySpan();
+        plan.ChunkTransforms().SetCount(packets.Length);
+        Span<ChunkTransform> transforms = plan.ChunkTransforms().AsSpan();
+        var archivedAssets = new bool[snapshot.Assets.Count];
+        for (int assetIndex = 0; assetIndex < snapshot.Assets.Count; assetIndex++)
+        {
+            RuntimeAssetRecord asset = snapshot.Assets[assetIndex];
+            int first = Math.Clamp(asset.FirstPacket, 0, packets.Length);
+            int count = Math.Clamp(asset.PacketCount, 0, packets.Length - first);
+            ReadOnlySpan<ChunkTransform> archived = default;
+            if (count > 0 && sogFiles != null && assetSidecarPaths != null &&
+                assetSidecarPaths.TryGetValue(asset.AssetId, out string? path) &&
+                sogFiles.TryOpen(path, out SogFileReader reader, out _) && reader.RenderPacketSpan.Length == count)
+            {
+                archived = reader.RenderPacketSpan;
+                archivedAssets[assetIndex] = true;
+            }
+
+            long sourceEnd = 0;
+            for (int i = 0; i < count; i++)
+            {
+                RuntimePacketRecord packet = packets[first + i];
+                ChunkTransform transform = archived.IsEmpty ? FromPacket(in packet) : archived[i];
+                transform.Y = assetIndex;
+                transforms[first + i] = transform;
+                sourceEnd = Math.Max(sourceEnd, (long)packet.SourceStartIndex + packet.SourceCount);
+            }
+
+            plan.ObjectRecords().Add(new RecordEntry
+            {
+                Index = first,
+                Count = (uint)count,
+                Offset = asset.GlobalSplatOffset,
+                Size = (uint)sourceEnd,
+                Payload = BoundingBoxF.FromAabb(in asset.LocalBounds),
+            });
+        }
+
+        SplitPathPlan.Diagnostics stats = default;
+        ReadOnlySpan<VisiblePacketRecord> visible = activePackets.Records.AsReadOnlySpan();
+        for (int k = 0; k < visible.Length; k++)
+        {
+            VisiblePacketRecord record = visible[k];
+            if ((uint)record.PacketIndex >= (uint)packets.Length || (uint)record.InstanceIndex >= (uint)snapshot.Instances.Count)
+            {
+                stats.UnresolvableCount++;
+                continue;
+            }
+
+            plan.ChunkMetas().Add(new ChunkMeta
+            {
+                Index = record.InstanceIndex,
+                Count = record.PacketIndex,
+                Capacity = record.VolumeStart,
+                Mask = (uint)Math.Max(0, record.VolumeCount),
+            });
+            stats.TotalCandidateCount++;
+            if (record.VolumeCount > 0)
+            {
+                stats.CandidatesInsideVolumeCount++;
+            }
+
+            int owner = transforms[record.PacketIndex].Y;
+            if ((uint)owner < (uint)archivedAssets.Length && archivedAssets[owner])
+            {
+                stats.ArchivedCount++;
+            }
+        }
+
+        stats.DiscardedCount = (uint)Math.Max(0, packets.Length - (int)stats.TotalCandidateCount);
+        AppendInstances(snapshot, plan);
+        AppendVolumes(snapshot, plan, ref stats);
+        plan.Stats = stats;
+        plan.GeometryHash = HashTransforms(transforms);
+    }
+
+    private static ChunkTransform FromPacket(in RuntimePacketRecord packet) => new()
+    {
+        X = packet.PacketId,
+        Z = packet.FirstBlock,
+        Id = (uint)Math.Max((short)0, packet.BlockCount),
+        Group = (uint)Math.Max((short)0, packet.LodLevel),
+        Row = packet.SourceStartIndex,
+        Col = packet.SourceCount,
+        Flags = (ushort)packet.SortClass,
+        Mask = (ushort)packet.Flags,
+        Table = BoundingBoxF.FromAabb(in packet.LocalBounds),
+        M11 = packet.ErrorMetric,
+    };
+
+    private static void AppendInstances(KrillRuntimeSnapshot snapshot, SplitPathPlan plan)
+    {
+        for (int i = 0; i < snapshot.Instances.Count; i++)
+        {
+            RuntimeInstanceRecord instance = snapshot.Instances[i];
+            RuntimeAssetRecord asset = (uint)instance.AssetIndex < (uint)snapshot.Assets.Count
+                ? snapshot.Assets[instance.AssetIndex]
+                : default;
+            plan.SceneDescs().Add(new SceneDesc
+            {
+                Header = new Vector3d2 { X = instance.WorldOriginX, Y = instance.WorldOriginY, Z = instance.WorldOriginZ },
+                Flags = (int)instance.VisibilityFlags,
+                Level = instance.OwningAssemblyIndex,
+                Version = instance.Reserved0,
+                Depth = instance.AssetIndex,
+                Width = (uint)Math.Max(0, instance.VolumeStart),
+                Height = (uint)Math.Max(0, instance.VolumeCount),
+                Count = (uint)Math.Max(0, asset.PacketCount),
+                Origin = asset.GlobalSplatOffset,
+                Bounds = MatrixConverter.FromMatrix(in instance.LocalToWorld),
+                Extra = BoundingBoxF.FromAabb(in instance.WorldBounds),
+            });
+        }
+
+        for (int i = 0; i < snapshot.Assemblies.Count; i++)
+        {
+            RuntimeAssemblyRecord assembly = snapshot.Assemblies[i];
+            plan.ChunkHeaders().Add(new ChunkHeader
+            {
+                PrimaryHandle = new Vector3d2 { X = assembly.LocalToWorld.M03, Y = assembly.LocalToWorld.M13, Z = assembly.LocalToWorld.M23 },
+                FirstCount = assembly.FirstInstance,
+                SecondCount = assembly.InstanceCount,
+                Flags = (int)assembly.VisibilityFlags,
+                Offset = (uint)Math.Max(0, assembly.FirstChild),
+                Size = (uint)Math.Max(0, assembly.ChildCount),
+                Bounds = MatrixConverter.FromMatrix(in assembly.LocalToWorld),
+                Table = BoundingBoxF.FromAabb(in assembly.WorldBounds),
+            });
+        }
+    }
+
+    private static void AppendVolumes(KrillRuntimeSnapshot snapshot, SplitPathPlan plan, ref SplitPathPlan.Diagnostics stats)
+    {
+        for (int i = 0; i < snapshot.Volumes.Count; i++)
+        {
+            RuntimeVolumeRecord volume = snapshot.Volumes[i];
+            if ((volume.RuntimeFlags & KrillVolumeRuntimeFlags.Enabled) != 0)
+            {
+                stats.ActiveVolumeCount++;
+            }
+
+            KrillObb obb = volume.WorldOrientedBounds;
+            plan.ChunkDescriptors().Add(new ChunkDescriptor
+            {
+                Source = new Vector3d2 { X = obb.Center.X, Y = obb.Center.Y, Z = obb.Center.Z },
+                Target = new Vector3d2 { X = obb.Extents.X, Y = obb.Extents.Y, Z = obb.Extents.Z },
+                Kind = (uint)volume.EvalKind,
+                Level = (uint)volume.Mode,
+                Width = (uint)volume.ScopeKind,
+                Height = (uint)volume.ShapeKind,
+                Depth = (uint)volume.RuntimeFlags,
+                Layer = volume.FirstConvexPiece,
+                Slice = (uint)Math.Max(0, volume.ConvexPieceCount),
+                Key = volume.ViewportMask,
+                Table = BoundingBoxF.FromAabb(in volume.WorldBounds),
+                Vector = ToPlaneF(in volume.WorldPlane),
+                Scale = volume.Color.R,
+                Bias = volume.Color.G,
+                Weight = volume.Color.B,
+            });
+        }
+
+        for (int i = 0; i < snapshot.ConvexPieces.Count; i++)
+        {
+            RuntimeConvexPieceRecord piece = snapshot.ConvexPieces[i];
+            plan.ChunkTags().Add(new ChunkTag
+            {
+                Index = piece.FirstPlane,
+                Stride = (uint)Marshal.SizeOf<ChunkRef>(),
+                Count = (uint)Math.Max(0, piece.PlaneCount),
+                Flags = piece.WorldBounds.IsValid ? 1u : 0u,
+            });
+        }
+
+        for (int i = 0; i < snapshot.Planes.Count; i++)
+        {
+            plan.ChunkRefs().Add(new ChunkRef { Matrix = ToPlaneF(in snapshot.Planes[i].Plane) });
+        }
+    }
+
+    private static PlaneF ToPlaneF(in KrillPlane plane) => new(plane.Normal.X, plane.Normal.Y, plane.Normal.Z, plane.D);
+
+    private static ulong HashTransforms(ReadOnlySpan<ChunkTransform> transforms)
+    {
+        ulong hash = Fnv1aHash.HashPair(transforms.Length, 0);
+        foreach (uint word in MemoryMarshal.Cast<ChunkTransform, uint>(transforms))
+        {
+            hash = Fnv1aHash.MixWord(hash, word);
+        }
+
+        return hash != 0UL ? hash : 1UL;
+    }
+}
