@@ -15,7 +15,7 @@ internal static class SplitPathPlanner
 {
     /// <summary>
     /// Fills <paramref name="plan"/>. Chunk transform i describes runtime packet i (Y = owning asset); an asset whose
-    /// SOG sidecar opens with one render packet per runtime packet takes them from the sidecar. Object record i spans
+    /// SOG sidecar opens with one render packet per runtime packet takes them from the sidecar, matched by packet id. Object record i spans
     /// asset i's transforms (Index/Count) and its splats in the merged buffer (Offset/Size). Chunk meta k is visible
     /// packet k (Index = instance, Count = packet, Capacity/Mask = its volume range).
     /// </summary>
@@ -53,7 +53,9 @@ internal static class SplitPathPlanner
             for (int i = 0; i < count; i++)
             {
                 RuntimePacketRecord packet = packets[first + i];
-                ChunkTransform transform = archived.IsEmpty ? FromPacket(in packet) : archived[i];
+                ChunkTransform transform = (uint)packet.PacketId < (uint)archived.Length && archived[packet.PacketId].X == packet.PacketId
+                    ? archived[packet.PacketId]
+                    : FromPacket(in packet);
                 transform.Y = assetIndex;
                 transforms[first + i] = transform;
                 sourceEnd = Math.Max(sourceEnd, (long)packet.SourceStartIndex + packet.SourceCount);
