@@ -28,8 +28,8 @@ internal sealed class Report {
 	public required ulong Checksum { get; init; }
 	public required int Count { get; init; }
 	public required int Version { get; init; }
-	public required global::Krill.Packed.a Header { get; init; }
-	public required global::Krill.Packed.GridMemory Footer { get; init; }
+	public required global::Clipping.SumKey Header { get; init; }
+	public required global::Clipping.ExtendedKey Footer { get; init; }
 	public required global::Krill.Packed.VertexCoords[] Items { get; init; }
 	public bool GetEnabled() => this.enabled;
 	public void SetEnabled(bool value) => this.enabled = value;
@@ -43,5 +43,5 @@ internal sealed class Report {
 	public required int Index { get; init; }
 
 	public string Describe()
-		=> $"{App.Resources.StringTable.CachedString476()}{this.Count}{App.Resources.StringTable.CachedString477()}{this.Samples.Length}{App.Resources.StringTable.CachedString478()}{this.Header.g()}{App.Resources.StringTable.CachedString59()}{App.Resources.StringTable.CachedString479()}{this.Footer.h()}{App.Resources.StringTable.CachedString480()}{this.Checksum}{App.Resources.StringTable.CachedString59()}{App.Resources.StringTable.CachedString481()}{this.Timestamp}{App.Resources.StringTable.CachedString482()}{this.Priority}";
+		=> $"{App.Resources.StringTable.CachedString476()}{this.Count}{App.Resources.StringTable.CachedString477()}{this.Samples.Length}{App.Resources.StringTable.CachedString478()}{this.Header.Total()}{App.Resources.StringTable.CachedString59()}{App.Resources.StringTable.CachedString479()}{this.Footer.Total()}{App.Resources.StringTable.CachedString480()}{this.Checksum}{App.Resources.StringTable.CachedString59()}{App.Resources.StringTable.CachedString481()}{this.Timestamp}{App.Resources.StringTable.CachedString482()}{this.Priority}";
 }

@@ -17,6 +17,11 @@ using System.Threading;
 using FrameParams = Krill.Packed.ViewState;
 using GeometryFrameInput = Licensing.SceneRenderParams;
 using KrillStatus = Krill.Packed.RenderState;
+using ChunkPlan = Licensing.Report;
+using ChunkPlanEntry = Licensing.Measurements;
+using FrameCacheState = Licensing.EngineStatus;
+using SceneOverlay = Clipping.SplitPathPlan;
+using SurfaceFrame = Licensing.NativeSurfaceInfo;
 
 namespace App.Mathematics
 {
@@ -80,7 +85,7 @@ namespace App.Mathematics
             uint requiredCapacity = Math.Max(GetChunkCapacity(chunkPlan), minimumChunkCapacity);
             if (!SceneRecorder.IsRecording() && sceneKey == newSceneKey && nativeGeneration == nativeSceneSnapshot.Generation && topologyHash == topologyKey && chunkCapacity >= requiredCapacity)
             {
-                return FrameCacheState.Success;
+                return FrameCacheState.Ok;
             }
             bool generationChanged = nativeGeneration != nativeSceneSnapshot.Generation;
             bool topologyChanged = topologyHash != topologyKey;
@@ -136,7 +141,7 @@ namespace App.Mathematics
             long timestamp2 = Stopwatch.GetTimestamp();
             FrameCacheState result = renderer.Submit(ref status);
             double cpuMs = (double)(Stopwatch.GetTimestamp() - timestamp2) * 1000.0 / (double)Stopwatch.Frequency;
-            if (result == FrameCacheState.Success)
+            if (result == FrameCacheState.Ok)
             {
                 Interlocked.Increment(ref BuildCount);
                 KrillLogger.Info(string.Concat("[BuildSceneData] U=1 ", isInitialUpload ? "initial" : "rebind", rebuildSources ? " generation_or_history" : "", capacityGrew ? $" chunk_capacity {chunkCapacity}->{requiredCapacity}" : "", $" nativeGen={nativeSceneSnapshot.Generation} geom={overlay.GeometryHash} splats={overlay.ChunkTransforms().Count} chunkTotal={TotalChunkCount(overlay)} objects={overlay.ObjectRecords().Count} cpu={cpuMs:F3}"));
@@ -892,23 +897,23 @@ namespace App.Mathematics
 
         private static uint GetChunkCapacity(ChunkPlan? chunkPlan)
         {
-            if (chunkPlan == null || !chunkPlan.IsValid())
+            if (chunkPlan == null || !chunkPlan.IsTitleBlank())
             {
                 return 0u;
             }
-            if (chunkPlan.ChunkCapacity <= 0)
+            if (chunkPlan.Priority <= 0)
             {
                 return 0u;
             }
-            return (uint)chunkPlan.ChunkCapacity;
+            return (uint)chunkPlan.Priority;
         }
 
         private void UploadChunkPlan(RenderFrame renderFrame, ChunkPlan? chunkPlan = null)
         {
-            if (chunkPlan != null && chunkPlan.IsValid() && chunkPlan.Entries.Length != 0)
+            if (chunkPlan != null && chunkPlan.IsTitleBlank() && chunkPlan.Samples.Length != 0)
             {
-                bool useOverlayMetas = chunkPlan.UsesOverlayMetas() && renderFrame.Overlay.ChunkMetas().Count == chunkPlan.MetaCount;
-                if (useOverlayMetas || chunkPlan.Metas.Length != 0)
+                bool useOverlayMetas = chunkPlan.GetEnabled() && renderFrame.Overlay.ChunkMetas().Count == chunkPlan.Count;
+                if (useOverlayMetas || chunkPlan.Items.Length != 0)
                 {
                     if (useOverlayMetas)
                     {
@@ -916,17 +921,17 @@ namespace App.Mathematics
                     }
                     else
                     {
-                        Upload(new ReadOnlySpan<ChunkMeta>(chunkPlan.Metas), ref chunkMetas);
+                        Upload(MemoryMarshal.Cast<Krill.Packed.VertexCoords, ChunkMeta>(new ReadOnlySpan<Krill.Packed.VertexCoords>(chunkPlan.Items)), ref chunkMetas);
                     }
-                    ChunkKey[] keys = new ChunkKey[chunkPlan.Entries.Length];
-                    for (int i = 0; i < chunkPlan.Entries.Length; i++)
+                    ChunkKey[] keys = new ChunkKey[chunkPlan.Samples.Length];
+                    for (int i = 0; i < chunkPlan.Samples.Length; i++)
                     {
-                        ChunkPlanEntry entry = chunkPlan.Entries[i];
+                        ChunkPlanEntry entry = chunkPlan.Samples[i];
                         keys[i] = new ChunkKey
                         {
-                            First = checked((uint)entry.Start),
-                            Second = checked((uint)entry.Count),
-                            Third = checked((uint)Math.Max(entry.SplatCount, 0)),
+                            First = checked((uint)entry.Height),
+                            Second = checked((uint)entry.Depth),
+                            Third = checked((uint)Math.Max(entry.Layer, 0)),
                             Fourth = 0u
                         };
                     }
