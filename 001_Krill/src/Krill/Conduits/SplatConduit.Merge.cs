@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using Clipping;
+using Krill.Data;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
+namespace Krill.Conduits;
+
+public partial class SplatConduit
+{
+    /// <summary>
+    /// The splats of every enabled object, back to back in upload order (each object in its leaf order, the same
+    /// layout as <see cref="GetPackedShRest"/> and <see cref="GetMergedHiddenBitmap"/>), and the object descriptors
+    /// and roster that locate each object in it. While the roster (object ids and splat counts) is unchanged the
+    /// merged layout stays: only the transforms are refreshed and no new array is returned, so nothing is uploaded
+    /// again. Null when no enabled object has splats.
+    /// </summary>
+    private SplatData[]? GetMergedSplatData(RhinoDoc? doc)
+    {
+        List<SplatObject> objects = GetEnabledObjects(doc, true);
+        var renderables = new List<(Guid, int)>(objects.Count);
+        foreach (SplatObject obj in objects)
+            renderables.Add((obj.Id != Guid.Empty ? obj.Id : obj.ProxyObjectId, obj.SplatData.Length));
+
+        bool sameRoster = objects.Count > 0 && _roster.Count == objects.Count &&
+                          RenderableRosterMatcher.TryResolveIndices(_roster, renderables, new int[objects.Count]);
+        SplatData[]? merged = null;
+        if (!sameRoster)
+        {
+            long total = 0;
+            foreach (SplatObject obj in objects)
+                total += obj.SplatData.Length;
+            merged = total > 0 && total <= int.MaxValue ? new SplatData[total] : null;
+            _roster.Clear();
+            _cached_merged_data = merged;
+            _merged_data_needs_upload = merged != null;
+        }
+
+        _descriptor_merge.Clear();
+        _desc_source_ids.Clear();
+        if (objects.Count == 0 || (!sameRoster && merged == null))
+        {
+            _roster.Clear();
+            return null;
+        }
+
+        int offset = 0;
+        for (int i = 0; i < objects.Count; i++)
+        {
+            SplatObject obj = objects[i];
+            (Guid sourceId, int count) = renderables[i];
+            int start = sameRoster ? _roster[sourceId].Index : offset;
+            if (merged != null)
+            {
+                int[]? order = GetLeafOrder(obj);
+                if (order != null && order.Length == count)
+                {
+                    for (int k = 0; k < count; k++)
+                        merged[start + k] = obj.SplatData[order[k]];
+                }
+                else
+                {
+                    Array.Copy(obj.SplatData, 0, merged, start, count);
+                }
+            }
+
+            Transform transform = obj.ModelTransform;
+            if (doc != null && obj.ProxyObjectId != Guid.Empty)
+            {
+                RhinoObject? proxy = doc.Objects.FindId(obj.ProxyObjectId);
+                if (proxy != null && proxy.GetDynamicTransform(out Transform dynamicTransform))
+                    transform = dynamicTransform * transform;
+            }
+
+            _descriptor_merge.Add(new ObjectDescriptor(start, count, ToColumnMajor(transform)));
+            _desc_source_ids.Add(sourceId);
+            _roster[sourceId] = new RosterEntry(start, count);
+            offset += count;
+        }
+
+        return sameRoster ? _cached_merged_data : merged;
+    }
+}
