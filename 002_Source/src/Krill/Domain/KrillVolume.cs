@@ -1,4 +1,5 @@
 using System;
+using Rhino.Geometry;
 
 namespace Krill.Domain;
 
@@ -18,7 +19,7 @@ public sealed class KrillVolume
 
     public Guid ScopeOwnerId { get; set; } = Guid.Empty;
 
-    public KrillMatrix4x4 LocalToScope { get; set; } = KrillMatrix4x4.Identity;
+    public Transform LocalToScope { get; set; } = Transform.Identity;
 
     public KrillAabb LocalBounds { get; set; } = KrillAabb.Empty;
 
