@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using GeometryFrameInput = Licensing.SceneRenderParams;
 using H = Krill.Packed.ViewState;
 using KrillStatus = Krill.Packed.RenderState;
 
@@ -140,7 +141,7 @@ internal static class SceneRecorder
         }
     }
 
-    public static unsafe void CaptureFrame(in H frameInput, in ChunkHeader.GeometryFrameInput sceneFrameInput)
+    public static unsafe void CaptureFrame(in H frameInput, in GeometryFrameInput sceneFrameInput)
     {
         if (!IsRecording)
             return;
@@ -148,7 +149,7 @@ internal static class SceneRecorder
         var frame = new FrameRecord()
         {
             Header = ToBytes<H>(in frameInput),
-            Metadata = ToBytes<ChunkHeader.GeometryFrameInput>(in sceneFrameInput),
+            Metadata = ToBytes<GeometryFrameInput>(in sceneFrameInput),
             Buffers = new(4)
             {
                 CopyBuffer(ChunkMode.Ext0, in frameInput.cnw),
@@ -188,8 +189,8 @@ internal static class SceneRecorder
                     SectionCount = 10,
                     SceneDescSize = (UInt32)Unsafe.SizeOf<KrillStatus>(),
                     FrameDescSize = (UInt32)Unsafe.SizeOf<H>(),
-                    SceneFrameSize = (UInt32)Unsafe.SizeOf<ChunkHeader.GeometryFrameInput>(),
-                    ChannelSize = (UInt32)Unsafe.SizeOf<ChunkHeader.ChunkCounts>(),
+                    SceneFrameSize = (UInt32)Unsafe.SizeOf<GeometryFrameInput>(),
+                    ChannelSize = (UInt32)Unsafe.SizeOf<ChunkCounts>(),
                     ViewSize = (UInt32)Unsafe.SizeOf<SurfaceFrame>(),
                     Timestamp = timestamp,
                     Flags = flags,
