@@ -54,7 +54,7 @@ namespace Clipping
                         ParentPacketId = -1,
                         RegionId = -1,
                         SortClass = KrillSortClass.Default,
-                        Flags = KrillPacketFlags.Leaf | KrillPacketFlags.SourceStable,
+                        Flags = KrillPacketFlags.Leaf,
                         LocalBounds = PositionBounds(splat.SplatData!, start, count),
                     };
                     AddPacket(destination, assetIndex, in packet, firstByLevel, countByLevel, errorByLevel);
@@ -73,7 +73,7 @@ namespace Clipping
         {
             reader = null;
             if (string.IsNullOrWhiteSpace(sogSourcePath) ||
-                !_sogFileCache.TryOpen(sogSourcePath, out reader, out string error) || reader is null)
+                !_sogFileCache.TryOpen(sogSourcePath, out reader, out _) || reader is null)
             {
                 return false;
             }
