@@ -531,6 +531,18 @@ public abstract class GeometryBase
     public virtual ObjectType ObjectType => ObjectType.None;
 }
 
+public sealed class ClippingPlaneSurface : GeometryBase
+{
+    readonly List<Guid> _viewportIds = new List<Guid>();
+    public ClippingPlaneSurface(Plane plane, IEnumerable<Guid> viewportIds) { Plane = plane; _viewportIds.AddRange(viewportIds); }
+    public Plane Plane { get; set; }
+    public Guid[] ViewportIds() => _viewportIds.ToArray();
+    public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Plane.Origin, Plane.Origin);
+    public override bool Transform(Transform xform) { var p = Plane; p.Transform(xform); Plane = p; return true; }
+    public override GeometryBase Duplicate() => new ClippingPlaneSurface(Plane, _viewportIds);
+    public override ObjectType ObjectType => ObjectType.ClipPlane;
+}
+
 public sealed class Point : GeometryBase
 {
     public Point(Point3d location) { Location = location; }
