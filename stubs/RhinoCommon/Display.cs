@@ -329,7 +329,7 @@ namespace Rhino.Display
         public Guid ActiveViewportID => ActiveViewport.Id;
         public bool InDynamicViewChange { get; set; }
         public bool IsMouseCaptured { get; set; }
-        public bool MouseCaptured() => IsMouseCaptured;
+        public bool MouseCaptured(bool includeMovement) => IsMouseCaptured;
         bool _drawing, _pending;
 
         // The pipeline of the last drawn frame, with the draw calls the conduits and handlers made.

@@ -174,12 +174,12 @@ namespace Krill.Data
             }
 
             return new KrillDefIdentity(
-                defId: def.Id,
-                defIndex: def.Index,
-                blockType: blockType,
-                name: def.Name,
-                instanceCount: instanceCount,
-                usedDefIds: usedDefIds
+                def.Id,
+                def.Index,
+                blockType,
+                def.Name,
+                instanceCount,
+                usedDefIds
             );
         }
 

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using GeometryFrameInput = Licensing.SceneRenderParams;
 using H = Krill.Packed.ViewState;
 using KrillStatus = Krill.Packed.RenderState;
+using SurfaceFrame = Licensing.NativeSurfaceInfo;
 
 namespace App.Mathematics;
 
@@ -125,14 +126,14 @@ internal static class SceneRecorder
             Descriptor = ToBytes<KrillStatus>(in sceneDesc),
             Buffers = new(8)
             {
-                CopyBuffer(ChunkMode.Zero, in sceneDesc.cmx),
-                CopyBuffer(ChunkMode.One, in sceneDesc.cmy),
-                CopyBuffer(ChunkMode.Two, in sceneDesc.cmz),
-                CopyBuffer(ChunkMode.Three, in sceneDesc.cna),
-                CopyBuffer(ChunkMode.Four, in sceneDesc.C),
-                CopyBuffer(ChunkMode.Five, in sceneDesc.c),
-                CopyBuffer(ChunkMode.Six, in sceneDesc.D),
-                CopyBuffer(ChunkMode.Seven, in sceneDesc.d),
+                CopyBuffer(ChunkMode.Zero, in sceneDesc.PackedSplats),
+                CopyBuffer(ChunkMode.One, in sceneDesc.ShCoefficients),
+                CopyBuffer(ChunkMode.Two, in sceneDesc.ObjectRecords),
+                CopyBuffer(ChunkMode.Three, in sceneDesc.SceneDescs),
+                CopyBuffer(ChunkMode.Four, in sceneDesc.ChunkHeaders),
+                CopyBuffer(ChunkMode.Five, in sceneDesc.ChunkDescriptors),
+                CopyBuffer(ChunkMode.Six, in sceneDesc.ChunkTags),
+                CopyBuffer(ChunkMode.Seven, in sceneDesc.ChunkRefs),
             },
         };
         lock (sync)
@@ -152,15 +153,15 @@ internal static class SceneRecorder
             Metadata = ToBytes<GeometryFrameInput>(in sceneFrameInput),
             Buffers = new(4)
             {
-                CopyBuffer(ChunkMode.Ext0, in frameInput.cnw),
-                CopyBuffer(ChunkMode.Ext1, in frameInput.cnx),
-                CopyBuffer(ChunkMode.Ext2, in frameInput.cny),
-                CopyBuffer(ChunkMode.Ext3, in frameInput.cnz),
+                CopyBuffer(ChunkMode.Ext0, in frameInput.ChunkRecords),
+                CopyBuffer(ChunkMode.Ext1, in frameInput.ChunkBlocks),
+                CopyBuffer(ChunkMode.Ext2, in frameInput.ChunkMetas),
+                CopyBuffer(ChunkMode.Ext3, in frameInput.ChunkKeys),
             },
         };
         {
             var copy = sceneFrameInput;
-            var position = &copy.bvu.A;
+            var position = &copy.CameraPosition.X;
             Double x = *position;
             Double y = position[1];
             Double z = position[2];
@@ -214,7 +215,7 @@ internal static class SceneRecorder
             Kind = kind,
             Width = view.Width,
             Height = view.Height,
-            ByteCount = view.Timestamp,
+            ByteCount = view.Cookie,
             Data = array
         };
     }

@@ -22,6 +22,7 @@ using ChunkPlanEntry = Licensing.Measurements;
 using FrameCacheState = Licensing.EngineStatus;
 using SceneOverlay = Clipping.SplitPathPlan;
 using SurfaceFrame = Licensing.NativeSurfaceInfo;
+using Vector4d = Krill.Packed.Vector4d;
 
 namespace App.Mathematics
 {
@@ -83,7 +84,7 @@ namespace App.Mathematics
             }
             ulong topologyKey = ComputeTopologyHash(renderFrame);
             uint requiredCapacity = Math.Max(GetChunkCapacity(chunkPlan), minimumChunkCapacity);
-            if (!SceneRecorder.IsRecording() && sceneKey == newSceneKey && nativeGeneration == nativeSceneSnapshot.Generation && topologyHash == topologyKey && chunkCapacity >= requiredCapacity)
+            if (!SceneRecorder.IsRecording && sceneKey == newSceneKey && nativeGeneration == nativeSceneSnapshot.Generation && topologyHash == topologyKey && chunkCapacity >= requiredCapacity)
             {
                 return FrameCacheState.Ok;
             }

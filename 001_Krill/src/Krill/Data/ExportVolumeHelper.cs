@@ -48,7 +48,7 @@ namespace Krill.Data
                 }
                 else if (obj.Geometry is Extrusion ext)
                 {
-                    Brep? brep = null;
+                    brep = null;
                     try
                     {
                         brep = ext.ToBrep();

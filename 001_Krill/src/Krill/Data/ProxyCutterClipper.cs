@@ -246,7 +246,7 @@ namespace Krill.Data
                 }
                 else if (obj.Geometry is Extrusion extrusion)
                 {
-                    Brep? brep = null;
+                    brep = null;
                     try
                     {
                         brep = extrusion.ToBrep();

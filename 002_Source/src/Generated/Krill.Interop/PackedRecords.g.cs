@@ -6,7 +6,7 @@ namespace Krill.Packed;
 internal struct RenderState
 {
     public ulong SceneKey;
-    public unsafe fixed uint Counts[7];
+    public App.Mathematics.ChunkCounts Counts;
     public uint ChunkCapacity;
     public NativeSurfaceInfo PackedSplats;
     public NativeSurfaceInfo ShCoefficients;
@@ -21,6 +21,17 @@ internal struct RenderState
     public Vector3 PosMax;
     public Vector3 ScaleMin;
     public Vector3 ScaleMax;
+
+    public static RenderState Create(ulong sceneKey, App.Mathematics.ChunkCounts counts) =>
+        new RenderState { SceneKey = sceneKey, Counts = counts };
+
+    public void SetBounds(Vector3 posMin, Vector3 posMax, Vector3 scaleMin, Vector3 scaleMax)
+    {
+        PosMin = posMin;
+        PosMax = posMax;
+        ScaleMin = scaleMin;
+        ScaleMax = scaleMax;
+    }
 }
 
 internal struct ViewState
@@ -31,10 +42,28 @@ internal struct ViewState
     public uint PassIndex;
     public uint ChunkBudget;
     public uint Flags;
-    public unsafe fixed double Origin[4];
+    public Vector4d Origin;
     public NativeSurfaceInfo ChunkRecords;
     public NativeSurfaceInfo ChunkBlocks;
     public NativeSurfaceInfo ChunkMetas;
     public NativeSurfaceInfo ChunkKeys;
     public unsafe fixed float ClipPlanes[24];
+
+    public static ViewState Create(ulong sceneKey) => new ViewState { SceneKey = sceneKey };
+}
+
+internal struct Vector4d
+{
+    public double X;
+    public double Y;
+    public double Z;
+    public double W;
+
+    public Vector4d(double x, double y, double z, double w)
+    {
+        X = x;
+        Y = y;
+        Z = z;
+        W = w;
+    }
 }

@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using Vector3d = Clipping.Vector3d2;
+using BoundsBox = Clipping.BoundingBoxF;
 
 namespace Krill.Packed;
 

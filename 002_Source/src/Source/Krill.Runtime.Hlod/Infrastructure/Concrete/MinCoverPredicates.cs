@@ -1,4 +1,7 @@
 using System.Runtime.InteropServices;
+using MatrixPacker = Clipping.MatrixConverter;
+using BoundsBox = Clipping.BoundingBoxF;
+using PlaneData = Clipping.PlaneF;
 
 namespace Krill.Packed;
 

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using PlaneData = Clipping.PlaneF;
 
 namespace Krill.Packed;
 

@@ -1,4 +1,7 @@
 using System.Runtime.InteropServices;
+using Vector3d = Clipping.Vector3d2;
+using MatrixPacker = Clipping.MatrixConverter;
+using BoundsBox = Clipping.BoundingBoxF;
 
 namespace Krill.Packed;
 

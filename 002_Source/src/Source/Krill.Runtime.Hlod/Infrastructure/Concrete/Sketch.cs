@@ -1,4 +1,7 @@
 using System.Runtime.InteropServices;
+using Vector3d = Clipping.Vector3d2;
+using BoundsBox = Clipping.BoundingBoxF;
+using PlaneData = Clipping.PlaneF;
 
 namespace Krill.Packed;
 

@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using MatrixPacker = Clipping.MatrixConverter;
+using BoundsBox = Clipping.BoundingBoxF;
 
 namespace Krill.Packed;
 

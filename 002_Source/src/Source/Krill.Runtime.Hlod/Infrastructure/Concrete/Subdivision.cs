@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BoundsBox = Clipping.BoundingBoxF;
 
 namespace Krill.Packed;
 
