@@ -1,0 +1,49 @@
+using App.Mathematics;
+using Krill.Commands;
+using Krill.Conduits;
+using Krill.Data;
+using Krill.Diagnostics;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Krill.Tests;
+
+[Collection("Krill")]
+public class PlugInTests
+{
+    private readonly KrillHost _host;
+
+    public PlugInTests(KrillHost host) => _host = host;
+
+    [Fact]
+    public void LoadReachesItsEndWithThePanelRegistered()
+    {
+        Assert.Contains(KrillLogger.GetRecentEntries(), e => e.Message.Contains("Krill Plugin loaded successfully"));
+    }
+
+    [Fact]
+    public void GatedCommandCancelsWithTheSuspensionMessage()
+    {
+        string output = KrillHost.Run("_KrillExportPly");
+        Assert.Contains("the plugin is suspended", output);
+    }
+
+    [Fact]
+    public void ImportBuildsASplatBlockAndTheConduitUploadsItToTheEngine()
+    {
+        string path = KrillHost.WritePly(25);
+        int before = _host.Doc.InstanceDefinitions.Count(d => d.GetUserString("Krill_BlockType") == "splat");
+
+        Assert.True(ImportPlyCommand.ImportPlyFile(path, _host.Doc));
+
+        Assert.Equal(before + 1, _host.Doc.InstanceDefinitions.Count(d => d.GetUserString("Krill_BlockType") == "splat"));
+        _host.Doc.Views.Redraw();
+        _host.Doc.Views.Redraw();
+        var renderer = SplatConduit.Instance.GetGpuRenderer();
+        Assert.NotNull(renderer);
+        Assert.True(renderer.SplatCount >= 25);
+        Assert.Equal(renderer.SplatCount, renderer.LastFrameCullProcessedCount);
+    }
+}
