@@ -152,6 +152,33 @@ sealed class RedoCommand : Command
     protected override Result RunCommand(RhinoDoc doc, RunMode mode) => doc != null && doc.Redo() ? Result.Success : Result.Nothing;
 }
 
+// Rhino's Point command: adds a point object at the picked location.
+sealed class PointCommand : Command
+{
+    public override string EnglishName => "Point";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        var gp = new Rhino.Input.Custom.GetPoint();
+        gp.SetCommandPrompt("Location of point object");
+        if (gp.Get() != GetResult.Point) return Result.Cancel;
+        doc.Objects.Add(new Rhino.Geometry.Point(gp.Point()));
+        return Result.Success;
+    }
+}
+
+// Rhino's BlockEdit command: opens the block editor on the selected block instance (the editor itself is not modelled).
+sealed class BlockEditCommand : Command
+{
+    public override string EnglishName => "BlockEdit";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        var go = new Rhino.Input.Custom.GetObject { GeometryFilter = Rhino.DocObjects.ObjectType.InstanceReference };
+        return go.Get() == GetResult.Object ? Result.Success : Result.Cancel;
+    }
+}
+
 // Runs a script: command names (with _ and - prefixes) followed by the tokens their getters read.
 static class ScriptRunner
 {
@@ -185,6 +212,8 @@ static class ScriptRunner
             _builtinsRegistered = true;
             if (Command.Find("Undo") == null) Command.Register(new UndoCommand());
             if (Command.Find("Redo") == null) Command.Register(new RedoCommand());
+            if (Command.Find("Point") == null) Command.Register(new PointCommand());
+            if (Command.Find("BlockEdit") == null) Command.Register(new BlockEditCommand());
         }
         var queue = new Queue<string>(Tokenize(script));
         ScriptInput.Push(queue);

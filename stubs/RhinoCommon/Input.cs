@@ -210,12 +210,16 @@ namespace Rhino.Input.Custom
 
         public Point3d Point() => _point;
 
+        // Host side: what the user does while the next GetPoint waits (e.g. moves the mouse over a view).
+        public static readonly Queue<Action> WhileWaiting = new Queue<Action>();
+
         // A point token is "x,y,z" (or "x,y"); the dynamic-draw handlers are called once with it.
         public GetResult Get()
         {
             ActiveCount++;
             try
             {
+                while (WhileWaiting.Count > 0) WhileWaiting.Dequeue()();
                 return ReadToken(t =>
                 {
                     var parts = t.Split(',');
@@ -308,10 +312,23 @@ namespace Rhino.Input.Custom
 
         static bool InRegion(Point3d p) => Math.Abs(p.X) <= 1 && Math.Abs(p.Y) <= 1 && p.Z >= -1 && p.Z <= 1;
 
-        internal bool Hit(RhinoObject o, out double depth)
+        internal bool Hit(RhinoObject o, out double depth) => Hit(o.Geometry, out depth);
+
+        // A block instance is hit where the geometry of its definition, placed by the instance, is hit.
+        bool Hit(GeometryBase geometry, out double depth)
         {
             depth = double.MaxValue;
-            var points = o.Geometry switch
+            if (geometry is InstanceReferenceGeometry instance)
+            {
+                var def = RhinoDoc.OpenDocuments().Select(d => d.InstanceDefinitions.FindId(instance.ParentIdefId)).FirstOrDefault(d => d != null);
+                foreach (var member in def?.GetObjects() ?? Array.Empty<RhinoObject>())
+                {
+                    var placed = member.Geometry.Duplicate();
+                    if (placed.Transform(instance.Xform) && Hit(placed, out double d) && d < depth) depth = d;
+                }
+                return depth < double.MaxValue;
+            }
+            var points = geometry switch
             {
                 PointCloud pc => pc.GetPoints(),
                 Rhino.Geometry.Point pt => new[] { pt.Location },
@@ -327,7 +344,7 @@ namespace Rhino.Input.Custom
                 }
                 return depth < double.MaxValue;
             }
-            var box = o.Geometry.GetBoundingBox(true);
+            var box = geometry.GetBoundingBox(true);
             if (!box.IsValid || !PickLine.From.IsValid) return false;
             return RayBox(PickLine, box, out depth);
         }

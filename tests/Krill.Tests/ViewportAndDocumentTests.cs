@@ -1,0 +1,303 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Reflection;
+using App.Mathematics;
+using Clipping;
+using Krill.Commands;
+using Krill.Conduits;
+using Krill.Data;
+using Krill.Data.Selection;
+using Krill.Parsing;
+using Krill.UI;
+using Rhino;
+using Rhino.Display;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.Input.Custom;
+using Rhino.UI;
+using Xunit;
+
+namespace Krill.Tests;
+
+/// <summary>A document of its own for one test (Rhino raises NewDocument); closing it restores the active one.</summary>
+internal sealed class ScratchDoc : IDisposable
+{
+    private readonly RhinoDoc _previous = RhinoDoc.ActiveDoc;
+
+    public RhinoDoc Doc { get; } = RhinoDoc.Create();
+    public RhinoView View => Doc.Views.ActiveView;
+    public RhinoViewport Viewport => View.MainViewport;
+
+    /// <summary>A PLY of <paramref name="count"/> splats on a 3 x 3 grid of columns, written by Krill's own writer.</summary>
+    public static string WriteGridPly(int count)
+    {
+        var splats = new SplatData[count];
+        for (int i = 0; i < count; i++)
+            splats[i] = SplatData.Create(i % 3 * 0.2f, i / 3 % 3 * 0.2f, i / 9 * 0.2f, 0f, 0f, 0f, 1f, -3f, -3f, -3f, 0.2f, 0.4f, 0.6f, 0.9f);
+        string path = Path.Combine(Path.GetTempPath(), "krill-tests", Guid.NewGuid().ToString("N") + ".ply");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        PlyWriter.Write(splats, path);
+        return path;
+    }
+
+    /// <summary>Imports a fresh PLY as the plug-in does; <paramref name="legacy"/> leaves the proxy at the document root.</summary>
+    public SplatObject Import(int count, bool legacy = false)
+    {
+        string path = WriteGridPly(count);
+        Assert.True(ImportPlyCommand.ImportPlyFile(path, Doc, skipAutoFolder: legacy));
+        return SplatObjectManager.ForDoc(Doc).GetAllObjects().Single(s => s.FilePath == path);
+    }
+
+    /// <summary>
+    /// Imports, waits for Krill's background optimisation of the file (its SOG sidecar), then reloads the proxy from
+    /// it as reopening the document would: the splats then carry the stable identity per-splat editing needs.
+    /// </summary>
+    public SplatObject ImportOptimised(int count)
+    {
+        SplatObject splat = Import(count);
+        WaitForOptimisation(splat);
+        Assert.True(ImportPlyCommand.ImportPlyFile(splat.FilePath, Doc, splat.ProxyObjectId));
+        return splat;
+    }
+
+    public static void WaitForOptimisation(SplatObject splat)
+    {
+        var watch = Stopwatch.StartNew();
+        while (SogSidecarStore.IsDisplayOptimizationInFlight(splat.FilePath) && watch.ElapsedMilliseconds < 10000)
+            Thread.Sleep(10);
+    }
+
+    /// <summary>A proxy cloud as a saved document holds it: Krill's marks and its file, no splat record.</summary>
+    public Guid AddSavedProxy(string filePath, string relativePath = null)
+    {
+        var attrs = new ObjectAttributes();
+        attrs.SetUserString("Krill_Proxy", "true");
+        attrs.SetUserString("Krill_FilePath", filePath);
+        if (relativePath != null) attrs.SetUserString("Krill_RelativePath", relativePath);
+        var cloud = new PointCloud();
+        cloud.Add(new Point3d(0, 0, 0));
+        cloud.Add(new Point3d(100, 100, 100));
+        return Doc.Objects.AddPointCloud(cloud, attrs);
+    }
+
+    public System.Drawing.Point ToScreen(Point3d world)
+    {
+        Point2d p = Viewport.WorldToClient(world);
+        return new System.Drawing.Point((int)Math.Round(p.X), (int)Math.Round(p.Y));
+    }
+
+    public void Dispose()
+    {
+        Doc.Close();
+        if (_previous != null && RhinoDoc.OpenDocuments().Contains(_previous))
+            RhinoDoc.ActiveDoc = _previous;
+    }
+}
+
+/// <summary>Section 3: the conduits, mouse callbacks and tools the plug-in joins to Rhino's views.</summary>
+[Collection("Krill")]
+public class ViewportTests
+{
+    private readonly KrillHost _host;
+
+    public ViewportTests(KrillHost host) => _host = host;
+
+    private static Point3d Centre(SplatData s) => new Point3d(s.PositionX, s.PositionY, s.PositionZ);
+
+    private static IEnumerable<DrawCall> Calls(RhinoView view, string method) =>
+        view.LastFrame.DrawCalls.Where(c => c.Method == method);
+
+    [Fact]
+    public void ProxyCloudsAreLeftOutOfTheFrameWhileOtherObjectsDraw()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(10, legacy: true);
+        ScratchDoc.WaitForOptimisation(splat);   // while Krill optimises the file, the proxy stands in for the splats
+        Guid pointId = scratch.Doc.Objects.Add(new Rhino.Geometry.Point(new Point3d(1, 2, 3)));
+
+        scratch.View.Redraw();
+
+        var drawn = Calls(scratch.View, "DrawObject").Select(c => ((RhinoObject)c.Arguments[0]).Id).ToList();
+        Assert.Contains(pointId, drawn);
+        Assert.DoesNotContain(splat.ProxyObjectId, drawn);
+    }
+
+    [Fact]
+    public void ASelectedKrillBlockInstanceGetsCornerBracketsAtItsPlacedBox()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(10);
+        scratch.Doc.Objects.Transform(splat.IRefObjectId, Transform.Translation(50, 0, 0), true);
+        RhinoObject instance = scratch.Doc.Objects.FindId(splat.IRefObjectId);
+        instance.Select(true);
+
+        scratch.View.Redraw();
+
+        var brackets = Calls(scratch.View, "DrawLine").Where(c => (Color)c.Arguments[1] == Color.White)
+            .Select(c => (Line)c.Arguments[0]).ToList();
+        Assert.Equal(24, brackets.Count);
+        foreach (Point3d corner in instance.Geometry.GetBoundingBox(true).GetCorners())
+            Assert.Equal(3, brackets.Count(l => l.From.DistanceTo(corner) < 1e-6));
+    }
+
+    [Fact]
+    public void InGlobalVolumeEditTheBlockEditorShowsGlobalVolumesAsMutedWires()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(10);
+        Guid cutter = scratch.Doc.Objects.Add(Brep.CreateFromBox(new BoundingBox(new Point3d(-5, -5, -5), new Point3d(5, 5, 5))));
+        KrillHost.Run($"_KrillAddCutter {cutter} _Enter");
+        Assert.False(string.IsNullOrEmpty(scratch.Doc.Objects.FindId(cutter).Attributes.GetUserString("Krill_VolumeKind")));
+        scratch.Doc.Objects.Select(splat.IRefObjectId);
+        KrillHost.Run("_BlockEdit");
+        KrillPanel.IsEditMode = true;
+        try
+        {
+            scratch.View.Redraw();
+        }
+        finally
+        {
+            KrillPanel.IsEditMode = false;
+        }
+
+        var wires = Calls(scratch.View, "DrawMeshWires").ToList();
+        Assert.NotEmpty(wires);
+        Assert.All(wires, c => Assert.Equal(96, ((Color)c.Arguments[1]).A));
+    }
+
+    [Fact]
+    public void ThePipelineDebugOverlayRunsTheSceneRendererOverTheDocumentsBlock()
+    {
+        // Enabled as a developer would: the only route into the scene renderer, SOG reader and packet traversal.
+        using var scratch = new ScratchDoc();
+        scratch.ImportOptimised(20);
+        Phase3PipelineDebugConduit.Instance.Enabled = true;
+        try
+        {
+            scratch.View.Redraw();
+        }
+        finally
+        {
+            Phase3PipelineDebugConduit.Instance.Enabled = false;
+        }
+
+        var text = Calls(scratch.View, "Draw2dText").Where(c => ((Point2d)c.Arguments[2]).X == 20).ToList();
+        Assert.StartsWith("Krill Phase 3 pipeline", (string)text[0].Arguments[0]);
+        Assert.Equal(Color.Cyan, (Color)text[0].Arguments[1]);
+        Assert.StartsWith("Volumes: 1 ", (string)text[1].Arguments[0]);
+    }
+
+    [Fact]
+    public void HoveringOverSplatsDuringAPointPickOffersTheirCentresAsASnapCloudUntilTheCommandEnds()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(30);
+        Point3d target = Centre(splat.SplatData[7]);
+        RhinoObject cloud = null;
+        GetPoint.WhileWaiting.Enqueue(() =>
+        {
+            var watch = Stopwatch.StartNew();
+            while (!KrillSplatIndexService.IsWorldIndexReady(scratch.Doc) && watch.ElapsedMilliseconds < 5000)
+                Thread.Sleep(10);
+            MouseCallback.Send(MouseEvent.Move, scratch.View, scratch.ToScreen(target));
+            cloud = scratch.Doc.Objects.FirstOrDefault(o => o.Name == SnapPointManager.SnapPointsKey);
+        });
+
+        KrillHost.Run("_Point 0,0,0");
+
+        Assert.NotNull(cloud);
+        Assert.Contains(((PointCloud)cloud.Geometry).GetPoints(), p => p.DistanceTo(target) < 1e-3);
+        Assert.True(cloud.IsDeleted);
+    }
+
+    [Fact]
+    public void InsideBlockEditADraggedRectangleSelectsSplatsThatDeleteHidesAndRestoreAllBringsBack()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.ImportOptimised(12);
+        scratch.Doc.Objects.Select(splat.IRefObjectId);
+        KrillHost.Run("_BlockEdit");
+        var screen = splat.SplatData.Select(s => scratch.ToScreen(Centre(s))).ToList();
+        var from = new System.Drawing.Point(screen.Min(p => p.X) - 10, screen.Min(p => p.Y) - 10);
+        var to = new System.Drawing.Point(screen.Max(p => p.X) + 10, screen.Max(p => p.Y) + 10);
+
+        // What KrillSplatEdit starts once past its gate.
+        Assert.True(SplatSelectionManager.StartSelection(scratch.Doc, splat));
+        try
+        {
+            MouseCallback.Send(MouseEvent.Down, scratch.View, from);
+            MouseCallback.Send(MouseEvent.Move, scratch.View, to);
+            MouseCallback.Send(MouseEvent.Up, scratch.View, to);
+            Assert.Equal(12, SplatSelectionManager.SelectedCount());
+
+            KrillHost.Run("_KrillSplatDeleteSelected");
+            Assert.Equal(12, splat.DeletionMask.HiddenCount);
+
+            KrillHost.Run("_KrillSplatRestoreAll");
+            Assert.True(splat.DeletionMask.IsEmpty);
+        }
+        finally
+        {
+            SplatSelectionManager.StopSelection();
+        }
+    }
+
+    [Theory]
+    [InlineData(false, false, true)]
+    [InlineData(true, false, false)]
+    [InlineData(false, true, false)]
+    public void APlainLeftClickOnSplatsGoesToTheNativePick(bool ctrl, bool otherObjectUnderCursor, bool picked)
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(15);
+        // Between two neighbouring splat centres: on the splats, off the sparse proxy points.
+        Point3d target = (Centre(splat.SplatData[0]) + Centre(splat.SplatData[1])) / 2;
+        if (otherObjectUnderCursor)
+            scratch.Doc.Objects.Add(new Rhino.Geometry.Point(target));
+        scratch.View.Redraw();
+        scratch.View.Redraw();
+        var at = scratch.ToScreen(target);
+        IdleDispatcher.SetTelemetryLevel(IdleDispatcher.SharedSurfaceMode.All);
+        try
+        {
+            NativeLogBridge.ResetNativeLogBuffer();
+            MouseCallback.Send(MouseEvent.Down, scratch.View, at, MouseButton.Left, false, ctrl);
+            MouseCallback.Send(MouseEvent.Up, scratch.View, at, MouseButton.Left, false, ctrl);
+            scratch.View.Redraw();
+        }
+        finally
+        {
+            IdleDispatcher.SetTelemetryLevel(IdleDispatcher.SharedSurfaceMode.Off);
+        }
+
+        Assert.Equal(picked, NativeLogBridge.CollectNativeLogBufferSnapshot().Any(l => l.Contains("ray pick") && l.Contains("kind 1")));
+    }
+
+    [Fact]
+    public void DoubleClickingAKrillBlockInstanceSelectsItAndOpensTheBlockEditorOnIt()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(12);
+
+        bool handled = MouseCallback.Send(MouseEvent.DoubleClick, scratch.View, scratch.ToScreen(Centre(splat.SplatData[4])));
+
+        Assert.True(handled);
+        var state = KrillPlugin.GetEditState(scratch.Doc);
+        Assert.True(state.InEdit);
+        Assert.Equal(splat.IRefObjectId, state.EditingIRefId);
+    }
+
+    [Fact]
+    public void MovingADocumentLevelProxyMovesItsSplatsAndKeepsTheMatrixOnTheProxy()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(10, legacy: true);
+        var move = Transform.Translation(0, 0, 250);
+
+        scratch.Doc.Objects.Transform(splat.ProxyObjectId, move, true);
+
+        Assert.Equal(250, splat.ModelTransform.M23, 6);
+        string stored = scratch.Doc.Objects.FindId(splat.ProxyObjectId).Attributes.GetUserString("Krill_ModelMatrix");
+        Assert.Equal(250, ImportPlyCommand.DeserializeTransform(stored).M23, 6);
+    }
+}
