@@ -8,6 +8,7 @@ using Krill.Conduits;
 using Krill.Data;
 using Krill.Data.Selection;
 using Krill.Parsing;
+using Krill.Rendering;
 using Krill.UI;
 using Rhino;
 using Rhino.Display;
@@ -187,25 +188,40 @@ public class ViewportTests
         Assert.StartsWith("Volumes: 1 ", (string)text[1].Arguments[0]);
     }
 
-    [Fact]
-    public void HoveringOverSplatsDuringAPointPickOffersTheirCentresAsASnapCloudUntilTheCommandEnds()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void HoveringOverSplatsDuringAPointPickOffersTheirCentresAsASnapCloudUntilTheCommandEnds(bool pointSnap)
     {
         using var scratch = new ScratchDoc();
         SplatObject splat = scratch.Import(30);
         Point3d target = Centre(splat.SplatData[7]);
+        KrillSplatIndexService.EnsureWorldIndexBuild(scratch.Doc);   // KrillImportPly's prewarm
+        var watch = Stopwatch.StartNew();
+        while (!KrillSplatIndexService.IsWorldIndexReady(scratch.Doc) && watch.ElapsedMilliseconds < 5000)
+            Thread.Sleep(10);
         RhinoObject cloud = null;
         GetPoint.WhileWaiting.Enqueue(() =>
         {
-            var watch = Stopwatch.StartNew();
-            while (!KrillSplatIndexService.IsWorldIndexReady(scratch.Doc) && watch.ElapsedMilliseconds < 5000)
-                Thread.Sleep(10);
             MouseCallback.Send(MouseEvent.Move, scratch.View, scratch.ToScreen(target));
+            Thread.Sleep(60);
+            RhinoApp.RaiseIdle();   // the hover pause
             cloud = scratch.Doc.Objects.FirstOrDefault(o => o.Name == SnapPointManager.SnapPointsKey);
         });
+        var modes = Rhino.ApplicationSettings.ModelAidSettings.OsnapModes;
+        if (!pointSnap)
+            Rhino.ApplicationSettings.ModelAidSettings.OsnapModes = modes & ~Rhino.ApplicationSettings.OsnapModes.Point;
+        try
+        {
+            RhinoApp.RunScript("_Point 0,0,0", false);
+        }
+        finally
+        {
+            Rhino.ApplicationSettings.ModelAidSettings.OsnapModes = modes;
+        }
 
-        KrillHost.Run("_Point 0,0,0");
-
-        Assert.NotNull(cloud);
+        Assert.Equal(pointSnap, cloud != null);
+        if (!pointSnap) return;
         Assert.Contains(((PointCloud)cloud.Geometry).GetPoints(), p => p.DistanceTo(target) < 1e-3);
         Assert.True(cloud.IsDeleted);
     }
@@ -243,16 +259,19 @@ public class ViewportTests
     }
 
     [Theory]
-    [InlineData(false, false, true)]
-    [InlineData(true, false, false)]
-    [InlineData(false, true, false)]
-    public void APlainLeftClickOnSplatsGoesToTheNativePick(bool ctrl, bool otherObjectUnderCursor, bool picked)
+    [InlineData("splats", false, true)]
+    [InlineData("splats", true, false)]
+    [InlineData("a point object", false, false)]
+    [InlineData("a proxy point", false, true)]
+    public void APlainLeftClickOnSplatsGoesToTheNativePick(string underCursor, bool ctrl, bool picked)
     {
         using var scratch = new ScratchDoc();
-        SplatObject splat = scratch.Import(15);
-        // Between two neighbouring splat centres: on the splats, off the sparse proxy points.
-        Point3d target = (Centre(splat.SplatData[0]) + Centre(splat.SplatData[1])) / 2;
-        if (otherObjectUnderCursor)
+        SplatObject splat = scratch.Import(15, legacy: underCursor == "a proxy point");
+        // A proxy point sits on a splat centre; between two neighbouring centres there are only splats.
+        Point3d target = underCursor == "a proxy point"
+            ? Centre(splat.SplatData[0])
+            : (Centre(splat.SplatData[0]) + Centre(splat.SplatData[1])) / 2;
+        if (underCursor == "a point object")
             scratch.Doc.Objects.Add(new Rhino.Geometry.Point(target));
         scratch.View.Redraw();
         scratch.View.Redraw();
@@ -274,7 +293,7 @@ public class ViewportTests
     }
 
     [Fact]
-    public void DoubleClickingAKrillBlockInstanceSelectsItAndOpensTheBlockEditorOnIt()
+    public void DoubleClickingAKrillBlockInstanceOpensTheBlockEditorOnIt()
     {
         using var scratch = new ScratchDoc();
         SplatObject splat = scratch.Import(12);
@@ -299,5 +318,217 @@ public class ViewportTests
         Assert.Equal(250, splat.ModelTransform.M23, 6);
         string stored = scratch.Doc.Objects.FindId(splat.ProxyObjectId).Attributes.GetUserString("Krill_ModelMatrix");
         Assert.Equal(250, ImportPlyCommand.DeserializeTransform(stored).M23, 6);
+    }
+}
+
+/// <summary>Section 4: the document event handlers the plug-in hangs on Rhino's document.</summary>
+[Collection("Krill")]
+public class DocumentEventTests
+{
+    private readonly KrillHost _host;
+
+    public DocumentEventTests(KrillHost host) => _host = host;
+
+    private static readonly string TestDir = Path.Combine(Path.GetTempPath(), "krill-tests");
+
+    // What EndOpenDocument runs once the agreement has been accepted (the gate defers it otherwise).
+    private static void RunPostOpenCorrections(RhinoDoc doc, string openedFile) =>
+        typeof(KrillPlugin).GetMethod("NotifyPostOpenCorrections", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { doc, openedFile });
+
+    [Fact]
+    public void OpeningAKrillDocumentRegistersItsBlocksButLeavesItsProxiesForTheAgreement()
+    {
+        using var scratch = new ScratchDoc();
+        Guid proxy = scratch.AddSavedProxy(ScratchDoc.WriteGridPly(5));
+        var cloud = new PointCloud();
+        cloud.Add(Point3d.Origin);
+        int defIndex = scratch.Doc.InstanceDefinitions.Add("Scan", "", Point3d.Origin, new GeometryBase[] { cloud }, null);
+        var def = scratch.Doc.InstanceDefinitions[defIndex];
+        def.SetUserString("Krill_BlockType", "splat");   // as read from the file, without a table event
+        Assert.Null(KrillPlugin.GetDefRegistry(scratch.Doc).TryGet(def.Id));
+
+        scratch.Doc.Open(Path.Combine(TestDir, "saved.3dm"));
+
+        Assert.NotNull(KrillPlugin.GetDefRegistry(scratch.Doc).TryGet(def.Id));
+        Assert.Null(SplatObjectManager.ForDoc(scratch.Doc).GetObjectByProxyId(proxy));
+    }
+
+    [Theory]
+    [InlineData("absolute")]
+    [InlineData("beside the document")]
+    [InlineData("missing")]
+    public void AfterOpeningEachProxyIsReloadedFromItsFileOrMarkedMissing(string where)
+    {
+        using var scratch = new ScratchDoc();
+        string ply = ScratchDoc.WriteGridPly(7);
+        string gone = Path.Combine(TestDir, "moved-away", Path.GetFileName(ply));
+        Guid proxy = where switch
+        {
+            "absolute" => scratch.AddSavedProxy(ply),
+            "beside the document" => scratch.AddSavedProxy(gone, Path.GetFileName(ply)),
+            _ => scratch.AddSavedProxy(gone, "also-gone.ply"),
+        };
+
+        RunPostOpenCorrections(scratch.Doc, Path.Combine(TestDir, "saved.3dm"));
+
+        SplatObject reloaded = SplatObjectManager.ForDoc(scratch.Doc).GetObjectByProxyId(proxy);
+        bool missing = ProxyFileStatusHelper.GetIsMissingFlag(scratch.Doc.Objects.FindId(proxy));
+        Assert.Equal(where == "missing", missing);
+        Assert.Equal(where == "missing" ? 0 : 7, reloaded?.SplatData.Length ?? 0);
+    }
+
+    [Fact]
+    public void ANewDocumentStartsWithFalseColourOff()
+    {
+        KrillHost.Run("_KrillFalseColor _ByDepth");
+        Assert.NotEqual(0, KrillAppearanceState.FalseColorMode);
+
+        using var scratch = new ScratchDoc();
+
+        Assert.Equal(0, KrillAppearanceState.FalseColorMode);
+    }
+
+    [Fact]
+    public void DeletingAKrillBlockDefinitionRetiresItsSplatsAndUndoBringsThemBack()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(10);
+        var registry = KrillPlugin.GetDefRegistry(scratch.Doc);
+        var def = scratch.Doc.InstanceDefinitions.FindId(splat.DefId);
+
+        uint record = scratch.Doc.BeginUndoRecord("Purge");
+        Assert.True(scratch.Doc.InstanceDefinitions.Delete(def.Index, true, false));
+        scratch.Doc.EndUndoRecord(record);
+
+        Assert.Null(registry.TryGet(def.Id));
+        Assert.True(splat.IsDeleted);
+
+        scratch.Doc.Undo();
+        RhinoApp.RaiseIdle();
+
+        Assert.NotNull(registry.TryGet(def.Id));
+        Assert.False(splat.IsDeleted);
+    }
+
+    [Fact]
+    public void MovingAKrillBlockInstanceCarriesItsSplatsAlongAndUndoBringsThemBack()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(10);
+        BoundingBox before = splat.BoundingBox.Value;
+
+        uint record = scratch.Doc.BeginUndoRecord("Move");
+        scratch.Doc.Objects.Transform(splat.IRefObjectId, Transform.Translation(500, 0, 0), true);
+        scratch.Doc.EndUndoRecord(record);
+
+        Assert.Equal(500, splat.ModelTransform.M03, 6);
+        Assert.Equal(before.Min.X + 500, splat.BoundingBox.Value.Min.X, 6);
+        Assert.Equal(before.Min.X + 500, SplatConduit.Instance.GetBoundingBox().Value.Min.X, 6);
+
+        scratch.Doc.Undo();
+
+        Assert.True(splat.ModelTransform.IsIdentity);
+        Assert.Equal(before.Min.X, SplatConduit.Instance.GetBoundingBox().Value.Min.X, 6);
+    }
+
+    [Theory]
+    [InlineData("hide the instance", true)]
+    [InlineData("move it to another layer", true)]
+    [InlineData("turn its layer off", true)]
+    [InlineData("rename it", false)]
+    public void ShowingOrHidingAKrillInstanceRefreshesTheNativeVisibility(string change, bool refreshed)
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject splat = scratch.Import(8);
+        int layer = scratch.Doc.Layers.Add(new Layer { Name = "Scans" });
+        RhinoObject instance = scratch.Doc.Objects.FindId(splat.IRefObjectId);
+        var attrs = instance.Attributes.Duplicate();
+        attrs.LayerIndex = layer;
+        scratch.Doc.Objects.ModifyAttributes(instance, attrs, true);
+        GpuRenderer renderer = SplatConduit.Instance.GetGpuRenderer();
+        ulong generation = renderer.Snapshot().Generation;
+
+        attrs = instance.Attributes.Duplicate();
+        switch (change)
+        {
+            case "hide the instance": attrs.Visible = false; break;
+            case "move it to another layer": attrs.LayerIndex = 0; break;
+            case "rename it": attrs.Name = "Renamed"; break;
+        }
+        if (change == "turn its layer off")
+        {
+            var off = scratch.Doc.Layers[layer].Duplicate();
+            off.IsVisible = false;
+            scratch.Doc.Layers.Modify(off, layer, true);
+        }
+        else
+            scratch.Doc.Objects.ModifyAttributes(instance, attrs, true);
+
+        Assert.Equal(refreshed, renderer.Snapshot().Generation != generation);
+    }
+
+    [Fact]
+    public void TurningOnKrillsInternalVolumeLayerIsUndoneOnIdle()
+    {
+        using var scratch = new ScratchDoc();
+        int index = CutterVisibilityHelper.GetOrCreateGlobalVolumesLayer(scratch.Doc);
+        RhinoApp.RaiseIdle();
+        Assert.False(scratch.Doc.Layers[index].IsVisible);
+
+        var on = scratch.Doc.Layers[index].Duplicate();
+        on.IsVisible = true;
+        scratch.Doc.Layers.Modify(on, index, true);
+        RhinoApp.RaiseIdle();
+
+        Assert.False(scratch.Doc.Layers[index].IsVisible);
+    }
+
+    [Fact]
+    public void AfterAnUndoProxyCloudsThatNoSplatRecordOwnsAreRemoved()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject live = scratch.Import(6, legacy: true);
+        Guid orphan = scratch.AddSavedProxy(Path.Combine(TestDir, "orphan.ply"));
+        uint record = scratch.Doc.BeginUndoRecord("Delete");
+        scratch.Doc.Objects.Delete(orphan, true);
+        scratch.Doc.EndUndoRecord(record);
+
+        scratch.Doc.Undo();
+
+        Assert.True(scratch.Doc.Objects.FindId(orphan).IsDeleted);
+        Assert.False(scratch.Doc.Objects.FindId(live.ProxyObjectId).IsDeleted);
+    }
+
+    [Fact]
+    public void SavingWritesMasksMatricesAndPathsRelativeToTheDocumentOntoTheProxies()
+    {
+        using var scratch = new ScratchDoc();
+        SplatObject block = scratch.Import(9);
+        SplatObject loose = scratch.Import(4, legacy: true);
+        scratch.Doc.Objects.Transform(block.IRefObjectId, Transform.Translation(0, 70, 0), true);
+        KrillSplatMaskEditor.HideSplats(scratch.Doc, block, new uint[] { 2, 5 });
+        string saveAs = Path.Combine(TestDir, "project", "scene.3dm");
+
+        scratch.Doc.Save(saveAs);
+
+        ObjectAttributes blockProxy = scratch.Doc.Objects.FindId(block.ProxyObjectId).Attributes;
+        Assert.Equal(new uint[] { 2, 5 }, SplatMaskCodec.DecodeMask(blockProxy.GetUserString(KrillSplatMaskTables.ProxyUserStringKey)).OrderBy(i => i));
+        Assert.Equal(70, ImportPlyCommand.DeserializeTransform(blockProxy.GetUserString("Krill_ModelMatrix")).M13, 6);
+        string relative = scratch.Doc.Objects.FindId(loose.ProxyObjectId).Attributes.GetUserString("Krill_RelativePath");
+        Assert.Equal(Path.GetFullPath(loose.FilePath), Path.GetFullPath(Path.Combine(Path.GetDirectoryName(saveAs), relative)));
+        Assert.StartsWith("..", relative);
+    }
+
+    [Fact]
+    public void ClosingADocumentReleasesItsSplatRecords()
+    {
+        var scratch = new ScratchDoc();
+        scratch.Import(5);
+        SplatObjectManager manager = SplatObjectManager.ForDoc(scratch.Doc);
+
+        scratch.Dispose();
+
+        Assert.Empty(manager.GetAllObjects());
     }
 }
