@@ -152,6 +152,14 @@ sealed class RedoCommand : Command
     protected override Result RunCommand(RhinoDoc doc, RunMode mode) => doc != null && doc.Redo() ? Result.Success : Result.Nothing;
 }
 
+// Rhino's BlockEdit: opens the selected block instance's definition in the block editor (Krill runs it by script).
+sealed class BlockEditCommand : Command
+{
+    public override string EnglishName => "BlockEdit";
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode) =>
+        doc != null && doc.Objects.GetSelectedObjects(false, false).OfType<Rhino.DocObjects.InstanceObject>().Any() ? Result.Success : Result.Nothing;
+}
+
 // Runs a script: command names (with _ and - prefixes) followed by the tokens their getters read.
 static class ScriptRunner
 {
@@ -185,6 +193,7 @@ static class ScriptRunner
             _builtinsRegistered = true;
             if (Command.Find("Undo") == null) Command.Register(new UndoCommand());
             if (Command.Find("Redo") == null) Command.Register(new RedoCommand());
+            if (Command.Find("BlockEdit") == null) Command.Register(new BlockEditCommand());
         }
         var queue = new Queue<string>(Tokenize(script));
         ScriptInput.Push(queue);
