@@ -39,10 +39,11 @@ namespace Eto.Forms
 
         public override IEnumerable<Control> Controls => base.Controls.Concat(PositiveButtons).Concat(NegativeButtons);
 
-        // Nobody is at a screen: the dialog closes as soon as it is shown.
-        public void ShowModal(Control owner = null)
-        {
-        }
+        // Host hook: the host (a test) may act as the user while a modal dialog is up; by default nobody does.
+        public static Action<Dialog> ModalUser { get; set; }
+
+        // Nobody is at a screen: the dialog closes as soon as it is shown (after the host's user, if any, acted on it).
+        public void ShowModal(Control owner = null) => ModalUser?.Invoke(this);
     }
 
     public class Dialog<T> : Dialog
