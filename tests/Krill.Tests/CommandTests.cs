@@ -287,6 +287,8 @@ public class CommandTests
         var splat = Import(KrillHost.WritePly(3));
         tree.UnselectAll();
         Assert.Contains("select a Krill Block in the panel first", KrillHost.Run("_KrillBlockEdit"));
+        foreach (var root in tree.DataStore.OfType<TreeGridItem>())
+            root.Expanded = true;
         var rows = tree.VisibleRows;
         tree.SelectRow(Enumerable.Range(0, rows.Count).Single(i => rows[i] is KrillTreeNode n && n.DomainId == splat.DefId));
         try
