@@ -36,7 +36,7 @@ public class CommandTests
     {
         var splat = Import(KrillHost.WritePly(3), sourceUnits: sourceUnits);
 
-        var s = splat.SplatData[2];
+        var s = splat.SplatData.Single(d => d.PositionX < -0.15 * scale);
         Assert.Equal(-0.2 * scale, s.PositionX, 3);
         Assert.Equal(0.25 * scale, s.PositionY, 3);
         Assert.Equal(-0.5 * scale, s.PositionZ, 3);
@@ -69,10 +69,12 @@ public class CommandTests
         var splat = Import(path);
 
         Assert.Equal(2, splat.SplatData.Length);
-        Assert.Equal((-2000f, 0f, 0f), (splat.SplatData[0].PositionX, splat.SplatData[0].PositionY + 0f, splat.SplatData[0].PositionZ + 0f));
-        Assert.Equal((0f, -8000f, -4000f), (splat.SplatData[1].PositionX + 0f, splat.SplatData[1].PositionY, splat.SplatData[1].PositionZ));
-        Assert.True(splat.SplatData[0].ColorR > splat.SplatData[0].ColorG);
-        Assert.True(splat.SplatData[1].ColorG > splat.SplatData[1].ColorR);
+        var a = splat.SplatData.Single(d => d.PositionX < -1000f);
+        var b = splat.SplatData.Single(d => d.PositionY < -1000f);
+        Assert.Equal((-2000f, 0f, 0f), (a.PositionX, a.PositionY + 0f, a.PositionZ + 0f));
+        Assert.Equal((0f, -8000f, -4000f), (b.PositionX + 0f, b.PositionY, b.PositionZ));
+        Assert.True(a.ColorR > a.ColorG);
+        Assert.True(b.ColorG > b.ColorR);
     }
 
     [Theory]
@@ -102,6 +104,7 @@ public class CommandTests
         var written = Export(splat.IRefObjectId, ExportPlyVolumeMode.None, out _);
 
         Assert.Equal(5, written.Length);
+        written = written.OrderBy(w => w.PositionX).ToArray();
         for (int i = 0; i < 5; i++)
         {
             Assert.Equal(i * 0.1 - 1.0, written[i].PositionX, 4);
@@ -121,7 +124,7 @@ public class CommandTests
 
             var written = Export(splat.IRefObjectId, ExportPlyVolumeMode.Global, out string path);
 
-            Assert.Equal(new[] { 0.5, 0.6, 0.7, 0.8, 0.9 }, written.Select(s => Math.Round(s.PositionX, 4)));
+            Assert.Equal(new[] { 0.5, 0.6, 0.7, 0.8, 0.9 }, written.Select(s => Math.Round(s.PositionX, 4)).Order());
             Assert.True(File.Exists(path + ".sog"));
         }
         finally
@@ -333,10 +336,6 @@ public class CommandTests
     {
         string path = KrillHost.WritePly(10);
         var splat = Import(path);
-        var wait = System.Diagnostics.Stopwatch.StartNew();
-        while (SogSidecarStore.IsDisplayOptimizationInFlight(path) && wait.ElapsedMilliseconds < 10000)
-            Thread.Sleep(10);
-        Assert.True(ImportPlyCommand.ImportPlyFile(path, Doc, splat.ProxyObjectId, skipAutoFolder: true, skipAutoZoom: true));
         EnterBlockEdit(splat);
         try
         {
@@ -442,6 +441,12 @@ public class CommandTests
     {
         Assert.True(ImportPlyCommand.ImportPlyFile(path, Doc, sourceUnitsOverride: sourceUnits, skipAutoFolder: !block));
         RhinoApp.RaiseIdle();
+        var wait = System.Diagnostics.Stopwatch.StartNew();
+        while (SogSidecarStore.IsDisplayOptimizationInFlight(path) && wait.ElapsedMilliseconds < 10000)
+        {
+            Thread.Sleep(5);
+            RhinoApp.RaiseIdle();
+        }
         return SplatObjectManager.ForDoc(Doc).GetAllObjects().Single(o => o.FilePath == path && !o.IsDeleted);
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -216,18 +217,30 @@ namespace Krill.Data
                 {
                     var built = Build(path, copy, shCopy, SourceHash(length, lastWriteUtc, sourceUnits, targetUnits));
                     _tracker.Advance(path, KrillDisplayOptimizationPhase.Activating, Environment.TickCount64);
-                    RhinoApp.InvokeOnUiThread(new Action(() =>
+                    EventHandler activate = null;
+                    activate = (sender, e) =>
                     {
+                        RhinoApp.Idle -= activate;
                         try
                         {
                             ImportPlyCommand.RefreshImportCacheAfterBake(path, sourceUnits, targetUnits, built.Splats, built.Splats.Length,
                                 built.Path, built.ShRest, built.PacketRanges, built.SourceIndices);
+                            // In-memory activation: loaded objects of this PLY switch to the sidecar's stored order.
+                            foreach (RhinoDoc doc in RhinoDoc.OpenDocuments())
+                            {
+                                foreach (SplatObject splat in SplatObjectManager.ForDoc(doc).GetAllObjects().ToList())
+                                {
+                                    if (!splat.IsDeleted && string.Equals(Normalize(splat.FilePath), path, StringComparison.OrdinalIgnoreCase))
+                                        ImportPlyCommand.ImportPlyFile(path, doc, splat.ProxyObjectId, splat.IsEnabled, skipAutoFolder: true, skipAutoZoom: true);
+                                }
+                            }
                         }
                         finally
                         {
                             _tracker.MarkDone(path);
                         }
-                    }));
+                    };
+                    RhinoApp.Idle += activate;
                 }
                 catch (Exception ex)
                 {
