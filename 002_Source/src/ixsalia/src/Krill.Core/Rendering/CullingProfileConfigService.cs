@@ -446,7 +446,7 @@ public static class CullingProfileConfigService
     private static bool FillMissingDescribedValue(object loadedValue, object defaultValue)
     {
         var loadedPropertyValue = loadedValue.GetType().GetProperty("Value", BindingFlags.Instance | BindingFlags.Public);
-        var loadedTextProperty = loadedValue.GetType().GetProperty("Text", BindingFlags.Instance | BindingFlags.Public);
+        var loadedTextProperty = loadedValue.GetType().GetProperty("Description", BindingFlags.Instance | BindingFlags.Public);
         if (loadedPropertyValue == null || loadedTextProperty == null)
         {
             return false;
