@@ -302,12 +302,12 @@ public class FormatTests
         Assert.DoesNotContain(marker + " info", output);
         Assert.Contains(KrillLogger.GetRecentEntries(), e => e.Message == marker + " info");
         Assert.DoesNotContain(KrillLogger.GetRecentEntries(), e => e.Message == marker + " probe");
-        Assert.True(SpinWait.SpinUntil(() => ReadShared(KrillLogger.LogFilePath).Contains(marker + " probe"), 5000));
-        Assert.Contains("[WARN] " + marker, ReadShared(KrillLogger.LogFilePath));
+        Assert.True(SpinWait.SpinUntil(() => LogText().Contains(marker + " probe"), 5000));
+        Assert.Contains("[WARN] " + marker, LogText());
 
         for (int i = 0; i < 800; i++)
             KrillLogger.Debug(marker + " fill");
-        Assert.Equal(800, KrillLogger.GetRecentEntries().Count);
+        Assert.True(SpinWait.SpinUntil(() => KrillLogger.GetRecentEntries().Count == 800, 2000));
         Assert.DoesNotContain(KrillLogger.GetRecentEntries(), e => e.Message == marker);
     }
 
@@ -389,9 +389,15 @@ public class FormatTests
         return output.ToString();
     }
 
-    private static string ReadShared(string path)
+    // The log file and the files it rolled into (another process sharing the folder may roll it).
+    private static string LogText()
     {
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        return new StreamReader(stream).ReadToEnd();
+        string path = KrillLogger.LogFilePath;
+        return string.Concat(Directory.GetFiles(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "*.log")
+            .Select(file =>
+            {
+                using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                return new StreamReader(stream).ReadToEnd();
+            }));
     }
 }
