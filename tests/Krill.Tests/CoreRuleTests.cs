@@ -24,9 +24,19 @@ public class CoreRuleTests
     [InlineData(KrillUnitSystem.Feet, KrillUnitSystem.Inches, 12.0)]
     [InlineData(KrillUnitSystem.Millimeters, KrillUnitSystem.Millimeters, 1.0)]
     [InlineData(KrillUnitSystem.Meters, KrillUnitSystem.None, double.NaN)]
-    public void UnitScaleConvertsLengthsAndHasNoneForUnitsWithoutLength(KrillUnitSystem from, KrillUnitSystem to, double expected)
+    public void UnitScaleConvertsLengthsAndTheAxesAloneMoveForUnitsWithoutLength(KrillUnitSystem from, KrillUnitSystem to, double expected)
     {
+        var splats = new[] { SplatData.Create(1f, 2f, 3f, 0.1f, 0.2f, 0.3f, 0.9f, -3f, -4f, -5f, 0f, 0f, 0f, 1f) };
+
+        SplatCoordinateConversion.ThreeDGSToRhino(splats, from, to);
+
         Assert.Equal(expected, KrillUnits.Scale(from, to), 12);
+        double factor = double.IsNaN(expected) ? 1.0 : expected;
+        Assert.Equal(-factor, splats[0].PositionX, 5);
+        Assert.Equal(-3 * factor, splats[0].PositionY, 5);
+        Assert.Equal(-2 * factor, splats[0].PositionZ, 5);
+        Assert.Equal(-3 + Math.Log(factor), splats[0].ScaleX, 5);
+        Assert.Equal((0.1f, 0.9f), (splats[0].RotationX, splats[0].RotationW));
     }
 
     [Theory]

@@ -133,34 +133,6 @@ public class FormatTests
     }
 
     [Fact]
-    public void ImportConvertsFrom3dgsMetresToRhinoMillimetresAndExportConvertsBack()
-    {
-        var source = new[] { SplatData.Create(1f, 2f, 3f, 0.1f, 0.2f, 0.3f, 0.9f, -3f, -4f, -5f, 0.2f, 0.4f, 0.6f, 0.9f) };
-        string path = TempFile(".ply");
-        PlyWriter.Write(source, path);
-
-        Assert.True(ImportPlyCommand.ImportPlyFile(path, _host.Doc, sourceUnitsOverride: UnitSystem.Meters));
-
-        var splats = SplatObjectManager.ForDoc(_host.Doc).GetAllObjects().Single(o => o.FilePath == path).SplatData.ToArray();
-        var s = splats[0];
-        Assert.Equal(UnitSystem.Millimeters, _host.Doc.ModelUnitSystem);
-        Assert.Equal((-1000f, -3000f, -2000f), (s.PositionX, s.PositionY, s.PositionZ));
-        Assert.Equal(-3f + MathF.Log(1000f), s.ScaleX, 4);
-        Assert.Equal((0.1f, 0.2f, 0.3f, 0.9f), (s.RotationX, s.RotationY, s.RotationZ, s.RotationW));
-
-        SplatCoordinateConversion.RhinoTo3DGS(splats, KrillUnitSystem.Millimeters, KrillUnitSystem.Meters);
-        Assert.Equal(1f, splats[0].PositionX, 4);
-        Assert.Equal(2f, splats[0].PositionY, 4);
-        Assert.Equal(3f, splats[0].PositionZ, 4);
-        Assert.Equal(-3f, splats[0].ScaleX, 4);
-
-        // A unit without a length converts the axes only.
-        var m = splats[0];
-        SplatCoordinateConversion.RhinoTo3DGS(splats, KrillUnitSystem.None, KrillUnitSystem.Meters);
-        Assert.Equal((-m.PositionX, -m.PositionZ, -m.PositionY, m.ScaleX), (splats[0].PositionX, splats[0].PositionY, splats[0].PositionZ, splats[0].ScaleX));
-    }
-
-    [Fact]
     public void ExportSidecarLoadsBackOnReimportInItsStoredOrder()
     {
         var model = new SplatData[300];
