@@ -502,11 +502,11 @@ internal static class StringTable
     internal static string CachedString2083() => " updated=";
     internal static string CachedString2084() => " unchanged=";
     internal static string CachedString2085() => "refs=";
-    internal static string CachedString2086() => "[TransformEventHandler] Undo InDefTransform of ";
+    internal static string CachedString2086() => "[TransformEventHandler] Undo InDefTransform of '";
     internal static string CachedString2087() => "Translation now (";
     internal static string CachedString2088() => "redo=";
-    internal static string CachedString2089() => "[TransformEventHandler] Redo InDefTransform of ";
-    internal static string CachedString2090() => "[TransformEventHandler] Undo InDefTransform to snapshot of ";
+    internal static string CachedString2089() => "[TransformEventHandler] Redo InDefTransform of '";
+    internal static string CachedString2090() => "[TransformEventHandler] Undo InDefTransform to snapshot of '";
     internal static string CachedString2091() => "Restored snapshot ";
     internal static string CachedString2092() => "[TransformEventHandler] ApplyUndoRedoStep: applied ";
     internal static string CachedString2093() => " transform(s)";
@@ -936,7 +936,7 @@ internal static class StringTable
     internal static string GetString2571() => "Frame: ";
     internal static string GetString2572() => " ms";
     internal static string GetText354() => "OpenGL 4.3 or newer is required, but this context reports version '";
-    internal static string GetText355() => ". ";
+    internal static string GetText355() => "'. ";
     internal static string GetText356() => "vendor '";
     internal static string GetText357() => "', renderer '";
     internal static string GetText358() => "'. ";

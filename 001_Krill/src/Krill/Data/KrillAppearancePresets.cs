@@ -143,7 +143,7 @@ namespace Krill.Data
                    AreFloatsEqual(a.ColorizeAmount, b.ColorizeAmount) &&
                    AreFloatsEqual(a.Monochrome, b.Monochrome) &&
                    AreFloatsEqual(a.OpacityMultiplier, b.OpacityMultiplier) &&
-                   string.Equals(a.ColorizeHex ?? "#FFFFFF", b.ColorizeHex ?? "#FFFFFF", StringComparison.OrdinalIgnoreCase);
+                   string.Equals(KrillAppearanceSettings.NormalizeHex(a.ColorizeHex) ?? "FFFFFF", KrillAppearanceSettings.NormalizeHex(b.ColorizeHex) ?? "FFFFFF", StringComparison.OrdinalIgnoreCase);
         }
 
         internal static bool AreFloatsEqual(float? a, float? b)
