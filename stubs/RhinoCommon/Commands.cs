@@ -167,16 +167,12 @@ sealed class PointCommand : Command
     }
 }
 
-// Rhino's BlockEdit command: opens the block editor on the selected block instance (the editor itself is not modelled).
+// Rhino's BlockEdit: opens the selected block instance's definition in the block editor (Krill runs it by script).
 sealed class BlockEditCommand : Command
 {
     public override string EnglishName => "BlockEdit";
-
-    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
-    {
-        var go = new Rhino.Input.Custom.GetObject { GeometryFilter = Rhino.DocObjects.ObjectType.InstanceReference };
-        return go.Get() == GetResult.Object ? Result.Success : Result.Cancel;
-    }
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode) =>
+        doc != null && doc.Objects.GetSelectedObjects(false, false).OfType<Rhino.DocObjects.InstanceObject>().Any() ? Result.Success : Result.Nothing;
 }
 
 // Runs a script: command names (with _ and - prefixes) followed by the tokens their getters read.

@@ -50,14 +50,13 @@ internal sealed class ScratchDoc : IDisposable
     }
 
     /// <summary>
-    /// Imports, waits for Krill's background optimisation of the file (its SOG sidecar), then reloads the proxy from
-    /// it as reopening the document would: the splats then carry the stable identity per-splat editing needs.
+    /// Imports and lets Krill's background optimisation of the file (its SOG sidecar) finish and activate on idle:
+    /// the splats then carry the stable identity per-splat editing needs.
     /// </summary>
     public SplatObject ImportOptimised(int count)
     {
         SplatObject splat = Import(count);
         WaitForOptimisation(splat);
-        Assert.True(ImportPlyCommand.ImportPlyFile(splat.FilePath, Doc, splat.ProxyObjectId));
         return splat;
     }
 
@@ -65,7 +64,10 @@ internal sealed class ScratchDoc : IDisposable
     {
         var watch = Stopwatch.StartNew();
         while (SogSidecarStore.IsDisplayOptimizationInFlight(splat.FilePath) && watch.ElapsedMilliseconds < 10000)
+        {
             Thread.Sleep(10);
+            RhinoApp.RaiseIdle();
+        }
     }
 
     /// <summary>A proxy cloud as a saved document holds it: Krill's marks and its file, no splat record.</summary>
@@ -227,30 +229,36 @@ public class ViewportTests
     }
 
     [Fact]
-    public void InsideBlockEditADraggedRectangleSelectsSplatsThatDeleteHidesAndRestoreAllBringsBack()
+    public void InSplatEditADragReplacesTheSelectionShiftAddsToItAndCtrlTakesFromIt()
     {
         using var scratch = new ScratchDoc();
         SplatObject splat = scratch.ImportOptimised(12);
         scratch.Doc.Objects.Select(splat.IRefObjectId);
         KrillHost.Run("_BlockEdit");
-        var screen = splat.SplatData.Select(s => scratch.ToScreen(Centre(s))).ToList();
-        var from = new System.Drawing.Point(screen.Min(p => p.X) - 10, screen.Min(p => p.Y) - 10);
-        var to = new System.Drawing.Point(screen.Max(p => p.X) + 10, screen.Max(p => p.Y) + 10);
+        var screen = splat.SplatData.Select(s => scratch.Viewport.WorldToClient(Centre(s))).ToList();
+        var all = new Rectangle((int)screen.Min(p => p.X) - 10, (int)screen.Min(p => p.Y) - 10, 0, 0);
+        all.Width = (int)screen.Max(p => p.X) + 10 - all.X;
+        all.Height = (int)screen.Max(p => p.Y) + 10 - all.Y;
+        var one = new Rectangle((int)screen[0].X - 6, (int)screen[0].Y - 6, 12, 12);
+        int inOne = screen.Count(p => p.X >= one.Left && p.X <= one.Right && p.Y >= one.Top && p.Y <= one.Bottom);
+        void Drag(Rectangle r, bool shift = false, bool ctrl = false)
+        {
+            MouseCallback.Send(MouseEvent.Down, scratch.View, r.Location, MouseButton.Left, shift, ctrl);
+            MouseCallback.Send(MouseEvent.Up, scratch.View, new System.Drawing.Point(r.Right, r.Bottom), MouseButton.Left, shift, ctrl);
+        }
 
         // What KrillSplatEdit starts once past its gate.
         Assert.True(SplatSelectionManager.StartSelection(scratch.Doc, splat));
         try
         {
-            MouseCallback.Send(MouseEvent.Down, scratch.View, from);
-            MouseCallback.Send(MouseEvent.Move, scratch.View, to);
-            MouseCallback.Send(MouseEvent.Up, scratch.View, to);
+            Drag(all);
             Assert.Equal(12, SplatSelectionManager.SelectedCount());
-
-            KrillHost.Run("_KrillSplatDeleteSelected");
-            Assert.Equal(12, splat.DeletionMask.HiddenCount);
-
-            KrillHost.Run("_KrillSplatRestoreAll");
-            Assert.True(splat.DeletionMask.IsEmpty);
+            Drag(one, ctrl: true);
+            Assert.Equal(12 - inOne, SplatSelectionManager.SelectedCount());
+            Drag(one);
+            Assert.Equal(inOne, SplatSelectionManager.SelectedCount());
+            Drag(all, shift: true);
+            Assert.Equal(12, SplatSelectionManager.SelectedCount());
         }
         finally
         {
