@@ -1,6 +1,7 @@
 using System.Reflection;
 using Krill;
 using Krill.Data;
+using Krill.Diagnostics;
 using Krill.Parsing;
 using Rhino;
 using Rhino.PlugIns;
@@ -18,10 +19,14 @@ public sealed class KrillHost
     {
         Doc = RhinoDoc.Create();
         Assert.Equal(LoadReturnCode.Success, HostUtils.LoadPlugIn(typeof(KrillPlugin).Assembly, out _));
+        LoadLog = KrillLogger.GetRecentEntries();
         RhinoApp.RaiseIdle();
     }
 
     public RhinoDoc Doc { get; }
+
+    /// <summary>The log ring right after the load (later tests fill the ring).</summary>
+    public IReadOnlyList<LogEntry> LoadLog { get; }
 
     /// <summary>Runs a command script as the host does and returns what it wrote to the command line.</summary>
     public static string Run(string script)

@@ -20,7 +20,7 @@ public class PlugInTests
     [Fact]
     public void LoadReachesItsEndWithThePanelRegistered()
     {
-        Assert.Contains(KrillLogger.GetRecentEntries(), e => e.Message.Contains("Krill Plugin loaded successfully"));
+        Assert.Contains(_host.LoadLog, e => e.Message.Contains("Krill Plugin loaded successfully"));
     }
 
     [Fact]

@@ -111,18 +111,23 @@ public class ViewportTests
         view.LastFrame.DrawCalls.Where(c => c.Method == method);
 
     [Fact]
-    public void ProxyCloudsAreLeftOutOfTheFrameWhileOtherObjectsDraw()
+    public void WhileKrillOptimisesAFileItsProxyStandsInUnderAStatusLineThenHides()
     {
         using var scratch = new ScratchDoc();
-        SplatObject splat = scratch.Import(10, legacy: true);
-        ScratchDoc.WaitForOptimisation(splat);   // while Krill optimises the file, the proxy stands in for the splats
+        SplatObject splat = scratch.Import(10, legacy: true);   // a document-level proxy; the optimisation ends on idle
         Guid pointId = scratch.Doc.Objects.Add(new Rhino.Geometry.Point(new Point3d(1, 2, 3)));
+        List<Guid> Drawn() => Calls(scratch.View, "DrawObject").Select(c => ((RhinoObject)c.Arguments[0]).Id).ToList();
+        bool Status() => Calls(scratch.View, "Draw2dText").Any(c => ((string)c.Arguments[0]).Contains(splat.DisplayName));
 
         scratch.View.Redraw();
+        Assert.Contains(splat.ProxyObjectId, Drawn());
+        Assert.True(Status());
 
-        var drawn = Calls(scratch.View, "DrawObject").Select(c => ((RhinoObject)c.Arguments[0]).Id).ToList();
-        Assert.Contains(pointId, drawn);
-        Assert.DoesNotContain(splat.ProxyObjectId, drawn);
+        ScratchDoc.WaitForOptimisation(splat);
+        scratch.View.Redraw();
+        Assert.Contains(pointId, Drawn());
+        Assert.DoesNotContain(splat.ProxyObjectId, Drawn());
+        Assert.False(Status());
     }
 
     [Fact]
@@ -236,11 +241,10 @@ public class ViewportTests
         scratch.Doc.Objects.Select(splat.IRefObjectId);
         KrillHost.Run("_BlockEdit");
         var screen = splat.SplatData.Select(s => scratch.Viewport.WorldToClient(Centre(s))).ToList();
-        var all = new Rectangle((int)screen.Min(p => p.X) - 10, (int)screen.Min(p => p.Y) - 10, 0, 0);
-        all.Width = (int)screen.Max(p => p.X) + 10 - all.X;
-        all.Height = (int)screen.Max(p => p.Y) + 10 - all.Y;
-        var one = new Rectangle((int)screen[0].X - 6, (int)screen[0].Y - 6, 12, 12);
-        int inOne = screen.Count(p => p.X >= one.Left && p.X <= one.Right && p.Y >= one.Top && p.Y <= one.Bottom);
+        Point2d far = screen.OrderBy(p => Math.Abs(p.X - screen[0].X) + Math.Abs(p.Y - screen[0].Y)).Last();
+        Rectangle Around(Point2d p) => new Rectangle((int)p.X - 6, (int)p.Y - 6, 12, 12);
+        int Inside(Rectangle r) => screen.Count(p => p.X >= r.Left && p.X <= r.Right && p.Y >= r.Top && p.Y <= r.Bottom);
+        Rectangle one = Around(screen[0]), two = Around(far);
         void Drag(Rectangle r, bool shift = false, bool ctrl = false)
         {
             MouseCallback.Send(MouseEvent.Down, scratch.View, r.Location, MouseButton.Left, shift, ctrl);
@@ -251,14 +255,14 @@ public class ViewportTests
         Assert.True(SplatSelectionManager.StartSelection(scratch.Doc, splat));
         try
         {
-            Drag(all);
-            Assert.Equal(12, SplatSelectionManager.SelectedCount());
-            Drag(one, ctrl: true);
-            Assert.Equal(12 - inOne, SplatSelectionManager.SelectedCount());
             Drag(one);
-            Assert.Equal(inOne, SplatSelectionManager.SelectedCount());
-            Drag(all, shift: true);
-            Assert.Equal(12, SplatSelectionManager.SelectedCount());
+            Assert.Equal(Inside(one), SplatSelectionManager.SelectedCount());
+            Drag(two, shift: true);
+            Assert.Equal(Inside(one) + Inside(two), SplatSelectionManager.SelectedCount());
+            Drag(one, ctrl: true);
+            Assert.Equal(Inside(two), SplatSelectionManager.SelectedCount());
+            Drag(one);
+            Assert.Equal(Inside(one), SplatSelectionManager.SelectedCount());
         }
         finally
         {
