@@ -83,6 +83,18 @@ internal sealed class ScratchDoc : IDisposable
         return Doc.Objects.AddPointCloud(cloud, attrs);
     }
 
+    /// <summary>A Krill block as a saved document holds it: the tagged definition around a saved proxy, one instance.</summary>
+    public Guid AddSavedBlock(string filePath, Transform placement, out Guid instanceId)
+    {
+        RhinoObject proxy = Doc.Objects.FindId(AddSavedProxy(filePath));
+        int index = Doc.InstanceDefinitions.Add("Saved " + Guid.NewGuid().ToString("N"), "", Point3d.Origin,
+            new[] { proxy.Geometry }, new[] { proxy.Attributes });
+        Doc.Objects.Delete(proxy, true);
+        Doc.InstanceDefinitions[index].SetUserString("Krill_BlockType", "splat");
+        instanceId = Doc.Objects.AddInstanceObject(index, placement);
+        return Doc.InstanceDefinitions[index].GetObjectIds()[0];
+    }
+
     public System.Drawing.Point ToScreen(Point3d world)
     {
         Point2d p = Viewport.WorldToClient(world);
@@ -343,7 +355,7 @@ public class DocumentEventTests
 
     private static readonly string TestDir = Path.Combine(Path.GetTempPath(), "krill-tests");
 
-    // What EndOpenDocument runs once the agreement has been accepted (the gate defers it otherwise).
+    // What EndOpenDocument runs once the agreement has been accepted; before, the gate defers it to the acceptance.
     private static void RunPostOpenCorrections(RhinoDoc doc, string openedFile) =>
         typeof(KrillPlugin).GetMethod("NotifyPostOpenCorrections", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, new object[] { doc, openedFile });
@@ -369,25 +381,32 @@ public class DocumentEventTests
     [Theory]
     [InlineData("absolute")]
     [InlineData("beside the document")]
+    [InlineData("in a block")]
     [InlineData("missing")]
     public void AfterOpeningEachProxyIsReloadedFromItsFileOrMarkedMissing(string where)
     {
         using var scratch = new ScratchDoc();
         string ply = ScratchDoc.WriteGridPly(7);
         string gone = Path.Combine(TestDir, "moved-away", Path.GetFileName(ply));
+        Guid instance = Guid.Empty;
         Guid proxy = where switch
         {
             "absolute" => scratch.AddSavedProxy(ply),
             "beside the document" => scratch.AddSavedProxy(gone, Path.GetFileName(ply)),
+            "in a block" => scratch.AddSavedBlock(ply, Transform.Translation(0, 0, 40), out instance),
             _ => scratch.AddSavedProxy(gone, "also-gone.ply"),
         };
+        string saved = Path.Combine(TestDir, "saved.3dm");
+        scratch.Doc.Open(saved);
 
-        RunPostOpenCorrections(scratch.Doc, Path.Combine(TestDir, "saved.3dm"));
+        RunPostOpenCorrections(scratch.Doc, saved);
 
         SplatObject reloaded = SplatObjectManager.ForDoc(scratch.Doc).GetObjectByProxyId(proxy);
-        bool missing = ProxyFileStatusHelper.GetIsMissingFlag(scratch.Doc.Objects.FindId(proxy));
-        Assert.Equal(where == "missing", missing);
+        Assert.Equal(where == "missing", ProxyFileStatusHelper.GetIsMissingFlag(scratch.Doc.Objects.FindId(proxy)));
         Assert.Equal(where == "missing" ? 0 : 7, reloaded?.SplatData.Length ?? 0);
+        if (where != "in a block") return;
+        Assert.Equal(instance, reloaded.IRefObjectId);
+        Assert.Equal(40, reloaded.ModelTransform.M23, 6);
     }
 
     [Fact]
