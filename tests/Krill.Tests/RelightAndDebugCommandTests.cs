@@ -2,14 +2,12 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Clipping;
 using Krill.Commands;
-using Krill.Conduits;
 using Krill.Data;
 using Krill.Diagnostics;
 using Krill.Parsing;
 using Krill.Rendering.Relight;
 using Krill.Runtime.Hlod;
 using Rhino;
-using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
@@ -75,9 +73,7 @@ public class RelightAndDebugCommandTests
     [Fact]
     public void ToggleRelightBuildsTheSplatProxyMeshAndHarvestsRhinoMeshesAsOccluders()
     {
-        string path = WritePly(Rod(4, 4, 2));
-        Assert.True(ImportPlyCommand.ImportPlyFile(path, _host.Doc));
-        Guid splatId = SplatObjectManager.ForDoc(_host.Doc).GetAllObjects().Single(o => o.FilePath == path).Id;
+        Guid splatId = Import(WritePly(Rod(4, 4, 2))).Id;
         Guid meshId = _host.Doc.Objects.Add(Quad(777.25));
         bool wasExperimental = KrillExperimentalFeatures.RelightEnabled;
         bool wasRelight = KrillRelightState.RelightEnabled;
@@ -97,6 +93,8 @@ public class RelightAndDebugCommandTests
             Assert.Contains(KrillRelightState.PendingUploads.Skip(queued).OfType<KrillRelightState.OccluderPayload>(),
                 p => p.Positions.Contains(777.25f));
             WaitForProxyWorker();
+            var placed = KrillRelightState.PendingUploads.Skip(queued).OfType<KrillRelightState.MeshGroupInstancesPayload>().Last(p => p.GroupKey == splatId);
+            Assert.Equal(16, placed.Transforms.Length);
 
             Assert.Contains("Krill: relight OFF.", KrillHost.Run("_KrillToggleRelight"));
             Assert.IsType<KrillRelightState.ClearAllPayload>(KrillRelightState.PendingUploads.Last());
@@ -255,7 +253,7 @@ public class RelightAndDebugCommandTests
     [Fact]
     public void EnableTelemetryLogsEachRenderedFrameUntilTurnedOff()
     {
-        Assert.True(ImportPlyCommand.ImportPlyFile(KrillHost.WritePly(12), _host.Doc));
+        Import(KrillHost.WritePly(12));
         IdleDispatcher.SetTelemetryLevel(IdleDispatcher.SharedSurfaceMode.Off);
         try
         {
@@ -279,7 +277,7 @@ public class RelightAndDebugCommandTests
     [Fact]
     public void KrillTestRunsTheScriptedBenchmarkAndWritesItsLog()
     {
-        Assert.True(ImportPlyCommand.ImportPlyFile(KrillHost.WritePly(30), _host.Doc));
+        Import(KrillHost.WritePly(30));
         _host.Doc.Views.Redraw();
 
         KrillHost.Run("-_KrillTest");
@@ -306,14 +304,13 @@ public class RelightAndDebugCommandTests
         var splats = new List<SplatData>();
         for (int i = 0; i < 8; i++)
         {
-            splats.Add(SplatData.Create(i, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 1f, 0.5f, 0.5f, 0.5f, 0.9f));   // sigma e m
-            splats.Add(SplatData.Create(i, 1f, 0f, 0f, 0f, 0f, 1f, -3f, -3f, -3f, 0.5f, 0.5f, 0.5f, 0.9f)); // 5 cm
+            splats.Add(SplatData.Create(i, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 1f, 0.5f, 0.5f, 0.5f, 0.9f));   // sigma e metres: giant
+            splats.Add(SplatData.Create(i, 1f, 0f, 0f, 0f, 0f, 1f, -3f, -3f, -3f, 0.5f, 0.5f, 0.5f, 0.9f)); // sigma 5 cm
         }
-        string path = WritePly(splats.ToArray());
 
         // The probe acts when the scene is packed; importing while it is on packs the scene anew.
         Assert.Contains("giant-splat drop ON", KrillHost.Run("_KrillProbeGiantSplatDrop"));
-        Assert.True(ImportPlyCommand.ImportPlyFile(path, _host.Doc));
+        Import(WritePly(splats.ToArray()));
         _host.Doc.Views.Redraw();
         string output = KrillHost.Run("_KrillProbeGiantSplatDrop");
 
@@ -365,6 +362,20 @@ public class RelightAndDebugCommandTests
         mesh.Vertices.Add(0, 1, z);
         mesh.Faces.AddFace(0, 1, 2, 3);
         return mesh;
+    }
+
+    /// <summary>Imports the PLY and lets its SOG sidecar build finish (it activates on an idle), so no worker runs on.</summary>
+    private SplatObject Import(string path)
+    {
+        Assert.True(ImportPlyCommand.ImportPlyFile(path, _host.Doc));
+        var wait = System.Diagnostics.Stopwatch.StartNew();
+        do
+        {
+            RhinoApp.RaiseIdle();
+            Thread.Sleep(5);
+        }
+        while (SogSidecarStore.IsDisplayOptimizationInFlight(path) && wait.ElapsedMilliseconds < 10000);
+        return SplatObjectManager.ForDoc(_host.Doc).GetAllObjects().Single(o => o.FilePath == path && !o.IsDeleted);
     }
 
     private static SplatData Splat(float x, float y, float z, float opacity = 0.9f) =>
