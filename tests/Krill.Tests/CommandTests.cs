@@ -437,18 +437,8 @@ public class CommandTests
 
     // ── helpers ─────────────────────────────────────────────────
 
-    private SplatObject Import(string path, bool block = true, UnitSystem? sourceUnits = null)
-    {
-        Assert.True(ImportPlyCommand.ImportPlyFile(path, Doc, sourceUnitsOverride: sourceUnits, skipAutoFolder: !block));
-        RhinoApp.RaiseIdle();
-        var wait = System.Diagnostics.Stopwatch.StartNew();
-        while (SogSidecarStore.IsDisplayOptimizationInFlight(path) && wait.ElapsedMilliseconds < 10000)
-        {
-            Thread.Sleep(5);
-            RhinoApp.RaiseIdle();
-        }
-        return SplatObjectManager.ForDoc(Doc).GetAllObjects().Single(o => o.FilePath == path && !o.IsDeleted);
-    }
+    private SplatObject Import(string path, bool block = true, UnitSystem? sourceUnits = null) =>
+        KrillHost.Import(Doc, path, sourceUnits, block);
 
     private Guid AddBox(Point3d min, Point3d max)
     {

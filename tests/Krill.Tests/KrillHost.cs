@@ -1,5 +1,6 @@
 using System.Reflection;
 using Krill;
+using Krill.Commands;
 using Krill.Data;
 using Krill.Diagnostics;
 using Krill.Parsing;
@@ -44,6 +45,23 @@ public sealed class KrillHost
             Console.SetOut(previous);
         }
         return output.ToString();
+    }
+
+    /// <summary>
+    /// Imports a PLY as the import command does after its gate, then raises idles until Krill's background build of
+    /// its SOG sidecar has finished and activated, so the splats are in their stored order.
+    /// </summary>
+    public static SplatObject Import(RhinoDoc doc, string path, UnitSystem? sourceUnits = null, bool block = true)
+    {
+        Assert.True(ImportPlyCommand.ImportPlyFile(path, doc, sourceUnitsOverride: sourceUnits, skipAutoFolder: !block));
+        var wait = System.Diagnostics.Stopwatch.StartNew();
+        do
+        {
+            RhinoApp.RaiseIdle();
+            Thread.Sleep(5);
+        }
+        while (SogSidecarStore.IsDisplayOptimizationInFlight(path) && wait.ElapsedMilliseconds < 10000);
+        return SplatObjectManager.ForDoc(doc).GetAllObjects().Single(o => o.FilePath == path && !o.IsDeleted);
     }
 
     /// <summary>A small 3DGS PLY of <paramref name="count"/> splats on a line, written by Krill's own writer.</summary>

@@ -364,19 +364,7 @@ public class RelightAndDebugCommandTests
         return mesh;
     }
 
-    /// <summary>Imports the PLY and lets its SOG sidecar build finish (it activates on an idle), so no worker runs on.</summary>
-    private SplatObject Import(string path)
-    {
-        Assert.True(ImportPlyCommand.ImportPlyFile(path, _host.Doc));
-        var wait = System.Diagnostics.Stopwatch.StartNew();
-        do
-        {
-            RhinoApp.RaiseIdle();
-            Thread.Sleep(5);
-        }
-        while (SogSidecarStore.IsDisplayOptimizationInFlight(path) && wait.ElapsedMilliseconds < 10000);
-        return SplatObjectManager.ForDoc(_host.Doc).GetAllObjects().Single(o => o.FilePath == path && !o.IsDeleted);
-    }
+    private SplatObject Import(string path) => KrillHost.Import(_host.Doc, path);
 
     private static SplatData Splat(float x, float y, float z, float opacity = 0.9f) =>
         SplatData.Create(x, y, z, 0f, 0f, 0f, 1f, -12f, -12f, -12f, 0.5f, 0.5f, 0.5f, opacity);
