@@ -6,6 +6,7 @@ using Eto.Forms;
 using Krill.Commands;
 using Krill.Data;
 using Krill.Diagnostics;
+using Krill.Interaction;
 using Krill.Parsing;
 using Krill.Rendering;
 using Krill.UI;
@@ -358,6 +359,33 @@ public class CommandTests
             KrillPlugin.GetEditState(Doc).OnCancelExit();
         }
         Assert.False(SplatSelectionManager.IsActive());
+    }
+
+    [Fact]
+    public void SizeFilterAcceptDeletesTheSplatsOutsideTheLiveDeleteRange()
+    {
+        Assert.Contains("run KrillSplatEdit first", KrillHost.Run("_KrillSplatSizeFilterAccept"));
+        string path = Path.Combine(Path.GetTempPath(), "krill-tests", Guid.NewGuid().ToString("N") + ".ply");
+        PlyWriter.Write(Enumerable.Range(0, 6).Select(i =>
+            SplatData.Create(i * 0.1f, 0f, 0f, 0f, 0f, 0f, 1f, i % 2 == 0 ? -5f : 0f, -6f, -6f, 0.5f, 0.5f, 0.5f, 0.9f)).ToArray(), path);
+        var splat = Import(path);
+        EnterBlockEdit(splat);
+        try
+        {
+            Assert.True(SplatSelectionManager.StartSelection(Doc, splat));
+            float small = (float)splat.SplatData.Min(d => KrillSplatSizeFilter.LocalSigma(d));
+            KrillSplatSizeFilter.Apply(Doc, splat, KrillSplatSizeFilterMode.DeletePreview, small * 0.9f, small * 1.1f);
+
+            Assert.Contains("3 splat(s) deleted by size filter", KrillHost.Run("_KrillSplatSizeFilterAccept"));
+            Assert.Equal(3, splat.DeletionMask.HiddenCount);
+            Assert.Equal(KrillSplatSizeFilterMode.SelectionFilter, KrillSplatSizeFilter.Mode);
+        }
+        finally
+        {
+            KrillSplatSizeFilter.Reset(Doc);
+            KrillHost.Run("_KrillSplatEdit");
+            KrillPlugin.GetEditState(Doc).OnCancelExit();
+        }
     }
 
     // ── KrillCopyDiagnostics (behind the gate: the report builder) ──
