@@ -2,6 +2,7 @@ using Krill.Data;
 using Krill.Diagnostics;
 using Krill.Runtime.Scene;
 using Krill.Rendering;
+using Krill.Rendering.Gpu;
 
 namespace Krill.Data
 {

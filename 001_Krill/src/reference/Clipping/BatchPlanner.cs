@@ -44,7 +44,7 @@ namespace Clipping
         private const float DepthSplitFillRatio = 0.7f;
         private const float DepthSplitSpread = 1.05f;
 
-        public q BuildPlan(RenderFrame frame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, in K frameInput, uint frameCount = 3, ulong gpuBudgetBytes = MaxGpuBytes, ulong stagingBytes = MaxStagingBytes, int maxBatchSplats = MaxBatchSplats)
+        public q BuildPlan(RenderFrame frame, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot, in K frameInput, uint frameCount = 3, ulong gpuBudgetBytes = MaxGpuBytes, ulong stagingBytes = MaxStagingBytes, int maxBatchSplats = MaxBatchSplats)
         {
             ArgumentNullException.ThrowIfNull(frame, StringTable.kk());
             SumKey sceneBytes = MeasureScene(frame, in nativeSceneSnapshot);
@@ -92,7 +92,7 @@ namespace Clipping
             var plan = new q { a = gpuBudgetBytes, B = stagingBytes, f_ = availableBytes, C = records.Length, c = maxBatchSplats, D = sceneBytes, d = tileBytes, E = order, e = batches.ToArray(), g_ = maxBatchBytes, f = maxBatchSourceCount };
             plan.b(totalSourceCount); plan.G = byteBreaks; plan.g = splatBreaks; plan.h_ = depthBreaks; return plan;
         }
-        internal static SumKey MeasureScene(RenderFrame frame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
+        internal static SumKey MeasureScene(RenderFrame frame, in Krill.Rendering.GpuRenderer.NativeSceneSnapshot nativeSceneSnapshot)
         {
             ArgumentNullException.ThrowIfNull(frame, StringTable.kk());
             var overlay = frame.Overlay;

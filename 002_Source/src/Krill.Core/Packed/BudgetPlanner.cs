@@ -7,7 +7,6 @@ using Krill.Rendering;
 using Krill.Runtime.Hlod;
 using Krill.Runtime.Scene;
 using Licensing;
-using FrameParams = Licensing.SceneRenderParams;
 
 namespace Krill.Packed;
 

@@ -81,11 +81,11 @@ internal sealed partial class SceneCullingSession : IDisposable
 
         var context = new KrillTraversalContext(
             ToDomainFrustum(in frustum),
-            viewportIndex: -1,
-            camera: cameraProjection,
+            lodScopeId: -1,
+            proj: cameraProjection,
             volumeMode: volumeMode,
-            expandedSplatBudget: viewportId,
-            interactive: false);
+            viewportId: viewportId,
+            debugTranslucentApprox: false);
         _activeBuilder.Build(_snapshot, in context, _activePackets);
         KrillActivePacketDebugFormatter.Format(_sourcePaths, _snapshot, _activePackets, _targetDesc, _sceneBuffers, _sceneSnapshotVersion);
         result = new SceneSource
@@ -244,7 +244,7 @@ internal sealed partial class SceneCullingSession : IDisposable
         for (var i = 0; i < _globalVolumes.Count; ++i)
         {
             var volume = _globalVolumes[i];
-            _globalVolumeIndices.Add(AppendVolume(destination, volume, Clipping.KrillRhinoConversions.FromRhinoTransform(volume.LocalToScope)));
+            _globalVolumeIndices.Add(AppendVolume(destination, volume, volume.LocalToScope));
         }
 
         for (var instanceIndex = 0; instanceIndex < _instances.Count; ++instanceIndex)

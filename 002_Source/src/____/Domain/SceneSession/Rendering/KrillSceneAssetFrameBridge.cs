@@ -7,7 +7,6 @@ using Krill.Domain;
 using Krill.Rendering;
 using Krill.Runtime.Scene;
 using Licensing;
-using FrameParams = Licensing.SceneRenderParams;
 namespace Krill.Packed;
 internal sealed partial class SplatSceneCache : IDisposable
 {
