@@ -322,6 +322,7 @@ namespace Krill
         protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
             Instance = this;
+            RhinoHost.Install();
             KrillLogger.Initialize(LogLevel.Warn, LogLevel.Debug);
             KrillLogger.Info(".NET load | Krill " + UserFacingVersion + StringTable.GetString11());
 

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using Krill.Host;
 using Rhino;
 
@@ -7,14 +6,13 @@ namespace Krill
 {
     /// <summary>
     /// Rhino's side of <see cref="KrillHost"/>: the core's UI-thread calls go to RhinoApp, its log lines to the
-    /// command history. Installed when the Krill assembly is loaded.
+    /// command history. Installed by KrillPlugin.OnLoad.
     /// </summary>
     internal sealed class RhinoHost : IKrillHostDispatcher, IKrillHostLog
     {
         private readonly object _idleLock = new object();
         private Action _idleAction;
 
-        [ModuleInitializer]
         internal static void Install()
         {
             var host = new RhinoHost();
