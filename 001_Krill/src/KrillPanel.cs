@@ -1338,6 +1338,7 @@ public class KrillPanel : Panel
         {
             NodeKind = KrillTreeNodeKind.Block,
             DomainId = def.Id,
+            RhinoObjectId = KrillBlockEditCommand.FindPrimaryIRef(def)?.Id ?? Guid.Empty,
             DisplayName = identity.Name ?? def.Name ?? "(unnamed)",
             SortOrder = 0,
             // Restore prior expansion state; first-time blocks are collapsed.
@@ -3267,6 +3268,7 @@ public class KrillPanel : Panel
         if (_treeView == null) return;
 
         var desired = new HashSet<Guid>();
+        var tracked = new HashSet<Guid>();
         try
         {
             if (_treeView.SelectedItems is IEnumerable<object> items)
@@ -3277,6 +3279,7 @@ public class KrillPanel : Panel
                     if (!IsEditMode && n.NodeKind == KrillTreeNodeKind.Block)
                     {
                         desired.Add(n.RhinoObjectId);
+                        tracked.Add(n.DomainId);
                     }
                     else if (IsEditMode && n.NodeKind == KrillTreeNodeKind.SplatObject)
                     {
@@ -3311,6 +3314,9 @@ public class KrillPanel : Panel
             {
                 _suppressSelectionSync = false;
             }
+            // The viewport now holds the tree's selection: the viewport → tree sync has nothing to bring back.
+            tracked.UnionWith(desiredCopy);
+            _lastViewportSelectedProxyIds = tracked;
             doc2.Views.Redraw();
             RhinoApp.SetFocusToMainWindow();
         });
@@ -3342,7 +3348,8 @@ public class KrillPanel : Panel
                 if (obj is InstanceObject instanceObj)
                 {
                     // Krill block instance → the block's tree node, stamped
-                    // with the instance the user actually picked.
+                    // with the instance the user actually picked (not one
+                    // the tree's own row selected).
                     var instDef = instanceObj.InstanceDefinition;
                     if (instDef == null) continue;
                     if (string.IsNullOrEmpty(instDef.GetUserString("Krill_BlockType"))) continue;
@@ -3350,7 +3357,7 @@ public class KrillPanel : Panel
                     selectedViewModelIds.Add(instanceObj.Id);
                     if (_blockNodesByDefId.TryGetValue(instDef.Id, out var blockNode))
                     {
-                        blockNode.ViewportIRefId = instanceObj.Id;
+                        if (!_lastViewportSelectedProxyIds.Contains(instanceObj.Id)) blockNode.ViewportIRefId = instanceObj.Id;
                         inspectorNodes.Add(blockNode);
                     }
                     else

@@ -1081,7 +1081,7 @@ namespace Krill
                 if (!string.IsNullOrEmpty(basePath))
                 {
                     int updatedPaths = 0;
-                    foreach (RhinoObject ro in e.Document.Objects)
+                    foreach (RhinoObject ro in e.Document.Objects.Concat(SplatObjectManager.ForDoc(e.Document).GetAllObjects().Select(s => e.Document.Objects.FindId(s.ProxyObjectId))).Distinct())
                     {
                         if (ro == null || !(ro.Geometry is PointCloud)) continue;
                         if (!string.Equals(ro.Attributes.GetUserString(StringTable.GetString50()), StringTable.GetString51(), StringComparison.OrdinalIgnoreCase)) continue;

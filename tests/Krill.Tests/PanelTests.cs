@@ -104,6 +104,18 @@ public class PanelTests
     }
 
     [Fact]
+    public void ClickingABlockRowSelectsItsInstanceInTheViewport()
+    {
+        var panel = PanelHost.Open();
+        var block = PanelHost.Import(_host.Doc, "click");
+
+        PanelHost.Select(panel, n => n.NodeKind == KrillTreeNodeKind.Block && n.DomainId == block.DefId);
+
+        Assert.Equal(new[] { block.InstanceId }, _host.Doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id));
+        _host.Doc.Objects.UnselectAll();
+    }
+
+    [Fact]
     public void InspectorInfoDescribesTheSelectedSplatAndBlockRows()
     {
         var panel = PanelHost.Open();

@@ -546,9 +546,12 @@ public class DocumentEventTests
         ObjectAttributes blockProxy = scratch.Doc.Objects.FindId(block.ProxyObjectId).Attributes;
         Assert.Equal(new uint[] { 2, 5 }, SplatMaskCodec.DecodeMask(blockProxy.GetUserString(KrillSplatMaskTables.ProxyUserStringKey)).OrderBy(i => i));
         Assert.Equal(70, ImportPlyCommand.DeserializeTransform(blockProxy.GetUserString("Krill_ModelMatrix")).M13, 6);
-        string relative = scratch.Doc.Objects.FindId(loose.ProxyObjectId).Attributes.GetUserString("Krill_RelativePath");
-        Assert.Equal(Path.GetFullPath(loose.FilePath), Path.GetFullPath(Path.Combine(Path.GetDirectoryName(saveAs), relative)));
-        Assert.StartsWith("..", relative);
+        foreach (SplatObject splat in new[] { block, loose })
+        {
+            string relative = scratch.Doc.Objects.FindId(splat.ProxyObjectId).Attributes.GetUserString("Krill_RelativePath");
+            Assert.Equal(Path.GetFullPath(splat.FilePath), Path.GetFullPath(Path.Combine(Path.GetDirectoryName(saveAs), relative)));
+            Assert.StartsWith("..", relative);
+        }
     }
 
     [Fact]

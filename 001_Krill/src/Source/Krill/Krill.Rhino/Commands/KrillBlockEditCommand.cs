@@ -62,7 +62,7 @@ public sealed class KrillBlockEditCommand : Rhino.Commands.Command
         return Rhino.Commands.Result.Cancel;
     }
 
-    private static InstanceObject? FindPrimaryIRef(InstanceDefinition def)
+    internal static InstanceObject? FindPrimaryIRef(InstanceDefinition def)
     {
         try
         {
