@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using App.Resources;
+using SceneFrameInput = Licensing.SceneRenderParams;
 
 namespace Licensing
 {
@@ -370,14 +371,14 @@ namespace Licensing
             section.Data = ToBytes<global::Krill.Packed.RenderState>(in sceneDesc);
             section.Blocks = new List<Block>(8)
             {
-                CaptureSurface(ExtendedResultCode.Success, in sceneDesc.Surface0),
-                CaptureSurface(ExtendedResultCode.Retry, in sceneDesc.Surface1),
-                CaptureSurface(ExtendedResultCode.BadHandle, in sceneDesc.Surface2),
-                CaptureSurface(ExtendedResultCode.BadState, in sceneDesc.Surface3),
-                CaptureSurface(ExtendedResultCode.BadSize, in sceneDesc.Surface4),
-                CaptureSurface(ExtendedResultCode.BadFormat, in sceneDesc.Surface5),
-                CaptureSurface(ExtendedResultCode.BadIndex, in sceneDesc.Surface6),
-                CaptureSurface(ExtendedResultCode.BadCount, in sceneDesc.Surface7),
+                CaptureSurface(ExtendedResultCode.Success, in sceneDesc.PackedSplats),
+                CaptureSurface(ExtendedResultCode.Retry, in sceneDesc.ShCoefficients),
+                CaptureSurface(ExtendedResultCode.BadHandle, in sceneDesc.ObjectRecords),
+                CaptureSurface(ExtendedResultCode.BadState, in sceneDesc.SceneDescs),
+                CaptureSurface(ExtendedResultCode.BadSize, in sceneDesc.ChunkHeaders),
+                CaptureSurface(ExtendedResultCode.BadFormat, in sceneDesc.ChunkDescriptors),
+                CaptureSurface(ExtendedResultCode.BadIndex, in sceneDesc.ChunkTags),
+                CaptureSurface(ExtendedResultCode.BadCount, in sceneDesc.ChunkRefs),
             };
             lock (sync)
             {
@@ -397,13 +398,13 @@ namespace Licensing
             record.Payload = ToBytes<SceneFrameInput>(in sceneFrameInput);
             record.Entries = new List<Block>(4)
             {
-                CaptureSurface(ExtendedResultCode.Degraded, in frameInput.Surface0),
-                CaptureSurface(ExtendedResultCode.DegradedRetry, in frameInput.Surface1),
-                CaptureSurface(ExtendedResultCode.Fatal, in frameInput.Surface2),
-                CaptureSurface(ExtendedResultCode.FatalRetry, in frameInput.Surface3),
+                CaptureSurface(ExtendedResultCode.Degraded, in frameInput.ChunkRecords),
+                CaptureSurface(ExtendedResultCode.DegradedRetry, in frameInput.ChunkBlocks),
+                CaptureSurface(ExtendedResultCode.Fatal, in frameInput.ChunkMetas),
+                CaptureSurface(ExtendedResultCode.FatalRetry, in frameInput.ChunkKeys),
             };
             SceneFrameInput input = sceneFrameInput;
-            float* position = &input.Position.X;
+            float* position = &input.CameraPosition.X;
             double x = *position;
             double y = position[1];
             double z = position[2];
@@ -439,7 +440,7 @@ namespace Licensing
                 header.Height = (uint)Unsafe.SizeOf<global::Krill.Packed.RenderState>();
                 header.Depth = (uint)Unsafe.SizeOf<global::Krill.Packed.ViewState>();
                 header.ChannelCount = (uint)Unsafe.SizeOf<SceneFrameInput>();
-                header.BitsPerSample = (uint)Unsafe.SizeOf<global::Krill.Packed.SceneHeader>();
+                header.BitsPerSample = (uint)Unsafe.SizeOf<App.Mathematics.ChunkCounts>();
                 header.Flags = (uint)Unsafe.SizeOf<NativeSurfaceInfo>();
                 header.Timestamp = timestamp;
                 header.Checksum = checksum;
