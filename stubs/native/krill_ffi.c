@@ -1,6 +1,8 @@
 /* Stand-in for the native renderer library krill_ffi (ABI 11); see README "Stand-ins".
    Keeps per-engine state (uploaded splat and object counts, per-splat hidden/selected flags, frames
-   submitted, pick requests, last error text) and fills its out-structs from what it was given. It draws nothing. */
+   submitted, pick requests, the appearance grade table, relight occluder and mesh-group triangle and
+   instance counts, shadow-map size and seal fill, last error text) and fills its out-structs from what it
+   was given. It draws nothing. */
 #include "krill_ffi.h"
 #include <stdarg.h>
 #include <stdio.h>
@@ -10,11 +12,19 @@
 #define ENGINE_MAGIC 0x4B52494Cu
 #define FLAG_HIDDEN 1u
 #define FLAG_SELECTED 2u
+#define MAX_GRADES (96 * 32)
+#define MAX_GROUPS 256
+
+/* A relight mesh group: registry kind and the two halves of its key. */
+typedef struct { uint32_t kind, triangles, instances; uint64_t id, revision; } RelightGroup;
 
 typedef struct {
     uint32_t magic;
     uint64_t gpu_budget, scene_key, frames_submitted, last_frame_key;
     uint32_t splat_count, object_count, sh_bytes, grade_count;
+    float grades[MAX_GRADES];
+    RelightRecord relight;
+    RelightGroup groups[MAX_GROUPS];
     uint8_t *flags;
     uint64_t region_request, region_frame;
     uint32_t region_state, region_rect[4], region_mode, region_flags;
@@ -257,6 +267,143 @@ uint32_t krill_engine_appearance_set_grades(void *handle, const float *grades, u
         return KRILL_INVALID_ARGUMENT;
     if (count % 32 != 0 || count > 96 * 32)
         return fail(e, KRILL_INVALID_ARGUMENT, "grade table of %u floats is not 1..96 slots of 32", count);
+    memcpy(e->grades, grades, count * sizeof(float));
     e->grade_count = count;
+    return KRILL_OK;
+}
+
+/* Host hook: copies the grade table last set (at most capacity floats) and gives its length. */
+uint32_t krill_engine_appearance_get_grades(void *handle, float *grades, uint32_t capacity, uint32_t *count)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || count == NULL || (capacity > 0 && grades == NULL))
+        return KRILL_INVALID_ARGUMENT;
+    memcpy(grades, e->grades, (capacity < e->grade_count ? capacity : e->grade_count) * sizeof(float));
+    *count = e->grade_count;
+    return KRILL_OK;
+}
+
+/* Relight geometry: positions are xyz triples, indices name them three per triangle. */
+static uint32_t check_triangles(Engine *e, const char *what, const float *positions, uint32_t position_count, const uint32_t *indices, uint32_t index_count)
+{
+    if ((position_count > 0 && positions == NULL) || (index_count > 0 && indices == NULL))
+        return KRILL_INVALID_ARGUMENT;
+    if (index_count % 3 != 0)
+        return fail(e, KRILL_INVALID_ARGUMENT, "%s: %u indices are not whole triangles", what, index_count);
+    for (uint32_t i = 0; i < index_count; i++)
+        if (indices[i] >= position_count)
+            return fail(e, KRILL_INVALID_ARGUMENT, "%s: index %u outside the %u positions", what, indices[i], position_count);
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_relight_upload_occluders(void *handle, const float *positions, uint32_t position_count, const uint32_t *indices, uint32_t index_count, const float *bounds_min, const float *bounds_max)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    uint32_t status = check_triangles(e, "occluders", positions, position_count, indices, index_count);
+    if (status != KRILL_OK)
+        return status;
+    e->relight.occluder_triangles = index_count / 3;
+    for (int k = 0; k < 3; k++)
+    {
+        e->relight.occluder_min[k] = bounds_min != NULL ? bounds_min[k] : 0;
+        e->relight.occluder_max[k] = bounds_max != NULL ? bounds_max[k] : 0;
+    }
+    return KRILL_OK;
+}
+
+static RelightGroup *find_group(Engine *e, uint32_t kind, uint64_t id, uint64_t revision)
+{
+    for (uint32_t i = 0; i < e->relight.group_count; i++)
+        if (e->groups[i].kind == kind && e->groups[i].id == id && e->groups[i].revision == revision)
+            return &e->groups[i];
+    if (e->relight.group_count == MAX_GROUPS)
+        return NULL;
+    RelightGroup *g = &e->groups[e->relight.group_count++];
+    memset(g, 0, sizeof *g);
+    g->kind = kind;
+    g->id = id;
+    g->revision = revision;
+    return g;
+}
+
+/* An upload without triangles removes the group. */
+uint32_t krill_engine_relight_upload_mesh_group(void *handle, uint32_t kind, uint64_t group_id, uint64_t revision, const float *positions, uint32_t position_count, const uint32_t *indices, uint32_t index_count, const float *bounds_min, const float *bounds_max)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    uint32_t status = check_triangles(e, "mesh group", positions, position_count, indices, index_count);
+    if (status != KRILL_OK)
+        return status;
+    (void)bounds_min;
+    (void)bounds_max;
+    RelightGroup *g = find_group(e, kind, group_id, revision);
+    if (g == NULL)
+        return fail(e, KRILL_OUT_OF_MEMORY, "more than %u relight mesh groups", MAX_GROUPS);
+    if (index_count == 0)
+        *g = e->groups[--e->relight.group_count];
+    else
+        g->triangles = index_count / 3;
+    return KRILL_OK;
+}
+
+/* One column-major 4x4 matrix (16 floats) per instance. */
+uint32_t krill_engine_relight_set_mesh_group_instances(void *handle, uint32_t kind, uint64_t group_id, uint64_t revision, const float *transforms, uint32_t instance_count)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || (instance_count > 0 && transforms == NULL))
+        return KRILL_INVALID_ARGUMENT;
+    RelightGroup *g = find_group(e, kind, group_id, revision);
+    if (g == NULL)
+        return fail(e, KRILL_OUT_OF_MEMORY, "more than %u relight mesh groups", MAX_GROUPS);
+    g->instances = instance_count;
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_relight_clear_geometry(void *handle)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    memset(e->relight.occluder_min, 0, sizeof e->relight.occluder_min);
+    memset(e->relight.occluder_max, 0, sizeof e->relight.occluder_max);
+    e->relight.occluder_triangles = 0;
+    e->relight.group_count = 0;
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_relight_set_shadow_map_size(void *handle, uint32_t size)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    e->relight.shadow_map_size = size;
+    return KRILL_OK;
+}
+
+uint32_t krill_engine_relight_set_seal_fill(void *handle, float fill)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    e->relight.seal_fill = fill;
+    return KRILL_OK;
+}
+
+/* Host hook: what the relight calls left; the triangle and instance counts are those of the named group (0 when absent). */
+uint32_t krill_engine_relight_query(void *handle, uint32_t kind, uint64_t group_id, uint64_t revision, RelightRecord *record)
+{
+    Engine *e = engine_of(handle);
+    if (e == NULL || record == NULL)
+        return KRILL_INVALID_ARGUMENT;
+    *record = e->relight;
+    for (uint32_t i = 0; i < e->relight.group_count; i++)
+        if (e->groups[i].kind == kind && e->groups[i].id == group_id && e->groups[i].revision == revision)
+        {
+            record->group_triangles = e->groups[i].triangles;
+            record->group_instances = e->groups[i].instances;
+        }
     return KRILL_OK;
 }

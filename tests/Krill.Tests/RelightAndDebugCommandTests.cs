@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Clipping;
 using Krill.Commands;
@@ -40,7 +41,6 @@ public class RelightAndDebugCommandTests
             Assert.Contains("Relight is hidden and turned off", KrillHost.Run("_KrillExperimental"));
             Assert.False(KrillPlugin.Instance.Settings.GetBool("Experimental.Relight", true));
             Assert.False(KrillRelightState.RelightEnabled);
-            Assert.IsType<KrillRelightState.ClearAllPayload>(KrillRelightState.PendingUploads.Last());
         }
         finally
         {
@@ -73,31 +73,34 @@ public class RelightAndDebugCommandTests
     [Fact]
     public void ToggleRelightBuildsTheSplatProxyMeshAndHarvestsRhinoMeshesAsOccluders()
     {
-        Guid splatId = Import(WritePly(Rod(4, 4, 2))).Id;
+        SplatObject splat = Import(WritePly(Rod(4, 4, 2)));
         Guid meshId = _host.Doc.Objects.Add(Quad(777.25));
         bool wasExperimental = KrillExperimentalFeatures.RelightEnabled;
         bool wasRelight = KrillRelightState.RelightEnabled;
+        (int size, float seal) was = (KrillRelightState.ShadowMapSize, KrillRelightState.SealFillStrength);
         try
         {
             KrillExperimentalFeatures.RelightEnabled = true;
             KrillRelightState.RelightEnabled = false;
-            int queued = KrillRelightState.PendingUploads.Count;
 
             Assert.Contains("Krill: relight ON.", KrillHost.Run("_KrillToggleRelight"));
+            KrillHost.Run("_KrillRelightSpikeShadowRes");
+            KrillHost.Run("_KrillRelightSpikeSealFill 0.5");
+            WaitForProxyWorker();
+            _host.Doc.Views.Redraw();
 
             Assert.True(KrillRelightState.RelightEnabled);
-            var proxy = WaitFor(() => KrillRelightState.PendingUploads.Skip(queued).OfType<KrillRelightState.MeshGroupPayload>()
-                .FirstOrDefault(p => p.GroupKey == splatId && p.Indices.Length > 0));
-            Assert.Equal(KrillRelightState.MeshGroupRegistry.SplatProxy, proxy.Registry);
-            Assert.True(proxy.Indices.Max() < proxy.Positions.Length / 3);
-            Assert.Contains(KrillRelightState.PendingUploads.Skip(queued).OfType<KrillRelightState.OccluderPayload>(),
-                p => p.Positions.Contains(777.25f));
-            WaitForProxyWorker();
-            var placed = KrillRelightState.PendingUploads.Skip(queued).OfType<KrillRelightState.MeshGroupInstancesPayload>().Last(p => p.GroupKey == splatId);
-            Assert.Equal(16, placed.Transforms.Length);
+            Assert.Empty(KrillRelightState.PendingUploads);
+            var engine = Relight(splat.Id);
+            int triangles = KrillRelightProxyGenerator.Generate(splat.SplatData, splat.EffectiveLeafCount).TriangleCount;
+            Assert.Equal((triangles, 1u), ((int)engine.GroupTriangles, engine.GroupInstances));
+            Assert.True(triangles > 0);
+            Assert.Equal(777.25f, engine.OccluderMaxZ);
+            Assert.Equal(((uint)KrillRelightState.ShadowMapSize, 0.5f), (engine.ShadowMapSize, engine.SealFill));
 
             Assert.Contains("Krill: relight OFF.", KrillHost.Run("_KrillToggleRelight"));
-            Assert.IsType<KrillRelightState.ClearAllPayload>(KrillRelightState.PendingUploads.Last());
+            _host.Doc.Views.Redraw();
+            Assert.Equal((0u, 0u), (Relight(splat.Id).GroupCount, Relight(splat.Id).OccluderTriangles));
         }
         finally
         {
@@ -106,6 +109,7 @@ public class RelightAndDebugCommandTests
                 KrillRelightState.RelightEnabled = wasRelight;
                 KrillRelightSubsystems.OnToggled(_host.Doc, wasRelight);
             }
+            (KrillRelightState.ShadowMapSize, KrillRelightState.SealFillStrength) = was;
             KrillExperimentalFeatures.RelightEnabled = wasExperimental;
             _host.Doc.Objects.Delete(meshId, true);
         }
@@ -390,15 +394,22 @@ public class RelightAndDebugCommandTests
         return path;
     }
 
-    private static T WaitFor<T>(Func<T> probe) where T : class
+    /// <summary>What the relight calls left in the stand-in engine (host hook), with the counts of the splat's proxy group.</summary>
+    private static RelightRecord Relight(Guid splatId)
     {
-        for (int i = 0; i < 600; i++)
-        {
-            if (probe() is T found)
-                return found;
-            Thread.Sleep(50);
-        }
-        throw new TimeoutException("relight proxy was not built within 30 s");
+        byte[] key = splatId.ToByteArray();
+        Assert.Equal(0u, RelightQuery(IdleDispatcher.Engine(), (uint)KrillRelightState.MeshGroupRegistry.SplatProxy, BitConverter.ToUInt64(key, 0), BitConverter.ToUInt64(key, 8), out RelightRecord record));
+        return record;
+    }
+
+    [DllImport("krill_ffi", EntryPoint = "krill_engine_relight_query")]
+    private static extern uint RelightQuery(IntPtr engine, uint kind, ulong groupId, ulong revision, out RelightRecord record);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct RelightRecord
+    {
+        public uint OccluderTriangles, GroupCount, GroupTriangles, GroupInstances, ShadowMapSize;
+        public float SealFill, OccluderMinX, OccluderMinY, OccluderMinZ, OccluderMaxX, OccluderMaxY, OccluderMaxZ;
     }
 
     // The proxy worker publishes, then refreshes instances and redraws; let it finish before the host moves on.

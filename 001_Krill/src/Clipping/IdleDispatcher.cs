@@ -54,6 +54,7 @@ namespace Clipping
         private static bool _logging;
         private static readonly Dictionary<Guid, uint> _proxyKeys = new Dictionary<Guid, uint>();
         private static readonly List<Guid> _proxyObjects = new List<Guid>();
+        private static f _grades = new f();
 
         /// <summary>The engine, created on first use; zero when krill_ffi cannot be loaded or refuses.</summary>
         internal static IntPtr Engine()
@@ -124,6 +125,8 @@ namespace Clipping
                 _sceneTransforms = renderer.TransformVersion;
             }
 
+            KrillAppearanceRuntime.ApplySlotAppearances(e.RhinoDoc ?? Rhino.RhinoDoc.ActiveDoc, _grades);
+            TakeRelightUploads();
             SceneRenderParams frame = BuildFrame(e);
             RenderResult result;
             long start = Stopwatch.GetTimestamp();
@@ -305,6 +308,7 @@ namespace Clipping
             _lastFrameRendered = false;
             _proxyKeys.Clear();
             _proxyObjects.Clear();
+            _grades = new f();
             Flush();
         }
 
@@ -354,6 +358,44 @@ namespace Clipping
                     : NativeMethods.EngineQueueSceneSelectionDelta(_engine, ids, (uint)count);
             return Check(status, hidden ? "hidden delta" : "selection delta");
         }
+
+        /// <summary>Hands the queued relight payloads to the engine in order; a mesh group is named by its registry and its key's two halves.</summary>
+        private static void TakeRelightUploads()
+        {
+            while (KrillRelightState.PendingUploads.TryDequeue(out object payload))
+            {
+                EngineStatus status = EngineStatus.Ok;
+                switch (payload)
+                {
+                    case KrillRelightState.OccluderPayload o:
+                        fixed (float* positions = o.Positions, min = o.AabbMin, max = o.AabbMax)
+                        fixed (uint* indices = o.Indices)
+                            status = NativeMethods.EngineRelightUploadOccluders(_engine, positions, (uint)(o.Positions.Length / 3), indices, (uint)o.Indices.Length, min, max);
+                        break;
+                    case KrillRelightState.MeshGroupPayload g:
+                        fixed (float* positions = g.Positions, min = g.LocalAabbMin, max = g.LocalAabbMax)
+                        fixed (uint* indices = g.Indices)
+                            status = NativeMethods.EngineRelightUploadMeshGroup(_engine, (uint)g.Registry, GroupId(g.GroupKey, 0), GroupId(g.GroupKey, 8), positions, (uint)(g.Positions.Length / 3), indices, (uint)g.Indices.Length, min, max);
+                        break;
+                    case KrillRelightState.MeshGroupInstancesPayload m:
+                        fixed (float* transforms = m.Transforms)
+                            status = NativeMethods.EngineRelightSetMeshGroupInstances(_engine, (uint)m.Registry, GroupId(m.GroupKey, 0), GroupId(m.GroupKey, 8), transforms, (uint)(m.Transforms.Length / 16));
+                        break;
+                    case KrillRelightState.ClearAllPayload:
+                        status = NativeMethods.EngineRelightClearGeometry(_engine);
+                        break;
+                    case KrillRelightState.ShadowMapSizePayload size:
+                        status = NativeMethods.EngineRelightSetShadowMapSize(_engine, (uint)size.Size);
+                        break;
+                    case KrillRelightState.SealFillPayload seal:
+                        status = NativeMethods.EngineRelightSetSealFill(_engine, seal.Strength);
+                        break;
+                }
+                Check(status, "relight upload");
+            }
+        }
+
+        private static ulong GroupId(Guid key, int half) => BitConverter.ToUInt64(key.ToByteArray(), half);
 
         /// <summary>Uploads the scene: packed splats, SH payload, and per object (start, count, 16-float transform).</summary>
         private static bool Upload(in NativeSceneSnapshot scene)

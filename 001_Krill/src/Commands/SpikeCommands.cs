@@ -54,10 +54,7 @@ public sealed class KrillExperimentalCommand : Command
 [Guid("7d3b9f41-52c8-4a6e-9b02-e14f8a7c3d55")]
 public sealed class KrillFalseColorCommand : Command
 {
-    private static readonly string[] OptionNames =
-    {
-        "Off", "BySplatSize", "ByDepth", "ByAlpha", "ByNormal", "ByBlock", "FlatAlbedo",
-    };
+    private static readonly string[] OptionNames = KrillAppearanceState.ModeNames;
 
     public override string EnglishName => "KrillFalseColor";
 

@@ -3,8 +3,8 @@ namespace Krill.Data
     public static class KrillAppearanceState
     {
         public static readonly string[] ModeNames = {
-            "None", "Normal", "Luminance", "Categorical",
-            "Heatmap", "Pattern", "Visibility"
+            "Off", "BySplatSize", "ByDepth", "ByAlpha",
+            "ByNormal", "ByBlock", "FlatAlbedo"
         };
 
         public static void ResetForNewDocument()

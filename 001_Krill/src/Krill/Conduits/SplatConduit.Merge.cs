@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Clipping;
 using Krill.Data;
+using Krill.Rendering;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -80,6 +81,16 @@ public partial class SplatConduit
             offset += count;
         }
 
+        PublishAppearanceSlots(objects);
         return sameRoster ? _cached_merged_data : merged;
+    }
+
+    /// <summary>Object i of the upload order takes appearance slot i + 1 (slot 0 is the header; at most 95 slots).</summary>
+    private static void PublishAppearanceSlots(List<SplatObject> objects)
+    {
+        var slots = new List<KrillAppearanceRuntime.SlotEntry>(Math.Min(objects.Count, 95));
+        for (int i = 0; i < objects.Count && i < 95; i++)
+            slots.Add(new KrillAppearanceRuntime.SlotEntry { SplatId = objects[i].Id, ProxyObjectId = objects[i].ProxyObjectId, SlotIndex = i + 1 });
+        KrillAppearanceRuntime.PublishSlots(slots.ToArray());
     }
 }

@@ -1173,6 +1173,7 @@ public partial class SplatConduit : DisplayConduit
             _desc_source_ids.Add(objectIds[i]);
             _roster[objectIds[i]] = new RosterEntry(objectOffsets[i], count);
         }
+        PublishAppearanceSlots(objects);
 
         try
         {
