@@ -308,10 +308,10 @@ public class RelightAndDebugCommandTests
             splats.Add(SplatData.Create(i, 1f, 0f, 0f, 0f, 0f, 1f, -3f, -3f, -3f, 0.5f, 0.5f, 0.5f, 0.9f)); // sigma 5 cm
         }
 
-        // The probe acts when the scene is packed; importing while it is on packs the scene anew.
-        Assert.Contains("giant-splat drop ON", KrillHost.Run("_KrillProbeGiantSplatDrop"));
+        // The probe acts when the scene is packed; turning it on repacks the scene at its redraw.
         Import(WritePly(splats.ToArray()));
         _host.Doc.Views.Redraw();
+        Assert.Contains("giant-splat drop ON", KrillHost.Run("_KrillProbeGiantSplatDrop"));
         string output = KrillHost.Run("_KrillProbeGiantSplatDrop");
 
         Assert.False(KrillPrecisionProbes.GiantSplatDrop);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Clipping;
 using Krill.Data;
+using Krill.Domain;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -13,8 +14,8 @@ public partial class SplatConduit
     /// <summary>
     /// The splats of every enabled object, back to back in upload order (each object in its leaf order, the same
     /// layout as <see cref="GetPackedShRest"/> and <see cref="GetMergedHiddenBitmap"/>), and the object descriptors
-    /// and roster that locate each object in it. While the roster (object ids and splat counts) is unchanged the
-    /// merged layout stays: only the transforms are refreshed and no new array is returned, so nothing is uploaded
+    /// and roster that locate each object in it. While the roster (object ids and splat counts) is unchanged (a
+    /// dirty mark clears it) the merged layout stays: only the transforms are refreshed and no new array is returned, so nothing is uploaded
     /// again. Null when no enabled object has splats.
     /// </summary>
     private SplatData[]? GetMergedSplatData(RhinoDoc? doc)
@@ -81,5 +82,37 @@ public partial class SplatConduit
         }
 
         return sameRoster ? _cached_merged_data : merged;
+    }
+
+    /// <summary>
+    /// False when the splat's block definition has references and none of them shows it (see
+    /// <see cref="IsInstanceShown"/>): <see cref="GetMergedHiddenBitmap"/> then flags all its splats hidden, as the
+    /// bounding box leaves them out.
+    /// </summary>
+    private static bool IsShownByAnInstance(RhinoDoc? doc, SplatObject splat)
+    {
+        doc ??= RhinoDoc.ActiveDoc;
+        InstanceDefinition? def = doc != null && splat.DefId != Guid.Empty ? doc.InstanceDefinitions.FindId(splat.DefId) : null;
+        InstanceObject[]? references;
+        try { references = def?.GetReferences(0); } catch { references = null; }
+        if (references == null)
+            return true;
+        KrillBlockEditState? editState = KrillPlugin.GetEditState(doc!);
+        Guid editingIRefId = editState != null && editState.InEdit ? editState.EditingIRefId : Guid.Empty;
+        foreach (InstanceObject instance in references)
+        {
+            if (instance != null && !instance.IsDeleted && IsInstanceShown(doc!, instance, editingIRefId))
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>An instance shows its splats when it is open for edit, or visible, on a visible layer and not hidden by its explicit override.</summary>
+    private static bool IsInstanceShown(RhinoDoc doc, InstanceObject instance, Guid editingIRefId)
+    {
+        if (editingIRefId != Guid.Empty && instance.Id == editingIRefId)
+            return true;
+        Layer? layer = doc.Layers.FindIndex(instance.Attributes.LayerIndex);
+        return instance.Visible && (layer == null || layer.IsVisible) && KrillUserStringKeys.ReadIRefVisibleExplicit(instance) != false;
     }
 }

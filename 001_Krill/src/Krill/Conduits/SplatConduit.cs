@@ -453,6 +453,7 @@ public partial class SplatConduit : DisplayConduit
                 List<ObjectDescriptor> descriptors = GetObjectDescriptors(doc);
                 if (descriptors != null && descriptors.Count > 0)
                     _gpu_renderer.UpdateTransforms(descriptors);
+                _gpu_renderer.UpdateCutters(doc, GetEnabledObjects(doc, true));
             }
 
             IdleDispatcher.A(e, _gpu_renderer);
@@ -1007,7 +1008,7 @@ public partial class SplatConduit : DisplayConduit
             splatData[i] = obj.SplatData;
             quantRanges[i] = obj.GetQuantRange();
             packetPlans[i] = BuildPacketPlan(obj, splatData[i].Length);
-            hiddenBitmaps[i] = KrillSplatIndexService.TryGetHiddenBitmap(obj);
+            hiddenBitmaps[i] = IsShownByAnInstance(doc, obj) ? KrillSplatIndexService.TryGetHiddenBitmap(obj) : Enumerable.Repeat(true, splatData[i].Length).ToArray();
 
             Transform transform = obj.ModelTransform;
             if (doc != null && obj.ProxyObjectId != Guid.Empty)
@@ -1225,6 +1226,7 @@ public partial class SplatConduit : DisplayConduit
 
     public void MarkMergedDataDirty()
     {
+        _roster.Clear();
         _merge_data_dirty = true;
         _gpu_needs_update = true;
         UpdateBoundingBoxFromTransforms();
@@ -1233,6 +1235,7 @@ public partial class SplatConduit : DisplayConduit
     public void MarkNativeVisibilityDirty()
     {
         _gpu_renderer?.AdvanceSceneGeneration();
+        MarkMergedDataDirty();
     }
 
     public void InvalidateMergedContentForShToggle()
@@ -1341,17 +1344,8 @@ public partial class SplatConduit : DisplayConduit
                             if (instance == null || instance.IsDeleted)
                                 continue;
 
-                            bool isEditedInstance = inEdit && editingIRefId != Guid.Empty && instance.Id == editingIRefId;
-                            if (!isEditedInstance)
-                            {
-                                if (!instance.Visible)
-                                    continue;
-                                Layer? layer = doc.Layers.FindIndex(instance.Attributes.LayerIndex);
-                                if (layer != null && !layer.IsVisible)
-                                    continue;
-                                if (KrillUserStringKeys.ReadIRefVisibleExplicit(instance) == false)
-                                    continue;
-                            }
+                            if (!IsInstanceShown(doc, instance, editingIRefId))
+                                continue;
 
                             Transform xform = instance.InstanceXform * splat.InDefTransform;
                             BoundingBox placed = original;
@@ -1776,7 +1770,7 @@ public partial class SplatConduit : DisplayConduit
             if (obj.SplatData == null || obj.SplatData.Length == 0)
                 continue;
             total += obj.SplatData.Length;
-            if (KrillSplatIndexService.TryGetHiddenBitmap(obj) != null)
+            if (KrillSplatIndexService.TryGetHiddenBitmap(obj) != null || !IsShownByAnInstance(doc, obj))
                 anyHidden = true;
         }
         if (total == 0 || !anyHidden)
@@ -1797,7 +1791,11 @@ public partial class SplatConduit : DisplayConduit
             if (hidden == null)
                 hidden = KrillSplatIndexService.TryGetHiddenBitmap(obj);
 
-            if (hidden != null && hidden.Length == count)
+            if (!IsShownByAnInstance(doc, obj))
+            {
+                Array.Fill(merged, true, offset, count);
+            }
+            else if (hidden != null && hidden.Length == count)
             {
                 int[]? order = GetLeafOrder(obj);
                 if (order != null && order.Length == count)

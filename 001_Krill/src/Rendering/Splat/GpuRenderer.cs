@@ -183,6 +183,18 @@ public sealed class GpuRenderer
         _cutters.InvalidateCutterCacheEntry(id);
     }
 
+    /// <summary>The GPU cutter buffers of the drawn objects.</summary>
+    internal GpuCutterResources Cutters => _cutters;
+
+    // An object's record in the cutter buffers is 20 ints: its cutter count, then the cutter indices.
+    private const int MaxCuttersPerObject = 19;
+
+    /// <summary>Hands the drawn objects, in descriptor order, to the cutter buffers; culling and mask are on when there are cutters.</summary>
+    public void UpdateCutters(Rhino.RhinoDoc doc, IReadOnlyList<SplatObject> objects)
+    {
+        _cutters.Update(doc, objects, true, true, MaxCuttersPerObject);
+    }
+
     /// <summary>What the engine is given: the kept scene at its current generation.</summary>
     internal NativeSceneSnapshot Snapshot()
     {
