@@ -1,6 +1,7 @@
 /* Stand-in for the native renderer library krill_ffi (ABI 11); see README "Stand-ins".
    Keeps per-engine state (uploaded splat and object counts, per-splat hidden/selected flags, frames
-   submitted, pick requests, last error text) and fills its out-structs from what it was given. It draws nothing. */
+   submitted, pick requests, last error text) and fills its out-structs from what it was given. It draws nothing;
+   it answers picks from the uploaded splat centres (placed by their object's transform) and the frame's camera. */
 #include "krill_ffi.h"
 #include <stdarg.h>
 #include <stdio.h>
@@ -10,12 +11,18 @@
 #define ENGINE_MAGIC 0x4B52494Cu
 #define FLAG_HIDDEN 1u
 #define FLAG_SELECTED 2u
+#define PICK_RADIUS_PX 5.0f
+#define NO_OBJECT 0xFFFFFFFFu
 
 typedef struct {
     uint32_t magic;
     uint64_t gpu_budget, scene_key, frames_submitted, last_frame_key;
     uint32_t splat_count, object_count, sh_bytes, grade_count;
     uint8_t *flags;
+    float *centres;      /* world centre of each uploaded splat */
+    uint32_t *objects;   /* object record of each uploaded splat, NO_OBJECT when none covers it */
+    uint32_t *starts;    /* first splat of each object record */
+    uint32_t *region_hits, region_count;
     uint64_t region_request, region_frame;
     uint32_t region_state, region_rect[4], region_mode, region_flags;
     RayPickResult ray;
@@ -68,6 +75,10 @@ uint32_t krill_engine_destroy(void *handle)
         return KRILL_INVALID_ARGUMENT;
     e->magic = 0;
     free(e->flags);
+    free(e->centres);
+    free(e->objects);
+    free(e->starts);
+    free(e->region_hits);
     free(e);
     return KRILL_OK;
 }
@@ -96,20 +107,122 @@ uint32_t krill_engine_upload_phase3_scene(void *handle, RenderState *scene)
     const NativeSurfaceInfo *splats = &scene->packed_splats;
     if (splats->height > 0 && (splats->data == NULL || splats->width != 20))
         return fail(e, KRILL_INVALID_ARGUMENT, "packed splats: %u-byte records at %p, expected 20-byte records", splats->width, splats->data);
+    const NativeSurfaceInfo *records = &scene->object_records;
+    if (records->height > 0 && (records->data == NULL || records->width < 18 * 4))
+        return fail(e, KRILL_INVALID_ARGUMENT, "object records: %u-byte records at %p, expected start, count and 16 floats", records->width, records->data);
     uint8_t *flags = NULL;
-    if (splats->height > 0 && (flags = calloc(splats->height, 1)) == NULL)
-        return fail(e, KRILL_OUT_OF_MEMORY, "no memory for %u splat flags", splats->height);
+    float *centres = NULL;
+    uint32_t *objects = NULL, *starts = malloc(records->height * sizeof *starts + 1);
+    if (starts == NULL || (splats->height > 0 && ((flags = calloc(splats->height, 1)) == NULL
+        || (centres = malloc(splats->height * 3 * sizeof *centres)) == NULL || (objects = malloc(splats->height * sizeof *objects)) == NULL)))
+    {
+        free(starts);
+        free(flags);
+        free(centres);
+        return fail(e, KRILL_OUT_OF_MEMORY, "no memory for %u splats", splats->height);
+    }
+    /* A splat's position is 16-bit unorm between pos_min and pos_max (words 0 and 1), in its object's space. */
     const uint32_t *words = (const uint32_t *)splats->data;
     for (uint32_t i = 0; i < splats->height; i++)
+    {
         flags[i] = (words[i * 5 + 4] & 0x100u) ? FLAG_HIDDEN : 0;
+        uint32_t q[3] = { words[i * 5] & 0xFFFFu, words[i * 5] >> 16, words[i * 5 + 1] & 0xFFFFu };
+        for (int k = 0; k < 3; k++)
+            centres[i * 3 + k] = scene->pos_min[k] + q[k] / 65535.0f * (scene->pos_max[k] - scene->pos_min[k]);
+        objects[i] = NO_OBJECT;
+    }
+    /* Object record: first splat, splat count, column-major 4x4 object-to-world transform. */
+    for (uint32_t o = 0; o < records->height; o++)
+    {
+        const uint32_t *record = (const uint32_t *)((const uint8_t *)records->data + (size_t)o * records->width);
+        const float *m = (const float *)(record + 2);
+        starts[o] = record[0];
+        for (uint32_t i = record[0]; i < splats->height && i - record[0] < record[1]; i++)
+        {
+            float x = centres[i * 3], y = centres[i * 3 + 1], z = centres[i * 3 + 2];
+            for (int k = 0; k < 3; k++)
+                centres[i * 3 + k] = m[k] * x + m[4 + k] * y + m[8 + k] * z + m[12 + k];
+            objects[i] = o;
+        }
+    }
     free(e->flags);
+    free(e->centres);
+    free(e->objects);
+    free(e->starts);
     e->flags = flags;
+    e->centres = centres;
+    e->objects = objects;
+    e->starts = starts;
     e->splat_count = splats->height;
     e->object_count = scene->object_records.height;
     e->sh_bytes = scene->sh_coefficients.width * scene->sh_coefficients.height;
     e->scene_key = scene->scene_key;
     e->error[0] = 0;
     return KRILL_OK;
+}
+
+/* Where a splat of an object lands in the frame: pixel position (origin top left) and depth along the view. */
+static int project(const Engine *e, const SceneRenderParams *frame, uint32_t i, float *x, float *y, float *depth)
+{
+    if (e->objects[i] == NO_OBJECT || (e->flags[i] & FLAG_HIDDEN))
+        return 0;
+    const float *p = &e->centres[i * 3], *v = frame->world_to_camera, *c = frame->camera_to_clip;
+    float eye[4], clip[4];
+    for (int r = 0; r < 4; r++)
+        eye[r] = v[r] * p[0] + v[4 + r] * p[1] + v[8 + r] * p[2] + v[12 + r];
+    for (int r = 0; r < 4; r++)
+        clip[r] = c[r] * eye[0] + c[4 + r] * eye[1] + c[8 + r] * eye[2] + c[12 + r] * eye[3];
+    if (!(clip[3] > 0))
+        return 0;
+    *x = (clip[0] / clip[3] * 0.5f + 0.5f) * frame->width;
+    *y = (0.5f - clip[1] / clip[3] * 0.5f) * frame->height;
+    *depth = -eye[2];
+    return 1;
+}
+
+/* The ray pick: the splat nearest the camera whose centre lands within a few pixels of the pick point. */
+static void answer_ray_pick(Engine *e, const SceneRenderParams *frame)
+{
+    float best = 0, x, y, depth;
+    for (uint32_t i = 0; i < e->splat_count; i++)
+    {
+        float dx, dy;
+        if (!project(e, frame, i, &x, &y, &depth) || (e->ray.hit && depth >= best))
+            continue;
+        dx = x - frame->pick_x;
+        dy = y - frame->pick_y;
+        if (dx * dx + dy * dy > PICK_RADIUS_PX * PICK_RADIUS_PX)
+            continue;
+        best = depth;
+        e->ray.hit = 1;
+        e->ray.object_index = e->objects[i];
+        e->ray.splat_index = i;
+        e->ray.depth = depth;
+        memcpy(e->ray.position, &e->centres[i * 3], sizeof e->ray.position);
+    }
+}
+
+/* The region pick: the splats whose centre lands in the region's pixels, as (object key, splat of the object)
+   pairs; object key = object index + 1. In proxy mode (1) only the splats of the object its flags name. */
+static void answer_region_pick(Engine *e, const SceneRenderParams *frame)
+{
+    float x, y, depth;
+    e->region_count = 0;
+    free(e->region_hits);
+    if ((e->region_hits = malloc((size_t)e->splat_count * 2 * sizeof *e->region_hits + 1)) == NULL)
+        return;
+    for (uint32_t i = 0; i < e->splat_count; i++)
+    {
+        if (!project(e, frame, i, &x, &y, &depth) || (e->region_mode == 1 && e->objects[i] + 1 != e->region_flags))
+            continue;
+        /* pixel (px, py) covers [px - 0.5, px + 0.5) x [py - 0.5, py + 0.5) */
+        if (x < e->region_rect[0] - 0.5f || x >= e->region_rect[0] + e->region_rect[2] - 0.5f
+            || y < e->region_rect[1] - 0.5f || y >= e->region_rect[1] + e->region_rect[3] - 0.5f)
+            continue;
+        e->region_hits[e->region_count * 2] = e->objects[i] + 1;
+        e->region_hits[e->region_count * 2 + 1] = i - e->starts[e->objects[i]];
+        e->region_count++;
+    }
 }
 
 static uint32_t count_flag(const Engine *e, uint8_t flag)
@@ -135,10 +248,12 @@ uint32_t krill_engine_render_shared_surface_scene(void *handle, SceneRenderParam
         e->ray.request_id = frame->pick_request;
         e->ray.frame_key = frame->frame_key;
         e->ray.kind = frame->pick_kind;
+        answer_ray_pick(e, frame);
         e->ray_ready = 1;
     }
     if (e->region_state == KRILL_PICK_PENDING)
     {
+        answer_region_pick(e, frame);
         e->region_state = KRILL_PICK_READY;
         e->region_frame = e->scene_key;
     }
@@ -201,21 +316,25 @@ uint32_t krill_engine_set_region_pick_request(void *handle, uint64_t request_id,
     return krill_engine_set_region_pick_request_v2(handle, request_id, x, y, width, height, 0, 0);
 }
 
-/* Nothing is drawn, so a finished region pick covers no splat. */
+/* A finished region pick: up to capacity (object key, splat) pairs; total = how many the region holds. */
 uint32_t krill_engine_try_consume_region_pick_result(void *handle, uint64_t *request_id, uint64_t *frame_id, uint32_t *ids, uint32_t capacity, uint32_t *count, uint32_t *total, uint32_t *status)
 {
     Engine *e = engine_of(handle);
     if (e == NULL || request_id == NULL || frame_id == NULL || count == NULL || total == NULL || status == NULL)
         return KRILL_INVALID_ARGUMENT;
-    (void)ids;
-    (void)capacity;
     *status = e->region_state;
     *request_id = e->region_request;
     *frame_id = e->region_frame;
     *count = 0;
     *total = 0;
     if (e->region_state == KRILL_PICK_READY)
+    {
+        *total = e->region_count;
+        *count = ids == NULL ? 0 : capacity < e->region_count ? capacity : e->region_count;
+        if (*count > 0)
+            memcpy(ids, e->region_hits, (size_t)*count * 2 * sizeof *ids);
         e->region_state = KRILL_PICK_IDLE;
+    }
     return KRILL_OK;
 }
 

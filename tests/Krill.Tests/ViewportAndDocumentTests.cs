@@ -219,13 +219,19 @@ public class ViewportTests
         var watch = Stopwatch.StartNew();
         while (!KrillSplatIndexService.IsWorldIndexReady(scratch.Doc) && watch.ElapsedMilliseconds < 5000)
             Thread.Sleep(10);
+        scratch.View.Redraw();
         RhinoObject cloud = null;
+        string depthHint = null;
         GetPoint.WhileWaiting.Enqueue(() =>
         {
             MouseCallback.Send(MouseEvent.Move, scratch.View, scratch.ToScreen(target));
             Thread.Sleep(60);
             RhinoApp.RaiseIdle();   // the hover pause
             cloud = scratch.Doc.Objects.FirstOrDefault(o => o.Name == SnapPointManager.SnapPointsKey);
+            DateTime probed = DateTime.Now;
+            scratch.View.Redraw();  // the next frame answers the native snap probe with the splat's depth
+            RhinoApp.RaiseIdle();
+            depthHint = Krill.Diagnostics.KrillLogger.GetRecentEntries().LastOrDefault(e => e.Timestamp >= probed && e.Message.StartsWith("[Snap] Depth hint at"))?.Message;
         });
         var modes = Rhino.ApplicationSettings.ModelAidSettings.OsnapModes;
         if (!pointSnap)
@@ -241,6 +247,7 @@ public class ViewportTests
 
         Assert.Equal(pointSnap, cloud != null);
         if (!pointSnap) return;
+        Assert.Matches(@"limit=\d", depthHint);
         Assert.Contains(((PointCloud)cloud.Geometry).GetPoints(), p => p.DistanceTo(target) < 1e-3);
         Assert.True(cloud.IsDeleted);
     }
@@ -275,6 +282,14 @@ public class ViewportTests
             Assert.Equal(Inside(two), SplatSelectionManager.SelectedCount());
             Drag(one);
             Assert.Equal(Inside(one), SplatSelectionManager.SelectedCount());
+
+            // A shift-click adds the splat under the cursor: the native region pick answers on the next frame.
+            var at = new System.Drawing.Point((int)Math.Round(far.X), (int)Math.Round(far.Y));
+            MouseCallback.Send(MouseEvent.Down, scratch.View, at, MouseButton.Left, true, false);
+            MouseCallback.Send(MouseEvent.Up, scratch.View, at, MouseButton.Left, true, false);
+            scratch.View.Redraw();
+            RhinoApp.RaiseIdle();
+            Assert.Equal(Inside(one) + 1, SplatSelectionManager.SelectedCount());
         }
         finally
         {
@@ -291,10 +306,10 @@ public class ViewportTests
     {
         using var scratch = new ScratchDoc();
         SplatObject splat = scratch.Import(15, legacy: underCursor == "a proxy point");
-        // A proxy point sits on a splat centre; between two neighbouring centres there are only splats.
-        Point3d target = underCursor == "a proxy point"
-            ? Centre(splat.SplatData[0])
-            : (Centre(splat.SplatData[0]) + Centre(splat.SplatData[1])) / 2;
+        // A proxy point sits on a splat centre; 4 pixels beside it, beyond Rhino's point pick, there are only splats.
+        Point3d target = Centre(splat.SplatData[0]);
+        if (underCursor != "a proxy point" && scratch.Viewport.GetWorldToScreenScale(target, out double pixelsPerUnit))
+            target += scratch.Viewport.CameraX * (4 / pixelsPerUnit);
         if (underCursor == "a point object")
             scratch.Doc.Objects.Add(new Rhino.Geometry.Point(target));
         scratch.View.Redraw();
@@ -314,6 +329,9 @@ public class ViewportTests
         }
 
         Assert.Equal(picked, NativeLogBridge.CollectNativeLogBufferSnapshot().Any(l => l.Contains("ray pick") && l.Contains("kind 1")));
+        // The pick selects what it hit: the Krill instance, or the proxy at the document root.
+        Guid hit = underCursor == "a proxy point" ? splat.ProxyObjectId : splat.IRefObjectId;
+        Assert.Equal(picked, scratch.Doc.Objects.FindId(hit).IsSelected(false) > 0);
     }
 
     [Fact]

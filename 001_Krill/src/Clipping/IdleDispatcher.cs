@@ -122,6 +122,7 @@ namespace Clipping
                 if (!Upload(scene))
                     return;
                 _sceneTransforms = renderer.TransformVersion;
+                KeyObjects(e.RhinoDoc ?? Rhino.RhinoDoc.ActiveDoc, scene.ObjectDescriptors?.Count ?? 0);
             }
 
             SceneRenderParams frame = BuildFrame(e);
@@ -144,12 +145,21 @@ namespace Clipping
             g();
         }
 
-        /// <summary>Waits for the engine's pending answers (the ray pick).</summary>
+        /// <summary>
+        /// Waits for the engine's pending answers (the ray pick): a click pick selects the object it hit, a snap
+        /// probe hands its depth (none on a miss) to the snap manager.
+        /// </summary>
         internal static void g()
         {
             RayPickResult pick;
-            if (_engine != IntPtr.Zero && NativeMethods.EngineTryConsumeRayPickResult(_engine, &pick) == EngineStatus.Ok && (_logging || _telemetryLevel != SharedSurfaceMode.Off))
+            if (_engine == IntPtr.Zero || NativeMethods.EngineTryConsumeRayPickResult(_engine, &pick) != EngineStatus.Ok)
+                return;
+            if (_logging || _telemetryLevel != SharedSurfaceMode.Off)
                 NativeLogBridge.Append($"[krill_ffi] ray pick {pick.RequestId} kind {pick.Kind} frame {pick.FrameKey} hit {pick.Hit} object {pick.ObjectIndex} splat {pick.SplatIndex}");
+            if (pick.Kind == SnapProbe)
+                App.Mathematics.SnapPointManager.QueueRequest(new App.Mathematics.SnapRequest { B = pick.Hit != 0 ? 2 : 0, d = BitConverter.SingleToUInt32Bits(pick.Depth) });
+            else if (pick.Kind == ClickPick && pick.Hit != 0 && TryGetObjectId(CurrentGeneration(), pick.ObjectIndex + 1, out Guid objectId))
+                Rhino.RhinoDoc.ActiveDoc?.Objects.Select(objectId);
         }
 
         internal static bool A(Guid viewportId, int x, int y) => QueueRayPick(viewportId, x, y, ClickPick);
@@ -400,6 +410,20 @@ namespace Clipping
             _sceneSplats = splats.Length;
             _view = BuildView(objects, splats.Length);
             return true;
+        }
+
+        /// <summary>Keys 1..n name the uploaded objects in descriptor order: the engine answers picks with object index + 1.</summary>
+        private static void KeyObjects(Rhino.RhinoDoc doc, int count)
+        {
+            _proxyKeys.Clear();
+            _proxyObjects.Clear();
+            for (int i = 0; i < count; i++)
+            {
+                Guid id = Krill.Conduits.SplatConduit.Instance?.GetDescriptorObjectId(doc, i) ?? Guid.Empty;
+                _proxyObjects.Add(id);
+                if (id != Guid.Empty)
+                    _proxyKeys[id] = (uint)_proxyObjects.Count;
+            }
         }
 
         private static NativeSurfaceInfo View(void* data, int elementSize, int count, ulong cookie)

@@ -2374,6 +2374,16 @@ public partial class SplatConduit : DisplayConduit
         return _descriptor_merge;
     }
 
+    /// <summary>The Krill instance (or, for a proxy at the document root, the proxy) of descriptor <paramref name="index"/>.</summary>
+    internal Guid GetDescriptorObjectId(RhinoDoc? doc, int index)
+    {
+        if (doc == null || (uint)index >= (uint)_desc_source_ids.Count)
+            return Guid.Empty;
+        SplatObjectManager manager = SplatObjectManager.ForDoc(doc);
+        SplatObject? obj = manager.GetObject(_desc_source_ids[index]) ?? manager.GetObjectByProxyId(_desc_source_ids[index]);
+        return obj == null ? Guid.Empty : obj.IRefObjectId != Guid.Empty ? obj.IRefObjectId : obj.ProxyObjectId;
+    }
+
     internal static bool LogAndReturnFalse(string reason)
     {
         KrillLogger.Info(StringTable.Xl() + reason + StringTable.XM());
