@@ -1005,6 +1005,7 @@ namespace Krill
             try
             {
                 CullingProfileConfigService.EnsureInitialized();
+                CullingProfileConfigService.ConfigReloadedHook = CullingPolicyProfiles.ApplyToRenderer;
                 if (KrillLogger.IsDebugEnabled)
                     KrillLogger.Debug(StringTable.GetString123() + CullingPolicyProfiles.ConfigFilePath + StringTable.GetString124());
             }

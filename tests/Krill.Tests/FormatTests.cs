@@ -229,6 +229,7 @@ public class FormatTests
         string path = CullingProfileConfigService.ConfigFilePath;
         CullingProfileConfigService.EnsureInitialized();
         string original = File.ReadAllText(path);
+        var rendererSettings = typeof(GpuRenderer).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Select(f => (f, f.GetValue(null))).ToList();
         try
         {
             CullingProfileConfigService.Shutdown();
@@ -240,9 +241,13 @@ public class FormatTests
             // The user picks another profile and leaves a value out: the running plug-in picks it up.
             json["ActiveProfile"] = "Performance";
             json["Profiles"]["Performance"]["MicroPolicy"].AsObject().Remove("TinyAlphaThreshold");
+            json["Profiles"]["Performance"]["ShadingPolicy"]["QuadSigmaMax"]["Value"] = 2.25;
             File.WriteAllText(path, json.ToJsonString());
             Assert.True(SpinWait.SpinUntil(() => CullingPolicyProfiles.ActiveProfile == CullingProfileKind.Performance, 10000));
             Assert.Equal(0.015f, CullingPolicyProfiles.BuildFramePolicy(0).Micro.TinyAlphaThreshold);
+            // ... and the renderer holds the reloaded Shading and Micro values.
+            Assert.True(SpinWait.SpinUntil(() => GpuRenderer.QuadSigmaMax == 2.25f, 10000));
+            Assert.Equal(0.2f, GpuRenderer.PreSortMinSignificantAreaPx2);
 
             // A broken file is refused and the last good document stays.
             File.WriteAllText(path, "{ \"SchemaVersion\": 7 }");
@@ -255,6 +260,8 @@ public class FormatTests
             CullingProfileConfigService.Shutdown();
             File.WriteAllText(path, original);
             CullingProfileConfigService.EnsureInitialized();
+            foreach (var (field, value) in rendererSettings)
+                field.SetValue(null, value);
         }
     }
 

@@ -54,4 +54,22 @@ public static class CullingPolicyProfiles
                 s.BoundaryFadePixels.Value),
             new CullingTelemetryPolicy(telemetryLevel >= 1, telemetryLevel >= 2));
     }
+
+    /// <summary>
+    /// The config's reload hook: puts the active profile's Micro and Shading values into the <see cref="GpuRenderer"/>
+    /// settings of the same meaning.
+    /// </summary>
+    public static void ApplyToRenderer()
+    {
+        CullingPolicy policy = BuildFramePolicy(0);
+        GpuRenderer.TinyAlphaSubPixelThreshold = policy.Micro.TinyAlphaThreshold;
+        GpuRenderer.TinyAlphaSubPixelMaxRadiusPx = policy.Micro.TinyAlphaMaxRadiusPx;
+        GpuRenderer.ComputeOpacityWeightExponent = policy.Micro.ComputeOpacityWeightExponent;
+        GpuRenderer.PreSortMinSignificantAreaPx2 = policy.Micro.PreSortMinSignificantAreaPx2;
+        GpuRenderer.VertexOpacityDiscardThreshold = policy.Shading.VertexOpacityDiscardThreshold;
+        GpuRenderer.MinSplatFootprintPx = policy.Shading.MinSplatFootprintPx;
+        GpuRenderer.QuadSigmaMax = policy.Shading.QuadSigmaMax;
+        GpuRenderer.QuadSigmaMaxLarge = policy.Shading.QuadSigmaMaxLarge;
+        GpuRenderer.QuadSigmaLargeThresholdPx = policy.Shading.QuadSigmaLargeThresholdPx;
+    }
 }
