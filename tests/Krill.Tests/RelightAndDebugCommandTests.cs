@@ -280,7 +280,19 @@ public class RelightAndDebugCommandTests
         Import(KrillHost.WritePly(30));
         _host.Doc.Views.Redraw();
 
-        KrillHost.Run("-_KrillTest");
+        // The cull-reason toggle asks for counters the engine does not fill; the degamma override is a frame flag.
+        (bool counters, bool degamma) = (Krill.Rendering.GpuRenderer.UseCullReasonCounters, IdleDispatcher.CalculatedObjectDrawColorsDegammaOverride);
+        Krill.Rendering.GpuRenderer.UseCullReasonCounters = true;
+        IdleDispatcher.CalculatedObjectDrawColorsDegammaOverride = true;
+        try
+        {
+            KrillHost.Run("-_KrillTest");
+        }
+        finally
+        {
+            Krill.Rendering.GpuRenderer.UseCullReasonCounters = counters;
+            IdleDispatcher.CalculatedObjectDrawColorsDegammaOverride = degamma;
+        }
 
         string logLine = KrillLogger.GetRecentEntries().Last(e => e.Message.StartsWith("KrillTest log: ")).Message;
         string logPath = logLine.Substring("KrillTest log: ".Length);
@@ -291,6 +303,11 @@ public class RelightAndDebugCommandTests
             Assert.Contains("Motion profile: Mixed", lines);
             Assert.Contains("Measured redraw frames: 500", lines);
             Assert.True(int.Parse(lines.Single(l => l.StartsWith("Total splats: ")).Substring(14)) >= 30);
+            // What the engine returned (the flags it rendered the last frame with), the rest not valid or not measured.
+            Assert.Contains("Last frame engine flags: 0x00000100", lines);
+            Assert.Contains("Last frame cull reason counters valid: False", lines);
+            Assert.Contains("Last frame GPU draw ms: NaN", lines);
+            Assert.Contains("Average GPU total ms/frame: NaN", lines);
         }
         finally
         {

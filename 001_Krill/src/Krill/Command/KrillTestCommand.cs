@@ -647,6 +647,7 @@ namespace Krill.Commands
                 "Last frame SS cull limit px: " + renderer.LastFrameScreenSpaceCullLimit.ToString("F3", CultureInfo.InvariantCulture),
                 "Last frame alpha cut: " + renderer.LastFrameAlphaDiscardThreshold.ToString("F4", CultureInfo.InvariantCulture),
                 $"Last frame cull reason counters valid: {renderer.LastFrameCullReasonCountersValid}",
+                $"Last frame engine flags: 0x{renderer.LastFrameFlags:X8}",
                 "Last frame cull reasons (in/visible/chunk/lod/behind/clip/cutter/ss/sig/tiny/frustum/budget/vtx/frag): " +
                     (renderer.LastFrameCullReasonCountersValid
                     ? $"{renderer.LastFrameCullProcessedCount}/{renderer.LastFrameCullVisibleCountFromReasons}/{renderer.LastFrameCullDroppedChunkSelectionCount}/{renderer.LastFrameCullDroppedLodCount}/{renderer.LastFrameCullDroppedBehindCameraCount}/{renderer.LastFrameCullDroppedClippingPlaneCount}/{renderer.LastFrameCullDroppedCutterCount}/{renderer.LastFrameCullDroppedScreenSpaceCount}/{renderer.LastFrameCullDroppedPreSortSignificanceCount}/{renderer.LastFrameCullDroppedTinyAlphaCount}/{renderer.LastFrameCullDroppedFrustumCount}/{renderer.LastFrameCullDroppedDeterministicBudgetCount}/{renderer.LastFrameCullDroppedVertexOpacityCount}/{renderer.LastFrameCullDroppedFragmentAlphaCount}"

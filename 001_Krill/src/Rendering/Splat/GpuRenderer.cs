@@ -52,7 +52,7 @@ public sealed class GpuRenderer
     public static int DebugCullMode;
 
     private readonly GpuCutterResources _cutters = new GpuCutterResources();
-    private readonly Queue<(long Ticks, double CpuMs, uint Visible)> _window = new Queue<(long, double, uint)>();
+    private readonly Queue<(long Ticks, double CpuMs, uint Visible, bool Culled, bool Drawn)> _window = new Queue<(long, double, uint, bool, bool)>();
     private PackedSplatData[] _packed = Array.Empty<PackedSplatData>();
     private byte[] _shRest;
     private List<ObjectDescriptor> _descriptors = new List<ObjectDescriptor>();
@@ -70,6 +70,8 @@ public sealed class GpuRenderer
     public bool LastFrameDrawExecuted { get; private set; }
     public bool LastFrameSortRequired { get; private set; }
     public bool LastFrameCullReasonCountersValid { get; private set; }
+    /// <summary>The flags the engine returned with the last frame (the frame flags it rendered with).</summary>
+    public uint LastFrameFlags { get; private set; }
     public int LastFrameSortInputCount { get; private set; }
     public int LastFrameRadixPassCount { get; private set; }
     public int LastFrameSortBudgetTarget { get; private set; }
@@ -97,9 +99,10 @@ public sealed class GpuRenderer
     public float LastFrameLodFactor { get; private set; } = 1f;
     public float LastFrameScreenSpaceCullLimit { get; private set; }
     public float LastFrameAlphaDiscardThreshold { get; private set; }
-    public double LastGpuCullTimeMs { get; private set; }
-    public double LastGpuSortTimeMs { get; private set; }
-    public double LastGpuDrawTimeMs { get; private set; }
+    /// <summary>GPU times are not measured (the engine reports none): NaN.</summary>
+    public double LastGpuCullTimeMs { get; private set; } = double.NaN;
+    public double LastGpuSortTimeMs { get; private set; } = double.NaN;
+    public double LastGpuDrawTimeMs { get; private set; } = double.NaN;
     public double LastFrameMainDrawSetupCpuTimeMs { get; private set; }
     public double LastFrameMainDrawSubmitCpuTimeMs { get; private set; }
     public double LastFrameRenderCpuTotalTimeMs { get; private set; }
@@ -189,19 +192,23 @@ public sealed class GpuRenderer
         return new NativeSceneSnapshot(_generation, _packed, _descriptors, _posMin, _posMax, _scaleMin, _scaleMax, _shRest);
     }
 
-    /// <summary>Takes the statistics of one frame the engine rendered.</summary>
+    /// <summary>
+    /// Takes what the engine returned for one frame: its splat and visible counts (a cull ran over uploaded splats,
+    /// a draw and sort over visible ones) and its flags. The engine fills no cull-reason counter.
+    /// </summary>
     internal void RecordFrame(in RenderResult result, double cpuMs)
     {
         _frames++;
         int visible = (int)result.VisibleCount;
-        LastFrameCullExecuted = true;
-        LastFrameDrawExecuted = true;
+        LastFrameFlags = result.Flags;
+        LastFrameCullExecuted = result.SplatCount > 0;
+        LastFrameDrawExecuted = visible > 0;
         LastFrameSortRequired = visible > 0;
         LastFrameSortExecuted = visible > 0;
         LastFrameSortInputCount = visible;
         LastFrameCullProcessedCount = (int)result.SplatCount;
         LastFrameCullVisibleCountFromReasons = visible;
-        LastFrameCullReasonCountersValid = UseCullReasonCounters;
+        LastFrameCullReasonCountersValid = false;
         LastFrameAlphaDiscardThreshold = VertexOpacityDiscardThreshold;
         LastFrameScreenSpaceCullLimit = UseScreenSpaceCulling ? ComputeSubPixelCullFloorPx : 0f;
         LastFrameSortBudgetTarget = UseHardSortInputBudget ? HardSortInputBudgetTarget : visible;
@@ -212,7 +219,7 @@ public sealed class GpuRenderer
             HasSampledVisibleCount = true;
             LastSampledVisibleCount = visible;
         }
-        _window.Enqueue((Stopwatch.GetTimestamp(), cpuMs, result.VisibleCount));
+        _window.Enqueue((Stopwatch.GetTimestamp(), cpuMs, result.VisibleCount, LastFrameCullExecuted, LastFrameDrawExecuted));
         while (_window.Count > PerfWindowSize)
             _window.Dequeue();
     }
@@ -222,19 +229,21 @@ public sealed class GpuRenderer
         _window.Clear();
     }
 
-    /// <summary>Averages over the last frames; GPU times are zero because the engine reports none.</summary>
+    /// <summary>Averages over the last frames; GPU times are NaN (not measured) because the engine reports none.</summary>
     public ContinuousPerfSnapshot GetContinuousPerfSnapshot()
     {
         var snapshot = new ContinuousPerfSnapshot { SampleCount = _window.Count, WindowSize = PerfWindowSize };
         if (_window.Count == 0)
             return snapshot;
 
-        double cpu = 0, visible = 0;
+        double cpu = 0, visible = 0, culled = 0, drawn = 0;
         long first = long.MaxValue, last = long.MinValue;
         foreach (var sample in _window)
         {
             cpu += sample.CpuMs;
             visible += sample.Visible;
+            culled += sample.Culled ? 1 : 0;
+            drawn += sample.Drawn ? 1 : 0;
             first = Math.Min(first, sample.Ticks);
             last = Math.Max(last, sample.Ticks);
         }
@@ -244,8 +253,8 @@ public sealed class GpuRenderer
         snapshot.AverageFps = frameMs > 0 ? 1000.0 / frameMs : 0;
         snapshot.AverageVisibleSplats = visible / n;
         snapshot.AverageSortInputSplats = visible / n;
-        snapshot.CullExecutedRate = 1;
-        snapshot.DrawExecutedRate = 1;
+        snapshot.CullExecutedRate = culled / n;
+        snapshot.DrawExecutedRate = drawn / n;
         snapshot.SortExecutedRate = visible > 0 ? 1 : 0;
         snapshot.VisibleReadbackRate = UseVisibleCountReadback ? 1 : 0;
         snapshot.VisibleSampleReadbackRate = UseVisibleCountReadback && UseLowFrequencyVisibleCountSampling ? 1.0 / Math.Max(1, LowFrequencyVisibleCountSamplingIntervalFrames) : snapshot.VisibleReadbackRate;
@@ -253,6 +262,8 @@ public sealed class GpuRenderer
         snapshot.AverageMainDrawSubmitCpuMsPerFrame = cpu / n;
         snapshot.AverageCpuResidualMsPerFrame = frameMs;
         snapshot.AverageCpuResidualIncludingProxyMsPerFrame = frameMs;
+        snapshot.AverageGpuCullMsExecuted = snapshot.AverageGpuSortMsExecuted = snapshot.AverageGpuDrawMsExecuted = double.NaN;
+        snapshot.AverageGpuTotalMsPerFrame = snapshot.AverageGpuTotalIncludingProxyMsPerFrame = double.NaN;
         return snapshot;
     }
 
