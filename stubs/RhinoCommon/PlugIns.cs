@@ -1,31 +1,39 @@
 // Stand-in for Rhino's RhinoCommon API (the host program that loads Krill); see README "Stand-ins".
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using Rhino.Commands;
 using Rhino.PlugIns;
 
 namespace Rhino
 {
-    // A plug-in's settings, kept in memory for the session.
+    // A plug-in's settings. LoadPlugIn reads them from settings.json in the plug-in's folder under the user's config
+    // folder (~/.config/<plug-in>/, as Rhino keeps them per plug-in), and each change is saved there at once.
     public class PersistentSettings
     {
-        readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, string> _values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        string _file;
 
-        public string GetString(string key, string defaultValue) => TryGet(key, out string v) ? v : defaultValue;
-        public void SetString(string key, string value) => _values[key] = value;
-
-        public bool GetBool(string key, bool defaultValue) => TryGet(key, out bool v) ? v : defaultValue;
-        public void SetBool(string key, bool value) => _values[key] = value;
-
-        bool TryGet<T>(string key, out T value)
+        public string GetString(string key, string defaultValue) => key != null && _values.TryGetValue(key, out var v) ? v : defaultValue;
+        public void SetString(string key, string value)
         {
-            if (key != null && _values.TryGetValue(key, out var o) && o is T t)
-            {
-                value = t;
-                return true;
-            }
-            value = default;
-            return false;
+            _values[key] = value;
+            Directory.CreateDirectory(Path.GetDirectoryName(_file));
+            File.WriteAllText(_file, JsonSerializer.Serialize(_values));
+        }
+
+        public bool GetBool(string key, bool defaultValue) => bool.TryParse(GetString(key, null), out bool v) ? v : defaultValue;
+        public void SetBool(string key, bool value) => SetString(key, value.ToString());
+
+        // Host side: the settings saved for the named plug-in (LoadPlugIn hands them to the plug-in it loads).
+        public static PersistentSettings Load(string plugInName)
+        {
+            var settings = new PersistentSettings();
+            settings._file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), plugInName, "settings.json");
+            if (File.Exists(settings._file))
+                foreach (var kv in JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(settings._file)))
+                    settings._values[kv.Key] = kv.Value;
+            return settings;
         }
     }
 }
@@ -61,7 +69,7 @@ namespace Rhino.PlugIns
 
         public Guid Id { get; }
         public string Name => GetType().Assembly.GetName().Name;
-        public PersistentSettings Settings { get; } = new PersistentSettings();
+        public PersistentSettings Settings { get; internal set; }
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
@@ -122,6 +130,7 @@ namespace Rhino.Runtime
                 return LoadReturnCode.ErrorNoDialog;
             }
             plugIn = (PlugIn)Activator.CreateInstance(type, true);
+            plugIn.Settings = PersistentSettings.Load(plugIn.Name);
             var commands = new List<Command>();
             foreach (var t in types)
             {

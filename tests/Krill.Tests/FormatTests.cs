@@ -319,6 +319,7 @@ public class FormatTests
         {
             KrillExperimentalFeatures.RelightEnabled = !before;
             Assert.Equal(!before, KrillPlugin.Instance.Settings.GetBool("Experimental.Relight", before));
+            Assert.Equal(!before, PersistentSettings.Load("Krill").GetBool("Experimental.Relight", before));
             Assert.Equal(1, changed);
         }
         finally

@@ -124,6 +124,7 @@ public class PanelTests
     [Fact]
     public void InspectorTabsFollowTheRowKindAndTheExperimentalSwitch()
     {
+        KrillExperimentalFeatures.RelightEnabled = false;   // the plug-in settings may hold it on from an earlier start
         var panel = PanelHost.Open();
         var block = PanelHost.Import(_host.Doc, "tabs");
         Guid cutter = PanelHost.AddCutter(_host.Doc);
