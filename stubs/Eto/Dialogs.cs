@@ -1,6 +1,6 @@
 // Stand-in for Eto.Forms windows, dialogs and message boxes (the UI toolkit Krill's panels use); see README "Stand-ins".
 // Nobody is at a screen: a modal dialog returns at once with its Result (its default), a message box
-// with its cancel answer, and file, folder and colour dialogs with Cancel.
+// with its cancel answer, and file, folder and colour dialogs with Cancel, unless the host queued the user's answer.
 using System.Collections.ObjectModel;
 using Eto.Drawing;
 
@@ -65,10 +65,13 @@ namespace Eto.Forms
 
     public static class MessageBox
     {
-        // Nobody is at a screen: the answer is the one Escape gives (Cancel, or No when there is no Cancel).
+        // Host hook: the answers a user would give, one a message box.
+        public static readonly Queue<DialogResult> Answers = new Queue<DialogResult>();
+
+        // Nobody is at a screen: unless the host queued an answer, it is the one Escape gives (Cancel, or No when there is no Cancel).
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons,
             MessageBoxType type = MessageBoxType.Information, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Default)
-            => buttons switch
+            => Answers.Count > 0 ? Answers.Dequeue() : buttons switch
             {
                 MessageBoxButtons.OK => DialogResult.Ok,
                 MessageBoxButtons.YesNo => DialogResult.No,
@@ -91,7 +94,15 @@ namespace Eto.Forms
         public string Title { get; set; }
         public string Directory { get; set; }
 
-        public DialogResult ShowDialog(Control parent) => DialogResult.Cancel;
+        // Host hook: the folders a user would pick, one a dialog; with none queued the dialog cancels.
+        public static readonly Queue<string> Folders = new Queue<string>();
+
+        public DialogResult ShowDialog(Control parent)
+        {
+            if (Folders.Count == 0) return DialogResult.Cancel;
+            Directory = Folders.Dequeue();
+            return DialogResult.Ok;
+        }
     }
 
     public class ColorDialog

@@ -129,10 +129,16 @@ public class AppearanceTests
             Assert.Contains(name, listed);
             Assert.DoesNotContain("Sepia", listed);
             Assert.NotNull(KrillAppearancePresets.Find(name));
+
+            MessageBox.Answers.Enqueue(DialogResult.Yes);
+            PanelHost.Press(Button(view, "Manage…"));
+            Assert.Null(KrillAppearancePresets.Find(name));
+            Assert.DoesNotContain(name, File.ReadAllText(file));
         }
         finally
         {
             Dialog.ModalUser = null;
+            MessageBox.Answers.Clear();
             KrillAppearancePresets.DeleteUserPreset(name);
         }
     }

@@ -186,6 +186,38 @@ public class CommandTests
         Assert.Equal(relinked ? found : path, Doc.Objects.FindId(splat.ProxyObjectId).Attributes.GetUserString("Krill_FilePath"));
     }
 
+    [Theory]
+    [InlineData(DialogResult.Yes)]
+    [InlineData(DialogResult.No)]
+    public void OpeningWithAMissingSplatFileRelinksItFromTheFolderOrTheFileTheUserPicks(DialogResult answer)
+    {
+        using var scratch = new ScratchDoc();
+        string ply = KrillHost.WritePly(6);
+        Guid proxy = scratch.AddSavedProxy(ply);
+        string folder = Path.Combine(Path.GetDirectoryName(ply), Guid.NewGuid().ToString("N"));
+        string moved = Path.Combine(folder, Path.GetFileName(ply));
+        Directory.CreateDirectory(folder);
+        File.Move(ply, moved);
+        MessageBox.Answers.Enqueue(answer);
+        if (answer == DialogResult.Yes)
+            SelectFolderDialog.Folders.Enqueue(folder);
+        else
+            HostDialogs.FileNames.Enqueue(moved);
+        try
+        {
+            Call(typeof(KrillPlugin), "NotifyPostOpenCorrections", scratch.Doc, Path.Combine(Path.GetDirectoryName(ply), "saved.3dm"));
+
+            Assert.Equal(moved, scratch.Doc.Objects.FindId(proxy).Attributes.GetUserString("Krill_FilePath"));
+            Assert.Equal(6, SplatObjectManager.ForDoc(scratch.Doc).GetObjectByProxyId(proxy).SplatData.Length);
+        }
+        finally
+        {
+            MessageBox.Answers.Clear();
+            SelectFolderDialog.Folders.Clear();
+            HostDialogs.FileNames.Clear();
+        }
+    }
+
     // ── KrillDeleteSplat ────────────────────────────────────────
 
     [Fact]
