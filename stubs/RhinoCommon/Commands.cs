@@ -1,5 +1,7 @@
 // Stand-in for Rhino's RhinoCommon API (the host program that loads Krill); see README "Stand-ins".
 using System.Reflection;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.PlugIns;
 
@@ -95,6 +97,9 @@ public abstract class Command
 
     internal static int Depth { get; private set; }
 
+    // The objects selected when the command started (Rhino's preselection), taken before BeginCommand is raised.
+    internal RhinoObject[] PreSelection { get; private set; }
+
     internal static void Register(Command command)
     {
         _registry.RemoveAll(c => string.Equals(c.EnglishName, command.EnglishName, StringComparison.OrdinalIgnoreCase));
@@ -114,6 +119,7 @@ public abstract class Command
         var result = Result.Failure;
         try
         {
+            PreSelection = doc?.Objects.GetSelectedObjects(false, false).ToArray() ?? Array.Empty<RhinoObject>();
             BeginCommand?.Invoke(this, new CommandEventArgs(this, doc, Result.Success));
             if (doc != null && (Styles & Style.NotUndoable) == 0) undo = doc.BeginUndoRecord(EnglishName);
             try
@@ -167,12 +173,90 @@ sealed class PointCommand : Command
     }
 }
 
-// Rhino's BlockEdit: opens the selected block instance's definition in the block editor (Krill runs it by script).
+// Rhino's BlockEdit: opens the preselected block instance's definition in the block editor (Krill runs it by script);
+// the document keeps the instance and the objects it held, so an exit command knows what the edit added.
 sealed class BlockEditCommand : Command
 {
     public override string EnglishName => "BlockEdit";
-    protected override Result RunCommand(RhinoDoc doc, RunMode mode) =>
-        doc != null && doc.Objects.GetSelectedObjects(false, false).OfType<Rhino.DocObjects.InstanceObject>().Any() ? Result.Success : Result.Nothing;
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        var instance = PreSelection.OfType<InstanceObject>().FirstOrDefault();
+        if (instance == null) return Result.Nothing;
+        doc.BlockEditing = (instance, doc.Objects.Select(o => o.Id).ToHashSet());
+        return Result.Success;
+    }
+}
+
+// Rhino's block editor exits: BlockEditClose and BlockEditApply keep the edit (the objects added during it move into
+// the definition, in its space), RefCancel drops them.
+sealed class BlockEditExitCommand : Command
+{
+    readonly string _name;
+    readonly bool _keep;
+
+    internal BlockEditExitCommand(string name, bool keep) { _name = name; _keep = keep; }
+
+    public override string EnglishName => _name;
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        var (instance, before) = doc?.BlockEditing ?? default;
+        if (instance == null) return Result.Nothing;
+        doc.BlockEditing = default;
+        var added = doc.Objects.Where(o => !before.Contains(o.Id)).ToArray();
+        var def = instance.InstanceDefinition;
+        instance.InstanceXform.TryGetInverse(out var toDefinition);
+        var geometry = def.GetObjects().Select(m => m.Geometry).Concat(added.Select(o =>
+        {
+            var g = o.Geometry.Duplicate();
+            g.Transform(toDefinition);
+            return g;
+        })).ToArray();
+        var attributes = def.GetObjects().Concat(added).Select(o => o.Attributes).ToArray();
+        doc.Objects.Delete(added.Select(o => o.Id), true);
+        if (_keep && added.Length > 0) doc.InstanceDefinitions.ModifyGeometry(def.Index, geometry, attributes);
+        return Result.Success;
+    }
+}
+
+// Rhino's Copy: duplicates the preselected objects in place (raising the transform events of a copy), selects the copies
+// and puts the originals on the clipboard; Paste adds a copy of each object on the clipboard and selects them.
+sealed class CopyCommand : Command
+{
+    internal const string ClipboardType = "rhino/object-ids";
+
+    public override string EnglishName => "Copy";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        var selected = PreSelection.Where(o => !o.IsDeleted).ToArray();
+        if (selected.Length == 0) return Result.Nothing;
+        var copies = selected.Select(o => doc.Objects.Transform(o, Transform.Identity, false)).ToArray();
+        new Eto.Forms.Clipboard().SetData(System.Text.Encoding.UTF8.GetBytes(string.Join(",", selected.Select(o => o.Id))), ClipboardType);
+        doc.Objects.UnselectAll();
+        doc.Objects.Select(copies);
+        return Result.Success;
+    }
+}
+
+sealed class PasteCommand : Command
+{
+    public override string EnglishName => "Paste";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        byte[] data = new Eto.Forms.Clipboard().GetData(CopyCommand.ClipboardType);
+        var sources = data == null ? Array.Empty<RhinoObject>()
+            : System.Text.Encoding.UTF8.GetString(data).Split(',').Select(id => doc?.Objects.FindId(Guid.Parse(id))).Where(o => o != null).ToArray();
+        if (sources.Length == 0) return Result.Nothing;
+        var pasted = sources.Select(o => doc.Objects.AddObject(o is InstanceObject
+            ? new InstanceObject((InstanceReferenceGeometry)o.Geometry.Duplicate(), o.Attributes.Duplicate())
+            : new RhinoObject(o.Geometry.Duplicate(), o.Attributes.Duplicate()))).ToArray();
+        doc.Objects.UnselectAll();
+        doc.Objects.Select(pasted);
+        return Result.Success;
+    }
 }
 
 // Runs a script: command names (with _ and - prefixes) followed by the tokens their getters read.
@@ -210,6 +294,10 @@ static class ScriptRunner
             if (Command.Find("Redo") == null) Command.Register(new RedoCommand());
             if (Command.Find("Point") == null) Command.Register(new PointCommand());
             if (Command.Find("BlockEdit") == null) Command.Register(new BlockEditCommand());
+            foreach (var (name, keep) in new[] { ("BlockEditClose", true), ("BlockEditApply", true), ("RefCancel", false) })
+                if (Command.Find(name) == null) Command.Register(new BlockEditExitCommand(name, keep));
+            if (Command.Find("Copy") == null) Command.Register(new CopyCommand());
+            if (Command.Find("Paste") == null) Command.Register(new PasteCommand());
         }
         var queue = new Queue<string>(Tokenize(script));
         ScriptInput.Push(queue);

@@ -127,6 +127,9 @@ namespace Rhino
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public bool InGetPoint => Rhino.Input.Custom.GetPoint.ActiveCount > 0;
 
+        // The block editor: the instance whose definition is being edited and the objects the document held when it opened.
+        internal (InstanceObject Instance, HashSet<Guid> Before) BlockEditing { get; set; }
+
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
         public InstanceDefinitionTable InstanceDefinitions { get; }

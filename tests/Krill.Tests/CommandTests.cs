@@ -281,6 +281,28 @@ public class CommandTests
     }
 
     [Fact]
+    public void ABlockLocalCutMadeInBlockEditCullsTheLocalExportOnceTheEditIsClosed()
+    {
+        var splat = Import(KrillHost.WritePly(10));
+        EnterBlockEdit(splat);
+        Guid cutter = AddBox(new Point3d(-450, 200, -600), new Point3d(10, 300, -400));
+        try
+        {
+            KrillHost.Run("_KrillAddCutter " + cutter + " _Enter");
+            KrillHost.Run("_BlockEditClose");
+
+            var written = Export(splat.IRefObjectId, ExportPlyVolumeMode.Local, out _);
+
+            Assert.Equal(new[] { 0.5, 0.6, 0.7, 0.8, 0.9 }, written.Select(s => Math.Round(s.PositionX, 4)).Order());
+        }
+        finally
+        {
+            KrillPlugin.GetEditState(Doc).OnCancelExit();
+            RemoveVolume(cutter);
+        }
+    }
+
+    [Fact]
     public void AddCutterRefusesAnOpenMesh()
     {
         var open = new Mesh();
