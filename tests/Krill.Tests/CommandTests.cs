@@ -186,6 +186,38 @@ public class CommandTests
         Assert.Equal(relinked ? found : path, Doc.Objects.FindId(splat.ProxyObjectId).Attributes.GetUserString("Krill_FilePath"));
     }
 
+    [Theory]
+    [InlineData(DialogResult.Yes)]
+    [InlineData(DialogResult.No)]
+    public void OpeningWithAMissingSplatFileRelinksItFromTheFolderOrTheFileTheUserPicks(DialogResult answer)
+    {
+        using var scratch = new ScratchDoc();
+        string ply = KrillHost.WritePly(6);
+        Guid proxy = scratch.AddSavedProxy(ply);
+        string folder = Path.Combine(Path.GetDirectoryName(ply), Guid.NewGuid().ToString("N"));
+        string moved = Path.Combine(folder, Path.GetFileName(ply));
+        Directory.CreateDirectory(folder);
+        File.Move(ply, moved);
+        MessageBox.Answers.Enqueue(answer);
+        if (answer == DialogResult.Yes)
+            SelectFolderDialog.Folders.Enqueue(folder);
+        else
+            HostDialogs.FileNames.Enqueue(moved);
+        try
+        {
+            Call(typeof(KrillPlugin), "NotifyPostOpenCorrections", scratch.Doc, Path.Combine(Path.GetDirectoryName(ply), "saved.3dm"));
+
+            Assert.Equal(moved, scratch.Doc.Objects.FindId(proxy).Attributes.GetUserString("Krill_FilePath"));
+            Assert.Equal(6, SplatObjectManager.ForDoc(scratch.Doc).GetObjectByProxyId(proxy).SplatData.Length);
+        }
+        finally
+        {
+            MessageBox.Answers.Clear();
+            SelectFolderDialog.Folders.Clear();
+            HostDialogs.FileNames.Clear();
+        }
+    }
+
     // ── KrillDeleteSplat ────────────────────────────────────────
 
     [Fact]
@@ -245,6 +277,28 @@ public class CommandTests
         {
             KrillPlugin.GetEditState(Doc).OnCancelExit();
             RemoveVolume(box);
+        }
+    }
+
+    [Fact]
+    public void ABlockLocalCutMadeInBlockEditCullsTheLocalExportOnceTheEditIsClosed()
+    {
+        var splat = Import(KrillHost.WritePly(10));
+        EnterBlockEdit(splat);
+        Guid cutter = AddBox(new Point3d(-450, 200, -600), new Point3d(10, 300, -400));
+        try
+        {
+            KrillHost.Run("_KrillAddCutter " + cutter + " _Enter");
+            KrillHost.Run("_BlockEditClose");
+
+            var written = Export(splat.IRefObjectId, ExportPlyVolumeMode.Local, out _);
+
+            Assert.Equal(new[] { 0.5, 0.6, 0.7, 0.8, 0.9 }, written.Select(s => Math.Round(s.PositionX, 4)).Order());
+        }
+        finally
+        {
+            KrillPlugin.GetEditState(Doc).OnCancelExit();
+            RemoveVolume(cutter);
         }
     }
 
