@@ -2,8 +2,8 @@
    Keeps per-engine state (uploaded splat and object counts, per-splat hidden/selected flags, frames
    submitted, pick requests, the appearance grade table, relight occluder and mesh-group triangle and
    instance counts, shadow-map size and seal fill, last error text) and fills its out-structs from what it
-   was given. It draws nothing; it answers picks from the uploaded splat centres (placed by their object's
-   transform) and the frame's camera. */
+   was given. It draws nothing; it answers picks from the uploaded splat centres (decoded with their object's
+   range, placed by its transform) and the frame's camera. */
 #include "krill_ffi.h"
 #include <stdarg.h>
 #include <stdio.h>
@@ -118,8 +118,8 @@ uint32_t krill_engine_upload_phase3_scene(void *handle, RenderState *scene)
     if (splats->height > 0 && (splats->data == NULL || splats->width != 20))
         return fail(e, KRILL_INVALID_ARGUMENT, "packed splats: %u-byte records at %p, expected 20-byte records", splats->width, splats->data);
     const NativeSurfaceInfo *records = &scene->object_records;
-    if (records->height > 0 && (records->data == NULL || records->width < 18 * 4))
-        return fail(e, KRILL_INVALID_ARGUMENT, "object records: %u-byte records at %p, expected start, count and 16 floats", records->width, records->data);
+    if (records->height > 0 && (records->data == NULL || records->width < 30 * 4))
+        return fail(e, KRILL_INVALID_ARGUMENT, "object records: %u-byte records at %p, expected start, count, 16 + 12 floats", records->width, records->data);
     uint8_t *flags = NULL;
     float *centres = NULL;
     uint32_t *objects = NULL, *starts = malloc(records->height * sizeof *starts + 1);
@@ -131,27 +131,28 @@ uint32_t krill_engine_upload_phase3_scene(void *handle, RenderState *scene)
         free(centres);
         return fail(e, KRILL_OUT_OF_MEMORY, "no memory for %u splats", splats->height);
     }
-    /* A splat's position is 16-bit unorm between pos_min and pos_max (words 0 and 1), in its object's space. */
     const uint32_t *words = (const uint32_t *)splats->data;
     for (uint32_t i = 0; i < splats->height; i++)
     {
         flags[i] = (words[i * 5 + 4] & 0x100u) ? FLAG_HIDDEN : 0;
-        uint32_t q[3] = { words[i * 5] & 0xFFFFu, words[i * 5] >> 16, words[i * 5 + 1] & 0xFFFFu };
-        for (int k = 0; k < 3; k++)
-            centres[i * 3 + k] = scene->pos_min[k] + q[k] / 65535.0f * (scene->pos_max[k] - scene->pos_min[k]);
         objects[i] = NO_OBJECT;
     }
-    /* Object record: first splat, splat count, column-major 4x4 object-to-world transform. */
+    /* Object record: first splat, splat count, column-major 4x4 object-to-world transform, then the range its
+       splats were packed against: position min, max, scale min, max. A splat's position is 16-bit unorm between
+       the position min and max (words 0 and 1), in its object's space. */
     for (uint32_t o = 0; o < records->height; o++)
     {
         const uint32_t *record = (const uint32_t *)((const uint8_t *)records->data + (size_t)o * records->width);
-        const float *m = (const float *)(record + 2);
+        const float *m = (const float *)(record + 2), *pos_min = m + 16, *pos_max = m + 19;
         starts[o] = record[0];
         for (uint32_t i = record[0]; i < splats->height && i - record[0] < record[1]; i++)
         {
-            float x = centres[i * 3], y = centres[i * 3 + 1], z = centres[i * 3 + 2];
+            uint32_t q[3] = { words[i * 5] & 0xFFFFu, words[i * 5] >> 16, words[i * 5 + 1] & 0xFFFFu };
+            float p[3];
             for (int k = 0; k < 3; k++)
-                centres[i * 3 + k] = m[k] * x + m[4 + k] * y + m[8 + k] * z + m[12 + k];
+                p[k] = pos_min[k] + q[k] / 65535.0f * (pos_max[k] - pos_min[k]);
+            for (int k = 0; k < 3; k++)
+                centres[i * 3 + k] = m[k] * p[0] + m[4 + k] * p[1] + m[8 + k] * p[2] + m[12 + k];
             objects[i] = o;
         }
     }

@@ -41,7 +41,8 @@ typedef struct { intptr_t hwnd; int32_t width, height; uint32_t format, flags, s
 typedef struct { int32_t width, height; uint32_t format, flags; intptr_t shared_handle; } D3dTargetInfo;
 
 /* Krill.Packed.RenderState: one scene upload. packed_splats holds 20-byte splats (bit 8 of word 4 = hidden),
-   object_records one record per object. */
+   object_records one record per object (start, count, 4x4 transform, position min/max and scale min/max its
+   splats were packed against). */
 typedef struct {
     uint64_t scene_key;
     uint32_t counts[7], chunk_capacity;

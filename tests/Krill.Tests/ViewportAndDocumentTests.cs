@@ -305,9 +305,12 @@ public class ViewportTests
     public void APlainLeftClickOnSplatsGoesToTheNativePick(string underCursor, bool ctrl, bool picked)
     {
         using var scratch = new ScratchDoc();
+        // First another block, of a greater extent, placed apart: each object's splats are packed against its own range.
+        SplatObject other = scratch.Import(27);
+        scratch.Doc.Objects.Transform(other.IRefObjectId, Transform.Translation(0, 0, 1000), true);
         SplatObject splat = scratch.Import(15, legacy: underCursor == "a proxy point");
         // A proxy point sits on a splat centre; 4 pixels beside it, beyond Rhino's point pick, there are only splats.
-        Point3d target = Centre(splat.SplatData[0]);
+        Point3d target = Centre(splat.SplatData[14]);
         if (underCursor != "a proxy point" && scratch.Viewport.GetWorldToScreenScale(target, out double pixelsPerUnit))
             target += scratch.Viewport.CameraX * (4 / pixelsPerUnit);
         if (underCursor == "a point object")

@@ -31,7 +31,7 @@ namespace Clipping
         private const uint SnapProbe = 2;
         private const uint ProxyPickMode = 1;
         private const uint FlagBit = 0x80000000u;
-        private const int ObjectRecordWords = 18;
+        private const int ObjectRecordWords = 30;
 
         internal static bool CalculatedObjectDrawColorsDegammaOverride;
         internal static bool NprMultiFireDedupOverride;
@@ -407,7 +407,10 @@ namespace Clipping
 
         private static ulong GroupId(Guid key, int half) => BitConverter.ToUInt64(key.ToByteArray(), half);
 
-        /// <summary>Uploads the scene: packed splats, SH payload, and per object (start, count, 16-float transform).</summary>
+        /// <summary>
+        /// Uploads the scene: packed splats, SH payload, and per object (start, count, 16-float transform, the
+        /// position min/max and scale min/max its splats were packed against).
+        /// </summary>
         private static bool Upload(in NativeSceneSnapshot scene)
         {
             PackedSplatData[] splats = scene.PackedSplats ?? Array.Empty<PackedSplatData>();
@@ -421,6 +424,10 @@ namespace Clipping
                 float[] transform = objects[i].Transform;
                 for (int k = 0; transform != null && k < 16 && k < transform.Length; k++)
                     records[i * ObjectRecordWords + 2 + k] = BitConverter.SingleToUInt32Bits(transform[k]);
+                SplatQuantRange range = i < (scene.ObjectRanges?.Count ?? 0) ? scene.ObjectRanges[i] : null;
+                Vector3[] quant = { Vector(range?.PosMin, scene.PosMin), Vector(range?.PosMax, scene.PosMax), Vector(range?.ScaleMin, scene.ScaleMin), Vector(range?.ScaleMax, scene.ScaleMax) };
+                for (int k = 0; k < 12; k++)
+                    records[i * ObjectRecordWords + 18 + k] = BitConverter.SingleToUInt32Bits(quant[k / 3][k % 3]);
             }
 
             RenderState state = default;
@@ -467,6 +474,8 @@ namespace Clipping
                     _proxyKeys[id] = (uint)_proxyObjects.Count;
             }
         }
+
+        private static Vector3 Vector(float[] v, Vector3 scene) => v != null ? new Vector3(v[0], v[1], v[2]) : scene;
 
         private static NativeSurfaceInfo View(void* data, int elementSize, int count, ulong cookie)
         {

@@ -57,6 +57,7 @@ public sealed class GpuRenderer
     private byte[] _shRest;
     private List<ObjectDescriptor> _descriptors = new List<ObjectDescriptor>();
     private Vector3 _posMin, _posMax, _scaleMin, _scaleMax;
+    private SplatQuantRange[] _ranges;
     private ulong _generation;
     private long _frames;
 
@@ -140,7 +141,7 @@ public sealed class GpuRenderer
             SplatBatchPacker.PackPerObjectRanges(splats, packPlan.Offsets, packPlan.Counts, packPlan.Ranges, out posMin, out posMax, out scaleMin, out scaleMax, out packed, packPlan.PacketPlans, hidden);
         else
             SplatBatchPacker.PackWithBounds(splats, out posMin, out posMax, out scaleMin, out scaleMax, out packed, hidden);
-        Store(packed, packed.Length, posMin, posMax, scaleMin, scaleMax, shRest);
+        Store(packed, packed.Length, posMin, posMax, scaleMin, scaleMax, shRest, packPlan?.Ranges);
     }
 
     public void UploadSplatDataPrePacked(PackedSplatData[] packed, int count, float[] posMin, float[] posMax, float[] scaleMin, float[] scaleMax, byte[] shRest)
@@ -201,7 +202,7 @@ public sealed class GpuRenderer
     /// <summary>What the engine is given: the kept scene at its current generation.</summary>
     internal NativeSceneSnapshot Snapshot()
     {
-        return new NativeSceneSnapshot(_generation, _packed, _descriptors, _posMin, _posMax, _scaleMin, _scaleMax, _shRest);
+        return new NativeSceneSnapshot(_generation, _packed, _descriptors, _posMin, _posMax, _scaleMin, _scaleMax, _shRest, _ranges);
     }
 
     /// <summary>
@@ -279,7 +280,7 @@ public sealed class GpuRenderer
         return snapshot;
     }
 
-    private void Store(PackedSplatData[] packed, int count, float[] posMin, float[] posMax, float[] scaleMin, float[] scaleMax, byte[] shRest)
+    private void Store(PackedSplatData[] packed, int count, float[] posMin, float[] posMax, float[] scaleMin, float[] scaleMax, byte[] shRest, SplatQuantRange[] ranges = null)
     {
         count = Math.Clamp(count, 0, packed.Length);
         _packed = count == packed.Length ? packed : packed[..count];
@@ -288,6 +289,7 @@ public sealed class GpuRenderer
         _scaleMin = ToVector(scaleMin);
         _scaleMax = ToVector(scaleMax);
         _shRest = shRest;
+        _ranges = ranges;
         AdvanceSceneGeneration();
     }
 

@@ -14,7 +14,8 @@ public readonly struct NativeSceneSnapshot
         Vector3 posMax,
         Vector3 scaleMin,
         Vector3 scaleMax,
-        byte[]? shRest = null)
+        byte[]? shRest = null,
+        IReadOnlyList<SplatQuantRange?>? objectRanges = null)
     {
         Generation = generation;
         PackedSplats = packedSplats;
@@ -24,6 +25,7 @@ public readonly struct NativeSceneSnapshot
         ScaleMin = scaleMin;
         ScaleMax = scaleMax;
         ShRest = shRest;
+        ObjectRanges = objectRanges;
     }
 
     public ulong Generation { get; }
@@ -35,6 +37,8 @@ public readonly struct NativeSceneSnapshot
     public Vector3 ScaleMax { get; }
     /// <summary>Optional merged SH payload.</summary>
     public byte[]? ShRest { get; }
+    /// <summary>Per object (descriptor order), the range its positions and scales were packed against; null = the scene range.</summary>
+    public IReadOnlyList<SplatQuantRange?>? ObjectRanges { get; }
     public int SplatCount => PackedSplats?.Length ?? 0;
     public int ObjectCount => ObjectDescriptors?.Count ?? 0;
 }
