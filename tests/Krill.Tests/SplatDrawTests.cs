@@ -51,14 +51,17 @@ public class SplatDrawTests
     }
 
     [Fact]
-    public void TheCuttersOfTheDrawnObjectsFillTheGpuCutterBuffersAndFollowTheirLinks()
+    public void TheVolumesThatApplyToTheDrawnObjectsFillTheGpuCutterBuffers()
     {
         using var scratch = new ScratchDoc();
         SplatObject splat = scratch.Import(10);
         scratch.Import(4);
-        var box = new BoundingBox(new Point3d(-100, -100, -100), new Point3d(100, 100, 100));
-        Guid mesh = scratch.Doc.Objects.Add(Mesh.CreateFromBrep(Brep.CreateFromBox(box), null)[0], null);
-        Guid brep = scratch.Doc.Objects.Add(Brep.CreateFromBox(box), null);
+        Guid Box(double x0, double x1, bool mesh = false)
+        {
+            var box = new BoundingBox(new Point3d(x0, -1, -1), new Point3d(x1, 1, 1));
+            return mesh ? scratch.Doc.Objects.Add(Mesh.CreateFromBrep(Brep.CreateFromBox(box), null)[0], null)
+                : scratch.Doc.Objects.Add(Brep.CreateFromBox(box), null);
+        }
         var cutters = SplatConduit.Instance.GetGpuRenderer().Cutters;
         (int, int, int, int, int) Drawn()
         {
@@ -67,18 +70,24 @@ public class SplatDrawTests
                 Size(cutters.ObjectCuttersBufferId), Size(cutters.CutterInvDynamicMatricesBufferId));
         }
 
-        // The cutter links a document keeps on the proxy: four ints, a 4x4 matrix per cutter, 20 ints per object.
-        splat.Cutters.Add(mesh);
-        Assert.Equal((1, 2, 16, 160, 64), Drawn());
-        int triangles = Size(cutters.TriangleVerticesBufferId);
-        splat.Cutters.Add(brep);
+        // Global volumes apply to every drawn object: four ints and a 4x4 matrix per volume, 20 ints per object.
+        Guid brep = Box(0.5, 0.7);
+        KrillHost.Run($"_KrillAddCutter {Box(-0.1, 0.3, mesh: true)} {brep} _Enter");
         Assert.Equal((2, 2, 32, 160, 128), Drawn());
+        int triangles = Size(cutters.TriangleVerticesBufferId);
+        KrillHost.Run($"_KrillAddCropVolume {Box(-0.1, 0.45)} _Enter");
+        Assert.Equal((3, 2, 48, 160, 192), Drawn());
         Assert.True(Size(cutters.TriangleVerticesBufferId) > triangles);
 
-        KrillHost.Run($"-_KrillRemoveCutter {splat.ProxyObjectId} _Enter {brep} _Enter");
+        // A cutter linked to one object (as a document keeps it on the proxy) until _KrillRemoveCutter unlinks it.
+        Guid linked = Box(2, 3, mesh: true);
+        splat.Cutters.Add(linked);
+        Assert.Equal((4, 2, 64, 160, 256), Drawn());
+        KrillHost.Run($"-_KrillRemoveCutter {splat.ProxyObjectId} _Enter {linked} _Enter");
+        Assert.Equal((3, 2, 48, 160, 192), Drawn());
 
-        Assert.Equal((1, 2, 16, 160, 64), Drawn());
-        Assert.Equal(triangles, Size(cutters.TriangleVerticesBufferId));
+        scratch.Doc.Objects.Delete(brep, true);
+        Assert.Equal((2, 2, 32, 160, 128), Drawn());
     }
 
     [DllImport("krill_ffi")]

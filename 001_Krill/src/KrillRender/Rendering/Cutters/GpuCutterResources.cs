@@ -24,6 +24,9 @@ namespace Krill.Rendering.Cutters {
         private uint cutterInvDynamicMatricesBufferId;
         private Guid[] activeCutterIds = Array.Empty<Guid>();
         private readonly RhinoCutterCache cutterCache = new RhinoCutterCache();
+        // The volumes that apply to an object: its own cutter and crop links, then the document's global cut and crop volumes.
+        private Func<SplatObject, IEnumerable<Guid>> volumesOf = obj => Enumerable.Empty<Guid>();
+        private HashSet<Guid> cropVolumeIds = new HashSet<Guid>();
 
         private int cutterCount;
         private int objectCount;
@@ -88,13 +91,23 @@ namespace Krill.Rendering.Cutters {
             EnableCutterMask = enableCutterMask;
             ObjectCount = descriptorObjects.Count;
 
+            var globalVolumeIds = CutterAssignmentHelper.GetGlobalCutIds(doc);
+            cropVolumeIds = new HashSet<Guid>(CropVolumeAssignmentHelper.GetGlobalCropIds(doc));
+            globalVolumeIds.AddRange(cropVolumeIds);
+            volumesOf = obj => (obj.Cutters ?? new List<Guid>()).Concat(obj.CropVolumes ?? new List<Guid>()).Concat(globalVolumeIds).Distinct();
+            foreach (var obj in descriptorObjects) {
+                if (obj?.CropVolumes != null) {
+                    cropVolumeIds.UnionWith(obj.CropVolumes);
+                }
+            }
+
             var orderedCutterIds = new List<Guid>();
             var seenCutterIds = new HashSet<Guid>();
             foreach (var obj in descriptorObjects) {
-                if (obj == null || obj.IsDeleted || !obj.IsEnabled || obj.Cutters == null) {
+                if (obj == null || obj.IsDeleted || !obj.IsEnabled) {
                     continue;
                 }
-                foreach (var cutterId in obj.Cutters) {
+                foreach (var cutterId in volumesOf(obj)) {
                     if (cutterId == Guid.Empty) {
                         continue;
                     }
@@ -161,7 +174,7 @@ namespace Krill.Rendering.Cutters {
             }
         }
 
-        private static int CalculateMappingHash(RhinoDoc doc, IReadOnlyList<SplatObject> descriptorObjects, List<Guid> orderedCutterIds, int maxCuttersPerObject) {
+        private int CalculateMappingHash(RhinoDoc doc, IReadOnlyList<SplatObject> descriptorObjects, List<Guid> orderedCutterIds, int maxCuttersPerObject) {
             unchecked {
                 int hash = 17;
                 hash = hash * 31 + descriptorObjects.Count;
@@ -174,13 +187,13 @@ namespace Krill.Rendering.Cutters {
 
                 for (int i = 0; i < descriptorObjects.Count; i++) {
                     var obj = descriptorObjects[i];
-                    if (obj == null || obj.IsDeleted || !obj.IsEnabled || obj.Cutters == null) {
+                    if (obj == null || obj.IsDeleted || !obj.IsEnabled) {
                         hash *= 31;
                         continue;
                     }
 
                     int count = 0;
-                    foreach (var cutterId in obj.Cutters) {
+                    foreach (var cutterId in volumesOf(obj)) {
                         if (count >= maxCuttersPerObject) {
                             break;
                         }
@@ -270,7 +283,7 @@ namespace Krill.Rendering.Cutters {
 
                 descriptors.Add(nodeOffset);
                 descriptors.Add(result.Nodes.Length);
-                descriptors.Add(0);
+                descriptors.Add(cropVolumeIds.Contains(id) ? 1 : 0);   // 1: a crop volume, which keeps what lies inside
                 descriptors.Add(0);
 
                 for (int i = 0; i < result.Triangles.Length; i++) {
@@ -351,13 +364,13 @@ namespace Krill.Rendering.Cutters {
                 var obj = descriptorObjects[i];
                 int offset = i * 20;
 
-                if (obj == null || obj.IsDeleted || !obj.IsEnabled || obj.Cutters == null) {
+                if (obj == null || obj.IsDeleted || !obj.IsEnabled) {
                     cutterObjects[offset] = 0;
                     continue;
                 }
 
                 int count = 0;
-                foreach (var cutterId in obj.Cutters) {
+                foreach (var cutterId in volumesOf(obj)) {
                     if (count >= maxCuttersPerObject) {
                         break;
                     }
