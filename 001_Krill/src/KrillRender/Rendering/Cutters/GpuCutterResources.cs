@@ -24,8 +24,7 @@ namespace Krill.Rendering.Cutters {
         private uint cutterInvDynamicMatricesBufferId;
         private Guid[] activeCutterIds = Array.Empty<Guid>();
         private readonly RhinoCutterCache cutterCache = new RhinoCutterCache();
-        // The volumes that apply to an object: its own cutter and crop links, then the document's global cut and crop volumes.
-        private Func<SplatObject, IEnumerable<Guid>> volumesOf = obj => Enumerable.Empty<Guid>();
+        private List<Guid> globalVolumeIds = new List<Guid>();
         private HashSet<Guid> cropVolumeIds = new HashSet<Guid>();
 
         private int cutterCount;
@@ -91,10 +90,9 @@ namespace Krill.Rendering.Cutters {
             EnableCutterMask = enableCutterMask;
             ObjectCount = descriptorObjects.Count;
 
-            var globalVolumeIds = CutterAssignmentHelper.GetGlobalCutIds(doc);
+            globalVolumeIds = CutterAssignmentHelper.GetGlobalCutIds(doc);
             cropVolumeIds = new HashSet<Guid>(CropVolumeAssignmentHelper.GetGlobalCropIds(doc));
             globalVolumeIds.AddRange(cropVolumeIds);
-            volumesOf = obj => (obj.Cutters ?? new List<Guid>()).Concat(obj.CropVolumes ?? new List<Guid>()).Concat(globalVolumeIds).Distinct();
             foreach (var obj in descriptorObjects) {
                 if (obj?.CropVolumes != null) {
                     cropVolumeIds.UnionWith(obj.CropVolumes);
@@ -107,7 +105,7 @@ namespace Krill.Rendering.Cutters {
                 if (obj == null || obj.IsDeleted || !obj.IsEnabled) {
                     continue;
                 }
-                foreach (var cutterId in volumesOf(obj)) {
+                foreach (var cutterId in VolumesOf(obj)) {
                     if (cutterId == Guid.Empty) {
                         continue;
                     }
@@ -146,6 +144,11 @@ namespace Krill.Rendering.Cutters {
             lastTopologyHash = topoHash;
 
             UploadCutterBuffers(doc, orderedCutterIds);
+        }
+
+        // The volumes that apply to an object: its own cutter and crop links, then the document's global cut and crop volumes.
+        private IEnumerable<Guid> VolumesOf(SplatObject obj) {
+            return (obj.Cutters ?? new List<Guid>()).Concat(obj.CropVolumes ?? new List<Guid>()).Concat(globalVolumeIds).Distinct();
         }
 
         public void Prewarm(RhinoDoc? doc, IEnumerable<Guid>? cutterIds) {
@@ -193,7 +196,7 @@ namespace Krill.Rendering.Cutters {
                     }
 
                     int count = 0;
-                    foreach (var cutterId in volumesOf(obj)) {
+                    foreach (var cutterId in VolumesOf(obj)) {
                         if (count >= maxCuttersPerObject) {
                             break;
                         }
@@ -370,7 +373,7 @@ namespace Krill.Rendering.Cutters {
                 }
 
                 int count = 0;
-                foreach (var cutterId in volumesOf(obj)) {
+                foreach (var cutterId in VolumesOf(obj)) {
                     if (count >= maxCuttersPerObject) {
                         break;
                     }
