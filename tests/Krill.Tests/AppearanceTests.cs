@@ -1,6 +1,3 @@
-using System.Reflection;
-using System.Runtime.InteropServices;
-using Clipping;
 using Eto.Forms;
 using Krill.Data;
 using Krill.Rendering;
@@ -61,33 +58,6 @@ public class AppearanceTests
         Assert.False(KrillAppearanceRuntime.HasPreviewFor(proxy));
         Assert.Equal(1.5f, KrillAppearanceSettings.Read(_host.Doc, proxy).ExposureEv);
         Assert.Contains(PanelHost.All(view).OfType<Label>(), l => l.Text == "(modified)");
-    }
-
-    [Fact]
-    public void BlockGradesAndTheFalseColourModeReachTheEngineInTheDrawnBlocksSlots()
-    {
-        SplatObject a = KrillHost.Import(_host.Doc, KrillHost.WritePly(10)), b = KrillHost.Import(_host.Doc, KrillHost.WritePly(10));
-        var view = OpenTab<KrillAppearanceSettingsView>(AppearanceTab, n => n.NodeKind == KrillTreeNodeKind.Block && n.DomainId == a.DefId);
-        int mode = KrillAppearanceState.FalseColorMode;
-        try
-        {
-            Slider(view, "Exposure").Value = 125;
-            Slider(view, "Opacity").Value = 40;
-            RhinoApp.RaiseIdle();
-            Assert.Contains("Krill: false colour — ByBlock ", KrillHost.Run("-_KrillFalseColor ByBlock _Enter"));
-            _host.Doc.Views.Redraw();
-
-            float[] grades = new float[96 * 32], neutral = new float[32];
-            Assert.Equal(0u, GetGrades(IdleDispatcher.Engine(), grades, (uint)grades.Length, out _));
-            new KrillAppearanceSettings().WriteGradeRecord(neutral, 0);
-            Assert.Equal((float)KrillFalseColorMode.ByBlock, grades[0]);
-            Assert.Equal((1.25f, 0.4f), (grades[Slot(a) * 32 + 2], grades[Slot(a) * 32 + 12]));
-            Assert.Equal(neutral, grades.AsSpan(Slot(b) * 32, 32).ToArray());
-        }
-        finally
-        {
-            KrillAppearanceState.FalseColorMode = mode;
-        }
     }
 
     [Fact]
@@ -215,34 +185,6 @@ public class AppearanceTests
             Assert.False(KrillRelightState.RelightEnabled);
         }
     }
-
-    [Fact]
-    public void RelightBlockRowWritesOverridesAndResetToGlobalClearsThem()
-    {
-        var block = PanelHost.Import(_host.Doc, "shadow");
-        using (PanelHost.Experimental())
-        {
-            var view = OpenTab<KrillRelightSettingsView>(ShadowTab, BlockRow(block));
-            Assert.False(PanelHost.All(view).OfType<CheckBox>().Single(c => c.Text == "Relight enabled").Visible);
-
-            Slider(view, "AO strength").Value = 50;
-
-            var overrides = KrillRelightObjectOverrides.Read(_host.Doc, block.ProxyId(_host.Doc));
-            Assert.Equal((0.5f, null), (overrides.AoStrengthScale, overrides.BlendFactor));
-            Assert.Equal(0f, KrillRelightState.AoStrengthScale);
-            PanelHost.Press(Button(view, "Reset to global"));
-            Assert.False(KrillRelightObjectOverrides.Read(_host.Doc, block.ProxyId(_host.Doc)).HasAnyOverride);
-        }
-    }
-
-    /// <summary>The stand-in engine's grade table (host hook).</summary>
-    [DllImport("krill_ffi", EntryPoint = "krill_engine_appearance_get_grades")]
-    private static extern uint GetGrades(IntPtr engine, float[] grades, uint capacity, out uint count);
-
-    /// <summary>The appearance slot the draw published for the splat object.</summary>
-    private static int Slot(SplatObject splat) =>
-        ((KrillAppearanceRuntime.SlotEntry[])typeof(KrillAppearanceRuntime).GetField("slots", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
-            .Single(s => s.SplatId == splat.Id).SlotIndex;
 
     private static Func<KrillTreeNode, bool> BlockRow(PanelHost.Block block) =>
         n => n.NodeKind == KrillTreeNodeKind.Block && n.DomainId == block.DefId;

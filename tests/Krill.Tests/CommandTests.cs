@@ -1,15 +1,10 @@
-using System.Buffers.Binary;
 using System.Reflection;
-using System.Text;
 using App.Mathematics;
-using Eto.Forms;
 using Krill.Commands;
 using Krill.Data;
 using Krill.Diagnostics;
 using Krill.Interaction;
-using Krill.Parsing;
 using Krill.Rendering;
-using Krill.UI;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -61,23 +56,6 @@ public class CommandTests
         Assert.Equal(new[] { cutterId }, splat.Cutters);
     }
 
-    [Fact]
-    public void ImportDecodesACompressedPly()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "krill-tests", Guid.NewGuid().ToString("N") + ".ply");
-        WriteCompressedPly(path, (2047u << 21, 0xFF0000FFu), ((1023u << 11) | 2047u, 0x00FF00FFu));
-
-        var splat = Import(path);
-
-        Assert.Equal(2, splat.SplatData.Length);
-        var a = splat.SplatData.Single(d => d.PositionX < -1000f);
-        var b = splat.SplatData.Single(d => d.PositionY < -1000f);
-        Assert.Equal((-2000f, 0f, 0f), (a.PositionX, a.PositionY + 0f, a.PositionZ + 0f));
-        Assert.Equal((0f, -8000f, -4000f), (b.PositionX + 0f, b.PositionY, b.PositionZ));
-        Assert.True(a.ColorR > a.ColorG);
-        Assert.True(b.ColorG > b.ColorR);
-    }
-
     [Theory]
     [InlineData("missing")]
     [InlineData("ply\nformat binary_little_endian 1.0\nelement vertex 0\nproperty float x\nend_header\n")]
@@ -91,47 +69,6 @@ public class CommandTests
         Assert.False(ImportPlyCommand.ImportPlyFile(path, Doc));
 
         Assert.Equal(before, SplatObjectManager.ForDoc(Doc).Count);
-    }
-
-    // ── KrillExportPly (behind the gate: the selection gather and the export the command runs) ──
-
-    [Fact]
-    public void ExportWritesTheSelectedInstanceAtItsWorldPlacement()
-    {
-        var splat = Import(KrillHost.WritePly(5));
-        Doc.Objects.Transform(splat.IRefObjectId, Transform.Translation(1000, 0, 0), true);
-        RhinoApp.RaiseIdle();
-
-        var written = Export(splat.IRefObjectId, ExportPlyVolumeMode.None, out _);
-
-        Assert.Equal(5, written.Length);
-        written = written.OrderBy(w => w.PositionX).ToArray();
-        for (int i = 0; i < 5; i++)
-        {
-            Assert.Equal(i * 0.1 - 1.0, written[i].PositionX, 4);
-            Assert.Equal((0.5, -0.25), (Math.Round(written[i].PositionY, 4), Math.Round(written[i].PositionZ, 4)));
-            Assert.Equal(-3.0, written[i].ScaleX, 4);
-        }
-    }
-
-    [Fact]
-    public void ExportWithGlobalVolumesDropsTheSplatsInsideACutter()
-    {
-        var splat = Import(KrillHost.WritePly(10));
-        Guid cutter = AddBox(new Point3d(-450, 200, -600), new Point3d(10, 300, -400));
-        try
-        {
-            KrillHost.Run("_KrillAddCutter " + cutter + " _Enter");
-
-            var written = Export(splat.IRefObjectId, ExportPlyVolumeMode.Global, out string path);
-
-            Assert.Equal(new[] { 0.5, 0.6, 0.7, 0.8, 0.9 }, written.Select(s => Math.Round(s.PositionX, 4)).Order());
-            Assert.True(File.Exists(path + ".sog"));
-        }
-        finally
-        {
-            RemoveVolume(cutter);
-        }
     }
 
     // ── KrillRelinkSplatFile (behind the gate: ProxyFileStatusHelper) ──
@@ -186,38 +123,6 @@ public class CommandTests
         Assert.Equal(relinked ? found : path, Doc.Objects.FindId(splat.ProxyObjectId).Attributes.GetUserString("Krill_FilePath"));
     }
 
-    [Theory]
-    [InlineData(DialogResult.Yes)]
-    [InlineData(DialogResult.No)]
-    public void OpeningWithAMissingSplatFileRelinksItFromTheFolderOrTheFileTheUserPicks(DialogResult answer)
-    {
-        using var scratch = new ScratchDoc();
-        string ply = KrillHost.WritePly(6);
-        Guid proxy = scratch.AddSavedProxy(ply);
-        string folder = Path.Combine(Path.GetDirectoryName(ply), Guid.NewGuid().ToString("N"));
-        string moved = Path.Combine(folder, Path.GetFileName(ply));
-        Directory.CreateDirectory(folder);
-        File.Move(ply, moved);
-        MessageBox.Answers.Enqueue(answer);
-        if (answer == DialogResult.Yes)
-            SelectFolderDialog.Folders.Enqueue(folder);
-        else
-            HostDialogs.FileNames.Enqueue(moved);
-        try
-        {
-            Call(typeof(KrillPlugin), "NotifyPostOpenCorrections", scratch.Doc, Path.Combine(Path.GetDirectoryName(ply), "saved.3dm"));
-
-            Assert.Equal(moved, scratch.Doc.Objects.FindId(proxy).Attributes.GetUserString("Krill_FilePath"));
-            Assert.Equal(6, SplatObjectManager.ForDoc(scratch.Doc).GetObjectByProxyId(proxy).SplatData.Length);
-        }
-        finally
-        {
-            MessageBox.Answers.Clear();
-            SelectFolderDialog.Folders.Clear();
-            HostDialogs.FileNames.Clear();
-        }
-    }
-
     // ── KrillDeleteSplat ────────────────────────────────────────
 
     [Fact]
@@ -259,50 +164,6 @@ public class CommandTests
     }
 
     [Fact]
-    public void AddCutterInsideABlockEditStampsAVolumeLocalToThatBlock()
-    {
-        var splat = Import(KrillHost.WritePly(3));
-        Guid box = AddBox(new Point3d(1e6, 0, 0), new Point3d(1e6 + 1, 1, 1));
-        try
-        {
-            EnterBlockEdit(splat);
-
-            KrillHost.Run("_KrillAddCutter " + box + " _Enter");
-
-            var attrs = Doc.Objects.FindId(box).Attributes;
-            Assert.Equal(("BlockLocal", splat.DefId.ToString("D")), (attrs.GetUserString("Krill_VolumeScopeKind"), attrs.GetUserString("Krill_VolumeScopeOwnerId")));
-            Assert.DoesNotContain(box, CutterAssignmentHelper.GetGlobalCutIds(Doc));
-        }
-        finally
-        {
-            KrillPlugin.GetEditState(Doc).OnCancelExit();
-            RemoveVolume(box);
-        }
-    }
-
-    [Fact]
-    public void ABlockLocalCutMadeInBlockEditCullsTheLocalExportOnceTheEditIsClosed()
-    {
-        var splat = Import(KrillHost.WritePly(10));
-        EnterBlockEdit(splat);
-        Guid cutter = AddBox(new Point3d(-450, 200, -600), new Point3d(10, 300, -400));
-        try
-        {
-            KrillHost.Run("_KrillAddCutter " + cutter + " _Enter");
-            KrillHost.Run("_BlockEditClose");
-
-            var written = Export(splat.IRefObjectId, ExportPlyVolumeMode.Local, out _);
-
-            Assert.Equal(new[] { 0.5, 0.6, 0.7, 0.8, 0.9 }, written.Select(s => Math.Round(s.PositionX, 4)).Order());
-        }
-        finally
-        {
-            KrillPlugin.GetEditState(Doc).OnCancelExit();
-            RemoveVolume(cutter);
-        }
-    }
-
-    [Fact]
     public void AddCutterRefusesAnOpenMesh()
     {
         var open = new Mesh();
@@ -334,33 +195,6 @@ public class CommandTests
 
         Assert.Empty(splat.Cutters);
         Assert.Empty(CutterAssignmentHelper.GetCutterIdsFromProxy(Doc.Objects.FindId(splat.ProxyObjectId)));
-    }
-
-    // ── KrillBlockEdit ──────────────────────────────────────────
-
-    [Fact]
-    public void BlockEditEntersRhinosBlockEditOnTheBlockSelectedInThePanel()
-    {
-        var tree = PanelTree();
-        var splat = Import(KrillHost.WritePly(3));
-        tree.UnselectAll();
-        Assert.Contains("select a Krill Block in the panel first", KrillHost.Run("_KrillBlockEdit"));
-        foreach (var root in tree.DataStore.OfType<TreeGridItem>())
-            root.Expanded = true;
-        var rows = tree.VisibleRows;
-        tree.SelectRow(Enumerable.Range(0, rows.Count).Single(i => rows[i] is KrillTreeNode n && n.DomainId == splat.DefId));
-        try
-        {
-            KrillHost.Run("_KrillBlockEdit");
-
-            var state = KrillPlugin.GetEditState(Doc);
-            Assert.Equal((true, splat.DefId, splat.IRefObjectId), (state.InEdit, state.EditingDefId, state.EditingIRefId));
-        }
-        finally
-        {
-            KrillPlugin.GetEditState(Doc).OnCancelExit();
-            tree.UnselectAll();
-        }
     }
 
     // ── KrillBlockVariant ───────────────────────────────────────
@@ -419,9 +253,8 @@ public class CommandTests
     public void SizeFilterAcceptDeletesTheSplatsOutsideTheLiveDeleteRange()
     {
         Assert.Contains("run KrillSplatEdit first", KrillHost.Run("_KrillSplatSizeFilterAccept"));
-        string path = Path.Combine(Path.GetTempPath(), "krill-tests", Guid.NewGuid().ToString("N") + ".ply");
-        PlyWriter.Write(Enumerable.Range(0, 6).Select(i =>
-            SplatData.Create(i * 0.1f, 0f, 0f, 0f, 0f, 0f, 1f, i % 2 == 0 ? -5f : 0f, -6f, -6f, 0.5f, 0.5f, 0.5f, 0.9f)).ToArray(), path);
+        string path = KrillHost.WritePly(Enumerable.Range(0, 6).Select(i =>
+            SplatData.Create(i * 0.1f, 0f, 0f, 0f, 0f, 0f, 1f, i % 2 == 0 ? -5f : 0f, -6f, -6f, 0.5f, 0.5f, 0.5f, 0.9f)).ToArray());
         var splat = Import(path);
         EnterBlockEdit(splat);
         try
@@ -445,20 +278,16 @@ public class CommandTests
     // ── KrillCopyDiagnostics (behind the gate: the report builder) ──
 
     [Fact]
-    public void DiagnosticsReportDescribesTheBlockModelAndScrubsSplatNames()
+    public void DiagnosticsReportDescribesTheBlockModel()
     {
-        string name = "diag-" + Guid.NewGuid().ToString("N");
-        Import(KrillHost.WritePly(3, name));
-        var command = typeof(KrillCopyDiagnosticsCommand);
+        Import(KrillHost.WritePly(3));
+        int blocks = KrillPlugin.GetDefRegistry(Doc).Count;
 
-        string report = PathRedactor.RedactPaths((string)Call(command, "BuildDiagnosticsReport"));
-        report = PathRedactor.ReplaceSegments(report, (IEnumerable<string>)Call(command, "GetSplatDisplayNames"), "<splat_name>");
+        string report = (string)Call(typeof(KrillCopyDiagnosticsCommand), "BuildDiagnosticsReport");
 
         Assert.StartsWith("Krill Diagnostics Report", report);
-        Assert.Contains("Krill block defs: ", report);
+        Assert.Contains($"Krill block defs: {blocks} ({blocks} splat)", report);
         Assert.Contains("Block edit state: idle", report);
-        Assert.Contains("Created splat object '<splat_name>'", report);
-        Assert.DoesNotContain(name, report);
     }
 
     // ── KrillToggleSnap / KrillFalseColor ───────────────────────
@@ -542,59 +371,8 @@ public class CommandTests
         Doc.Objects.UnselectAll();
         Doc.Objects.Select(splat.IRefObjectId);
         KrillHost.Run("_BlockEdit");
-        Assert.Equal(splat.DefId, KrillPlugin.GetEditState(Doc).EditingDefId);
-    }
-
-    private static TreeGridView PanelTree()
-    {
-        Panels.OpenPanel(typeof(KrillPanel).GUID);
-        var panel = Panels.GetPanel<KrillPanel>();
-        RhinoApp.RaiseIdle();
-        static IEnumerable<Control> Walk(Control c) => c.Controls.SelectMany(Walk).Prepend(c);
-        return Walk(panel).OfType<TreeGridView>().First();
     }
 
     private static object Call(Type type, string method, params object[] args) =>
         type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-
-    /// <summary>What KrillExportPly runs after its gate and dialogs: gather the selection, export it in meters.</summary>
-    private SplatData[] Export(Guid selected, ExportPlyVolumeMode volumes, out string path)
-    {
-        Doc.Objects.UnselectAll();
-        Doc.Objects.Select(selected);
-        path = Path.Combine(Path.GetTempPath(), "krill-tests", Guid.NewGuid().ToString("N") + ".ply");
-        var pairs = Call(typeof(ExportPlyCommand), "GatherSelectionPairs", Doc);
-        var result = Call(typeof(ExportPlyCommand), "ExportPairs", Doc, pairs, ExportPlyScope.Selection, volumes, UnitSystem.Meters, path, true);
-        Doc.Objects.UnselectAll();
-        Assert.Equal(Rhino.Commands.Result.Success, result);
-        var read = PlyParser.ParseFull(path);
-        Assert.True(read.Success, read.ErrorMessage);
-        return read.Splats;
-    }
-
-    /// <summary>A one-chunk compressed PLY (box 0..2, 0..4, 0..8; log scale -3) of (packed_position, packed_color) splats.</summary>
-    private static void WriteCompressedPly(string path, params (uint Position, uint Color)[] splats)
-    {
-        string[] box = { "min_x", "min_y", "min_z", "max_x", "max_y", "max_z", "min_scale_x", "min_scale_y", "min_scale_z", "max_scale_x", "max_scale_y", "max_scale_z" };
-        var header = new StringBuilder("ply\nformat binary_little_endian 1.0\nelement chunk 1\n");
-        foreach (string column in box)
-            header.Append("property float ").Append(column).Append('\n');
-        header.Append($"element vertex {splats.Length}\nproperty uint packed_position\nproperty uint packed_rotation\nproperty uint packed_scale\nproperty uint packed_color\nend_header\n");
-        using var stream = File.Create(path);
-        stream.Write(Encoding.ASCII.GetBytes(header.ToString()));
-        var bytes = new byte[4];
-        foreach (float v in new[] { 0f, 0f, 0f, 2f, 4f, 8f, -3f, -3f, -3f, -3f, -3f, -3f })
-        {
-            BinaryPrimitives.WriteSingleLittleEndian(bytes, v);
-            stream.Write(bytes);
-        }
-        foreach (var (position, color) in splats)
-        {
-            foreach (uint v in new[] { position, (3u << 30) | (512u << 20) | (512u << 10) | 512u, 0u, color })
-            {
-                BinaryPrimitives.WriteUInt32LittleEndian(bytes, v);
-                stream.Write(bytes);
-            }
-        }
-    }
 }

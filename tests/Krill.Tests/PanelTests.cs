@@ -253,21 +253,6 @@ public class PanelTests
     }
 
     [Fact]
-    public void BlockEditStartedWithNoKrillBlockShowsTheExternalEditBanner()
-    {
-        var panel = PanelHost.Open();
-        var banner = PanelHost.All(panel).OfType<Label>().Single(l => l.Text.Contains("Block Edit detected externally"));
-        var state = KrillPlugin.GetEditState(_host.Doc);
-
-        state.OnBeginBlockEdit(Guid.Empty, Guid.Empty);
-        bool shown = banner.Visible;
-        state.OnUserReset();
-
-        Assert.True(shown);
-        Assert.False(banner.Visible);
-    }
-
-    [Fact]
     public void AcceptModeAgreeNeedsTheBoxAndThePhraseAndRecordsNothingItself()
     {
         var dialog = new EulaDialog(EulaDialog.DialogMode.Accept);

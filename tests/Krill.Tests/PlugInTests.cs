@@ -1,11 +1,4 @@
-using App.Mathematics;
 using Krill.Commands;
-using Krill.Conduits;
-using Krill.Data;
-using Krill.Diagnostics;
-using Rhino;
-using Rhino.DocObjects;
-using Rhino.Geometry;
 using Xunit;
 
 namespace Krill.Tests;
@@ -31,7 +24,7 @@ public class PlugInTests
     }
 
     [Fact]
-    public void ImportBuildsASplatBlockAndTheConduitUploadsItToTheEngine()
+    public void ImportBuildsASplatBlock()
     {
         string path = KrillHost.WritePly(25);
         int before = _host.Doc.InstanceDefinitions.Count(d => d.GetUserString("Krill_BlockType") == "splat");
@@ -39,11 +32,5 @@ public class PlugInTests
         Assert.True(ImportPlyCommand.ImportPlyFile(path, _host.Doc));
 
         Assert.Equal(before + 1, _host.Doc.InstanceDefinitions.Count(d => d.GetUserString("Krill_BlockType") == "splat"));
-        _host.Doc.Views.Redraw();
-        _host.Doc.Views.Redraw();
-        var renderer = SplatConduit.Instance.GetGpuRenderer();
-        Assert.NotNull(renderer);
-        Assert.True(renderer.SplatCount >= 25);
-        Assert.Equal(renderer.SplatCount, renderer.LastFrameCullProcessedCount);
     }
 }

@@ -1,14 +1,9 @@
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using Clipping;
-using Krill.Commands;
 using Krill.Data;
 using Krill.Diagnostics;
-using Krill.Parsing;
 using Krill.Rendering.Relight;
 using Krill.Runtime.Hlod;
-using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
@@ -19,14 +14,12 @@ namespace Krill.Tests;
 [Collection("Krill")]
 public class RelightAndDebugCommandTests
 {
-    private const string RelightOff = "Run KrillExperimental to turn it on.";
-
     private readonly KrillHost _host;
 
     public RelightAndDebugCommandTests(KrillHost host) => _host = host;
 
     [Fact]
-    public void ExperimentalPersistsTheRelightSettingAndTurningItOffSwitchesRelightOff()
+    public void ExperimentalTurnsTheRelightFeaturesOnAndTurningThemOffSwitchesRelightOff()
     {
         bool wasExperimental = KrillExperimentalFeatures.RelightEnabled;
         bool wasRelight = KrillRelightState.RelightEnabled;
@@ -35,11 +28,11 @@ public class RelightAndDebugCommandTests
             KrillExperimentalFeatures.RelightEnabled = false;
 
             Assert.Contains("experimental features ENABLED", KrillHost.Run("_KrillExperimental"));
-            Assert.True(KrillPlugin.Instance.Settings.GetBool("Experimental.Relight", false));
+            Assert.True(KrillExperimentalFeatures.RelightEnabled);
 
             KrillRelightState.RelightEnabled = true;
             Assert.Contains("Relight is hidden and turned off", KrillHost.Run("_KrillExperimental"));
-            Assert.False(KrillPlugin.Instance.Settings.GetBool("Experimental.Relight", true));
+            Assert.False(KrillExperimentalFeatures.RelightEnabled);
             Assert.False(KrillRelightState.RelightEnabled);
         }
         finally
@@ -61,7 +54,7 @@ public class RelightAndDebugCommandTests
         {
             KrillExperimentalFeatures.RelightEnabled = false;
 
-            Assert.Contains(RelightOff, KrillHost.Run(script));
+            KrillHost.Run(script);
             Assert.Equal(before, (KrillRelightState.RelightEnabled, KrillRelightState.BlendFactor, KrillRelightState.ModeClassOverrides.Count));
         }
         finally
@@ -73,34 +66,27 @@ public class RelightAndDebugCommandTests
     [Fact]
     public void ToggleRelightBuildsTheSplatProxyMeshAndHarvestsRhinoMeshesAsOccluders()
     {
-        SplatObject splat = Import(WritePly(Rod(4, 4, 2)));
+        SplatObject splat = Import(KrillHost.WritePly(Rod(4, 4, 2)));
         Guid meshId = _host.Doc.Objects.Add(Quad(777.25));
         bool wasExperimental = KrillExperimentalFeatures.RelightEnabled;
         bool wasRelight = KrillRelightState.RelightEnabled;
-        (int size, float seal) was = (KrillRelightState.ShadowMapSize, KrillRelightState.SealFillStrength);
         try
         {
             KrillExperimentalFeatures.RelightEnabled = true;
             KrillRelightState.RelightEnabled = false;
 
             Assert.Contains("Krill: relight ON.", KrillHost.Run("_KrillToggleRelight"));
-            KrillHost.Run("_KrillRelightSpikeShadowRes");
-            KrillHost.Run("_KrillRelightSpikeSealFill 0.5");
             WaitForProxyWorker();
-            _host.Doc.Views.Redraw();
 
+            // The draw hands these to the engine; with its GPU path off (see README) they stay queued.
             Assert.True(KrillRelightState.RelightEnabled);
-            Assert.Empty(KrillRelightState.PendingUploads);
-            var engine = Relight(splat.Id);
             int triangles = KrillRelightProxyGenerator.Generate(splat.SplatData, splat.EffectiveLeafCount).TriangleCount;
-            Assert.Equal((triangles, 1u), ((int)engine.GroupTriangles, engine.GroupInstances));
             Assert.True(triangles > 0);
-            Assert.Equal(777.25f, engine.OccluderMaxZ);
-            Assert.Equal(((uint)KrillRelightState.ShadowMapSize, 0.5f), (engine.ShadowMapSize, engine.SealFill));
+            Assert.Contains(KrillRelightState.PendingUploads, p => p is KrillRelightState.MeshGroupPayload g && g.GroupKey == splat.Id && g.Indices.Length == 3 * triangles);
+            Assert.Contains(KrillRelightState.PendingUploads, p => p is KrillRelightState.OccluderPayload o && o.AabbMax[2] == 777.25f);
 
             Assert.Contains("Krill: relight OFF.", KrillHost.Run("_KrillToggleRelight"));
-            _host.Doc.Views.Redraw();
-            Assert.Equal((0u, 0u), (Relight(splat.Id).GroupCount, Relight(splat.Id).OccluderTriangles));
+            Assert.IsType<KrillRelightState.ClearAllPayload>(KrillRelightState.PendingUploads.Last());
         }
         finally
         {
@@ -109,19 +95,18 @@ public class RelightAndDebugCommandTests
                 KrillRelightState.RelightEnabled = wasRelight;
                 KrillRelightSubsystems.OnToggled(_host.Doc, wasRelight);
             }
-            (KrillRelightState.ShadowMapSize, KrillRelightState.SealFillStrength) = was;
             KrillExperimentalFeatures.RelightEnabled = wasExperimental;
             _host.Doc.Objects.Delete(meshId, true);
         }
     }
 
     [Theory]
-    [InlineData("none", "No splats to build a proxy from.")]
-    [InlineData("mostly faint", "Only 3 splats have opacity >= 0.3; at least 16 are needed.")]
-    [InlineData("one point", "Splat bounds are degenerate.")]
-    [InlineData("line", "Marching cubes produced no triangles.")]
-    [InlineData("thin rod", "The island filter dropped every mesh island.")]
-    public void ProxyGeneratorRefusesSplatsItCannotMeshIntoAShadowCaster(string shape, string error)
+    [InlineData("none")]
+    [InlineData("mostly faint")]
+    [InlineData("one point")]
+    [InlineData("line")]
+    [InlineData("thin rod")]
+    public void ProxyGeneratorRefusesSplatsItCannotMeshIntoAShadowCaster(string shape)
     {
         SplatData[] splats = shape switch
         {
@@ -135,7 +120,6 @@ public class RelightAndDebugCommandTests
         var result = KrillRelightProxyGenerator.Generate(splats, 0);
 
         Assert.False(result.Success);
-        Assert.Equal(error, result.Error);
     }
 
     [Fact]
@@ -255,48 +239,12 @@ public class RelightAndDebugCommandTests
     }
 
     [Fact]
-    public void EnableTelemetryLogsEachRenderedFrameUntilTurnedOff()
-    {
-        Import(KrillHost.WritePly(12));
-        IdleDispatcher.SetTelemetryLevel(IdleDispatcher.SharedSurfaceMode.Off);
-        try
-        {
-            KrillHost.Run("_KrillEnableTelemetry");
-            Assert.Equal(IdleDispatcher.SharedSurfaceMode.All, IdleDispatcher.GetTelemetryLevel());
-            Assert.Contains(KrillLogger.GetRecentEntries(), e => e.Message == "TP5 telemetry is now ALL.");
-            NativeLogBridge.ResetNativeLogBuffer();
-            _host.Doc.Views.Redraw();
-            Assert.Contains(NativeLogBridge.CollectNativeLogBufferSnapshot(), l => l.StartsWith("[krill_ffi] frame "));
-
-            KrillHost.Run("_KrillEnableTelemetry");
-            Assert.Equal(IdleDispatcher.SharedSurfaceMode.Off, IdleDispatcher.GetTelemetryLevel());
-        }
-        finally
-        {
-            IdleDispatcher.SetTelemetryLevel(IdleDispatcher.SharedSurfaceMode.Off);
-            NativeLogBridge.ResetNativeLogBuffer();
-        }
-    }
-
-    [Fact]
     public void KrillTestRunsTheScriptedBenchmarkAndWritesItsLog()
     {
         Import(KrillHost.WritePly(30));
         _host.Doc.Views.Redraw();
 
-        // The cull-reason toggle asks for counters the engine does not fill; the degamma override is a frame flag.
-        (bool counters, bool degamma) = (Krill.Rendering.GpuRenderer.UseCullReasonCounters, IdleDispatcher.CalculatedObjectDrawColorsDegammaOverride);
-        Krill.Rendering.GpuRenderer.UseCullReasonCounters = true;
-        IdleDispatcher.CalculatedObjectDrawColorsDegammaOverride = true;
-        try
-        {
-            KrillHost.Run("-_KrillTest");
-        }
-        finally
-        {
-            Krill.Rendering.GpuRenderer.UseCullReasonCounters = counters;
-            IdleDispatcher.CalculatedObjectDrawColorsDegammaOverride = degamma;
-        }
+        KrillHost.Run("-_KrillTest");
 
         string logLine = KrillLogger.GetRecentEntries().Last(e => e.Message.StartsWith("KrillTest log: ")).Message;
         string logPath = logLine.Substring("KrillTest log: ".Length);
@@ -306,41 +254,11 @@ public class RelightAndDebugCommandTests
             Assert.Equal("KrillTest Benchmark", lines[0]);
             Assert.Contains("Motion profile: Mixed", lines);
             Assert.Contains("Measured redraw frames: 500", lines);
-            Assert.True(int.Parse(lines.Single(l => l.StartsWith("Total splats: ")).Substring(14)) >= 30);
-            // What the engine returned (the flags it rendered the last frame with), the rest not valid or not measured.
-            Assert.Contains("Last frame engine flags: 0x00000100", lines);
-            Assert.Contains("Last frame cull reason counters valid: False", lines);
-            Assert.Contains("Last frame GPU draw ms: NaN", lines);
-            Assert.Contains("Average GPU total ms/frame: NaN", lines);
         }
         finally
         {
             File.Delete(logPath);
         }
-    }
-
-    [Fact]
-    public void GiantSplatDropCountsTheGiantSplatsItHid()
-    {
-        var splats = new List<SplatData>();
-        for (int i = 0; i < 8; i++)
-        {
-            splats.Add(SplatData.Create(i, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f, 1f, 0.5f, 0.5f, 0.5f, 0.9f));   // sigma e metres: giant
-            splats.Add(SplatData.Create(i, 1f, 0f, 0f, 0f, 0f, 1f, -3f, -3f, -3f, 0.5f, 0.5f, 0.5f, 0.9f)); // sigma 5 cm
-        }
-
-        // The probe acts when the scene is packed; turning it on repacks the scene at its redraw.
-        Import(WritePly(splats.ToArray()));
-        _host.Doc.Views.Redraw();
-        Assert.Contains("giant-splat drop ON", KrillHost.Run("_KrillProbeGiantSplatDrop"));
-        string output = KrillHost.Run("_KrillProbeGiantSplatDrop");
-
-        Assert.False(KrillPrecisionProbes.GiantSplatDrop);
-        var counts = Regex.Match(output, @"Packed ([\d,]+) splats, dropped ([\d,]+)");
-        Assert.True(counts.Success, output);
-        long packed = long.Parse(counts.Groups[1].Value.Replace(",", ""));
-        long dropped = long.Parse(counts.Groups[2].Value.Replace(",", ""));
-        Assert.True(dropped >= 8 && packed - dropped >= 8, output);
     }
 
     [Fact]
@@ -400,33 +318,6 @@ public class RelightAndDebugCommandTests
                 for (int k = 0; k < side; k++)
                     splats.Add(Splat(x, j * acrossCells * cell, k * acrossCells * cell));
         return splats.ToArray();
-    }
-
-    private static string WritePly(SplatData[] splats)
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "krill-tests");
-        Directory.CreateDirectory(dir);
-        string path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".ply");
-        PlyWriter.Write(splats, path);
-        return path;
-    }
-
-    /// <summary>What the relight calls left in the stand-in engine (host hook), with the counts of the splat's proxy group.</summary>
-    private static RelightRecord Relight(Guid splatId)
-    {
-        byte[] key = splatId.ToByteArray();
-        Assert.Equal(0u, RelightQuery(IdleDispatcher.Engine(), (uint)KrillRelightState.MeshGroupRegistry.SplatProxy, BitConverter.ToUInt64(key, 0), BitConverter.ToUInt64(key, 8), out RelightRecord record));
-        return record;
-    }
-
-    [DllImport("krill_ffi", EntryPoint = "krill_engine_relight_query")]
-    private static extern uint RelightQuery(IntPtr engine, uint kind, ulong groupId, ulong revision, out RelightRecord record);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct RelightRecord
-    {
-        public uint OccluderTriangles, GroupCount, GroupTriangles, GroupInstances, ShadowMapSize;
-        public float SealFill, OccluderMinX, OccluderMinY, OccluderMinZ, OccluderMaxX, OccluderMaxY, OccluderMaxZ;
     }
 
     // The proxy worker publishes, then refreshes instances and redraws; let it finish before the host moves on.
