@@ -250,14 +250,6 @@ void glGetBufferSubData(GLenum target, GLintptr offset, GLsizeiptr size, void *d
     if (data != NULL) memcpy(data, g_buf[id].data + offset, (size_t)size);
 }
 
-/* Host hook (Krill does not call it): a test reads the size a buffer was given (BUFFER_SIZE). */
-void glGetNamedBufferParameteriv(GLuint id, GLenum pname, GLint *value)
-{
-    if (value == NULL) return;
-    if (pname != 0x8764 || !slot(id)) { set_error(0x0500); return; }
-    *value = (GLint)g_buf[id].size;
-}
-
 GLuint glCreateShader(GLenum type) { (void)type; return ++g_next[K_SHADER]; }
 GLuint glCreateProgram(void) { return ++g_next[K_SHADER]; }
 

@@ -392,17 +392,6 @@ uint32_t krill_engine_appearance_set_grades(void *handle, const float *grades, u
     return KRILL_OK;
 }
 
-/* Host hook: copies the grade table last set (at most capacity floats) and gives its length. */
-uint32_t krill_engine_appearance_get_grades(void *handle, float *grades, uint32_t capacity, uint32_t *count)
-{
-    Engine *e = engine_of(handle);
-    if (e == NULL || count == NULL || (capacity > 0 && grades == NULL))
-        return KRILL_INVALID_ARGUMENT;
-    memcpy(grades, e->grades, (capacity < e->grade_count ? capacity : e->grade_count) * sizeof(float));
-    *count = e->grade_count;
-    return KRILL_OK;
-}
-
 /* Relight geometry: positions are xyz triples, indices name them three per triangle. */
 static uint32_t check_triangles(Engine *e, const char *what, const float *positions, uint32_t position_count, const uint32_t *indices, uint32_t index_count)
 {
@@ -509,21 +498,5 @@ uint32_t krill_engine_relight_set_seal_fill(void *handle, float fill)
     if (e == NULL)
         return KRILL_INVALID_ARGUMENT;
     e->relight.seal_fill = fill;
-    return KRILL_OK;
-}
-
-/* Host hook: what the relight calls left; the triangle and instance counts are those of the named group (0 when absent). */
-uint32_t krill_engine_relight_query(void *handle, uint32_t kind, uint64_t group_id, uint64_t revision, RelightRecord *record)
-{
-    Engine *e = engine_of(handle);
-    if (e == NULL || record == NULL)
-        return KRILL_INVALID_ARGUMENT;
-    *record = e->relight;
-    for (uint32_t i = 0; i < e->relight.group_count; i++)
-        if (e->groups[i].kind == kind && e->groups[i].id == group_id && e->groups[i].revision == revision)
-        {
-            record->group_triangles = e->groups[i].triangles;
-            record->group_instances = e->groups[i].instances;
-        }
     return KRILL_OK;
 }

@@ -60,7 +60,7 @@ typedef struct {
     float clip_planes[24];
 } ViewState;
 
-/* Host hook (not a Krill record): what the relight calls left in an engine, read by krill_engine_relight_query. */
+/* Not a Krill record: what the relight calls left in an engine. */
 typedef struct {
     uint32_t occluder_triangles, group_count, group_triangles, group_instances, shadow_map_size;
     float seal_fill, occluder_min[3], occluder_max[3];
