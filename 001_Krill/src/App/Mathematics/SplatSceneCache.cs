@@ -637,6 +637,7 @@ namespace App.Mathematics
             bool sorted = canPreserve && TryCopyPreservedSplats(phase3Feed, in nativeSceneSnapshot, packedSplats.Span().Slice(0, splatCount), out copyReason);
             if (!sorted)
             {
+                splatCount = nativeSceneSnapshot.SplatCount;
                 if (phase3Feed.AssetSourceMaps.Count > 0)
                 {
                     KrillLogger.Warn("[SplatFeed.PreservedPackedCopy] fallback: " + (blockReason ?? copyReason ?? "invalid") + " -> whole-artifact packed copy");

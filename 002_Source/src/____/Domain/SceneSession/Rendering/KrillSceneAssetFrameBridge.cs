@@ -697,6 +697,7 @@ internal sealed partial class SplatSceneCache : IDisposable
         bool copied = physicalBoundsReady && CopyPhysicalSplats(phase3Feed, in nativeSceneSnapshot, packedSplats.AsSpan().Slice(0, splatCount), out blockReason);
         if (!copied)
         {
+            splatCount = nativeSceneSnapshot.SplatCount;
             if (phase3Feed.a.Count > 0)
             {
                 Krill.Diagnostics.KrillLogger.Warn(StringTable.CachedString593() + (measureReason ?? blockReason ?? StringTable.CachedString231()) + StringTable.CachedString594());
