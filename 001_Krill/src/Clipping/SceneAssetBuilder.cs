@@ -58,7 +58,6 @@ namespace Clipping
             _assetMaps.Clear();
             _metadataPaths.Clear();
             _globalSplatOffset = 0;
-            _sceneVersion = 0;
 
             Dictionary<Guid, int> fallbackIndices = BuildFallbackIndices(doc, splatManager);
             List<(IRefSubmitEntry Entry, SplatObject Splat)> visible = new(entries.Count);
@@ -460,8 +459,8 @@ namespace Clipping
             List<int> localVolumeIndices,
             uint slotNonce)
         {
-            Guid assemblyId = DeterministicSplatGuid(entry.LeafIRefId, 16);
-            Guid instanceId = DeterministicSplatGuid(entry.LeafIRefId, 17);
+            Guid assemblyId = DeterministicGuid($"{entry.LeafIRefId:N}|{entry.ProxyObjectId:N}|{splat.Id:N}|16");
+            Guid instanceId = DeterministicGuid($"{entry.LeafIRefId:N}|{entry.ProxyObjectId:N}|{splat.Id:N}|17");
             Transform directXform = GetRenderTransform(doc, entry);
             Transform splatXform = GetInDefTransform(doc, entry, splat, editState);
             Transform worldXform = directXform * splatXform;
