@@ -128,15 +128,18 @@ public class CommandTests
     [Fact]
     public void DeleteSplatRemovesTheProxyMarksTheRecordAndPrunesTheDocumentList()
     {
-        var splat = Import(KrillHost.WritePly(3), block: false);
-        Assert.Contains(splat.ProxyObjectId.ToString(), Doc.Strings.GetValue("Krill_ProxyIds"));
+        var splats = new[] { Import(KrillHost.WritePly(3), block: false), Import(KrillHost.WritePly(3), block: false) };
+        Assert.Contains(splats[0].ProxyObjectId.ToString(), Doc.Strings.GetValue("Krill_ProxyIds"));
         Doc.Objects.UnselectAll();
 
-        KrillHost.Run("_KrillDeleteSplat " + splat.ProxyObjectId + " _Enter");
+        KrillHost.Run("_KrillDeleteSplat " + splats[0].ProxyObjectId + " " + splats[1].ProxyObjectId + " _Enter");
 
-        Assert.True(Doc.Objects.FindId(splat.ProxyObjectId)?.IsDeleted ?? true);
-        Assert.True(splat.IsDeleted);
-        Assert.DoesNotContain(splat.ProxyObjectId.ToString(), Doc.Strings.GetValue("Krill_ProxyIds") ?? string.Empty);
+        foreach (var splat in splats)
+        {
+            Assert.True(Doc.Objects.FindId(splat.ProxyObjectId)?.IsDeleted ?? true);
+            Assert.True(splat.IsDeleted);
+            Assert.DoesNotContain(splat.ProxyObjectId.ToString(), Doc.Strings.GetValue("Krill_ProxyIds") ?? string.Empty);
+        }
     }
 
     // ── KrillAddCutter / KrillAddCropVolume ─────────────────────

@@ -29,7 +29,7 @@ namespace Krill.Commands
             go.EnablePreSelect(true, true);
             go.DeselectAllBeforePostSelect = false;
 
-            go.Get();
+            go.GetMultiple(1, 0);
 
             if (go.CommandResult() != Result.Success)
             {
