@@ -36,6 +36,7 @@ namespace Krill.Commands
 
             uint undoRecord = doc.BeginUndoRecord(undoName);
             int added = 0;
+            var stampedIds = new HashSet<Guid>();
             try
             {
                 foreach (Guid id in selectedIds)
@@ -54,15 +55,18 @@ namespace Krill.Commands
                         continue;
                     }
                     if (KrillVolumeCreation.StampAsKrillVolume(doc, obj, kind, targetScope, targetBlockDefinitionId))
+                    {
                         added++;
+                        stampedIds.Add(id);
+                    }
                 }
 
                 if (!isBlockLocal && added > 0)
                 {
                     if (isCrop)
-                        CropVolumeAssignmentHelper.AddGlobalCropIds(doc, selectedIds);
+                        CropVolumeAssignmentHelper.AddGlobalCropIds(doc, stampedIds);
                     else
-                        CutterAssignmentHelper.AddGlobalCutIds(doc, selectedIds);
+                        CutterAssignmentHelper.AddGlobalCutIds(doc, stampedIds);
                 }
             }
             finally
