@@ -443,6 +443,11 @@ namespace Krill.Data
                 else
                     attrs.Visible = true;
 
+                attrs.SetUserString(StringTable.qB(), null);
+                attrs.SetUserString(StringTable.qb(), null);
+                attrs.SetUserString(StringTable.qC(), null);
+                attrs.SetUserString(StringTable.qc(), null);
+
                 try { attrs.RemoveDisplayModeOverride(); } catch { }
                 doc.Objects.ModifyAttributes(obj, attrs, true);
             }
