@@ -105,24 +105,27 @@ namespace Krill.Data
                     continue;
                 }
 
-                if (splat.OriginalPoints == null || splat.OriginalPoints.Length == 0)
+                var sourcePoints = splat.OriginalPoints;
+                bool sourceInWorld = false;
+                if (sourcePoints == null || sourcePoints.Length == 0)
                 {
                     if (proxyObj.Geometry is PointCloud cloud)
                     {
-                        splat.OriginalPoints = cloud.GetPoints().ToArray();
+                        sourcePoints = cloud.GetPoints().ToArray();
+                        sourceInWorld = true;
                     }
                 }
 
-                if (splat.OriginalPoints == null || splat.OriginalPoints.Length == 0)
+                if (sourcePoints == null || sourcePoints.Length == 0)
                 {
                     continue;
                 }
 
                 var transformedPoints = new PointCloud();
-                for (int i = 0; i < splat.OriginalPoints.Length; i++)
+                for (int i = 0; i < sourcePoints.Length; i++)
                 {
-                    var p = splat.OriginalPoints[i];
-                    if (!splat.ModelTransform.IsIdentity)
+                    var p = sourcePoints[i];
+                    if (!sourceInWorld && !splat.ModelTransform.IsIdentity)
                     {
                         p.Transform(splat.ModelTransform);
                     }
