@@ -11,6 +11,6 @@ public static class VolumeInsideTolerance
     {
         if (doc is null)
             return WorldMetersAt1To1Doc;
-        return WorldMetersAt1To1Doc * Rhino.RhinoMath.UnitScale(Rhino.UnitSystem.Millimeters, doc.ModelUnitSystem);
+        return WorldMetersAt1To1Doc * Rhino.RhinoMath.UnitScale(Rhino.UnitSystem.Meters, doc.ModelUnitSystem);
     }
 }
