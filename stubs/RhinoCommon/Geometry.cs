@@ -298,8 +298,8 @@ public struct Transform : IEquatable<Transform>
             * Translation(-rotationCenter.X, -rotationCenter.Y, -rotationCenter.Z);
     }
 
-    // The orientation change between two frames, as Krill uses it: maps plane0 (origin and axes) onto plane1.
-    public static Transform ChangeBasis(Plane plane0, Plane plane1)
+    // Maps plane0 (origin and axes) onto plane1.
+    public static Transform PlaneToPlane(Plane plane0, Plane plane1)
     {
         if (!FromFrame(plane0).TryGetInverse(out var inv0)) return ZeroTransformation;
         return FromFrame(plane1) * inv0;

@@ -1099,7 +1099,7 @@ namespace Krill.Data
                             if (planeOrig.IsValid && planeActual.IsValid)
                             {
                                 // 7. Compute the orientation change between the two frames
-                                Transform rotation = Transform.ChangeBasis(planeOrig, planeActual);
+                                Transform rotation = Transform.PlaneToPlane(planeOrig, planeActual);
 
                                 // 8. Reset the translation component of this rotation block to zero
                                 rotation.M03 = 0;
@@ -1301,6 +1301,7 @@ namespace Krill.Data
                     KrillLogger.Debug(StringTable.CachedString2116() + _dynamicTransforms.Count + StringTable.CachedString2117());
                 ApplyDynamicTransforms(doc);
                 _dynamicTransforms.Clear();
+                _currentTransforms.Clear();
             }
             else if (_currentTransforms.Count > 0)
             {
@@ -2119,7 +2120,7 @@ namespace Krill.Data
                 if (match != null)
                     return match;
             }
-            return candidates.FirstOrDefault();
+            return null;
         }
 
         private static SplatObject? CreateSplatObjectForCopy(RhinoDoc doc, RhinoObject proxyObject, PointCloud cloud, SplatObject source)
