@@ -75,6 +75,7 @@ public class KrillPanel : Panel
     private const int Gap = 2;
     private bool _suppressSelectionSync;
     private bool _dragActive;
+    private bool _selectionChangedSinceMouseDown;
     private PointF _dragStartPoint;
     private const float DragThresholdPx = 5f;
     private List<KrillTreeNode> _dragNodes = new List<KrillTreeNode>();
@@ -1706,6 +1707,7 @@ public class KrillPanel : Panel
             }
             return;
         }
+        _selectionChangedSinceMouseDown = true;
         UpdateButtonStates();
         UpdateInspector();
         SyncViewportSelectionFromList();
@@ -1730,6 +1732,7 @@ public class KrillPanel : Panel
         {
             _dragStartPoint = e.Location;
             _dragActive = false;
+            _selectionChangedSinceMouseDown = false;
             _dragNodes.Clear();
         }
         else if (e.Buttons == MouseButtons.Alternate) // right
@@ -2169,6 +2172,7 @@ public class KrillPanel : Panel
 
         var viewModels = GetSelectedViewModels();
         if (viewModels.Count != 1) return;
+        if (_selectionChangedSinceMouseDown) return;
 
         // Re-clicking the single selected row deselects it, so
         // SyncViewportSelectionFromList drops the object from Rhino's
@@ -2255,6 +2259,9 @@ public class KrillPanel : Panel
         if (_treeView == null) return null;
 
         if (!_rowHeightDetected) DetectRowHeight();
+
+        var cell = _treeView.GetCellAt(location);
+        if (cell != null) return cell.Item as KrillTreeNode;
 
         var y = location.Y - _headerHeight;
         if (y < 0) return null;

@@ -2,6 +2,7 @@
 // see README "Stand-ins". The view keeps its data store, columns and selection and raises its events when
 // they change; the Perform* methods are the host's (a test's) clicks and expand/collapse.
 using System.Collections.ObjectModel;
+using Eto.Drawing;
 
 namespace Eto.Forms
 {
@@ -85,6 +86,13 @@ namespace Eto.Forms
         public bool Editable { get; set; }
     }
 
+    public class TreeGridCell
+    {
+        public TreeGridCell(object item) { Item = item; }
+
+        public object Item { get; }
+    }
+
     public class GridCellMouseEventArgs : MouseEventArgs
     {
         public GridCellMouseEventArgs(GridColumn gridColumn, int row, object item, MouseButtons buttons)
@@ -162,6 +170,18 @@ namespace Eto.Forms
                 if (_dataStore != null) Walk(_dataStore);
                 return rows;
             }
+        }
+
+        // The rows lie RowHeight apart under a header row of that height, moved up by ScrollOffset
+        // (the host's hook: how far a user has scrolled them).
+        private const int RowHeight = 20;
+        public float ScrollOffset { get; set; }
+
+        public TreeGridCell GetCellAt(PointF location)
+        {
+            var rows = VisibleRows;
+            int row = (int)Math.Floor((location.Y + ScrollOffset - RowHeight) / RowHeight);
+            return row >= 0 && row < rows.Count ? new TreeGridCell(rows[row]) : null;
         }
 
         public void UnselectAll()

@@ -116,6 +116,28 @@ public class PanelTests
     }
 
     [Fact]
+    public void RightClickOnAScrolledTreeSelectsTheRowUnderThePointer()
+    {
+        var panel = PanelHost.Open();
+        var block = PanelHost.Import(_host.Doc, "scrolled");
+        var tree = PanelHost.Tree(panel);
+        var row = PanelHost.BlockRow(panel, block.DefId);
+        tree.UnselectAll();
+        tree.ScrollOffset = 20 * tree.VisibleRows.ToList().IndexOf(row);   // the row scrolled up under the header
+        try
+        {
+            tree.PerformMouseDown(new MouseEventArgs(MouseButtons.Alternate, Keys.None, new Eto.Drawing.PointF(10, 30)));
+        }
+        finally
+        {
+            tree.ScrollOffset = 0;
+        }
+
+        Assert.Same(row, tree.SelectedItem);
+        _host.Doc.Objects.UnselectAll();
+    }
+
+    [Fact]
     public void InspectorInfoDescribesTheSelectedSplatAndBlockRows()
     {
         var panel = PanelHost.Open();
