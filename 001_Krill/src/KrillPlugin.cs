@@ -159,6 +159,7 @@ public sealed class KrillRelightSpikeHarvestCommand : Command
                 verts += mesh.Vertices.Count;
             }
         }
+        visited.Remove(def.Index);
         return (tris, verts);
     }
 
