@@ -136,7 +136,7 @@ namespace Krill.Rendering.Cutters {
                 return;
             }
 
-            int topoHash = BuildCutterTopologyHash(doc, orderedCutterIds);
+            int topoHash = orderedCutterIds.Aggregate(BuildCutterTopologyHash(doc, orderedCutterIds), (h, id) => unchecked(h * 31 + (cropVolumeIds.Contains(id) ? 1 : 0)));
             TopologyHash = topoHash;
             if (topoHash == lastTopologyHash && nodesBufferId != 0 && triangleVerticesBufferId != 0 && triangleIndexBufferId != 0) {
                 return;
