@@ -310,6 +310,17 @@ public sealed class KrillSplatEditView : Panel {
     KrillSplatMaskEditor.MaskChanged += OnMaskChangedExternally;
   }
 
+  protected override void OnLoad(EventArgs e) {
+    base.OnLoad(e);
+    KrillSplatMaskEditor.MaskChanged -= OnMaskChangedExternally;
+    KrillSplatMaskEditor.MaskChanged += OnMaskChangedExternally;
+  }
+
+  protected override void OnUnLoad(EventArgs e) {
+    base.OnUnLoad(e);
+    KrillSplatMaskEditor.MaskChanged -= OnMaskChangedExternally;
+  }
+
   private void OnMaskChangedExternally(Guid splatId) {
     try {
       var session = KrillRipEditSessionManager.Session;
