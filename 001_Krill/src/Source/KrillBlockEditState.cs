@@ -222,8 +222,8 @@ namespace Krill.Domain
 
         // ── Global volume lock gate ───────────────────────────────────
         //
-        // ApplyGlobalVolumeLockGate captures the current lock state of every Krill
-        // volume object in the document and locks the unlocked ones.
+        // ApplyGlobalVolumeLockGate captures the current lock state of every normal or
+        // locked Krill volume object in the document and locks the unlocked ones.
         // RestoreGlobalVolumeLockGate writes the captured state back per object.
         // The backup is cleared after restore so it never carries stale state across
         // sessions.
@@ -247,6 +247,7 @@ namespace Krill.Domain
                 {
                     if (obj == null || obj.IsDeleted) continue;
                     if (!IsKrillVolumeRhinoObject(obj)) continue;
+                    if (obj.Attributes.Mode != ObjectMode.Normal && obj.Attributes.Mode != ObjectMode.Locked) continue;
                     bool wasLocked = obj.Attributes.Mode == ObjectMode.Locked;
                     _globalLockBackup[obj.Id] = wasLocked;
                     if (!wasLocked)
