@@ -244,7 +244,7 @@ public static class KrillRelightProxyManager
 					EnsureWorker();
 				}
 			}
-		}, token);
+		});
 	}
 
 	private static void BuildProxy(ProxyRequest request, CancellationToken token)
