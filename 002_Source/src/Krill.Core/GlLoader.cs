@@ -1280,7 +1280,7 @@ namespace Licensing
 
         public static string GetVendor()
         {
-            nint intPtr = glGetString(Version);
+            nint intPtr = glGetString(Vendor);
             if (intPtr != nint.Zero)
             {
                 return Marshal.PtrToStringAnsi(intPtr) ?? StringTable.CachedString314();
@@ -1290,7 +1290,7 @@ namespace Licensing
 
         public static string GetRenderer()
         {
-            nint intPtr = glGetString(Vendor);
+            nint intPtr = glGetString(Renderer);
             if (intPtr != nint.Zero)
             {
                 return Marshal.PtrToStringAnsi(intPtr) ?? StringTable.CachedString314();
@@ -1300,7 +1300,7 @@ namespace Licensing
 
         public static string GetVersion()
         {
-            nint nint0 = glGetString(Renderer);
+            nint nint0 = glGetString(Version);
             if (nint0 != nint.Zero)
             {
                 return Marshal.PtrToStringAnsi(nint0) ?? StringTable.CachedString314();
@@ -1310,7 +1310,7 @@ namespace Licensing
 
         public static bool IsVersionAtLeast()
         {
-            string text = GetVendor();
+            string text = GetVersion();
             if (text == StringTable.CachedString314())
             {
                 return false;
