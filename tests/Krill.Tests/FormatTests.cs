@@ -209,6 +209,12 @@ public class FormatTests
             KrillLogger.Debug(marker + " fill");
         Assert.True(SpinWait.SpinUntil(() => KrillLogger.GetRecentEntries().Count == 800, 2000));
         Assert.DoesNotContain(KrillLogger.GetRecentEntries(), e => e.Message == marker);
+
+        // Unloaded and loaded again, the plug-in's logger writes its file again.
+        KrillLogger.Shutdown();
+        KrillLogger.Initialize(LogLevel.Warn, LogLevel.Debug);
+        KrillLogger.Info(marker + " again");
+        Assert.True(SpinWait.SpinUntil(() => LogText().Contains(marker + " again"), 5000));
     }
 
     [Fact]

@@ -36,7 +36,7 @@ public static class KrillLogger
     // File sink: rotating, bounded, async.
     private const long MaxFileBytes = 5L * 1024 * 1024;
     private const int MaxFiles = 3;
-    private static readonly BlockingCollection<string> _fileQueue = new(boundedCapacity: 4096);
+    private static BlockingCollection<string> _fileQueue = new(boundedCapacity: 4096);
     private static string _fileBaseName = Constants.LogFilePrefix;
     private static Thread? _fileThread;
     private static volatile bool _fileSinkInitialized;
@@ -72,6 +72,8 @@ public static class KrillLogger
             Constants.LogFolderName);
 
         AcquireAvailableLogFile(hostTag);
+
+        if (_fileQueue.IsAddingCompleted) _fileQueue = new BlockingCollection<string>(boundedCapacity: 4096);
 
         _fileThread = new Thread(FileWriterLoop)
         {
@@ -146,7 +148,8 @@ public static class KrillLogger
                 Constants.LogFileLineFormat,
                 now, LevelTag(level), message);
             // Non-blocking; drop if the queue is full (writer is bursty, UI must never stall).
-            _fileQueue.TryAdd(line);
+            try { _fileQueue.TryAdd(line); }
+            catch (InvalidOperationException) { /* sink shut down concurrently; logging must never throw */ }
         }
     }
 
