@@ -45,6 +45,7 @@ public class PlyParser
             int vertexCount = 0;
 
             var headerLineReader = new List<string>();
+            var headerTypes = new List<string>();
             int dataStartPos = 0;
             int rowStride = 0;
 
@@ -75,6 +76,7 @@ public class PlyParser
                     if (parts.Length >= 3)
                     {
                         headerLineReader.Add(parts[2]);
+                        headerTypes.Add(parts[1]);
                         rowStride += TypeSize(parts[1]);
                     }
                 }
@@ -90,22 +92,30 @@ public class PlyParser
 
             reader.BaseStream.Position = dataStartPos;
 
-            // Read x/y/z straight into the output buffer in one pass and
-            // skip the remainder of each row. There is no intermediate
-            // per-vertex struct and there are no per-row float arrays.
+            // Read each row into one reused buffer and copy x/y/z, located
+            // by name, into the output buffer in one pass. There is no
+            // intermediate per-vertex struct and there are no per-row float arrays.
             var positionData = new float[checked(vertexCount * 3)];
             int w = 0;
 
+            var offsets = new int[headerLineReader.Count];
+            var nameToIndex = new Dictionary<string, int>();
+            for (int i = 0, o = 0; i < offsets.Length; o += TypeSize(headerTypes[i]), i++)
+            {
+                offsets[i] = o;
+                nameToIndex[headerLineReader[i]] = i;
+            }
+            var pX = Attr(nameToIndex, headerTypes, offsets, StringTable.CachedString89());
+            var pY = Attr(nameToIndex, headerTypes, offsets, StringTable.CachedString90());
+            var pZ = Attr(nameToIndex, headerTypes, offsets, StringTable.CachedString91());
+            var row = new byte[rowStride];
+
             for (int i = 0; i < vertexCount; i++)
             {
-                float x = ReadFloat(reader, isLittleEndian);
-                float y = ReadFloat(reader, isLittleEndian);
-                float z = ReadFloat(reader, isLittleEndian);
-                positionData[w++] = x;
-                positionData[w++] = y;
-                positionData[w++] = z;
-                if (rowStride > 12)
-                    reader.BaseStream.Seek(rowStride - 12, SeekOrigin.Current);
+                ReadExact(reader.BaseStream, row, rowStride);
+                positionData[w++] = FetchFloat(in pX, row, 0, isLittleEndian);
+                positionData[w++] = FetchFloat(in pY, row, 0, isLittleEndian);
+                positionData[w++] = FetchFloat(in pZ, row, 0, isLittleEndian);
             }
 
             return positionData;
@@ -128,13 +138,6 @@ public class PlyParser
         return Encoding.ASCII.GetString(list.ToArray()).Trim();
     }
 
-    private static float ReadFloat(BinaryReader reader, bool littleEndian)
-    {
-        byte[] bytes = reader.ReadBytes(4);
-        if (!littleEndian)
-            Array.Reverse(bytes);
-        return BitConverter.ToSingle(bytes, 0);
-    }
     /// <summary>
     /// Full parse: identifies every property by name, reads each row at
     /// the offsets the header describes, and returns the splats together
