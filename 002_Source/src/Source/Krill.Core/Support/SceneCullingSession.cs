@@ -90,7 +90,7 @@ internal sealed partial class SceneCullingSession : IDisposable
         KrillActivePacketDebugFormatter.Format(_sourcePaths, _snapshot, _activePackets, _targetDesc, _sceneBuffers, _sceneSnapshotVersion);
         result = new SceneSource
         {
-            AssetSourceIndices = AssetIndexMap.GetInstance(),
+            AssetSourceIndices = _assetIndices,
             AssetSourceMaps = _sourceMaps,
             Context = context,
             Snapshot = _snapshot,
