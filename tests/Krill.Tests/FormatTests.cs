@@ -175,6 +175,11 @@ public class FormatTests
             Assert.False(CullingProfileConfigService.TryReloadFromDisk(out string error));
             Assert.Contains("schemaVersion 7", error);
             Assert.Equal(CullingProfileKind.Performance, CullingPolicyProfiles.ActiveProfile);
+
+            // At the next start the broken file falls back to the defaults and stays as the user left it.
+            CullingProfileConfigService.Shutdown();
+            CullingProfileConfigService.EnsureInitialized();
+            Assert.Equal("{ \"SchemaVersion\": 7 }", File.ReadAllText(path));
         }
         finally
         {

@@ -64,7 +64,10 @@ public static class CullingProfileConfigService
             {
                 KrillLogger.Warn("[culling-config] Failed to load '" + ConfigFilePath + "'. Falling back to built-in defaults. " + errorMessage);
                 document = CullingProfileConfigDocument.CreateDefault();
-                _ = TryPersistDocument(document, out _);
+                if (!File.Exists(ConfigFilePath))
+                {
+                    _ = TryPersistDocument(document, out _);
+                }
             }
 
             currentDocument = document;
