@@ -574,7 +574,7 @@ namespace Licensing
             return proc == nint.Zero || proc == new nint(1) || proc == new nint(2) || proc == new nint(3) || proc == new nint(-1);
         }
 
-        public static void GenArrays(int n, uint[] buffers)
+        public static void GenBuffers(int n, uint[] buffers)
         {
             if (genArrays == null)
             {
@@ -584,7 +584,7 @@ namespace Licensing
             genArrays(n, buffers);
         }
 
-        public static void BindPair(uint target, uint buffer)
+        public static void BindBuffer(uint target, uint buffer)
         {
             if (bindPair == null)
             {
@@ -594,7 +594,7 @@ namespace Licensing
             bindPair(target, buffer);
         }
 
-        public static void ProgramUniform(uint target, nint size, nint data, uint usage)
+        public static void BufferData(uint target, nint size, nint data, uint usage)
         {
             if (programUniform == null)
             {
@@ -624,7 +624,7 @@ namespace Licensing
             quadPtr(target, offset, size, data);
         }
 
-        public static void DeleteArrays(int n, uint[] vertexArrays)
+        public static void DeleteBuffers(int n, uint[] vertexArrays)
         {
             if (deleteArrays == null)
             {
@@ -1098,7 +1098,7 @@ namespace Licensing
             intArray2(n, arrays);
         }
 
-        public static void IntArrayCall9(int n, uint[] fbs)
+        public static void GenFramebuffers(int n, uint[] fbs)
         {
             if (intArray6 == null)
             {
@@ -1108,7 +1108,7 @@ namespace Licensing
             intArray6(n, fbs);
         }
 
-        public static void PairCall5(uint target, uint v0)
+        public static void BindFramebuffer(uint target, uint v0)
         {
             if (pair2 == null)
             {
@@ -1118,7 +1118,7 @@ namespace Licensing
             pair2(target, v0);
         }
 
-        public static void SignalCall5(uint target, uint attachment, uint textarget, uint texture, int level)
+        public static void FramebufferTexture2D(uint target, uint attachment, uint textarget, uint texture, int level)
         {
             if (quint == null)
             {
@@ -1128,7 +1128,7 @@ namespace Licensing
             quint(target, attachment, textarget, texture, level);
         }
 
-        public static uint QueryCallL(uint target)
+        public static uint CheckFramebufferStatus(uint target)
         {
             if (query == null)
             {
@@ -1148,87 +1148,87 @@ namespace Licensing
             sevenArg(tType, levels, iFormat, bExact, utIndex, format, type);
         }
 
-        public static void TenArgCall2(int srcX0, int srcX1, int srcX2, int srcY0, int srcY1, int srcY2, int dstX0, int dstX1, uint dstX2, uint dstY0)
+        public static void BlitFramebuffer(int srcX0, int srcY0, int srcX1, int srcY1, int dstX0, int dstY0, int dstX1, int dstY1, uint mask, uint filter)
         {
             if (tenArg == null)
             {
                 throw new InvalidOperationException(StringTable.CachedString313());
             }
 
-            tenArg(srcX0, srcX1, srcX2, srcY0, srcY1, srcY2, dstX0, dstX1, dstX2, dstY0);
+            tenArg(srcX0, srcY0, srcX1, srcY1, dstX0, dstY0, dstX1, dstY1, mask, filter);
         }
 
-        public static void NineArgCall(uint array, int size, int s, int widths, int width, int esz, uint srcBgraPtr,
-            uint hViewport, nint dcClearMask)
+        public static void TexImage2D(uint target, int level, int internalFormat, int width, int height, int border, uint format,
+            uint type, nint pixels)
         {
-            GlTexImage2D(array, size, s, widths, width, esz, srcBgraPtr, hViewport, dcClearMask);
+            GlTexImage2D(target, level, internalFormat, width, height, border, format, type, pixels);
         }
 
-        public static void PairIntCall(uint texture, uint targetWidth, int sourceX)
+        public static void TexParameter(uint target, uint pname, int value)
         {
-            GlTexParameteri(texture, targetWidth, sourceX);
+            GlTexParameteri(target, pname, value);
         }
 
-        public static void EightArgCall(uint tType, int levels, int iFormat, int w, int width, int h, int sx, int sy)
+        public static void CopyTexSubImage2D(uint tType, int levels, int iFormat, int w, int width, int h, int sx, int sy)
         {
             GlCopyTexSubImage2D(tType, levels, iFormat, w, width, h, sx, sy);
         }
 
-        public static void IntArrayCallE(int n, uint[] buffers)
+        public static void DeleteTextures(int n, uint[] buffers)
         {
             GlDeleteTextures(n, buffers);
         }
 
-        public static void SevenArgCall3(int srcX0, int srcY0, int w, int width, uint format, uint type, nint pixelPtr)
+        public static void ReadPixels(int srcX0, int srcY0, int w, int width, uint format, uint type, nint pixelPtr)
         {
             GlReadPixels(srcX0, srcY0, w, width, format, type, pixelPtr);
         }
 
-        public static void FiveArgCall(uint texTarget, int levels, uint format, uint type, nint buffer)
+        public static void GetTexImage(uint texTarget, int levels, uint format, uint type, nint buffer)
         {
             GlGetTexImage(texTarget, levels, format, type, buffer);
         }
 
-        public static void LCall(uint texIndex)
+        public static void ReadBuffer(uint texIndex)
         {
             GlReadBuffer(texIndex);
         }
 
-        public static void MCall(uint texture)
+        public static void DrawBuffer(uint texture)
         {
             GlDrawBuffer(texture);
         }
 
-        public static int ErrorCodeM(uint pname)
+        public static int GetInteger(uint pname)
         {
             int num;
             GlGetInteger(pname, out num);
             return num;
         }
 
-        public static int[] IntArrayQuery(uint pname)
+        public static int[] GetIntegerv(uint pname)
         {
             int[] array = new int[4];
             GlGetIntegerv(pname, array);
             return array;
         }
 
-        public static void ColorCall(float p0, float p1, float p2, float p3)
+        public static void ClearColor(float p0, float p1, float p2, float p3)
         {
             GlClearColor(p0, p1, p2, p3);
         }
 
-        public static void DepthCall(double depth)
+        public static void ClearDepth(double depth)
         {
             GlClearDepth(depth);
         }
 
-        public static void ClearCall(uint mask)
+        public static void Clear(uint mask)
         {
             GlClear(mask);
         }
 
-        public static void IntArrayCallF(int n, uint[] fbs)
+        public static void DeleteFramebuffers(int n, uint[] fbs)
         {
             if (intArray3 == null)
             {
@@ -1300,10 +1300,10 @@ namespace Licensing
 
         public static string GetVersion()
         {
-            nint nint0 = glGetString(Version);
-            if (nint0 != nint.Zero)
+            nint intPtr = glGetString(Version);
+            if (intPtr != nint.Zero)
             {
-                return Marshal.PtrToStringAnsi(nint0) ?? StringTable.CachedString314();
+                return Marshal.PtrToStringAnsi(intPtr) ?? StringTable.CachedString314();
             }
             return StringTable.CachedString314();
         }

@@ -102,16 +102,16 @@ namespace App.Mathematics
                 PerViewport[viewportId] = existing;
             }
 
-            bindingRead = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_READ_FRAMEBUFFER_BINDING));
-            bindingDraw = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_DRAW_FRAMEBUFFER_BINDING));
+            bindingRead = (uint)Math.Max(0, GlLoader.GetInteger(GL_READ_FRAMEBUFFER_BINDING));
+            bindingDraw = (uint)Math.Max(0, GlLoader.GetInteger(GL_DRAW_FRAMEBUFFER_BINDING));
             existing.PreviousFramebufferId = bindingDraw;
-            existing.IsMultisampled = GlLoader.ErrorCodeM(GL_SAMPLES) > 1;
+            existing.IsMultisampled = GlLoader.GetInteger(GL_SAMPLES) > 1;
 
             try
             {
-                GlLoader.PairCall5(GL_READ_FRAMEBUFFER, bindingDraw);
-                GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, existing.FramebufferId);
-                GlLoader.TenArgCall2(
+                GlLoader.BindFramebuffer(GL_READ_FRAMEBUFFER, bindingDraw);
+                GlLoader.BindFramebuffer(GL_DRAW_FRAMEBUFFER, existing.FramebufferId);
+                GlLoader.BlitFramebuffer(
                     0,
                     0,
                     cw,
@@ -126,8 +126,8 @@ namespace App.Mathematics
             }
             finally
             {
-                GlLoader.PairCall5(GL_READ_FRAMEBUFFER, bindingRead);
-                GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, bindingDraw);
+                GlLoader.BindFramebuffer(GL_READ_FRAMEBUFFER, bindingRead);
+                GlLoader.BindFramebuffer(GL_DRAW_FRAMEBUFFER, bindingDraw);
             }
         }
 
@@ -155,19 +155,19 @@ namespace App.Mathematics
                 return;
             }
 
-            uint bindingRead = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_READ_FRAMEBUFFER_BINDING));
-            uint bindingDraw = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_DRAW_FRAMEBUFFER_BINDING));
+            uint bindingRead = (uint)Math.Max(0, GlLoader.GetInteger(GL_READ_FRAMEBUFFER_BINDING));
+            uint bindingDraw = (uint)Math.Max(0, GlLoader.GetInteger(GL_DRAW_FRAMEBUFFER_BINDING));
             uint target = frame.PreviousFramebufferId;
             try
             {
-                GlLoader.PairCall5(GL_READ_FRAMEBUFFER, frame.FramebufferId);
-                GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, target);
-                GlLoader.TenArgCall2(0, 0, cw, ch, 0, 0, cw, ch, GL_DEPTH_BUFFER_BIT, GL_NEAREST);
+                GlLoader.BindFramebuffer(GL_READ_FRAMEBUFFER, frame.FramebufferId);
+                GlLoader.BindFramebuffer(GL_DRAW_FRAMEBUFFER, target);
+                GlLoader.BlitFramebuffer(0, 0, cw, ch, 0, 0, cw, ch, GL_DEPTH_BUFFER_BIT, GL_NEAREST);
             }
             finally
             {
-                GlLoader.PairCall5(GL_READ_FRAMEBUFFER, bindingRead);
-                GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, bindingDraw);
+                GlLoader.BindFramebuffer(GL_READ_FRAMEBUFFER, bindingRead);
+                GlLoader.BindFramebuffer(GL_DRAW_FRAMEBUFFER, bindingDraw);
                 frame.IsValid = false;
             }
         }
@@ -196,36 +196,36 @@ namespace App.Mathematics
                 if (tex == 0) return null;
 
                 GlLoader.BindTextureCall(GL_TEXTURE_2D, tex);
-                GlLoader.NineArgCall(GL_TEXTURE_2D, 0, GL_DEPTH_COMPONENT24, width, height, 0, GL_DEPTH_COMPONENT, GL_UNSIGNED_INT, IntPtr.Zero);
-                GlLoader.PairIntCall(GL_TEXTURE_2D, GL_TEXTURE_MIN_FILTER, GL_NEAREST_PARAM);
-                GlLoader.PairIntCall(GL_TEXTURE_2D, GL_TEXTURE_MAG_FILTER, GL_NEAREST_PARAM);
-                GlLoader.PairIntCall(GL_TEXTURE_2D, GL_TEXTURE_WRAP_S, GL_CLAMP_TO_EDGE);
-                GlLoader.PairIntCall(GL_TEXTURE_2D, GL_TEXTURE_WRAP_T, GL_CLAMP_TO_EDGE);
+                GlLoader.TexImage2D(GL_TEXTURE_2D, 0, GL_DEPTH_COMPONENT24, width, height, 0, GL_DEPTH_COMPONENT, GL_UNSIGNED_INT, IntPtr.Zero);
+                GlLoader.TexParameter(GL_TEXTURE_2D, GL_TEXTURE_MIN_FILTER, GL_NEAREST_PARAM);
+                GlLoader.TexParameter(GL_TEXTURE_2D, GL_TEXTURE_MAG_FILTER, GL_NEAREST_PARAM);
+                GlLoader.TexParameter(GL_TEXTURE_2D, GL_TEXTURE_WRAP_S, GL_CLAMP_TO_EDGE);
+                GlLoader.TexParameter(GL_TEXTURE_2D, GL_TEXTURE_WRAP_T, GL_CLAMP_TO_EDGE);
                 GlLoader.BindTextureCall(GL_TEXTURE_2D, 0);
 
-                GlLoader.IntArrayCall9(1, ids1);
+                GlLoader.GenFramebuffers(1, ids1);
                 fbo = ids1[0];
-                if (fbo == 0) { GlLoader.IntArrayCallE(1, ids); return null; }
+                if (fbo == 0) { GlLoader.DeleteTextures(1, ids); return null; }
 
-                uint bindingRead = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_READ_FRAMEBUFFER_BINDING));
-                uint bindingDraw = (uint)Math.Max(0, GlLoader.ErrorCodeM(GL_DRAW_FRAMEBUFFER_BINDING));
+                uint bindingRead = (uint)Math.Max(0, GlLoader.GetInteger(GL_READ_FRAMEBUFFER_BINDING));
+                uint bindingDraw = (uint)Math.Max(0, GlLoader.GetInteger(GL_DRAW_FRAMEBUFFER_BINDING));
                 try
                 {
-                    GlLoader.PairCall5(GL_FRAMEBUFFER, fbo);
-                    GlLoader.SignalCall5(GL_FRAMEBUFFER, GL_DEPTH_ATTACHMENT, GL_TEXTURE_2D, tex, 0);
-                    GlLoader.MCall(GL_NONE);
-                    GlLoader.LCall(GL_NONE);
-                    if (GlLoader.QueryCallL(GL_FRAMEBUFFER) != GL_FRAMEBUFFER_COMPLETE)
+                    GlLoader.BindFramebuffer(GL_FRAMEBUFFER, fbo);
+                    GlLoader.FramebufferTexture2D(GL_FRAMEBUFFER, GL_DEPTH_ATTACHMENT, GL_TEXTURE_2D, tex, 0);
+                    GlLoader.DrawBuffer(GL_NONE);
+                    GlLoader.ReadBuffer(GL_NONE);
+                    if (GlLoader.CheckFramebufferStatus(GL_FRAMEBUFFER) != GL_FRAMEBUFFER_COMPLETE)
                     {
-                        GlLoader.IntArrayCallF(1, ids1);
-                        GlLoader.IntArrayCallE(1, ids);
+                        GlLoader.DeleteFramebuffers(1, ids1);
+                        GlLoader.DeleteTextures(1, ids);
                         return null;
                     }
                 }
                 finally
                 {
-                    GlLoader.PairCall5(GL_READ_FRAMEBUFFER, bindingRead);
-                    GlLoader.PairCall5(GL_DRAW_FRAMEBUFFER, bindingDraw);
+                    GlLoader.BindFramebuffer(GL_READ_FRAMEBUFFER, bindingRead);
+                    GlLoader.BindFramebuffer(GL_DRAW_FRAMEBUFFER, bindingDraw);
                 }
 
                 return new CachedFrame
@@ -247,11 +247,11 @@ namespace App.Mathematics
                 // Clean up resources before rethrowing
                 if (fbo != 0)
                 {
-                    try { GlLoader.IntArrayCallF(1, new uint[] { fbo }); } catch { }
+                    try { GlLoader.DeleteFramebuffers(1, new uint[] { fbo }); } catch { }
                 }
                 if (tex != 0)
                 {
-                    try { GlLoader.IntArrayCallE(1, new uint[] { tex }); } catch { }
+                    try { GlLoader.DeleteTextures(1, new uint[] { tex }); } catch { }
                 }
                 throw;
             }
@@ -262,14 +262,14 @@ namespace App.Mathematics
             if (frame.FramebufferId != 0)
             {
                 uint[] ids = new uint[] { frame.FramebufferId };
-                GlLoader.IntArrayCallF(1, ids);
+                GlLoader.DeleteFramebuffers(1, ids);
                 frame.FramebufferId = 0;
             }
 
             if (frame.TextureId != 0)
             {
                 uint[] ids = new uint[] { frame.TextureId };
-                GlLoader.IntArrayCallE(1, ids);
+                GlLoader.DeleteTextures(1, ids);
                 frame.TextureId = 0;
             }
 

@@ -423,7 +423,7 @@ namespace Krill.Rendering.Cutters {
                 return;
             }
             var ids = new uint[1];
-            GlLoader.GenArrays(1, ids);
+            GlLoader.GenBuffers(1, ids);
             id = ids[0];
         }
 
@@ -432,40 +432,40 @@ namespace Krill.Rendering.Cutters {
                 return;
             }
             var ids = new[] { id };
-            GlLoader.DeleteArrays(1, ids);
+            GlLoader.DeleteBuffers(1, ids);
             id = 0;
         }
 
         private static void UploadBufferData(uint bufferId, byte[] data) {
-            GlLoader.BindPair(ShaderStorageBuffer, bufferId);
+            GlLoader.BindBuffer(ShaderStorageBuffer, bufferId);
             var pinned = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
             try {
-                GlLoader.ProgramUniform(ShaderStorageBuffer, new IntPtr(data.Length), pinned.AddrOfPinnedObject(), DynamicDraw);
+                GlLoader.BufferData(ShaderStorageBuffer, new IntPtr(data.Length), pinned.AddrOfPinnedObject(), DynamicDraw);
             } finally {
                 pinned.Free();
-                GlLoader.BindPair(ShaderStorageBuffer, 0u);
+                GlLoader.BindBuffer(ShaderStorageBuffer, 0u);
             }
         }
 
         private static void UploadIndexBuffer(uint bufferId, int[] data) {
-            GlLoader.BindPair(ShaderStorageBuffer, bufferId);
+            GlLoader.BindBuffer(ShaderStorageBuffer, bufferId);
             var pinned = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
             try {
-                GlLoader.ProgramUniform(ShaderStorageBuffer, new IntPtr(data.Length * sizeof(int)), pinned.AddrOfPinnedObject(), DynamicDraw);
+                GlLoader.BufferData(ShaderStorageBuffer, new IntPtr(data.Length * sizeof(int)), pinned.AddrOfPinnedObject(), DynamicDraw);
             } finally {
                 pinned.Free();
-                GlLoader.BindPair(ShaderStorageBuffer, 0u);
+                GlLoader.BindBuffer(ShaderStorageBuffer, 0u);
             }
         }
 
         private static void UploadBufferData(uint bufferId, float[] data) {
-            GlLoader.BindPair(ShaderStorageBuffer, bufferId);
+            GlLoader.BindBuffer(ShaderStorageBuffer, bufferId);
             var pinned = System.Runtime.InteropServices.GCHandle.Alloc(data, System.Runtime.InteropServices.GCHandleType.Pinned);
             try {
-                GlLoader.ProgramUniform(ShaderStorageBuffer, new IntPtr(data.Length * sizeof(float)), pinned.AddrOfPinnedObject(), DynamicDraw);
+                GlLoader.BufferData(ShaderStorageBuffer, new IntPtr(data.Length * sizeof(float)), pinned.AddrOfPinnedObject(), DynamicDraw);
             } finally {
                 pinned.Free();
-                GlLoader.BindPair(ShaderStorageBuffer, 0u);
+                GlLoader.BindBuffer(ShaderStorageBuffer, 0u);
             }
         }
     }
