@@ -59,7 +59,7 @@ public class CoreRuleTests
         var stats = SplatScaleRepair.Repair(ref splats, ref sh);
 
         Assert.Equal((raisedToFloor, loweredToCeiling, dropped),
-            ((int)stats.ClampedAxisCount, (int)stats.RaisedAxisCount, stats.DroppedSplatCount));
+            ((int)stats.ClampedAxisCount, (int)stats.LoweredAxisCount, stats.DroppedSplatCount));
         Assert.True(stats.FloorLogScale <= SplatScaleRepair.AbsoluteInvisibleLogScale);
         if (dropped > 0)
         {

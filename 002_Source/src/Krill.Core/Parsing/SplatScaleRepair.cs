@@ -13,10 +13,10 @@ public readonly struct SplatScaleRepairStats
     public long ClampedSplatCount { get; init; }
 
     /// <summary>Scale axes lowered because they were above the magnitude ceiling.</summary>
-    public long RaisedAxisCount { get; init; }
+    public long LoweredAxisCount { get; init; }
 
     /// <summary>Splats that had at least one axis lowered.</summary>
-    public long RaisedSplatCount { get; init; }
+    public long LoweredSplatCount { get; init; }
 
     /// <summary>Splats removed because every scale axis was below the visibility floor or not a number.</summary>
     public int DroppedSplatCount { get; init; }
@@ -37,7 +37,7 @@ public readonly struct SplatScaleRepairStats
     public float SpanAfter { get; init; }
 
     /// <summary>True when a scene had to be touched at all.</summary>
-    public bool Repaired => ClampedAxisCount > 0 || RaisedAxisCount > 0 || DroppedSplatCount > 0;
+    public bool Repaired => ClampedAxisCount > 0 || LoweredAxisCount > 0 || DroppedSplatCount > 0;
 }
 
 /// <summary>
@@ -179,9 +179,9 @@ public static class SplatScaleRepair
 
         // Pass 2: repair in place with a write cursor, dropping invisible splats as we go.
         long clampedAxisCount = 0;
-        long raisedAxisCount = 0;
+        long loweredAxisCount = 0;
         long clampedSplatCount = 0;
-        long raisedSplatCount = 0;
+        long loweredSplatCount = 0;
         int droppedSplatCount = 0;
         int writeIndex = 0;
 
@@ -204,25 +204,25 @@ public static class SplatScaleRepair
             }
 
             int clampedAxesForSplat = 0;
-            int raisedAxesForSplat = 0;
+            int loweredAxesForSplat = 0;
             scaleLogU = RepairClampAxisScaleLog(
                 scaleLogU,
                 floorLogScale,
                 ceilingLogScale,
                 ref clampedAxesForSplat,
-                ref raisedAxesForSplat);
+                ref loweredAxesForSplat);
             scaleLogV = RepairClampAxisScaleLog(
                 scaleLogV,
                 floorLogScale,
                 ceilingLogScale,
                 ref clampedAxesForSplat,
-                ref raisedAxesForSplat);
+                ref loweredAxesForSplat);
             scaleLogW = RepairClampAxisScaleLog(
                 scaleLogW,
                 floorLogScale,
                 ceilingLogScale,
                 ref clampedAxesForSplat,
-                ref raisedAxesForSplat);
+                ref loweredAxesForSplat);
 
             if (clampedAxesForSplat > 0)
             {
@@ -230,10 +230,10 @@ public static class SplatScaleRepair
                 clampedSplatCount++;
             }
 
-            if (raisedAxesForSplat > 0)
+            if (loweredAxesForSplat > 0)
             {
-                raisedAxisCount += raisedAxesForSplat;
-                raisedSplatCount++;
+                loweredAxisCount += loweredAxesForSplat;
+                loweredSplatCount++;
             }
 
             splat.ScaleX = scaleLogU;
@@ -306,8 +306,8 @@ public static class SplatScaleRepair
         {
             ClampedAxisCount = clampedAxisCount,
             ClampedSplatCount = clampedSplatCount,
-            RaisedAxisCount = raisedAxisCount,
-            RaisedSplatCount = raisedSplatCount,
+            LoweredAxisCount = loweredAxisCount,
+            LoweredSplatCount = loweredSplatCount,
             DroppedSplatCount = droppedSplatCount,
             MedianMaxAxisLogScale = medianMaxAxisLogScale,
             FloorLogScale = floorLogScale,
@@ -329,10 +329,10 @@ public static class SplatScaleRepair
         string report =
             $"{stats.ClampedAxisCount} sub-pixel scale axes across {stats.ClampedSplatCount} splats raised (min ≥ {stats.FloorLogScale:F0})";
 
-        if (stats.RaisedAxisCount > 0)
+        if (stats.LoweredAxisCount > 0)
         {
             report +=
-                $" · {stats.RaisedAxisCount} over-range axes lowered across {stats.RaisedSplatCount} splats (max ≤ {stats.CeilingLogScale:F0})";
+                $" · {stats.LoweredAxisCount} over-range axes lowered across {stats.LoweredSplatCount} splats (max ≤ {stats.CeilingLogScale:F0})";
         }
 
         if (stats.DroppedSplatCount > 0)
@@ -348,7 +348,7 @@ public static class SplatScaleRepair
         float.IsNaN(value) || value < floor;
 
     private static float RepairClampAxisScaleLog(float value, float floor, float ceiling, ref int clamped,
-        ref int raised)
+        ref int lowered)
     {
         if (float.IsNaN(value) || value < floor)
         {
@@ -358,7 +358,7 @@ public static class SplatScaleRepair
 
         if (value > ceiling)
         {
-            raised++;
+            lowered++;
             return ceiling;
         }
 

@@ -78,7 +78,7 @@ public static class KrillImportHealth
     public static void AnnounceRepair(string sourcePath, in SplatScaleRepairStats stats)
     {
         string name = FileLabel(sourcePath);
-        long repaired = stats.ClampedAxisCount + stats.RaisedAxisCount;
+        long repaired = stats.ClampedAxisCount + stats.LoweredAxisCount;
 
         string message = $"{KrillResources.Import_ScaleRepairedFmt(repaired, name)}{KrillResources.Import_ScaleRepairedAdvice()}";
         if (stats.DroppedSplatCount > 0)
