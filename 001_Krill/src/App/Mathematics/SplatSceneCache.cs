@@ -614,7 +614,7 @@ namespace App.Mathematics
             return true;
         }
 
-        private (bool Sorted, int Count) CopyPackedSplats(RenderFrame phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
+        private (bool Sorted, int Count) CopyPackedSplats(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
         {
             int splatCount = nativeSceneSnapshot.SplatCount;
             if (splatCount <= 0)
@@ -623,7 +623,7 @@ namespace App.Mathematics
                 packedSplats = null;
                 return (Sorted: false, Count: 0);
             }
-            bool canPreserve = TryMeasurePreservedCount(phase3Feed, in nativeSceneSnapshot, out int blockedPreservationSplatCount, out string blockReason);
+            bool canPreserve = TryMeasurePreservedCount(renderFrame, in nativeSceneSnapshot, out int blockedPreservationSplatCount, out string blockReason);
             if (canPreserve && blockedPreservationSplatCount >= 0)
             {
                 splatCount = blockedPreservationSplatCount;
@@ -634,11 +634,11 @@ namespace App.Mathematics
                 packedSplats = new NativeBuffer<PackedSplatData>(splatCount, 16u);
             }
             string? copyReason = null;
-            bool sorted = canPreserve && TryCopyPreservedSplats(phase3Feed, in nativeSceneSnapshot, packedSplats.Span().Slice(0, splatCount), out copyReason);
+            bool sorted = canPreserve && TryCopyPreservedSplats(renderFrame, in nativeSceneSnapshot, packedSplats.Span().Slice(0, splatCount), out copyReason);
             if (!sorted)
             {
                 splatCount = nativeSceneSnapshot.SplatCount;
-                if (phase3Feed.AssetSourceMaps.Count > 0)
+                if (renderFrame.AssetSourceMaps.Count > 0)
                 {
                     KrillLogger.Warn("[SplatFeed.PreservedPackedCopy] fallback: " + (blockReason ?? copyReason ?? "invalid") + " -> whole-artifact packed copy");
                 }
@@ -647,7 +647,7 @@ namespace App.Mathematics
             return (Sorted: sorted, Count: splatCount);
         }
 
-        private void CopyShCoefficients(RenderFrame phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, (bool Sorted, int Count) packedCopy)
+        private void CopyShCoefficients(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, (bool Sorted, int Count) packedCopy)
         {
             byte[] shRest = nativeSceneSnapshot.ShRest;
             int count = packedSplats?.Count() ?? 0;
@@ -676,7 +676,7 @@ namespace App.Mathematics
             Span<byte> span = MemoryMarshal.AsBytes(shCoefficients.Span());
             span.Clear();
             bool copied = packedCopy.Sorted
-                ? CopyShPreserved(phase3Feed, in nativeSceneSnapshot, shRest, span.Slice(0, packedCopy.Count * 48))
+                ? CopyShPreserved(renderFrame, in nativeSceneSnapshot, shRest, span.Slice(0, packedCopy.Count * 48))
                 : CopyShWhole(shRest, packedCopy.Count, span);
             if (!copied)
             {
@@ -806,16 +806,16 @@ namespace App.Mathematics
             return true;
         }
 
-        private static bool TryCopyPreservedSplats(RenderFrame phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, Span<PackedSplatData> destination, out string? blockReason)
+        private static bool TryCopyPreservedSplats(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, Span<PackedSplatData> destination, out string? blockReason)
         {
             blockReason = null;
-            IReadOnlyList<KrillAssetSourceMap> sources = phase3Feed.AssetSourceMaps;
+            IReadOnlyList<KrillAssetSourceMap> sources = renderFrame.AssetSourceMaps;
             if (sources.Count == 0)
             {
                 blockReason = "no asset source map";
                 return false;
             }
-            ReadOnlySpan<RecordEntry> ranges = phase3Feed.Overlay.ObjectRecords().AsReadOnlySpan();
+            ReadOnlySpan<RecordEntry> ranges = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
             IReadOnlyList<ObjectDescriptor> objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
             if (ranges.Length != sources.Count || objectDescriptors == null || objectDescriptors.Count < sources.Count)
             {

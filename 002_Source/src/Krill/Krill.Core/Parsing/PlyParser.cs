@@ -44,8 +44,8 @@ public class PlyParser
             bool isLittleEndian = true;
             int vertexCount = 0;
 
-            var headerLineReader = new List<string>();
-            var headerTypes = new List<string>();
+            var propNames = new List<string>();
+            var headerPropTypes = new List<string>();
             int dataStartPos = 0;
             int rowStride = 0;
 
@@ -75,8 +75,8 @@ public class PlyParser
                 {
                     if (parts.Length >= 3)
                     {
-                        headerLineReader.Add(parts[2]);
-                        headerTypes.Add(parts[1]);
+                        propNames.Add(parts[2]);
+                        headerPropTypes.Add(parts[1]);
                         rowStride += TypeSize(parts[1]);
                     }
                 }
@@ -98,16 +98,16 @@ public class PlyParser
             var positionData = new float[checked(vertexCount * 3)];
             int w = 0;
 
-            var offsets = new int[headerLineReader.Count];
+            var offsets = new int[propNames.Count];
             var nameToIndex = new Dictionary<string, int>();
-            for (int i = 0, o = 0; i < offsets.Length; o += TypeSize(headerTypes[i]), i++)
+            for (int i = 0, o = 0; i < offsets.Length; o += TypeSize(headerPropTypes[i]), i++)
             {
                 offsets[i] = o;
-                nameToIndex[headerLineReader[i]] = i;
+                nameToIndex[propNames[i]] = i;
             }
-            var pX = Attr(nameToIndex, headerTypes, offsets, StringTable.CachedString89());
-            var pY = Attr(nameToIndex, headerTypes, offsets, StringTable.CachedString90());
-            var pZ = Attr(nameToIndex, headerTypes, offsets, StringTable.CachedString91());
+            var pX = Attr(nameToIndex, headerPropTypes, offsets, StringTable.CachedString89());
+            var pY = Attr(nameToIndex, headerPropTypes, offsets, StringTable.CachedString90());
+            var pZ = Attr(nameToIndex, headerPropTypes, offsets, StringTable.CachedString91());
             var row = new byte[rowStride];
 
             for (int i = 0; i < vertexCount; i++)
@@ -348,23 +348,23 @@ public class PlyParser
 
                 for (int k = 0; k < rowsThisChunk; k++)
                 {
-                    int src2 = k * srcStride;
-                    float x  = FetchFloat(in pOffX,  scratch, src2, isLittleEndian);
-                    float y  = FetchFloat(in pOffY,  scratch, src2, isLittleEndian);
-                    float z  = FetchFloat(in pOffZ,  scratch, src2, isLittleEndian);
-                    float rx = FetchFloat(in pRotX,  scratch, src2, isLittleEndian);
-                    float ry = FetchFloat(in pRotY,  scratch, src2, isLittleEndian);
-                    float rz = FetchFloat(in pRotZ,  scratch, src2, isLittleEndian);
-                    float rw = FetchFloat(in pRotW,  scratch, src2, isLittleEndian, def:1f);
-                    float sx = FetchFloat(in pOffSX, scratch, src2, isLittleEndian);
-                    float sy = FetchFloat(in pOffSY, scratch, src2, isLittleEndian);
-                    float sz = FetchFloat(in pOffSZ, scratch, src2, isLittleEndian);
-                    float cR = FetchFloat(in pColR,  scratch, src2, isLittleEndian, def: 1f);
-                    float cG = FetchFloat(in pColG,  scratch, src2, isLittleEndian, def: 1f);
-                    float cB = FetchFloat(in pColB,  scratch, src2, isLittleEndian, def: 1f);
+                    int rowOffset = k * srcStride;
+                    float x  = FetchFloat(in pOffX,  scratch, rowOffset, isLittleEndian);
+                    float y  = FetchFloat(in pOffY,  scratch, rowOffset, isLittleEndian);
+                    float z  = FetchFloat(in pOffZ,  scratch, rowOffset, isLittleEndian);
+                    float rx = FetchFloat(in pRotX,  scratch, rowOffset, isLittleEndian);
+                    float ry = FetchFloat(in pRotY,  scratch, rowOffset, isLittleEndian);
+                    float rz = FetchFloat(in pRotZ,  scratch, rowOffset, isLittleEndian);
+                    float rw = FetchFloat(in pRotW,  scratch, rowOffset, isLittleEndian, def:1f);
+                    float sx = FetchFloat(in pOffSX, scratch, rowOffset, isLittleEndian);
+                    float sy = FetchFloat(in pOffSY, scratch, rowOffset, isLittleEndian);
+                    float sz = FetchFloat(in pOffSZ, scratch, rowOffset, isLittleEndian);
+                    float cR = FetchFloat(in pColR,  scratch, rowOffset, isLittleEndian, def: 1f);
+                    float cG = FetchFloat(in pColG,  scratch, rowOffset, isLittleEndian, def: 1f);
+                    float cB = FetchFloat(in pColB,  scratch, rowOffset, isLittleEndian, def: 1f);
 
                     // Opacity defaults to 1.0 when the property is missing.
-                    float op = FetchFloat(in pOpacity, scratch, src2, isLittleEndian, def: 1f);
+                    float op = FetchFloat(in pOpacity, scratch, rowOffset, isLittleEndian, def: 1f);
                     // Sigmoid, so that `SplatData.Opacity` is already in
                     // [0, 1] when it is handed downstream.
                     op = 1f / (1f + (float)Math.Exp(-op));
@@ -387,7 +387,7 @@ public class PlyParser
                                 {
                                     float f = FetchFloat(
                                         scratch,
-                                        src2 + shSrcOffsets![srcChannelBase + kIdx],
+                                        rowOffset + shSrcOffsets![srcChannelBase + kIdx],
                                         isLittleEndian);
                                     if (Krill.Data.KrillShStream.IsOutOfRange(f)) shClampedCount++;
                                     shRest[dstChannel + kIdx] = Krill.Data.KrillShStream.Quantize(f);
