@@ -55,7 +55,7 @@ namespace Clipping
         {
             base.OnMouseDown(e);
 
-            if (!IdleDispatcher.d() || e == null || e.View == null || e.MouseButton != MouseButton.Left)
+            if (!IdleDispatcher.CanPick() || e == null || e.View == null || e.MouseButton != MouseButton.Left)
             {
                 isTracking = false;
                 return;
@@ -105,7 +105,7 @@ namespace Clipping
                 return;
             }
 
-            if (IdleDispatcher.A(viewportId, args.ViewportPoint.X, args.ViewportPoint.Y))
+            if (IdleDispatcher.QueueClickPick(viewportId, args.ViewportPoint.X, args.ViewportPoint.Y))
             {
                 RhinoDoc.ActiveDoc?.Views.Redraw();
             }
@@ -114,7 +114,7 @@ namespace Clipping
         /// <summary>True when the click is a plain left-button click that no other object should receive.</summary>
         private static bool ShouldHandleClick(MouseCallbackEventArgs args)
         {
-            if (!IdleDispatcher.d() || args == null || args.View == null || args.MouseButton != MouseButton.Left)
+            if (!IdleDispatcher.CanPick() || args == null || args.View == null || args.MouseButton != MouseButton.Left)
             {
                 return false;
             }

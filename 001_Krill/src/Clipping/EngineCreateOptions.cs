@@ -1,8 +1,8 @@
 namespace Clipping
 {
     /// <summary>
-    /// Execution view of the scene the engine holds: per-object splat ranges (<see cref="B"/>, <see cref="b"/>)
-    /// and, when the packed splats are reordered by leaf, the per-asset ranges (<see cref="C"/>, <see cref="c"/>, <see cref="D"/>).
+    /// Execution view of the scene the engine holds: per-object splat ranges (<see cref="ObjectSplatStarts"/>, <see cref="ObjectSplatCounts"/>)
+    /// and, when the packed splats are reordered by leaf, the per-asset ranges (<see cref="AssetSourceLeafObbSorted"/>, <see cref="AssetSourceLegacyObjectIndex"/>, <see cref="AssetSourceSplatCount"/>).
     /// </summary>
     internal sealed class EngineCreateOptions
     {
@@ -13,13 +13,5 @@ namespace Clipping
         public uint[] AssetSourceLeafObbSorted { get; init; }
         public int[] AssetSourceLegacyObjectIndex { get; init; }
         public int[] AssetSourceSplatCount { get; init; }
-
-        public bool A => PackedSplatsAreSortedByLeafObb;
-        public int a => LeafObbSplatsSpanCount;
-        public int[] B => ObjectSplatStarts;
-        public int[] b => ObjectSplatCounts;
-        public uint[] C => AssetSourceLeafObbSorted;
-        public int[] c => AssetSourceLegacyObjectIndex;
-        public int[] D => AssetSourceSplatCount;
     }
 }

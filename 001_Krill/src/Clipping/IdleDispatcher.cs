@@ -21,7 +21,7 @@ namespace Clipping
     internal static unsafe class IdleDispatcher
     {
         /// <summary>Telemetry level.</summary>
-        internal enum SharedSurfaceMode
+        internal enum TelemetryLevel
         {
             Off,
             All,
@@ -49,12 +49,12 @@ namespace Clipping
         private static ulong _regionRequest;
         private static Guid _activeViewport;
         private static (ulong Id, Guid Viewport, int X, int Y, uint Kind) _rayRequest;
-        private static SharedSurfaceMode _telemetryLevel;
-        private static global::Clipping.SharedSurfaceMode _sharedSurfaceMode;
+        private static TelemetryLevel _telemetryLevel;
+        private static SharedSurfaceMode _sharedSurfaceMode;
         private static bool _logging;
         private static readonly Dictionary<Guid, uint> _proxyKeys = new Dictionary<Guid, uint>();
         private static readonly List<Guid> _proxyObjects = new List<Guid>();
-        private static f _grades = new f();
+        private static AppearanceGrades _grades = new AppearanceGrades();
 
         /// <summary>The engine, created on first use; zero when krill_ffi cannot be loaded or refuses.</summary>
         internal static IntPtr Engine()
@@ -83,21 +83,21 @@ namespace Clipping
         }
 
         /// <summary>True when the engine is there to take scene updates.</summary>
-        internal static bool A() => Engine() != IntPtr.Zero;
+        internal static bool IsEngineReady() => Engine() != IntPtr.Zero;
 
         /// <summary>True when the last draw produced a frame.</summary>
-        internal static bool a() => _lastFrameRendered;
+        internal static bool LastFrameRendered() => _lastFrameRendered;
 
         /// <summary>True when picks can be answered: a scene with splats is uploaded.</summary>
-        internal static bool d() => _engine != IntPtr.Zero && _sceneUploaded && _sceneSplats > 0;
+        internal static bool CanPick() => _engine != IntPtr.Zero && _sceneUploaded && _sceneSplats > 0;
 
         internal static ulong CurrentGeneration() => _sceneUploaded ? _sceneGeneration : 0UL;
 
         /// <summary>The per-object splat ranges of the scene the engine holds.</summary>
-        internal static EngineCreateOptions e() => _view;
+        internal static EngineCreateOptions ExecutionView() => _view;
 
         /// <summary>Nothing to draw: the engine drops its scene.</summary>
-        internal static void H()
+        internal static void DropScene()
         {
             _lastFrameRendered = false;
             if (_sceneUploaded && Upload(default(NativeSceneSnapshot)))
@@ -105,13 +105,13 @@ namespace Clipping
         }
 
         /// <summary>The bounding-box pass of a viewport, which draws next.</summary>
-        internal static void A(Guid viewportId)
+        internal static void SetActiveViewport(Guid viewportId)
         {
             _activeViewport = viewportId;
         }
 
         /// <summary>Renders the viewport with the renderer's scene, uploading it first when it moved.</summary>
-        internal static void A(DrawEventArgs e, GpuRenderer renderer)
+        internal static void RenderViewport(DrawEventArgs e, GpuRenderer renderer)
         {
             _lastFrameRendered = false;
             if (renderer == null || e?.Viewport == null || Engine() == IntPtr.Zero)
@@ -138,26 +138,26 @@ namespace Clipping
 
             _lastFrameRendered = true;
             renderer.RecordFrame(in result, cpuMs);
-            if (_logging || _telemetryLevel != SharedSurfaceMode.Off)
+            if (_logging || _telemetryLevel != TelemetryLevel.Off)
                 NativeLogBridge.Append($"[krill_ffi] frame {result.FrameKey} viewport {_activeViewport} splats {result.SplatCount} visible {result.VisibleCount} selected {result.SelectedCount} objects {result.ObjectCount}");
         }
 
         /// <summary>After the draw: takes the ray pick the frame answered.</summary>
-        internal static void A(DrawEventArgs e)
+        internal static void AfterDraw(DrawEventArgs e)
         {
-            g();
+            ConsumeRayPick();
         }
 
         /// <summary>
         /// Waits for the engine's pending answers (the ray pick): a click pick selects the object it hit, a snap
         /// probe hands its depth (none on a miss) to the snap manager.
         /// </summary>
-        internal static void g()
+        internal static void ConsumeRayPick()
         {
             RayPickResult pick;
             if (_engine == IntPtr.Zero || NativeMethods.EngineTryConsumeRayPickResult(_engine, &pick) != EngineStatus.Ok)
                 return;
-            if (_logging || _telemetryLevel != SharedSurfaceMode.Off)
+            if (_logging || _telemetryLevel != TelemetryLevel.Off)
                 NativeLogBridge.Append($"[krill_ffi] ray pick {pick.RequestId} kind {pick.Kind} frame {pick.FrameKey} hit {pick.Hit} object {pick.ObjectIndex} splat {pick.SplatIndex}");
             if (pick.Kind == SnapProbe)
                 App.Mathematics.SnapPointManager.QueueRequest(new App.Mathematics.SnapRequest { B = pick.Hit != 0 ? 2 : 0, d = BitConverter.SingleToUInt32Bits(pick.Depth) });
@@ -165,9 +165,9 @@ namespace Clipping
                 Rhino.RhinoDoc.ActiveDoc?.Objects.Select(objectId);
         }
 
-        internal static bool A(Guid viewportId, int x, int y) => QueueRayPick(viewportId, x, y, ClickPick);
+        internal static bool QueueClickPick(Guid viewportId, int x, int y) => QueueRayPick(viewportId, x, y, ClickPick);
 
-        internal static bool a(Guid viewportId, int x, int y) => QueueRayPick(viewportId, x, y, SnapProbe);
+        internal static bool QueueSnapProbe(Guid viewportId, int x, int y) => QueueRayPick(viewportId, x, y, SnapProbe);
 
         internal static bool RequestPick(int minX, int minY, int maxX, int maxY, out ulong requestId)
         {
@@ -208,14 +208,14 @@ namespace Clipping
         internal static bool TryGetProxyGeneration(out ulong generation)
         {
             generation = CurrentGeneration();
-            return d();
+            return CanPick();
         }
 
         /// <summary>The key a pick request names an object by; keys hold for one scene generation.</summary>
         internal static bool TryGetProxyKey(ulong generation, Guid objectId, out uint key)
         {
             key = 0;
-            if (!d() || generation != CurrentGeneration() || objectId == Guid.Empty)
+            if (!CanPick() || generation != CurrentGeneration() || objectId == Guid.Empty)
                 return false;
             if (!_proxyKeys.TryGetValue(objectId, out key))
             {
@@ -262,9 +262,9 @@ namespace Clipping
         }
 
         /// <summary>True when every index (bit 31 = flag value) names a splat of the uploaded scene.</summary>
-        internal static bool a(uint[] indices, int count)
+        internal static bool AreValidSplatIndices(uint[] indices, int count)
         {
-            if (!d() || indices == null || count < 0 || count > indices.Length)
+            if (!CanPick() || indices == null || count < 0 || count > indices.Length)
                 return false;
             for (int i = 0; i < count; i++)
             {
@@ -275,10 +275,10 @@ namespace Clipping
         }
 
         /// <summary>Hidden-flag delta.</summary>
-        internal static bool A(uint[] indices, int count) => Delta(indices, count, true);
+        internal static bool QueueHiddenDelta(uint[] indices, int count) => Delta(indices, count, true);
 
         /// <summary>Selection-flag delta.</summary>
-        internal static bool B(uint[] indices, int count) => Delta(indices, count, false);
+        internal static bool QueueSelectionDelta(uint[] indices, int count) => Delta(indices, count, false);
 
         /// <summary>Drops pick requests still in flight.</summary>
         internal static void Flush()
@@ -293,7 +293,7 @@ namespace Clipping
             _sceneUploaded = false;
         }
 
-        internal static void A(string reason)
+        internal static void Invalidate(string reason)
         {
             KrillLogger.Info("[krill_ffi] scene re-upload: " + reason);
             Invalidate();
@@ -318,17 +318,17 @@ namespace Clipping
             _lastFrameRendered = false;
             _proxyKeys.Clear();
             _proxyObjects.Clear();
-            _grades = new f();
+            _grades = new AppearanceGrades();
             Flush();
         }
 
-        internal static SharedSurfaceMode GetTelemetryLevel() => _telemetryLevel;
+        internal static TelemetryLevel GetTelemetryLevel() => _telemetryLevel;
 
-        internal static void SetTelemetryLevel(SharedSurfaceMode level) => _telemetryLevel = level;
+        internal static void SetTelemetryLevel(TelemetryLevel level) => _telemetryLevel = level;
 
-        internal static global::Clipping.SharedSurfaceMode GetSplatSharedSurfaceMode() => _sharedSurfaceMode;
+        internal static SharedSurfaceMode GetSplatSharedSurfaceMode() => _sharedSurfaceMode;
 
-        internal static void SetSplatSharedSurfaceMode(global::Clipping.SharedSurfaceMode mode) => _sharedSurfaceMode = mode;
+        internal static void SetSplatSharedSurfaceMode(SharedSurfaceMode mode) => _sharedSurfaceMode = mode;
 
         internal static bool IsLoggingEnabled() => _logging;
 
@@ -336,7 +336,7 @@ namespace Clipping
 
         private static bool QueueRayPick(Guid viewportId, int x, int y, uint kind)
         {
-            if (!d() || viewportId == Guid.Empty)
+            if (!CanPick() || viewportId == Guid.Empty)
                 return false;
             _rayRequest = (++_nextRequestId, viewportId, x, y, kind);
             return true;
@@ -345,7 +345,7 @@ namespace Clipping
         private static bool RequestRegion(int minX, int minY, int maxX, int maxY, uint mode, uint proxyKey, out ulong requestId)
         {
             requestId = 0;
-            if (!d() || minX < 0 || minY < 0 || maxX < minX || maxY < minY)
+            if (!CanPick() || minX < 0 || minY < 0 || maxX < minX || maxY < minY)
                 return false;
             ulong id = ++_nextRequestId;
             EngineStatus status = mode == 0
@@ -359,7 +359,7 @@ namespace Clipping
 
         private static bool Delta(uint[] indices, int count, bool hidden)
         {
-            if (!a(indices, count))
+            if (!AreValidSplatIndices(indices, count))
                 return false;
             EngineStatus status;
             fixed (uint* ids = indices)

@@ -8,7 +8,7 @@ namespace Clipping
     {
         internal EngineStatus Submit(ref RenderState scene)
         {
-            if (!IdleDispatcher.A())
+            if (!IdleDispatcher.IsEngineReady())
                 return EngineStatus.NotReady;
             fixed (RenderState* state = &scene)
                 return (EngineStatus)NativeMethods.EngineUploadPhase3Scene(IdleDispatcher.Engine(), state);
@@ -16,7 +16,7 @@ namespace Clipping
 
         internal EngineStatus Submit(ref ViewState frame)
         {
-            if (!IdleDispatcher.A())
+            if (!IdleDispatcher.IsEngineReady())
                 return EngineStatus.NotReady;
             fixed (ViewState* view = &frame)
                 return (EngineStatus)NativeMethods.EngineSubmitPhase3Frame(IdleDispatcher.Engine(), view);

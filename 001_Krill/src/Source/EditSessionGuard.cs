@@ -21,9 +21,5 @@ namespace Krill.Domain
             var doc = RhinoDoc.ActiveDoc;
             return doc != null && (KrillPlugin.GetEditState(doc)?.InEdit ?? false);
         }
-
-        public static bool A() => IsEnabled();
-
-        public static bool a() => IsSessionOpen();
     }
 }

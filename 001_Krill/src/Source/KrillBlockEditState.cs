@@ -141,7 +141,7 @@ namespace Krill.Domain
             if (!InEdit) return;
             if (!IsTrackedCommand(commandEnglishName)) return;
             if (DateTime.UtcNow - LastTransitionUtc < CommitSequenceGuard) return;
-            if (EditSessionGuard.A() && EditSessionGuard.a())
+            if (EditSessionGuard.IsEnabled() && EditSessionGuard.IsSessionOpen())
             {
                 if (KrillLogger.IsDebugEnabled) KrillLogger.Debug(StringTable.nx() + commandEnglishName + StringTable.nY());
                 return;
@@ -160,7 +160,7 @@ namespace Krill.Domain
                 {
                     RhinoApp.Idle -= OnIdle;
                     if (!InEdit) return;
-                    if (EditSessionGuard.A() && EditSessionGuard.a())
+                    if (EditSessionGuard.IsEnabled() && EditSessionGuard.IsSessionOpen())
                     {
                         if (KrillLogger.IsDebugEnabled) KrillLogger.Debug(StringTable.YM() + commandEnglishName + StringTable.Ym());
                         return;

@@ -467,7 +467,7 @@ namespace Krill.Data
                             KrillLogger.Info(
                                 $"Idle tombstone verify — mutation occurred (stamp delta={nowStamp - kvp.Value}). " +
                                 $"Bypassing debounce for defId={defId.ToString("D")}.");
-                            Clipping.IdleDispatcher.A("Tombstone Verify");
+                            Clipping.IdleDispatcher.Invalidate("Tombstone Verify");
                             anyChanged = true;
                         }
                     }

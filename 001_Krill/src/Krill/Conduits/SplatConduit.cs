@@ -423,7 +423,7 @@ public partial class SplatConduit : DisplayConduit
 
             if (GetEnabledObjects(e.RhinoDoc ?? RhinoDoc.ActiveDoc).Count == 0)
             {
-                IdleDispatcher.H();
+                IdleDispatcher.DropScene();
                 return;
             }
 
@@ -432,12 +432,12 @@ public partial class SplatConduit : DisplayConduit
 
             if (_native_render_disabled)
             {
-                IdleDispatcher.A(e, (GpuRenderer?)null);
-                IdleDispatcher.A(e);
+                IdleDispatcher.RenderViewport(e, (GpuRenderer?)null);
+                IdleDispatcher.AfterDraw(e);
                 return;
             }
 
-            if (_gpu_renderer != null && IdleDispatcher.A())
+            if (_gpu_renderer != null && IdleDispatcher.IsEngineReady())
             {
                 RhinoDoc doc = e.RhinoDoc ?? RhinoDoc.ActiveDoc;
                 if (!_merge_data_dirty && !_gpu_needs_update &&
@@ -456,13 +456,13 @@ public partial class SplatConduit : DisplayConduit
                 _gpu_renderer.UpdateCutters(doc, GetEnabledObjects(doc, true));
             }
 
-            IdleDispatcher.A(e, _gpu_renderer);
-            if (IdleDispatcher.a())
+            IdleDispatcher.RenderViewport(e, _gpu_renderer);
+            if (IdleDispatcher.LastFrameRendered())
             {
-                IdleDispatcher.A(e);
+                IdleDispatcher.AfterDraw(e);
                 return;
             }
-            IdleDispatcher.A(e);
+            IdleDispatcher.AfterDraw(e);
         }
         finally
         {
@@ -485,7 +485,7 @@ public partial class SplatConduit : DisplayConduit
     {
         RhinoViewport? vp = e?.Display?.Viewport;
         if (vp == null) return;
-        IdleDispatcher.A(vp.Id);
+        IdleDispatcher.SetActiveViewport(vp.Id);
     }
 
     // Muted wireframe of volume objects while a block definition is being edited
@@ -1889,10 +1889,10 @@ public partial class SplatConduit : DisplayConduit
         if (_gpu_renderer == null || !_gpu_renderer.ApplySplatVisibilityFlags(gpuIndices, gpuCount))
             return LogAndReturnFalse(StringTable.wp());
 
-        if (!IdleDispatcher.a(engineIndices, engineCount))
+        if (!IdleDispatcher.AreValidSplatIndices(engineIndices, engineCount))
             return LogAndReturnFalse(StringTable.wQ());
 
-        return IdleDispatcher.A(engineIndices, engineCount) || LogAndReturnFalse(StringTable.wq());
+        return IdleDispatcher.QueueHiddenDelta(engineIndices, engineCount) || LogAndReturnFalse(StringTable.wq());
     }
 
     public bool TryApplySelectionDeltaFast(RhinoDoc doc, SplatObject target, IReadOnlyCollection<uint> sourceIndices, bool select)
@@ -1905,7 +1905,7 @@ public partial class SplatConduit : DisplayConduit
             return false;
         }
 
-        return IdleDispatcher.B(engineIndices, engineCount);
+        return IdleDispatcher.QueueSelectionDelta(engineIndices, engineCount);
     }
 
     private bool TryBuildDeltaIndices(RhinoDoc doc, SplatObject target, IReadOnlyCollection<uint> sourceIndices, bool flagValue, bool isMask, out uint[] gpuIndices, out int gpuCount, out uint[] engineIndices, out int engineCount, out string? refuseReason)
@@ -1983,24 +1983,24 @@ public partial class SplatConduit : DisplayConduit
             return false;
         }
 
-        var engine = IdleDispatcher.e();
+        var engine = IdleDispatcher.ExecutionView();
         if (engine == null)
         {
             refuseReason = StringTable.wY();
             return false;
         }
 
-        if (engine.B.Length != objectCount)
+        if (engine.ObjectSplatStarts.Length != objectCount)
         {
-            refuseReason = $"{StringTable.wy()}{engine.B.Length}{StringTable.wZ()}{objectCount}";
+            refuseReason = $"{StringTable.wy()}{engine.ObjectSplatStarts.Length}{StringTable.wZ()}{objectCount}";
             return false;
         }
 
         for (int i = 0; i < objectCount; i++)
         {
-            if (engine.B[i] != offsets[i] || engine.b[i] != objects[i].SplatData.Length)
+            if (engine.ObjectSplatStarts[i] != offsets[i] || engine.ObjectSplatCounts[i] != objects[i].SplatData.Length)
             {
-                refuseReason = $"{StringTable.wz()}{i}{StringTable.GetString153()}{StringTable.XA()}{engine.B[i]}{StringTable.Xa()}{engine.b[i]}{StringTable.GetString142()}{StringTable.XB()}{offsets[i]}{StringTable.Xa()}{objects[i].SplatData.Length}{StringTable.GetString73()}";
+                refuseReason = $"{StringTable.wz()}{i}{StringTable.GetString153()}{StringTable.XA()}{engine.ObjectSplatStarts[i]}{StringTable.Xa()}{engine.ObjectSplatCounts[i]}{StringTable.GetString142()}{StringTable.XB()}{offsets[i]}{StringTable.Xa()}{objects[i].SplatData.Length}{StringTable.GetString73()}";
                 return false;
             }
         }
@@ -2027,12 +2027,12 @@ public partial class SplatConduit : DisplayConduit
             slots.Add(targetSlot);
         }
 
-        int engineObjectCount = engine.C.Length;
+        int engineObjectCount = engine.AssetSourceLeafObbSorted.Length;
         long engineStart;
         int engineSlot;
         if (engineObjectCount == 0)
         {
-            if (engine.A)
+            if (engine.PackedSplatsAreSortedByLeafObb)
             {
                 refuseReason = StringTable.Xb();
                 return false;
@@ -2044,7 +2044,7 @@ public partial class SplatConduit : DisplayConduit
         }
         else
         {
-            if (!engine.A)
+            if (!engine.PackedSplatsAreSortedByLeafObb)
             {
                 refuseReason = StringTable.XC();
                 return false;
@@ -2060,7 +2060,7 @@ public partial class SplatConduit : DisplayConduit
                 engineIndexForSlot[s] = -1;
                 for (int k = 0; k < engineObjectCount; k++)
                 {
-                    if (engine.c[k] == slots[s])
+                    if (engine.AssetSourceLegacyObjectIndex[k] == slots[s])
                     {
                         engineIndexForSlot[s] = k;
                         matchCount++;
@@ -2094,16 +2094,16 @@ public partial class SplatConduit : DisplayConduit
                     slots.RemoveAt(s);
             }
 
-            if (engine.D[chosenEngineIndex] != leafCount)
+            if (engine.AssetSourceSplatCount[chosenEngineIndex] != leafCount)
             {
-                refuseReason = $"{StringTable.Xd()}{engine.D[chosenEngineIndex]}{StringTable.XE()}{leafCount}";
+                refuseReason = $"{StringTable.Xd()}{engine.AssetSourceSplatCount[chosenEngineIndex]}{StringTable.XE()}{leafCount}";
                 return false;
             }
 
-            engineStart = engine.C[chosenEngineIndex];
-            if (engineStart + leafCount > engine.a)
+            engineStart = engine.AssetSourceLeafObbSorted[chosenEngineIndex];
+            if (engineStart + leafCount > engine.LeafObbSplatsSpanCount)
             {
-                refuseReason = $"{StringTable.Xe()}{engineStart}{StringTable.XF()}{leafCount}{StringTable.Xf()}{engine.a}";
+                refuseReason = $"{StringTable.Xe()}{engineStart}{StringTable.XF()}{leafCount}{StringTable.Xf()}{engine.LeafObbSplatsSpanCount}";
                 return false;
             }
         }
@@ -2190,7 +2190,7 @@ public partial class SplatConduit : DisplayConduit
 
             uint flagBit = flagged ? 0x80000000u : 0u;
             long engineIndex = engineStart + (engineInverse != null ? engineInverse[leaf] : leaf);
-            if (engineIndex < 0L || engineIndex > int.MaxValue || engineIndex >= engine.a)
+            if (engineIndex < 0L || engineIndex > int.MaxValue || engineIndex >= engine.LeafObbSplatsSpanCount)
             {
                 refuseReason = StringTable.Xk();
                 return false;

@@ -97,7 +97,7 @@ public static class KrillAppearanceRuntime
     /// header, one 32-float record per slot 1..95) and uploads it to the handle with a
     /// length of <c>(maxOccupied + 1) * 32</c>, only when the document signature changed.
     /// The signature is remembered once the upload succeeds.</summary>
-    internal static void ApplySlotAppearances(RhinoDoc doc, Clipping.f handle)
+    internal static void ApplySlotAppearances(RhinoDoc doc, Clipping.AppearanceGrades handle)
     {
         if (handle == null) return;
         KrillAppearanceRuntime.SlotEntry[] entries = slots;
@@ -150,6 +150,6 @@ public static class KrillAppearanceRuntime
             if (slot > maxSlot) maxSlot = slot;
         }
         int length = (maxSlot + 1) * 32;
-        if (handle.A(gradeTable, length) == 0) lastSignature = signature;
+        if (handle.SetGrades(gradeTable, length) == 0) lastSignature = signature;
     }
 }

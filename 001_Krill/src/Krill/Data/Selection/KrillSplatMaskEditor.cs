@@ -82,7 +82,7 @@ namespace Krill.Data.Selection
         {
             try
             {
-                IdleDispatcher.g();
+                IdleDispatcher.ConsumeRayPick();
             }
             catch (Exception e)
             {

@@ -408,7 +408,7 @@ internal static class SnapPointManager
 			limit = depthLimit;
 		}
 		PickAndShow(document, mainViewport, line, x, y, limit, sticky: false, krillSplatWorldIndex);
-		if (IdleDispatcher.d())
+		if (IdleDispatcher.CanPick())
 		{
 			if (probePending)
 			{
@@ -419,7 +419,7 @@ internal static class SnapPointManager
 				return;
 			}
 			Guid viewportId = mainViewport.Id;
-			if (viewportId != Guid.Empty && IdleDispatcher.a(viewportId, x, y))
+			if (viewportId != Guid.Empty && IdleDispatcher.QueueSnapProbe(viewportId, x, y))
 			{
 				probePending = true;
 				probeView = view;

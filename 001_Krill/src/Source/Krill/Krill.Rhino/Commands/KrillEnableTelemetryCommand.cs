@@ -18,12 +18,12 @@ public sealed class KrillEnableTelemetryCommand : Command
     protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)
     {
         // Toggle: when off, switch everything on; any other level switches off.
-        var newLevel = IdleDispatcher.GetTelemetryLevel() == IdleDispatcher.SharedSurfaceMode.Off
-            ? IdleDispatcher.SharedSurfaceMode.All
-            : IdleDispatcher.SharedSurfaceMode.Off;
+        var newLevel = IdleDispatcher.GetTelemetryLevel() == IdleDispatcher.TelemetryLevel.Off
+            ? IdleDispatcher.TelemetryLevel.All
+            : IdleDispatcher.TelemetryLevel.Off;
         IdleDispatcher.SetTelemetryLevel(newLevel);
 
-        var status = newLevel == IdleDispatcher.SharedSurfaceMode.Off ? "OFF" : "ALL";
+        var status = newLevel == IdleDispatcher.TelemetryLevel.Off ? "OFF" : "ALL";
         KrillLogger.Info($"TP5 telemetry is now {status}.");
         KrillLogger.Info("This controls TP5 duplication, tile-range, and stage-timing logs for the shared-surface path.");
 
