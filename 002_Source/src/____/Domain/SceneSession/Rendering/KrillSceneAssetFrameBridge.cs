@@ -214,7 +214,7 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         return result;
     }
-    private EntrySnapshot? BuildSnapshot(SceneSource phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
+    private EntrySnapshot? BuildSnapshot(SceneSource sceneSource, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
     {
         IReadOnlyList<ObjectDescriptor> objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
         if (objectDescriptors == null || objectDescriptors.Count == 0)
@@ -228,8 +228,8 @@ internal sealed partial class SplatSceneCache : IDisposable
             starts[i] = objectDescriptors[i].StartIndex;
             counts[i] = objectDescriptors[i].Count;
         }
-        IReadOnlyList<KrillAssetSourceMap> sourceMaps = phase3Feed.a;
-        ReadOnlySpan<HeaderBlock> headerSpan = phase3Feed.bnn.a().AsReadOnlySpan();
+        IReadOnlyList<KrillAssetSourceMap> sourceMaps = sceneSource.a;
+        ReadOnlySpan<HeaderBlock> headerSpan = sceneSource.bnn.a().AsReadOnlySpan();
         uint[] packedHead;
         int[] mapLegacy;
         int[] mapSplat;
@@ -380,15 +380,15 @@ internal sealed partial class SplatSceneCache : IDisposable
             Krill.Diagnostics.KrillLogger.Info(stringBuilder.ToString());
         }
     }
-    private void ValidatePackedLayout(SceneSource phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
+    private void ValidatePackedLayout(SceneSource sceneSource, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
     {
-        IReadOnlyList<KrillAssetSourceMap> sourceMaps = phase3Feed.a;
+        IReadOnlyList<KrillAssetSourceMap> sourceMaps = sceneSource.a;
         IReadOnlyList<ObjectDescriptor> objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
         if (sourceMaps.Count == 0 || objectDescriptors == null || packedSplats == null)
         {
             return;
         }
-        ReadOnlySpan<HeaderBlock> headerSpan = phase3Feed.bnn.a().AsReadOnlySpan();
+        ReadOnlySpan<HeaderBlock> headerSpan = sceneSource.bnn.a().AsReadOnlySpan();
         if (headerSpan.Length != sourceMaps.Count)
         {
             return;
@@ -577,10 +577,10 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         return NonZero(hash);
     }
-    private static ulong ComputeSourceLayoutHash(SceneSource phase3Feed)
+    private static ulong ComputeSourceLayoutHash(SceneSource sceneSource)
     {
-        ReadOnlySpan<HeaderBlock> headerSpan = phase3Feed.bnn.a().AsReadOnlySpan();
-        IReadOnlyList<KrillAssetSourceMap> sourceMaps = phase3Feed.a;
+        ReadOnlySpan<HeaderBlock> headerSpan = sceneSource.bnn.a().AsReadOnlySpan();
+        IReadOnlyList<KrillAssetSourceMap> sourceMaps = sceneSource.a;
         ulong hash = FnvHash.HashInts(headerSpan.Length, sourceMaps.Count);
         for (int i = 0; i < headerSpan.Length; i++)
         {
@@ -593,10 +593,10 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         return hash;
     }
-    private static void LogSourceRemap(SceneSource phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, bool generationChanged)
+    private static void LogSourceRemap(SceneSource sceneSource, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, bool generationChanged)
     {
-        ReadOnlySpan<HeaderBlock> headerSpan = phase3Feed.bnn.a().AsReadOnlySpan();
-        IReadOnlyList<KrillAssetSourceMap> sourceMaps = phase3Feed.a;
+        ReadOnlySpan<HeaderBlock> headerSpan = sceneSource.bnn.a().AsReadOnlySpan();
+        IReadOnlyList<KrillAssetSourceMap> sourceMaps = sceneSource.a;
         IReadOnlyList<ObjectDescriptor> objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
         global::System.Text.StringBuilder stringBuilder = new global::System.Text.StringBuilder(400);
         stringBuilder.Append(StringTable.CachedString581()).Append(generationChanged ? StringTable.CachedString583() : StringTable.CachedString582()).Append(StringTable.CachedString584())
@@ -674,7 +674,7 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         return true;
     }
-    private (bool PhysicalBoundsReady, int PhysicalSplatCount) CopyPackedSplats(SceneSource phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
+    private (bool PhysicalBoundsReady, int PhysicalSplatCount) CopyPackedSplats(SceneSource sceneSource, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
     {
         int splatCount = nativeSceneSnapshot.SplatCount;
         if (splatCount <= 0)
@@ -683,7 +683,7 @@ internal sealed partial class SplatSceneCache : IDisposable
             packedSplats = null;
             return (PhysicalBoundsReady: false, PhysicalSplatCount: 0);
         }
-        bool physicalBoundsReady = MeasurePhysicalLayout(phase3Feed, in nativeSceneSnapshot, out var physicalSplatCount, out var measureReason);
+        bool physicalBoundsReady = MeasurePhysicalLayout(sceneSource, in nativeSceneSnapshot, out var physicalSplatCount, out var measureReason);
         if (physicalBoundsReady && physicalSplatCount >= 0)
         {
             splatCount = physicalSplatCount;
@@ -694,11 +694,11 @@ internal sealed partial class SplatSceneCache : IDisposable
             packedSplats = new NativeBuffer<Krill.Data.PackedSplatData>(splatCount, 16);
         }
         string? blockReason = null;
-        bool copied = physicalBoundsReady && CopyPhysicalSplats(phase3Feed, in nativeSceneSnapshot, packedSplats.AsSpan().Slice(0, splatCount), out blockReason);
+        bool copied = physicalBoundsReady && CopyPhysicalSplats(sceneSource, in nativeSceneSnapshot, packedSplats.AsSpan().Slice(0, splatCount), out blockReason);
         if (!copied)
         {
             splatCount = nativeSceneSnapshot.SplatCount;
-            if (phase3Feed.a.Count > 0)
+            if (sceneSource.a.Count > 0)
             {
                 Krill.Diagnostics.KrillLogger.Warn(StringTable.CachedString593() + (measureReason ?? blockReason ?? StringTable.CachedString231()) + StringTable.CachedString594());
             }
@@ -706,7 +706,7 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         return (PhysicalBoundsReady: copied, PhysicalSplatCount: splatCount);
     }
-    private void UploadShCoefficients(SceneSource phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, (bool PhysicalBoundsReady, int PhysicalSplatCount) packedCopy)
+    private void UploadShCoefficients(SceneSource sceneSource, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, (bool PhysicalBoundsReady, int PhysicalSplatCount) packedCopy)
     {
         byte[] shRest = nativeSceneSnapshot.ShRest;
         int splatCapacity = packedSplats?.GetLength() ?? 0;
@@ -738,7 +738,7 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         global::System.Span<byte> span = global::System.Runtime.InteropServices.MemoryMarshal.AsBytes(shCoefficients.AsSpan());
         span.Clear();
-        bool copied = (packedCopy.PhysicalBoundsReady ? CopyShPhysical(phase3Feed, in nativeSceneSnapshot, shRest, span.Slice(0, packedCopy.PhysicalSplatCount * 48)) : CopyShSequential(shRest, packedCopy.PhysicalSplatCount, span));
+        bool copied = (packedCopy.PhysicalBoundsReady ? CopyShPhysical(sceneSource, in nativeSceneSnapshot, shRest, span.Slice(0, packedCopy.PhysicalSplatCount * 48)) : CopyShSequential(shRest, packedCopy.PhysicalSplatCount, span));
         if (!copied)
         {
             shCoefficients?.Dispose();
@@ -758,14 +758,14 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         return true;
     }
-    private static bool CopyShPhysical(SceneSource phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, byte[] shSource, global::System.Span<byte> destination)
+    private static bool CopyShPhysical(SceneSource sceneSource, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, byte[] shSource, global::System.Span<byte> destination)
     {
-        IReadOnlyList<KrillAssetSourceMap> sourceMaps = phase3Feed.a;
+        IReadOnlyList<KrillAssetSourceMap> sourceMaps = sceneSource.a;
         if (sourceMaps.Count == 0)
         {
             return false;
         }
-        ReadOnlySpan<HeaderBlock> headerSpan = phase3Feed.bnn.a().AsReadOnlySpan();
+        ReadOnlySpan<HeaderBlock> headerSpan = sceneSource.bnn.a().AsReadOnlySpan();
         if (headerSpan.Length != sourceMaps.Count || nativeSceneSnapshot.ObjectDescriptors == null || nativeSceneSnapshot.ObjectDescriptors.Count < sourceMaps.Count)
         {
             return false;
@@ -804,17 +804,17 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         return true;
     }
-    private static bool MeasurePhysicalLayout(SceneSource phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, out int physicalSplatCount, out string? blockReason)
+    private static bool MeasurePhysicalLayout(SceneSource sceneSource, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, out int physicalSplatCount, out string? blockReason)
     {
         physicalSplatCount = 0;
         blockReason = null;
-        IReadOnlyList<KrillAssetSourceMap> sourceMaps = phase3Feed.a;
+        IReadOnlyList<KrillAssetSourceMap> sourceMaps = sceneSource.a;
         if (sourceMaps.Count == 0)
         {
             blockReason = StringTable.CachedString598();
             return false;
         }
-        ReadOnlySpan<HeaderBlock> headerSpan = phase3Feed.bnn.a().AsReadOnlySpan();
+        ReadOnlySpan<HeaderBlock> headerSpan = sceneSource.bnn.a().AsReadOnlySpan();
         if (headerSpan.Length != sourceMaps.Count)
         {
             global::System.Runtime.CompilerServices.DefaultInterpolatedStringHandler message = new global::System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(48, 2);
@@ -886,16 +886,16 @@ internal sealed partial class SplatSceneCache : IDisposable
         physicalSplatCount = maxEnd;
         return true;
     }
-    private static bool CopyPhysicalSplats(SceneSource phase3Feed, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, global::System.Span<Krill.Data.PackedSplatData> destination, out string? blockReason)
+    private static bool CopyPhysicalSplats(SceneSource sceneSource, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, global::System.Span<Krill.Data.PackedSplatData> destination, out string? blockReason)
     {
         blockReason = null;
-        IReadOnlyList<KrillAssetSourceMap> sourceMaps = phase3Feed.a;
+        IReadOnlyList<KrillAssetSourceMap> sourceMaps = sceneSource.a;
         if (sourceMaps.Count == 0)
         {
             blockReason = StringTable.CachedString598();
             return false;
         }
-        ReadOnlySpan<HeaderBlock> headerSpan = phase3Feed.bnn.a().AsReadOnlySpan();
+        ReadOnlySpan<HeaderBlock> headerSpan = sceneSource.bnn.a().AsReadOnlySpan();
         if (headerSpan.Length != sourceMaps.Count || nativeSceneSnapshot.ObjectDescriptors == null || nativeSceneSnapshot.ObjectDescriptors.Count < sourceMaps.Count)
         {
             global::System.Runtime.CompilerServices.DefaultInterpolatedStringHandler message = new global::System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(72, 3);
@@ -1029,15 +1029,15 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         return (uint)chunkPlan.Priority;
     }
-    private void UploadChunkLayout(SceneSource phase3Feed, Report? chunkPlan)
+    private void UploadChunkLayout(SceneSource sceneSource, Report? chunkPlan)
     {
         global::System.ReadOnlySpan<VertexCoords> coordSpan;
         if (chunkPlan != null && chunkPlan.IsTitleBlank() && chunkPlan.Samples.Length != 0)
         {
-            bool useSceneCoords = chunkPlan.GetEnabled() && phase3Feed.bnn.e().Count == chunkPlan.Count;
+            bool useSceneCoords = chunkPlan.GetEnabled() && sceneSource.bnn.e().Count == chunkPlan.Count;
             if (useSceneCoords || chunkPlan.Items.Length != 0)
             {
-                CopyToBuffer(useSceneCoords ? phase3Feed.bnn.e().AsReadOnlySpan() : new global::System.ReadOnlySpan<VertexCoords>(chunkPlan.Items), ref vertexCoords);
+                CopyToBuffer(useSceneCoords ? sceneSource.bnn.e().AsReadOnlySpan() : new global::System.ReadOnlySpan<VertexCoords>(chunkPlan.Items), ref vertexCoords);
                 SizeBlock[] blocks = new SizeBlock[chunkPlan.Samples.Length];
                 for (int i = 0; i < chunkPlan.Samples.Length; i++)
                 {
@@ -1054,14 +1054,14 @@ internal sealed partial class SplatSceneCache : IDisposable
                 return;
             }
         }
-        coordSpan = phase3Feed.bnn.e().AsReadOnlySpan();
+        coordSpan = sceneSource.bnn.e().AsReadOnlySpan();
         CopyToBuffer(coordSpan, ref vertexCoords);
         if (coordSpan.Length == 0)
         {
             CopyToBuffer(global::System.ReadOnlySpan<SizeBlock>.Empty, ref sizes);
             return;
         }
-        uint splatTotal = SumSpanSplats(coordSpan, phase3Feed.bnn.E().AsReadOnlySpan());
+        uint splatTotal = SumSpanSplats(coordSpan, sceneSource.bnn.E().AsReadOnlySpan());
         CopyToBuffer(new global::System.ReadOnlySpan<SizeBlock>(new SizeBlock[1]
         {
             new SizeBlock
