@@ -6,6 +6,7 @@ using Krill.Diagnostics;
 using Krill.Domain;
 using Krill.Rendering;
 using Krill.Runtime.Scene;
+using Licensing;
 using Rhino.Geometry;
 using System;
 using System.Buffers.Binary;
@@ -17,8 +18,6 @@ using System.Threading;
 using FrameParams = Krill.Packed.ViewState;
 using GeometryFrameInput = Licensing.SceneRenderParams;
 using KrillStatus = Krill.Packed.RenderState;
-using ChunkPlan = Licensing.Report;
-using ChunkPlanEntry = Licensing.Measurements;
 using FrameCacheState = Licensing.EngineStatus;
 using SceneOverlay = Clipping.SplitPathPlan;
 using SurfaceFrame = Licensing.NativeSurfaceInfo;
@@ -899,23 +898,23 @@ namespace App.Mathematics
 
         private static uint GetChunkCapacity(ChunkPlan? chunkPlan)
         {
-            if (chunkPlan == null || !chunkPlan.IsTitleBlank())
+            if (chunkPlan == null || !chunkPlan.IsStopReasonBlank())
             {
                 return 0u;
             }
-            if (chunkPlan.Priority <= 0)
+            if (chunkPlan.LargestGroupSourceCount <= 0)
             {
                 return 0u;
             }
-            return (uint)chunkPlan.Priority;
+            return (uint)chunkPlan.LargestGroupSourceCount;
         }
 
         private void UploadChunkPlan(RenderFrame renderFrame, ChunkPlan? chunkPlan = null)
         {
-            if (chunkPlan != null && chunkPlan.IsTitleBlank() && chunkPlan.Samples.Length != 0)
+            if (chunkPlan != null && chunkPlan.IsStopReasonBlank() && chunkPlan.Groups.Length != 0)
             {
-                bool useOverlayMetas = chunkPlan.GetEnabled() && renderFrame.Overlay.ChunkMetas().Count == chunkPlan.Count;
-                if (useOverlayMetas || chunkPlan.Items.Length != 0)
+                bool useOverlayMetas = chunkPlan.IsSingleGroup() && renderFrame.Overlay.ChunkMetas().Count == chunkPlan.CandidateCount;
+                if (useOverlayMetas || chunkPlan.OrderedSlots.Length != 0)
                 {
                     if (useOverlayMetas)
                     {
@@ -923,17 +922,17 @@ namespace App.Mathematics
                     }
                     else
                     {
-                        Upload(MemoryMarshal.Cast<Krill.Packed.VertexCoords, ChunkMeta>(new ReadOnlySpan<Krill.Packed.VertexCoords>(chunkPlan.Items)), ref chunkMetas);
+                        Upload(MemoryMarshal.Cast<Krill.Packed.VertexCoords, ChunkMeta>(new ReadOnlySpan<Krill.Packed.VertexCoords>(chunkPlan.OrderedSlots)), ref chunkMetas);
                     }
-                    ChunkKey[] keys = new ChunkKey[chunkPlan.Samples.Length];
-                    for (int i = 0; i < chunkPlan.Samples.Length; i++)
+                    ChunkKey[] keys = new ChunkKey[chunkPlan.Groups.Length];
+                    for (int i = 0; i < chunkPlan.Groups.Length; i++)
                     {
-                        ChunkPlanEntry entry = chunkPlan.Samples[i];
+                        ChunkPlanEntry entry = chunkPlan.Groups[i];
                         keys[i] = new ChunkKey
                         {
-                            First = checked((uint)entry.Height),
-                            Second = checked((uint)entry.Depth),
-                            Third = checked((uint)Math.Max(entry.Layer, 0)),
+                            First = checked((uint)entry.FirstSlot),
+                            Second = checked((uint)entry.PacketCount),
+                            Third = checked((uint)Math.Max(entry.SourceCount, 0)),
                             Fourth = 0u
                         };
                     }

@@ -47,7 +47,7 @@ internal sealed class BudgetPlanner
 
     private CullItem[] cullItemBuffer = Array.Empty<CullItem>();
 
-    public Report BuildPlan(
+    public ChunkPlan BuildPlan(
         SceneSource scene,
         in NativeSceneSnapshot nativeSceneSnapshot,
         in FrameParams frameInput,
@@ -69,7 +69,7 @@ internal sealed class BudgetPlanner
         var vertices = scene.Buffers.Vertices().AsReadOnlySpan();
         if (records.Length != vertices.Length)
         {
-            return CreateFailedReport(
+            return CreateFailedPlan(
                 $"{StringTable.CachedString484()}{records.Length}{StringTable.CachedString485()}{vertices.Length}{StringTable.CachedString45()}",
                 memoryBudgetBytes,
                 reservedBytes,
@@ -82,7 +82,7 @@ internal sealed class BudgetPlanner
 
         if (packetByteBudget == 0)
         {
-            return CreateFailedReport(
+            return CreateFailedPlan(
                 $"{StringTable.CachedString486()}{memoryBudgetBytes}{StringTable.CachedString487()}{sceneMemory.TotalBytes()}{StringTable.CachedString488()}{gridMemory.TotalBytes()}{StringTable.CachedString489()}{reservedBytes}{StringTable.CachedString45()}",
                 memoryBudgetBytes,
                 reservedBytes,
@@ -95,22 +95,22 @@ internal sealed class BudgetPlanner
 
         if (records.Length == 0)
         {
-            return new Report
+            return new ChunkPlan
             {
-                StartTicks = memoryBudgetBytes,
-                EndTicks = reservedBytes,
-                Checksum = packetByteBudget,
-                Count = 0,
-                Version = maximumPacketCount,
-                Header = sceneMemory,
-                Footer = gridMemory,
-                Items = Array.Empty<VertexCoords>(),
-                Samples = Array.Empty<Measurements>(),
-                Timestamp = 0,
-                Priority = 0,
-                Flags = 0,
-                Status = 0,
-                Index = 0,
+                MemoryBudgetBytes = memoryBudgetBytes,
+                ReservedBytes = reservedBytes,
+                PacketByteBudget = packetByteBudget,
+                CandidateCount = 0,
+                MaximumPacketCount = maximumPacketCount,
+                SceneMemory = sceneMemory,
+                GridMemory = gridMemory,
+                OrderedSlots = Array.Empty<VertexCoords>(),
+                Groups = Array.Empty<ChunkPlanEntry>(),
+                LargestGroupBytes = 0,
+                LargestGroupSourceCount = 0,
+                SharedGroupCount = 0,
+                DepthGroupCount = 0,
+                RetiredGroupCount = 0,
             };
         }
 
@@ -122,7 +122,7 @@ internal sealed class BudgetPlanner
         }
         catch (InvalidOperationException exception)
         {
-            return CreateFailedReport(
+            return CreateFailedPlan(
                 exception.Message,
                 memoryBudgetBytes,
                 reservedBytes,
@@ -135,7 +135,7 @@ internal sealed class BudgetPlanner
 
         if (FitsBudget(candidateCount, totalSourceCount, packetByteBudget, maximumPacketCount))
         {
-            return CreateSingleGroupReport(
+            return CreateSingleGroupPlan(
                 candidateCount,
                 totalSourceCount,
                 memoryBudgetBytes,
@@ -154,7 +154,7 @@ internal sealed class BudgetPlanner
             orderedSlots[index] = items[index].Slot;
         }
 
-        var groups = new List<Measurements>();
+        var groups = new List<ChunkPlanEntry>();
         var sharedGroupCount = 0;
         var depthGroupCount = 0;
         var retiredGroupCount = 0;
@@ -231,7 +231,7 @@ internal sealed class BudgetPlanner
                     {
                         if (groupPacketCount == 0)
                         {
-                            return CreateFailedReport(
+                            return CreateFailedPlan(
                                 $"{StringTable.CachedString490()}{item.Index}{StringTable.CachedString491()}{item.SourceCount}{StringTable.CachedString492()}{MeasureLevel(1, item.SourceCount).TotalBytes()}{StringTable.CachedString493()}{packetByteBudget}{StringTable.CachedString494()}{maximumPacketCount}{StringTable.CachedString49()}",
                                 memoryBudgetBytes,
                                 reservedBytes,
@@ -267,7 +267,7 @@ internal sealed class BudgetPlanner
 
             if (groupPacketCount <= 0)
             {
-                return CreateFailedReport(
+                return CreateFailedPlan(
                     $"{StringTable.CachedString495()}{groupStart}{StringTable.CachedString45()}",
                     memoryBudgetBytes,
                     reservedBytes,
@@ -281,39 +281,39 @@ internal sealed class BudgetPlanner
             var groupMemory = MeasureLevel(groupPacketCount, groupSourceCount);
             largestGroupBytes = Math.Max(largestGroupBytes, groupMemory.TotalBytes());
             largestGroupSourceCount = Math.Max(largestGroupSourceCount, groupSourceCount);
-            groups.Add(new Measurements
+            groups.Add(new ChunkPlanEntry
             {
-                Width = groups.Count,
-                Height = groupStart,
-                Depth = groupPacketCount,
-                Layer = groupSourceCount,
-                Size = groupMemory.TotalBytes(),
-                Scale = groupNearDepth,
-                Ratio = groupFarDepth,
-                Rank = firstLevel,
-                Slot = lastLevel,
-                Owner = groupKind,
+                GroupIndex = groups.Count,
+                FirstSlot = groupStart,
+                PacketCount = groupPacketCount,
+                SourceCount = groupSourceCount,
+                Bytes = groupMemory.TotalBytes(),
+                NearDepth = groupNearDepth,
+                FarDepth = groupFarDepth,
+                FirstLevel = firstLevel,
+                LastLevel = lastLevel,
+                Kind = groupKind,
             });
         }
 
-        var plan = new Report
+        var plan = new ChunkPlan
         {
-            StartTicks = memoryBudgetBytes,
-            EndTicks = reservedBytes,
-            Checksum = packetByteBudget,
-            Count = records.Length,
-            Version = maximumPacketCount,
-            Header = sceneMemory,
-            Footer = gridMemory,
-            Items = orderedSlots,
-            Samples = groups.ToArray(),
-            Timestamp = largestGroupBytes,
-            Priority = largestGroupSourceCount,
+            MemoryBudgetBytes = memoryBudgetBytes,
+            ReservedBytes = reservedBytes,
+            PacketByteBudget = packetByteBudget,
+            CandidateCount = records.Length,
+            MaximumPacketCount = maximumPacketCount,
+            SceneMemory = sceneMemory,
+            GridMemory = gridMemory,
+            OrderedSlots = orderedSlots,
+            Groups = groups.ToArray(),
+            LargestGroupBytes = largestGroupBytes,
+            LargestGroupSourceCount = largestGroupSourceCount,
         };
-        plan.SetRetryCount(totalSourceCount);
-        plan.Flags = sharedGroupCount;
-        plan.Status = depthGroupCount;
-        plan.Index = retiredGroupCount;
+        plan.SetTotalSourceCount(totalSourceCount);
+        plan.SharedGroupCount = sharedGroupCount;
+        plan.DepthGroupCount = depthGroupCount;
+        plan.RetiredGroupCount = retiredGroupCount;
         return plan;
     }
 
@@ -626,7 +626,7 @@ internal sealed class BudgetPlanner
         return totalSourceCount;
     }
 
-    private static Report CreateSingleGroupReport(
+    private static ChunkPlan CreateSingleGroupPlan(
         int candidateCount,
         int sourceCount,
         ulong memoryBudgetBytes,
@@ -637,42 +637,42 @@ internal sealed class BudgetPlanner
         GridMemory gridMemory)
     {
         var groupMemory = MeasureLevel(candidateCount, sourceCount);
-        var plan = new Report();
-        plan.StartTicks = memoryBudgetBytes;
-        plan.EndTicks = reservedBytes;
-        plan.Checksum = packetByteBudget;
-        plan.Count = candidateCount;
-        plan.Version = maximumPacketCount;
-        plan.Header = sceneMemory;
-        plan.Footer = gridMemory;
-        plan.Items = Array.Empty<VertexCoords>();
-        plan.SetEnabled(true);
-        plan.Samples = new[]
+        var plan = new ChunkPlan();
+        plan.MemoryBudgetBytes = memoryBudgetBytes;
+        plan.ReservedBytes = reservedBytes;
+        plan.PacketByteBudget = packetByteBudget;
+        plan.CandidateCount = candidateCount;
+        plan.MaximumPacketCount = maximumPacketCount;
+        plan.SceneMemory = sceneMemory;
+        plan.GridMemory = gridMemory;
+        plan.OrderedSlots = Array.Empty<VertexCoords>();
+        plan.SetSingleGroup(true);
+        plan.Groups = new[]
         {
-            new Measurements
+            new ChunkPlanEntry
             {
-                Width = 0,
-                Height = 0,
-                Depth = candidateCount,
-                Layer = sourceCount,
-                Size = groupMemory.TotalBytes(),
-                Scale = 0.1f,
-                Ratio = 0.1f,
-                Rank = 0,
-                Slot = 0,
-                Owner = SurfaceKind.None,
+                GroupIndex = 0,
+                FirstSlot = 0,
+                PacketCount = candidateCount,
+                SourceCount = sourceCount,
+                Bytes = groupMemory.TotalBytes(),
+                NearDepth = 0.1f,
+                FarDepth = 0.1f,
+                FirstLevel = 0,
+                LastLevel = 0,
+                Kind = SurfaceKind.None,
             },
         };
-        plan.Timestamp = groupMemory.TotalBytes();
-        plan.Priority = sourceCount;
-        plan.SetRetryCount(sourceCount);
-        plan.Flags = 0;
-        plan.Status = 0;
-        plan.Index = 0;
+        plan.LargestGroupBytes = groupMemory.TotalBytes();
+        plan.LargestGroupSourceCount = sourceCount;
+        plan.SetTotalSourceCount(sourceCount);
+        plan.SharedGroupCount = 0;
+        plan.DepthGroupCount = 0;
+        plan.RetiredGroupCount = 0;
         return plan;
     }
 
-    private static Report CreateFailedReport(
+    private static ChunkPlan CreateFailedPlan(
         string stopReason,
         ulong memoryBudgetBytes,
         ulong reservedBytes,
@@ -682,23 +682,23 @@ internal sealed class BudgetPlanner
         GridMemory gridMemory,
         int candidateCount)
     {
-        return new Report
+        return new ChunkPlan
         {
-            Title = stopReason,
-            StartTicks = memoryBudgetBytes,
-            EndTicks = reservedBytes,
-            Checksum = packetByteBudget,
-            Count = candidateCount,
-            Version = maximumPacketCount,
-            Header = sceneMemory,
-            Footer = gridMemory,
-            Items = Array.Empty<VertexCoords>(),
-            Samples = Array.Empty<Measurements>(),
-            Timestamp = 0,
-            Priority = 0,
-            Flags = 0,
-            Status = 0,
-            Index = 0,
+            StopReason = stopReason,
+            MemoryBudgetBytes = memoryBudgetBytes,
+            ReservedBytes = reservedBytes,
+            PacketByteBudget = packetByteBudget,
+            CandidateCount = candidateCount,
+            MaximumPacketCount = maximumPacketCount,
+            SceneMemory = sceneMemory,
+            GridMemory = gridMemory,
+            OrderedSlots = Array.Empty<VertexCoords>(),
+            Groups = Array.Empty<ChunkPlanEntry>(),
+            LargestGroupBytes = 0,
+            LargestGroupSourceCount = 0,
+            SharedGroupCount = 0,
+            DepthGroupCount = 0,
+            RetiredGroupCount = 0,
         };
     }
 

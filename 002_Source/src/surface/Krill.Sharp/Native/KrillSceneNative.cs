@@ -20,7 +20,7 @@ namespace Licensing;
 internal sealed class SceneRasterSession : IDisposable
 {
     private readonly NativeScene registry;
-    private Report cachedPlan;
+    private ChunkPlan cachedPlan;
     private ulong frameIndexCounter;
     private bool evaluationRetryLoggedWarning;
 
@@ -89,7 +89,7 @@ internal sealed class SceneRasterSession : IDisposable
 
     public KrillAabb GetSceneBounds() => cullingSession.GetSceneBounds();
 
-    public Report CurrentNodes => cachedPlan;
+    public ChunkPlan CurrentNodes => cachedPlan;
 
     public string GetLastError() => lastErrorDetail;
 
@@ -280,20 +280,20 @@ internal sealed class SceneRasterSession : IDisposable
         return true;
     }
 
-    private uint ComputeCoverageCapacity(Report plan)
+    private uint ComputeCoverageCapacity(ChunkPlan plan)
     {
-        if (plan == null || !plan.IsTitleBlank())
+        if (plan == null || !plan.IsStopReasonBlank())
         {
             return 0u;
         }
 
-        long visibleCount = plan.Priority;
+        long visibleCount = plan.LargestGroupSourceCount;
         if (visibleCount <= 0L || GetMaxNodeCapacity() <= 0)
         {
             return 0u;
         }
 
-        ulong usedBytes = plan.Header.g();
+        ulong usedBytes = plan.SceneMemory.g();
         if (coverageCapacityLatched != 0u && usedBytes < coverageLatchedGpu - (coverageLatchedGpu >> 2))
         {
             coverageCapacityLatched = 0u;
@@ -310,7 +310,7 @@ internal sealed class SceneRasterSession : IDisposable
         ulong currentBytes = BudgetPlanner.MeasureLevel(1, (int)Math.Min(visibleCount, int.MaxValue)).p();
         ulong targetBytes = BudgetPlanner.MeasureLevel(1, (int)targetCapacity).p();
         ulong growthBytes = targetBytes > currentBytes ? targetBytes - currentBytes : 0UL;
-        if (plan.Header.g() + plan.Footer.h() + plan.Timestamp + growthBytes > (ulong)(GetMemoryBudget() * FrameSkipBudgetFraction))
+        if (plan.SceneMemory.g() + plan.GridMemory.h() + plan.LargestGroupBytes + growthBytes > (ulong)(GetMemoryBudget() * FrameSkipBudgetFraction))
         {
             return 0u;
         }

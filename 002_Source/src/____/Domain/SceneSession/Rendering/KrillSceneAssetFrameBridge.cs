@@ -54,7 +54,7 @@ internal sealed partial class SplatSceneCache : IDisposable
     {
         return currentSnapshot;
     }
-    public EngineStatus BuildRenderState(ISplatRenderer renderer, SceneSource source, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, Report? chunkPlan = null, uint minChunkBudget = 0)
+    public EngineStatus BuildRenderState(ISplatRenderer renderer, SceneSource source, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, ChunkPlan? chunkPlan = null, uint minChunkBudget = 0)
     {
         ArgumentNullException.ThrowIfNull(renderer, StringTable.CachedString529());
         ArgumentNullException.ThrowIfNull(source, StringTable.CachedString483());
@@ -273,7 +273,7 @@ internal sealed partial class SplatSceneCache : IDisposable
         }
         cacheSalt += 11400714819323198485UL;
     }
-    public EngineStatus RenderFrame(ISplatRenderer renderer, SceneSource source, ref FrameParams frame, in KrillPoint3d frameOrigin, Report? chunkPlan = null, uint chunkBudget = 0u)
+    public EngineStatus RenderFrame(ISplatRenderer renderer, SceneSource source, ref FrameParams frame, in KrillPoint3d frameOrigin, ChunkPlan? chunkPlan = null, uint chunkBudget = 0u)
     {
         ArgumentNullException.ThrowIfNull(renderer, StringTable.CachedString529());
         ArgumentNullException.ThrowIfNull(source, StringTable.CachedString483());
@@ -1017,36 +1017,36 @@ internal sealed partial class SplatSceneCache : IDisposable
             destination[i] = source[i];
         }
     }
-    private static uint GetChunkBudget(Report? chunkPlan)
+    private static uint GetChunkBudget(ChunkPlan? chunkPlan)
     {
-        if (chunkPlan == null || !chunkPlan.IsTitleBlank())
+        if (chunkPlan == null || !chunkPlan.IsStopReasonBlank())
         {
             return 0u;
         }
-        if (chunkPlan.Priority <= 0)
+        if (chunkPlan.LargestGroupSourceCount <= 0)
         {
             return 0u;
         }
-        return (uint)chunkPlan.Priority;
+        return (uint)chunkPlan.LargestGroupSourceCount;
     }
-    private void UploadChunkLayout(SceneSource sceneSource, Report? chunkPlan)
+    private void UploadChunkLayout(SceneSource sceneSource, ChunkPlan? chunkPlan)
     {
         global::System.ReadOnlySpan<VertexCoords> coordSpan;
-        if (chunkPlan != null && chunkPlan.IsTitleBlank() && chunkPlan.Samples.Length != 0)
+        if (chunkPlan != null && chunkPlan.IsStopReasonBlank() && chunkPlan.Groups.Length != 0)
         {
-            bool useSceneCoords = chunkPlan.GetEnabled() && sceneSource.bnn.e().Count == chunkPlan.Count;
-            if (useSceneCoords || chunkPlan.Items.Length != 0)
+            bool useSceneCoords = chunkPlan.IsSingleGroup() && sceneSource.bnn.e().Count == chunkPlan.CandidateCount;
+            if (useSceneCoords || chunkPlan.OrderedSlots.Length != 0)
             {
-                CopyToBuffer(useSceneCoords ? sceneSource.bnn.e().AsReadOnlySpan() : new global::System.ReadOnlySpan<VertexCoords>(chunkPlan.Items), ref vertexCoords);
-                SizeBlock[] blocks = new SizeBlock[chunkPlan.Samples.Length];
-                for (int i = 0; i < chunkPlan.Samples.Length; i++)
+                CopyToBuffer(useSceneCoords ? sceneSource.bnn.e().AsReadOnlySpan() : new global::System.ReadOnlySpan<VertexCoords>(chunkPlan.OrderedSlots), ref vertexCoords);
+                SizeBlock[] blocks = new SizeBlock[chunkPlan.Groups.Length];
+                for (int i = 0; i < chunkPlan.Groups.Length; i++)
                 {
-                    Measurements sample = chunkPlan.Samples[i];
+                    ChunkPlanEntry sample = chunkPlan.Groups[i];
                     blocks[i] = new SizeBlock
                     {
-                        Left = checked((uint)sample.Height),
-                        Top = checked((uint)sample.Depth),
-                        Right = checked((uint)global::System.Math.Max(sample.Layer, 0)),
+                        Left = checked((uint)sample.FirstSlot),
+                        Top = checked((uint)sample.PacketCount),
+                        Right = checked((uint)global::System.Math.Max(sample.SourceCount, 0)),
                         Bottom = 0u
                     };
                 }
