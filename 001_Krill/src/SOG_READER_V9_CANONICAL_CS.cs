@@ -211,17 +211,17 @@ sealed class SogFileReader : IDisposable
             var packet = packets[index];
             target[index] = new ChunkTransform
             {
-                X = packet.PacketId,
-                Y = 0,
-                Z = packet.FirstBlock,
-                Id = (uint)Math.Max(0, packet.BlockCount),
-                Group = (uint)Math.Max(0, packet.LodLevel),
-                Row = packet.SourceStartIndex,
-                Col = packet.SourceCount,
-                Flags = (ushort)packet.SortClass,
-                Mask = (ushort)packet.Flags,
-                Table = Clipping.BoundingBoxF.FromAabb(in packet.LocalBounds),
-                M11 = packet.ErrorMetric,
+                PacketId = packet.PacketId,
+                AssetIndex = 0,
+                FirstBlock = packet.FirstBlock,
+                BlockCount = (uint)Math.Max(0, packet.BlockCount),
+                LodLevel = (uint)Math.Max(0, packet.LodLevel),
+                SourceStartIndex = packet.SourceStartIndex,
+                SourceCount = packet.SourceCount,
+                SortClass = (ushort)packet.SortClass,
+                PacketFlags = (ushort)packet.Flags,
+                LocalBounds = Clipping.BoundingBoxF.FromAabb(in packet.LocalBounds),
+                ErrorMetric = packet.ErrorMetric,
             };
         }
         return renderPackets;

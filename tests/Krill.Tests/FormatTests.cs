@@ -120,7 +120,7 @@ public class FormatTests
         Assert.Equal(5000, reader.GetHeader().SplatCount);
         var packets = reader.PacketSpan;
         Assert.Equal(2, packets.Length);
-        Assert.Equal((4096, 4096, 904), (packets[1].SourceStartIndex, reader.RenderPacketSpan[1].Row, packets[1].SourceCount));
+        Assert.Equal((4096, 4096, 904), (packets[1].SourceStartIndex, reader.RenderPacketSpan[1].SourceStartIndex, packets[1].SourceCount));
 
         string bad = TempFile(".sog");
         byte[] bytes = File.ReadAllBytes(sidecar);

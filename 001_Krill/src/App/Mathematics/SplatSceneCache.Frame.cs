@@ -32,10 +32,10 @@ namespace App.Mathematics
                     KrillMatrix4x4 localToOrigin = RebaseTranslation(in instance.LocalToWorld, instance.WorldOriginX, instance.WorldOriginY, instance.WorldOriginZ, originX, originY, originZ);
                     records[i] = new ChunkRecord
                     {
-                        Origin = MatrixConverter.FromMatrix(in localToOrigin),
-                        Table = OffsetBounds(in instance.WorldBounds, originX, originY, originZ),
-                        Offset = (uint)Math.Max(0, instance.VolumeStart),
-                        Length = (uint)Math.Max(0, instance.VolumeCount)
+                        LocalToOrigin = MatrixConverter.FromMatrix(in localToOrigin),
+                        WorldBounds = OffsetBounds(in instance.WorldBounds, originX, originY, originZ),
+                        VolumeStart = (uint)Math.Max(0, instance.VolumeStart),
+                        VolumeCount = (uint)Math.Max(0, instance.VolumeCount)
                     };
                 }
             }

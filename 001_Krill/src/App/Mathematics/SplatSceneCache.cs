@@ -205,7 +205,7 @@ namespace App.Mathematics
                 assetSourceSplatCount = new int[assetSources.Count];
                 for (int assetIndex = 0; assetIndex < assetSources.Count; assetIndex++)
                 {
-                    assetSourceLeafObbSorted[assetIndex] = ranges[assetIndex].Offset;
+                    assetSourceLeafObbSorted[assetIndex] = ranges[assetIndex].GlobalSplatOffset;
                     assetSourceLegacyObjectIndex[assetIndex] = assetSources[assetIndex].LegacyObjectIndex;
                     assetSourceSplatCount[assetIndex] = assetSources[assetIndex].SplatCount;
                 }
@@ -309,35 +309,35 @@ namespace App.Mathematics
                     stringBuilder.Append(' ');
                 }
                 stringBuilder.Append('o').Append(i).Append(":L")
-                    .Append(record.Offset)
+                    .Append(record.GlobalSplatOffset)
                     .Append("/C")
-                    .Append(record.Index)
+                    .Append(record.FirstPacket)
                     .Append("+N")
-                    .Append(record.Count);
-                if (record.Count == 0)
+                    .Append(record.PacketCount);
+                if (record.PacketCount == 0)
                 {
                     stringBuilder.Append(":empty");
                     continue;
                 }
-                long lastIndex = record.Index + record.Count - 1;
-                if (record.Index < 0 || lastIndex >= chunks.Length)
+                long lastIndex = record.FirstPacket + record.PacketCount - 1;
+                if (record.FirstPacket < 0 || lastIndex >= chunks.Length)
                 {
                     stringBuilder.Append(":INVALID_CHUNK_RANGE(total=").Append(chunks.Length).Append(')');
                     invalid = true;
                     continue;
                 }
-                ChunkTransform firstChunk = chunks[record.Index];
+                ChunkTransform firstChunk = chunks[record.FirstPacket];
                 ChunkTransform lastChunk = chunks[(int)lastIndex];
-                bool ownersMatch = firstChunk.Y == i && lastChunk.Y == i;
-                stringBuilder.Append("/first@").Append(firstChunk.Row).Append('+').Append(firstChunk.Col);
+                bool ownersMatch = firstChunk.AssetIndex == i && lastChunk.AssetIndex == i;
+                stringBuilder.Append("/first@").Append(firstChunk.SourceStartIndex).Append('+').Append(firstChunk.SourceCount);
                 if (ownersMatch)
                 {
                     stringBuilder.Append(StringTable.GetOwnerMatchTag());
                 }
                 else
                 {
-                    stringBuilder.Append("/octreeFirst=").Append(firstChunk.Y).Append("/octreeLast=")
-                        .Append(lastChunk.Y)
+                    stringBuilder.Append("/octreeFirst=").Append(firstChunk.AssetIndex).Append("/octreeLast=")
+                        .Append(lastChunk.AssetIndex)
                         .Append(')');
                     invalid = true;
                 }
@@ -379,7 +379,7 @@ namespace App.Mathematics
             {
                 int legacyObjectIndex = assetSources[i].LegacyObjectIndex;
                 int splatCount = assetSources[i].SplatCount;
-                long offset = sources[i].Offset;
+                long offset = sources[i].GlobalSplatOffset;
                 sourceStart[i] = offset;
                 sourceEnd[i] = offset + splatCount;
                 if ((uint)legacyObjectIndex < (uint)objectDescriptors.Count)
@@ -481,7 +481,7 @@ namespace App.Mathematics
             ReadOnlySpan<RecordEntry> records = overlay.ObjectRecords().AsReadOnlySpan();
             for (int i = 0; i < records.Length; i++)
             {
-                total += (int)records[i].Count;
+                total += (int)records[i].PacketCount;
             }
             return total;
         }
@@ -521,7 +521,7 @@ namespace App.Mathematics
             ulong hash = Fnv1aHash.HashPair(ranges.Length, sources.Count);
             for (int i = 0; i < ranges.Length; i++)
             {
-                hash = Fnv1aHash.MixWord(hash, ranges[i].Offset);
+                hash = Fnv1aHash.MixWord(hash, ranges[i].GlobalSplatOffset);
             }
             for (int j = 0; j < sources.Count; j++)
             {
@@ -546,7 +546,7 @@ namespace App.Mathematics
                 {
                     stringBuilder.Append(' ');
                 }
-                stringBuilder.Append(i).Append(':').Append(ranges[i].Offset);
+                stringBuilder.Append(i).Append(':').Append(ranges[i].GlobalSplatOffset);
             }
             if (ranges.Length > 12)
             {
@@ -737,7 +737,7 @@ namespace App.Mathematics
                     return false;
                 }
 
-                int start = checked((int)ranges[assetIndex].Offset);
+                int start = checked((int)ranges[assetIndex].GlobalSplatOffset);
                 if (start < 0 || start + splatCount > destinationCapacity)
                 {
                     return false;
@@ -792,10 +792,10 @@ namespace App.Mathematics
                     blockReason = $"source {i}: leaf {krillAssetSourceMap.LegacyObjectIndex} local={objectDescriptor.StartIndex}+{objectDescriptor.Count} source={splatCount} packed={packed.Length}";
                     return false;
                 }
-                int start = checked((int)ranges[i].Offset);
+                int start = checked((int)ranges[i].GlobalSplatOffset);
                 if (start < 0)
                 {
-                    blockReason = $"source {i}: invalid range LBA {ranges[i].Offset}";
+                    blockReason = $"source {i}: invalid range LBA {ranges[i].GlobalSplatOffset}";
                     return false;
                 }
                 int end = checked(start + splatCount);
@@ -842,7 +842,7 @@ namespace App.Mathematics
                     blockReason = $"source {i}: leaf {krillAssetSourceMap.LegacyObjectIndex} local={objectDescriptor.StartIndex}+{objectDescriptor.Count} source={splatCount} packed={packed.Length}";
                     return false;
                 }
-                int start = checked((int)ranges[i].Offset);
+                int start = checked((int)ranges[i].GlobalSplatOffset);
                 if (start < 0 || start + splatCount > destination.Length)
                 {
                     blockReason = $"source {i}: GPU range {start}+{(long)start + (long)splatCount} preservation={destination.Length}";
@@ -966,10 +966,10 @@ namespace App.Mathematics
             ulong total = 0uL;
             for (int i = 0; i < metas.Length; i++)
             {
-                int chunkIndex = metas[i].Count;
+                int chunkIndex = metas[i].PacketIndex;
                 if ((uint)chunkIndex < (uint)chunks.Length)
                 {
-                    total += (uint)Math.Max(chunks[chunkIndex].Col, 0);
+                    total += (uint)Math.Max(chunks[chunkIndex].SourceCount, 0);
                 }
             }
             if (total < uint.MaxValue)
@@ -993,10 +993,10 @@ namespace App.Mathematics
             }
             return new ChunkBlock
             {
-                Origin = MatrixConverter.FromMatrix(in worldToLocal),
-                Table = BoundingBoxF.FromAabb(in localBounds),
-                SecondaryTable = OffsetBounds(in volume.WorldBounds, originX, originY, originZ),
-                Matrix = OffsetPlane(in volume.WorldPlane, originX, originY, originZ),
+                WorldToLocal = MatrixConverter.FromMatrix(in worldToLocal),
+                LocalBounds = BoundingBoxF.FromAabb(in localBounds),
+                WorldBounds = OffsetBounds(in volume.WorldBounds, originX, originY, originZ),
+                Plane = OffsetPlane(in volume.WorldPlane, originX, originY, originZ),
                 Offset = 0u,
                 Length = 0u,
                 Flags = 0u,

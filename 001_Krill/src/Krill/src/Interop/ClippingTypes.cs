@@ -22,11 +22,11 @@ internal struct Vector3d2
 internal struct RecordEntry
 {
     public Vector3d2 Header;
-    public int Index;
-    public uint Count;
-    public uint Offset;
-    public uint Size;
-    public BoundingBoxF Payload;
+    public int FirstPacket;
+    public uint PacketCount;
+    public uint GlobalSplatOffset;
+    public uint SourceSplatEnd;
+    public BoundingBoxF LocalBounds;
 }
 
 internal enum RenderVariant : uint
@@ -48,15 +48,15 @@ internal enum ShadowMode
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct SceneDesc
 {
-    public Vector3d2 Header;
-    public int Flags;
-    public int Level;
-    public uint Version;
-    public int Depth;
-    public uint Width;
-    public uint Height;
-    public uint Count;
-    public uint Origin;
-    public MatrixConverter Bounds;
-    public BoundingBoxF Extra;
+    public Vector3d2 WorldOrigin;
+    public int VisibilityFlags;
+    public int OwningAssemblyIndex;
+    public uint Reserved0;
+    public int AssetIndex;
+    public uint VolumeStart;
+    public uint VolumeCount;
+    public uint PacketCount;
+    public uint GlobalSplatOffset;
+    public MatrixConverter LocalToWorld;
+    public BoundingBoxF WorldBounds;
 }

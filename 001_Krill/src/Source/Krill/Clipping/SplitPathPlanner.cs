@@ -53,21 +53,21 @@ internal static class SplitPathPlanner
             for (int i = 0; i < count; i++)
             {
                 RuntimePacketRecord packet = packets[first + i];
-                ChunkTransform transform = (uint)packet.PacketId < (uint)archived.Length && archived[packet.PacketId].X == packet.PacketId
+                ChunkTransform transform = (uint)packet.PacketId < (uint)archived.Length && archived[packet.PacketId].PacketId == packet.PacketId
                     ? archived[packet.PacketId]
                     : FromPacket(in packet);
-                transform.Y = assetIndex;
+                transform.AssetIndex = assetIndex;
                 transforms[first + i] = transform;
                 sourceEnd = Math.Max(sourceEnd, (long)packet.SourceStartIndex + packet.SourceCount);
             }
 
             plan.ObjectRecords().Add(new RecordEntry
             {
-                Index = first,
-                Count = (uint)count,
-                Offset = asset.GlobalSplatOffset,
-                Size = (uint)sourceEnd,
-                Payload = BoundingBoxF.FromAabb(in asset.LocalBounds),
+                FirstPacket = first,
+                PacketCount = (uint)count,
+                GlobalSplatOffset = asset.GlobalSplatOffset,
+                SourceSplatEnd = (uint)sourceEnd,
+                LocalBounds = BoundingBoxF.FromAabb(in asset.LocalBounds),
             });
         }
 
@@ -84,10 +84,10 @@ internal static class SplitPathPlanner
 
             plan.ChunkMetas().Add(new ChunkMeta
             {
-                Index = record.InstanceIndex,
-                Count = record.PacketIndex,
-                Capacity = record.VolumeStart,
-                Mask = (uint)Math.Max(0, record.VolumeCount),
+                InstanceIndex = record.InstanceIndex,
+                PacketIndex = record.PacketIndex,
+                VolumeStart = record.VolumeStart,
+                VolumeCount = (uint)Math.Max(0, record.VolumeCount),
             });
             stats.TotalCandidateCount++;
             if (record.VolumeCount > 0)
@@ -95,7 +95,7 @@ internal static class SplitPathPlanner
                 stats.CandidatesInsideVolumeCount++;
             }
 
-            int owner = transforms[record.PacketIndex].Y;
+            int owner = transforms[record.PacketIndex].AssetIndex;
             if ((uint)owner < (uint)archivedAssets.Length && archivedAssets[owner])
             {
                 stats.ArchivedCount++;
@@ -111,16 +111,16 @@ internal static class SplitPathPlanner
 
     private static ChunkTransform FromPacket(in RuntimePacketRecord packet) => new()
     {
-        X = packet.PacketId,
-        Z = packet.FirstBlock,
-        Id = (uint)Math.Max((short)0, packet.BlockCount),
-        Group = (uint)Math.Max((short)0, packet.LodLevel),
-        Row = packet.SourceStartIndex,
-        Col = packet.SourceCount,
-        Flags = (ushort)packet.SortClass,
-        Mask = (ushort)packet.Flags,
-        Table = BoundingBoxF.FromAabb(in packet.LocalBounds),
-        M11 = packet.ErrorMetric,
+        PacketId = packet.PacketId,
+        FirstBlock = packet.FirstBlock,
+        BlockCount = (uint)Math.Max((short)0, packet.BlockCount),
+        LodLevel = (uint)Math.Max((short)0, packet.LodLevel),
+        SourceStartIndex = packet.SourceStartIndex,
+        SourceCount = packet.SourceCount,
+        SortClass = (ushort)packet.SortClass,
+        PacketFlags = (ushort)packet.Flags,
+        LocalBounds = BoundingBoxF.FromAabb(in packet.LocalBounds),
+        ErrorMetric = packet.ErrorMetric,
     };
 
     private static void AppendInstances(KrillRuntimeSnapshot snapshot, SplitPathPlan plan)
@@ -133,17 +133,17 @@ internal static class SplitPathPlanner
                 : default;
             plan.SceneDescs().Add(new SceneDesc
             {
-                Header = new Vector3d2 { X = instance.WorldOriginX, Y = instance.WorldOriginY, Z = instance.WorldOriginZ },
-                Flags = (int)instance.VisibilityFlags,
-                Level = instance.OwningAssemblyIndex,
-                Version = instance.Reserved0,
-                Depth = instance.AssetIndex,
-                Width = (uint)Math.Max(0, instance.VolumeStart),
-                Height = (uint)Math.Max(0, instance.VolumeCount),
-                Count = (uint)Math.Max(0, asset.PacketCount),
-                Origin = asset.GlobalSplatOffset,
-                Bounds = MatrixConverter.FromMatrix(in instance.LocalToWorld),
-                Extra = BoundingBoxF.FromAabb(in instance.WorldBounds),
+                WorldOrigin = new Vector3d2 { X = instance.WorldOriginX, Y = instance.WorldOriginY, Z = instance.WorldOriginZ },
+                VisibilityFlags = (int)instance.VisibilityFlags,
+                OwningAssemblyIndex = instance.OwningAssemblyIndex,
+                Reserved0 = instance.Reserved0,
+                AssetIndex = instance.AssetIndex,
+                VolumeStart = (uint)Math.Max(0, instance.VolumeStart),
+                VolumeCount = (uint)Math.Max(0, instance.VolumeCount),
+                PacketCount = (uint)Math.Max(0, asset.PacketCount),
+                GlobalSplatOffset = asset.GlobalSplatOffset,
+                LocalToWorld = MatrixConverter.FromMatrix(in instance.LocalToWorld),
+                WorldBounds = BoundingBoxF.FromAabb(in instance.WorldBounds),
             });
         }
 
@@ -152,14 +152,14 @@ internal static class SplitPathPlanner
             RuntimeAssemblyRecord assembly = snapshot.Assemblies[i];
             plan.ChunkHeaders().Add(new ChunkHeader
             {
-                PrimaryHandle = new Vector3d2 { X = assembly.LocalToWorld.M03, Y = assembly.LocalToWorld.M13, Z = assembly.LocalToWorld.M23 },
-                FirstCount = assembly.FirstInstance,
-                SecondCount = assembly.InstanceCount,
-                Flags = (int)assembly.VisibilityFlags,
-                Offset = (uint)Math.Max(0, assembly.FirstChild),
-                Size = (uint)Math.Max(0, assembly.ChildCount),
-                Bounds = MatrixConverter.FromMatrix(in assembly.LocalToWorld),
-                Table = BoundingBoxF.FromAabb(in assembly.WorldBounds),
+                WorldOrigin = new Vector3d2 { X = assembly.LocalToWorld.M03, Y = assembly.LocalToWorld.M13, Z = assembly.LocalToWorld.M23 },
+                FirstInstance = assembly.FirstInstance,
+                InstanceCount = assembly.InstanceCount,
+                VisibilityFlags = (int)assembly.VisibilityFlags,
+                FirstChild = (uint)Math.Max(0, assembly.FirstChild),
+                ChildCount = (uint)Math.Max(0, assembly.ChildCount),
+                LocalToWorld = MatrixConverter.FromMatrix(in assembly.LocalToWorld),
+                WorldBounds = BoundingBoxF.FromAabb(in assembly.WorldBounds),
             });
         }
     }
@@ -177,21 +177,21 @@ internal static class SplitPathPlanner
             KrillObb obb = volume.WorldOrientedBounds;
             plan.ChunkDescriptors().Add(new ChunkDescriptor
             {
-                Source = new Vector3d2 { X = obb.Center.X, Y = obb.Center.Y, Z = obb.Center.Z },
-                Target = new Vector3d2 { X = obb.Extents.X, Y = obb.Extents.Y, Z = obb.Extents.Z },
-                Kind = (uint)volume.EvalKind,
-                Level = (uint)volume.Mode,
-                Width = (uint)volume.ScopeKind,
-                Height = (uint)volume.ShapeKind,
-                Depth = (uint)volume.RuntimeFlags,
-                Layer = volume.FirstConvexPiece,
-                Slice = (uint)Math.Max(0, volume.ConvexPieceCount),
-                Key = volume.ViewportMask,
-                Table = BoundingBoxF.FromAabb(in volume.WorldBounds),
-                Vector = ToPlaneF(in volume.WorldPlane),
-                Scale = volume.Color.R,
-                Bias = volume.Color.G,
-                Weight = volume.Color.B,
+                Center = new Vector3d2 { X = obb.Center.X, Y = obb.Center.Y, Z = obb.Center.Z },
+                Extents = new Vector3d2 { X = obb.Extents.X, Y = obb.Extents.Y, Z = obb.Extents.Z },
+                EvalKind = (uint)volume.EvalKind,
+                Mode = (uint)volume.Mode,
+                ScopeKind = (uint)volume.ScopeKind,
+                ShapeKind = (uint)volume.ShapeKind,
+                RuntimeFlags = (uint)volume.RuntimeFlags,
+                FirstConvexPiece = volume.FirstConvexPiece,
+                ConvexPieceCount = (uint)Math.Max(0, volume.ConvexPieceCount),
+                ViewportMask = volume.ViewportMask,
+                WorldBounds = BoundingBoxF.FromAabb(in volume.WorldBounds),
+                WorldPlane = ToPlaneF(in volume.WorldPlane),
+                ColorR = volume.Color.R,
+                ColorG = volume.Color.G,
+                ColorB = volume.Color.B,
             });
         }
 
@@ -200,16 +200,16 @@ internal static class SplitPathPlanner
             RuntimeConvexPieceRecord piece = snapshot.ConvexPieces[i];
             plan.ChunkTags().Add(new ChunkTag
             {
-                Index = piece.FirstPlane,
-                Stride = (uint)Marshal.SizeOf<ChunkRef>(),
-                Count = (uint)Math.Max(0, piece.PlaneCount),
+                FirstPlane = piece.FirstPlane,
+                PlaneStride = (uint)Marshal.SizeOf<ChunkRef>(),
+                PlaneCount = (uint)Math.Max(0, piece.PlaneCount),
                 Flags = piece.WorldBounds.IsValid ? 1u : 0u,
             });
         }
 
         for (int i = 0; i < snapshot.Planes.Count; i++)
         {
-            plan.ChunkRefs().Add(new ChunkRef { Matrix = ToPlaneF(in snapshot.Planes[i].Plane) });
+            plan.ChunkRefs().Add(new ChunkRef { Plane = ToPlaneF(in snapshot.Planes[i].Plane) });
         }
     }
 

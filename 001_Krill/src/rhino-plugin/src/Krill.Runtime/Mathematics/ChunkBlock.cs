@@ -6,10 +6,10 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 8, Size = 144)]
 internal struct ChunkBlock
 {
-    public MatrixConverter Origin;
-    public BoundingBoxF Table;
-    public BoundingBoxF SecondaryTable;
-    public PlaneF Matrix;
+    public MatrixConverter WorldToLocal;
+    public BoundingBoxF LocalBounds;
+    public BoundingBoxF WorldBounds;
+    public PlaneF Plane;
     public uint Offset;
     public uint Length;
     public uint Flags;

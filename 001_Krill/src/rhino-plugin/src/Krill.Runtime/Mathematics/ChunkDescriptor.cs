@@ -6,21 +6,21 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct ChunkDescriptor
 {
-    public Vector3d2 Source;
-    public Vector3d2 Target;
-    public uint Kind;
-    public uint Level;
-    public uint Width;
-    public uint Height;
-    public uint Depth;
-    public int Layer;
-    public uint Slice;
+    public Vector3d2 Center;
+    public Vector3d2 Extents;
+    public uint EvalKind;
+    public uint Mode;
+    public uint ScopeKind;
+    public uint ShapeKind;
+    public uint RuntimeFlags;
+    public int FirstConvexPiece;
+    public uint ConvexPieceCount;
     public uint Pitch;
-    public ulong Key;
-    public BoundingBoxF Table;
-    public PlaneF Vector;
-    public float Scale;
-    public float Bias;
-    public float Weight;
+    public ulong ViewportMask;
+    public BoundingBoxF WorldBounds;
+    public PlaneF WorldPlane;
+    public float ColorR;
+    public float ColorG;
+    public float ColorB;
     public float Threshold;
 }

@@ -6,14 +6,14 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct ChunkHeader
 {
-    public Vector3d2 PrimaryHandle;
+    public Vector3d2 WorldOrigin;
     public Vector3d2 SecondaryHandle;
-    public int FirstCount;
-    public int SecondCount;
-    public int Flags;
-    public uint Offset;
-    public uint Size;
+    public int FirstInstance;
+    public int InstanceCount;
+    public int VisibilityFlags;
+    public uint FirstChild;
+    public uint ChildCount;
     public uint Stride;
-    public MatrixConverter Bounds;
-    public BoundingBoxF Table;
+    public MatrixConverter LocalToWorld;
+    public BoundingBoxF WorldBounds;
 }

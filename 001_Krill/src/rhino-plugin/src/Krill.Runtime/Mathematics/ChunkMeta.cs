@@ -5,8 +5,8 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct ChunkMeta
 {
-    public int Index;
-    public int Count;
-    public int Capacity;
-    public uint Mask;
+    public int InstanceIndex;
+    public int PacketIndex;
+    public int VolumeStart;
+    public uint VolumeCount;
 }

@@ -6,8 +6,8 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 8, Size = 96)]
 internal struct ChunkRecord
 {
-    public MatrixConverter Origin;
-    public BoundingBoxF Table;
-    public uint Offset;
-    public uint Length;
+    public MatrixConverter LocalToOrigin;
+    public BoundingBoxF WorldBounds;
+    public uint VolumeStart;
+    public uint VolumeCount;
 }

@@ -6,5 +6,5 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 16, Size = 16)]
 internal struct ChunkRef
 {
-    public PlaneF Matrix;
+    public PlaneF Plane;
 }

@@ -5,8 +5,8 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 16, Size = 16)]
 internal struct ChunkTag
 {
-    public int Index;
-    public uint Stride;
-    public uint Count;
+    public int FirstPlane;
+    public uint PlaneStride;
+    public uint PlaneCount;
     public uint Flags;
 }

@@ -6,18 +6,18 @@ namespace App.Mathematics;
 [StructLayout(LayoutKind.Sequential, Pack = 8)]
 internal struct ChunkTransform
 {
-    public int X;
-    public int Y;
-    public int Z;
-    public uint Id;
-    public uint Group;
-    public int Row;
-    public int Col;
-    public uint Flags;
-    public uint Mask;
+    public int PacketId;
+    public int AssetIndex;
+    public int FirstBlock;
+    public uint BlockCount;
+    public uint LodLevel;
+    public int SourceStartIndex;
+    public int SourceCount;
+    public uint SortClass;
+    public uint PacketFlags;
     public uint Order;
-    public BoundingBoxF Table;
-    public float M11;
+    public BoundingBoxF LocalBounds;
+    public float ErrorMetric;
     public float M12;
     public float M13;
     public float M14;
