@@ -873,11 +873,11 @@ public class KrillPanel : Panel
                     // Splat proxies keep their Rhino visibility; the eye
                     // flips the proxy-visible user string that the
                     // conduit reads instead.
-                    bool currentlyHidden = KrillUserStringKeys.ReadProxyVisible(obj);
+                    bool currentlyVisible = KrillUserStringKeys.ReadProxyVisible(obj);
 
                     var attrs = obj.Attributes.Duplicate();
                     attrs.SetUserString(KeyProxyVisible,
-                        currentlyHidden ? "false" : "true");
+                        currentlyVisible ? "false" : "true");
                     doc.Objects.ModifyAttributes(obj, attrs, true);
 
                     SplatConduit.Instance?.MarkNativeVisibilityDirty();

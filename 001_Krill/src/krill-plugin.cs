@@ -104,7 +104,7 @@ namespace Krill
         /// <summary>
         /// Restores the captured mode snapshot of <paramref name="doc"/> on the next Rhino idle.
         /// </summary>
-        internal static void ScheduleDocumentInit(RhinoDoc doc, string reason)
+        internal static void ScheduleModeRestore(RhinoDoc doc, string reason)
         {
             if (doc == null) return;
 
@@ -605,7 +605,7 @@ namespace Krill
                     catch { }
                     try
                     {
-                        NotifyPostOpenCorrections(doc, doc.Path);
+                        ReloadDocumentProxies(doc, doc.Path);
                         initialized.Add(doc);
                     }
                     catch (Exception ex)
@@ -651,14 +651,14 @@ namespace Krill
             }
 
             string ourFilePath = ExtractPathFromDocumentOpenArgs(e) ?? e.Document.Path;
-            NotifyPostOpenCorrections(e.Document, ourFilePath);
+            ReloadDocumentProxies(e.Document, ourFilePath);
         }
 
         /// <summary>
         /// Reloads every splat proxy of the document from its source file, resyncs the splat records with their
         /// block definitions and offers to relink proxies whose files are missing.
         /// </summary>
-        static void NotifyPostOpenCorrections(RhinoDoc doc, string openFilePath)
+        static void ReloadDocumentProxies(RhinoDoc doc, string openFilePath)
         {
             var docBox = new Box2<RhinoDoc>(doc);
             try
@@ -776,7 +776,7 @@ namespace Krill
                     if (!string.IsNullOrEmpty(optionText))
                         bool.TryParse(optionText, out optionEnabled);
 
-                    string resolvedPath = PreOpenFileMatchNoteLoadPath(filePath, relativePath, docBox.GetItem(), openFilePath);
+                    string resolvedPath = ResolveProxyPathOnOpen(filePath, relativePath, docBox.GetItem(), openFilePath);
                     if (string.IsNullOrEmpty(resolvedPath))
                     {
                         KrillLogger.Warn(StringTable.GetString78() + displayName
@@ -882,7 +882,7 @@ namespace Krill
                         KrillLogger.Warn(StringTable.GetString98() + ex.Message);
                     }
                 }
-                PruneDefRegistryString(docBox.GetItem());
+                PruneProxyListString(docBox.GetItem());
 
                 if (missingProxyIds.Count > 0)
                 {
@@ -973,7 +973,7 @@ namespace Krill
         }
 
         /// <summary>Drops ids of objects no longer in the document from the proxy list document string.</summary>
-        static void PruneDefRegistryString(RhinoDoc doc)
+        static void PruneProxyListString(RhinoDoc doc)
         {
             if (doc == null) return;
             try
@@ -1017,7 +1017,7 @@ namespace Krill
         }
 
         /// <summary>Active <see cref="RhinoDoc.Path"/> is often empty inside OpenDocument; resolve by absolute path or path relative to the document.</summary>
-        private static string PreOpenFileMatchNoteLoadPath(string filePath, string manifestAbsolutePath, RhinoDoc doc, string openFilePath)
+        private static string ResolveProxyPathOnOpen(string filePath, string manifestAbsolutePath, RhinoDoc doc, string openFilePath)
         {
             if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
                 return filePath;
@@ -2142,7 +2142,7 @@ namespace Krill
                 if (SelectionTracker.TrackedCommandNames.Contains(commandName))
                     binding.CommandRecorder.EndCommand(e);
                 if (_blockEditExitCommands.Contains(commandName))
-                    ScheduleDocumentInit(doc, StringTable.GetString231() + commandName + StringTable.GetString111());
+                    ScheduleModeRestore(doc, StringTable.GetString231() + commandName + StringTable.GetString111());
             }
             catch (Exception ex)
             {

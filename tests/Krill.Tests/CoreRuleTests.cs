@@ -100,11 +100,11 @@ public class CoreRuleTests
                 new Dictionary<Guid, int> { [viewport] = 0 });
 
             Assert.Equal(3, volumes.Count);
-            Assert.False(VolumeClipping.IsPointInside(volumes, new Point3d(5, 5, 5)));
-            Assert.False(VolumeClipping.IsPointInside(volumes, new Point3d(3, 3, 1.5)));
-            Assert.True(VolumeClipping.IsPointInside(volumes, new Point3d(12, 5, 5)));
-            Assert.True(VolumeClipping.IsPointInside(volumes, new Point3d(1.5, 1.5, 1.5)));
-            Assert.True(VolumeClipping.IsPointInside(volumes, new Point3d(5, 5, 9)));
+            Assert.False(VolumeClipping.IsPointClipped(volumes, new Point3d(5, 5, 5)));
+            Assert.False(VolumeClipping.IsPointClipped(volumes, new Point3d(3, 3, 1.5)));
+            Assert.True(VolumeClipping.IsPointClipped(volumes, new Point3d(12, 5, 5)));
+            Assert.True(VolumeClipping.IsPointClipped(volumes, new Point3d(1.5, 1.5, 1.5)));
+            Assert.True(VolumeClipping.IsPointClipped(volumes, new Point3d(5, 5, 9)));
         }
         finally
         {

@@ -160,7 +160,7 @@ namespace Clipping
             if (_logging || _telemetryLevel != TelemetryLevel.Off)
                 NativeLogBridge.Append($"[krill_ffi] ray pick {pick.RequestId} kind {pick.Kind} frame {pick.FrameKey} hit {pick.Hit} object {pick.ObjectIndex} splat {pick.SplatIndex}");
             if (pick.Kind == SnapProbe)
-                App.Mathematics.SnapPointManager.QueueRequest(new App.Mathematics.SnapRequest { B = pick.Hit != 0 ? 2 : 0, d = BitConverter.SingleToUInt32Bits(pick.Depth) });
+                App.Mathematics.SnapPointManager.QueueRequest(new App.Mathematics.SnapRequest { Kind = pick.Hit != 0 ? 2 : 0, DepthBits = BitConverter.SingleToUInt32Bits(pick.Depth) });
             else if (pick.Kind == ClickPick && pick.Hit != 0 && TryGetObjectId(CurrentGeneration(), pick.ObjectIndex + 1, out Guid objectId))
                 Rhino.RhinoDoc.ActiveDoc?.Objects.Select(objectId);
         }

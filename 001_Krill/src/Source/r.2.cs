@@ -65,7 +65,7 @@ namespace App.Mathematics
                 if (clicked == null
                     || clicked.Id != state.EditingIRefId)
                 {
-                    KrillPlugin.ScheduleDocumentInit(
+                    KrillPlugin.ScheduleModeRestore(
                         doc,
                         clicked != null
                             ? StringTable.nQ() + clicked.Id.ToString(StringTable.GetString152())

@@ -336,22 +336,22 @@ namespace Krill.UI
             };
         }
 
-        private static void L(Graphics g, Pen p, float s, float x1, float y1, float x2, float y2)
+        private static void Line(Graphics g, Pen p, float s, float x1, float y1, float x2, float y2)
         {
             g.DrawLine(p, x1 * s, y1 * s, x2 * s, y2 * s);
         }
 
-        private static void SE(Graphics g, Pen p, float s, float cx, float cy, float rx, float ry)
+        private static void StrokeEllipse(Graphics g, Pen p, float s, float cx, float cy, float rx, float ry)
         {
             g.DrawEllipse(p, (cx - rx) * s, (cy - ry) * s, 2f * rx * s, 2f * ry * s);
         }
 
-        private static void FC(Graphics g, Color c, float s, float cx, float cy, float r)
+        private static void FillCircle(Graphics g, Color c, float s, float cx, float cy, float r)
         {
             g.FillEllipse(c, (cx - r) * s, (cy - r) * s, 2f * r * s, 2f * r * s);
         }
 
-        private static void SR(Graphics g, Pen p, float s, float x, float y, float w, float h)
+        private static void StrokeRect(Graphics g, Pen p, float s, float x, float y, float w, float h)
         {
             g.DrawRectangle(p, x * s, y * s, w * s, h * s);
         }
@@ -363,19 +363,19 @@ namespace Krill.UI
         private static void BuildDelete(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 8f);
-            L(g, pen, s, 40, 22, 40, 14);
-            L(g, pen, s, 40, 14, 60, 14);
-            L(g, pen, s, 60, 14, 60, 22);
-            L(g, pen, s, 18, 26, 82, 26);
+            Line(g, pen, s, 40, 22, 40, 14);
+            Line(g, pen, s, 40, 14, 60, 14);
+            Line(g, pen, s, 60, 14, 60, 22);
+            Line(g, pen, s, 18, 26, 82, 26);
             var body = new GraphicsPath();
             body.MoveTo(28 * s, 32 * s);
             body.LineTo(32 * s, 88 * s);
             body.LineTo(68 * s, 88 * s);
             body.LineTo(72 * s, 32 * s);
             g.DrawPath(pen, body);
-            L(g, pen, s, 42, 42, 42, 78);
-            L(g, pen, s, 50, 42, 50, 78);
-            L(g, pen, s, 58, 42, 58, 78);
+            Line(g, pen, s, 42, 42, 42, 78);
+            Line(g, pen, s, 50, 42, 50, 78);
+            Line(g, pen, s, 58, 42, 58, 78);
         }
 
         private static void BuildRelink(Graphics g, float s, Color color)
@@ -393,10 +393,10 @@ namespace Krill.UI
             right.LineTo(88 * s, 62 * s);
             right.LineTo(76 * s, 62 * s);
             g.DrawPath(pen, right);
-            L(g, pen, s, 42, 30, 58, 22);
-            L(g, pen, s, 42, 70, 58, 78);
-            L(g, pen, s, 24, 50, 34, 50);
-            L(g, pen, s, 66, 50, 76, 50);
+            Line(g, pen, s, 42, 30, 58, 22);
+            Line(g, pen, s, 42, 70, 58, 78);
+            Line(g, pen, s, 24, 50, 34, 50);
+            Line(g, pen, s, 66, 50, 76, 50);
         }
 
         private static void BuildEditMode(Graphics g, float s, Color color)
@@ -410,8 +410,8 @@ namespace Krill.UI
             blade.LineTo(22 * s, 68 * s);
             blade.LineTo(72 * s, 18 * s);
             g.DrawPath(pen, blade);
-            L(g, pen, s, 22, 68, 32, 78);
-            L(g, pen, s, 62, 28, 72, 38);
+            Line(g, pen, s, 22, 68, 32, 78);
+            Line(g, pen, s, 62, 28, 72, 38);
         }
 
         private static void BuildMissingWarning(Graphics g, float s, Color color)
@@ -423,63 +423,63 @@ namespace Krill.UI
             tri.LineTo(10 * s, 84 * s);
             tri.LineTo(50 * s, 14 * s);
             g.DrawPath(pen, tri);
-            L(g, pen, s, 50, 40, 50, 62);
-            FC(g, color, s, 50, 74, 4f);
+            Line(g, pen, s, 50, 40, 50, 62);
+            FillCircle(g, color, s, 50, 74, 4f);
         }
 
         private static void BuildViewportMask(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 8f);
-            SR(g, pen, s, 12, 20, 76, 52);
-            L(g, pen, s, 24, 40, 44, 40);
-            L(g, pen, s, 24, 52, 56, 52);
-            L(g, pen, s, 50, 72, 50, 84);
-            L(g, pen, s, 30, 88, 70, 88);
+            StrokeRect(g, pen, s, 12, 20, 76, 52);
+            Line(g, pen, s, 24, 40, 44, 40);
+            Line(g, pen, s, 24, 52, 56, 52);
+            Line(g, pen, s, 50, 72, 50, 84);
+            Line(g, pen, s, 30, 88, 70, 88);
         }
 
         private static void BuildProxy(Graphics g, float s, Color color)
         {
             // Dashed square with a scatter of small solid dots inside.
             var pen = new Pen(color, 6f * s) { LineJoin = PenLineJoin.Round, LineCap = PenLineCap.Round, DashStyle = new DashStyle(0, new float[] { 2f, 1.5f }) };
-            SR(g, pen, s, 14, 14, 72, 72);
+            StrokeRect(g, pen, s, 14, 14, 72, 72);
 
             var pts = new (float x, float y)[] {
                 (30, 34), (44, 28), (60, 36), (72, 48),
                 (34, 52), (50, 60), (64, 68),
                 (28, 70), (44, 76)
             };
-            foreach (var (px, py) in pts) FC(g, color, s, px, py, 3.5f);
+            foreach (var (px, py) in pts) FillCircle(g, color, s, px, py, 3.5f);
         }
 
         private static void BuildDiagnostics(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 8f);
-            SR(g, pen, s, 20, 20, 60, 70);
-            SR(g, pen, s, 38, 10, 24, 14);
-            L(g, pen, s, 32, 44, 68, 44);
-            L(g, pen, s, 32, 58, 68, 58);
-            L(g, pen, s, 32, 72, 54, 72);
+            StrokeRect(g, pen, s, 20, 20, 60, 70);
+            StrokeRect(g, pen, s, 38, 10, 24, 14);
+            Line(g, pen, s, 32, 44, 68, 44);
+            Line(g, pen, s, 32, 58, 68, 58);
+            Line(g, pen, s, 32, 72, 54, 72);
         }
 
         private static void BuildInfo(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 7f);
-            SE(g, pen, s, 50, 50, 38, 38);
-            FC(g, color, s, 50, 30, 5f);
+            StrokeEllipse(g, pen, s, 50, 50, 38, 38);
+            FillCircle(g, color, s, 50, 30, 5f);
             var stem = Stroke(color, s, 10f);
-            L(g, stem, s, 50, 44, 50, 72);
+            Line(g, stem, s, 50, 44, 50, 72);
         }
 
         // Three horizontal bars, each with a knob dot on it.
         private static void BuildAppearance(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 7f);
-            L(g, pen, s, 22, 32, 78, 32);
-            L(g, pen, s, 22, 50, 78, 50);
-            L(g, pen, s, 22, 68, 78, 68);
-            FC(g, color, s, 38, 32, 6f);
-            FC(g, color, s, 64, 50, 6f);
-            FC(g, color, s, 46, 68, 6f);
+            Line(g, pen, s, 22, 32, 78, 32);
+            Line(g, pen, s, 22, 50, 78, 50);
+            Line(g, pen, s, 22, 68, 78, 68);
+            FillCircle(g, color, s, 38, 32, 6f);
+            FillCircle(g, color, s, 64, 50, 6f);
+            FillCircle(g, color, s, 46, 68, 6f);
         }
 
         private static void BuildShadow(Graphics g, float s, Color color)
@@ -487,18 +487,18 @@ namespace Krill.UI
             var ellipseColor = new Color(color, 0.35f);
             g.FillEllipse(ellipseColor, 20 * s, 71 * s, 60 * s, 14 * s);
             var pen = Stroke(color, s, 8f);
-            SE(g, pen, s, 48, 40, 26, 26);
+            StrokeEllipse(g, pen, s, 48, 40, 26, 26);
             var tiltPen = Stroke(color, s, 5f);
-            L(g, tiltPen, s, 36, 30, 44, 26);
+            Line(g, tiltPen, s, 36, 30, 44, 26);
         }
 
         private static void BuildGlobalVolumeEdit(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 6f);
             // Sphere: outline + equator + meridian.
-            SE(g, pen, s, 40, 54, 30, 30);
-            L(g, pen, s, 10, 54, 70, 54);
-            SE(g, pen, s, 40, 54, 12, 30);
+            StrokeEllipse(g, pen, s, 40, 54, 30, 30);
+            Line(g, pen, s, 10, 54, 70, 54);
+            StrokeEllipse(g, pen, s, 40, 54, 12, 30);
             // Pencil drawn in the upper-right.
             var pencil = new GraphicsPath();
             pencil.MoveTo(76 * s, 14 * s);
@@ -508,19 +508,19 @@ namespace Krill.UI
             pencil.LineTo(54 * s, 48 * s);
             pencil.LineTo(76 * s, 14 * s);
             g.DrawPath(pen, pencil);
-            L(g, pen, s, 54, 48, 62, 56);
+            Line(g, pen, s, 54, 48, 62, 56);
         }
 
         private static void BuildEditBlock(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 6f);
             // Cube: front face + top + right edge.
-            SR(g, pen, s, 14, 48, 40, 38);
-            L(g, pen, s, 14, 48, 26, 36);
-            L(g, pen, s, 26, 36, 66, 36);
-            L(g, pen, s, 66, 36, 54, 48);
-            L(g, pen, s, 66, 36, 66, 74);
-            L(g, pen, s, 54, 86, 66, 74);
+            StrokeRect(g, pen, s, 14, 48, 40, 38);
+            Line(g, pen, s, 14, 48, 26, 36);
+            Line(g, pen, s, 26, 36, 66, 36);
+            Line(g, pen, s, 66, 36, 54, 48);
+            Line(g, pen, s, 66, 36, 66, 74);
+            Line(g, pen, s, 54, 86, 66, 74);
             // Pencil.
             var pencil = new GraphicsPath();
             pencil.MoveTo(76 * s, 14 * s);
@@ -530,30 +530,30 @@ namespace Krill.UI
             pencil.LineTo(54 * s, 48 * s);
             pencil.LineTo(76 * s, 14 * s);
             g.DrawPath(pen, pencil);
-            L(g, pen, s, 54, 48, 62, 56);
+            Line(g, pen, s, 54, 48, 62, 56);
         }
 
         private static void BuildAddSplat(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 6f);
-            SE(g, pen, s, 34, 70, 12, 6);
-            SE(g, pen, s, 54, 62, 10, 5);
-            SE(g, pen, s, 40, 84, 7, 3.5f);
+            StrokeEllipse(g, pen, s, 34, 70, 12, 6);
+            StrokeEllipse(g, pen, s, 54, 62, 10, 5);
+            StrokeEllipse(g, pen, s, 40, 84, 7, 3.5f);
             var plus = Stroke(color, s, 10f);
-            L(g, plus, s, 78, 18, 78, 42);
-            L(g, plus, s, 66, 30, 90, 30);
+            Line(g, plus, s, 78, 18, 78, 42);
+            Line(g, plus, s, 66, 30, 90, 30);
         }
 
         private static void BuildSplatEdit(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 6f);
-            SE(g, pen, s, 34, 70, 12, 6);
-            SE(g, pen, s, 54, 62, 10, 5);
-            SE(g, pen, s, 40, 84, 7, 3.5f);
+            StrokeEllipse(g, pen, s, 34, 70, 12, 6);
+            StrokeEllipse(g, pen, s, 54, 62, 10, 5);
+            StrokeEllipse(g, pen, s, 40, 84, 7, 3.5f);
             // Square + center dot indicate active edit region.
             var sq = Stroke(color, s, 7f);
-            SR(g, sq, s, 58, 12, 36, 34);
-            FC(g, color, s, 76, 29, 7);
+            StrokeRect(g, sq, s, 58, 12, 36, 34);
+            FillCircle(g, color, s, 76, 29, 7);
         }
 
         private static void BuildSplatEditDisabled(Graphics g, float s, Color color)
@@ -564,50 +564,50 @@ namespace Krill.UI
         private static void BuildExportSplat(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 6f);
-            SE(g, pen, s, 34, 70, 12, 6);
-            SE(g, pen, s, 54, 62, 10, 5);
-            SE(g, pen, s, 40, 84, 7, 3.5f);
+            StrokeEllipse(g, pen, s, 34, 70, 12, 6);
+            StrokeEllipse(g, pen, s, 54, 62, 10, 5);
+            StrokeEllipse(g, pen, s, 40, 84, 7, 3.5f);
             var arrow = Stroke(color, s, 10f);
-            L(g, arrow, s, 78, 18, 78, 42);
-            L(g, arrow, s, 78, 18, 70, 26);
-            L(g, arrow, s, 78, 18, 86, 26);
+            Line(g, arrow, s, 78, 18, 78, 42);
+            Line(g, arrow, s, 78, 18, 70, 26);
+            Line(g, arrow, s, 78, 18, 86, 26);
         }
 
         private static void BuildAddCut(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 6f);
-            SR(g, pen, s, 16, 50, 40, 36);
-            L(g, pen, s, 16, 50, 28, 38);
-            L(g, pen, s, 56, 50, 68, 38);
-            L(g, pen, s, 56, 86, 68, 74);
-            L(g, pen, s, 28, 38, 68, 38);
-            L(g, pen, s, 68, 38, 68, 74);
+            StrokeRect(g, pen, s, 16, 50, 40, 36);
+            Line(g, pen, s, 16, 50, 28, 38);
+            Line(g, pen, s, 56, 50, 68, 38);
+            Line(g, pen, s, 56, 86, 68, 74);
+            Line(g, pen, s, 28, 38, 68, 38);
+            Line(g, pen, s, 68, 38, 68, 74);
             var plus = Stroke(color, s, 10f);
-            L(g, plus, s, 82, 16, 82, 40);
-            L(g, plus, s, 70, 28, 94, 28);
+            Line(g, plus, s, 82, 16, 82, 40);
+            Line(g, plus, s, 70, 28, 94, 28);
         }
 
         private static void BuildAddCrop(Graphics g, float s, Color color)
         {
             var pen = new Pen(color, 6f * s) { LineJoin = PenLineJoin.Round, LineCap = PenLineCap.Round, DashStyle = new DashStyle(0, new float[] { 2f, 1.5f }) };
-            SR(g, pen, s, 16, 50, 40, 36);
-            L(g, pen, s, 16, 50, 28, 38);
-            L(g, pen, s, 56, 50, 68, 38);
-            L(g, pen, s, 56, 86, 68, 74);
-            L(g, pen, s, 28, 38, 68, 38);
-            L(g, pen, s, 68, 38, 68, 74);
+            StrokeRect(g, pen, s, 16, 50, 40, 36);
+            Line(g, pen, s, 16, 50, 28, 38);
+            Line(g, pen, s, 56, 50, 68, 38);
+            Line(g, pen, s, 56, 86, 68, 74);
+            Line(g, pen, s, 28, 38, 68, 38);
+            Line(g, pen, s, 68, 38, 68, 74);
             var plus = Stroke(color, s, 10f);
-            L(g, plus, s, 82, 16, 82, 40);
-            L(g, plus, s, 70, 28, 94, 28);
+            Line(g, plus, s, 82, 16, 82, 40);
+            Line(g, plus, s, 70, 28, 94, 28);
         }
 
         private static void BuildKrillTab(Graphics g, float s, Color color)
         {
             // Logo glyph: a vertical bar plus two arms meeting it at its midpoint.
             var pen = Stroke(color, s, 12f);
-            L(g, pen, s, 26, 14, 26, 86);
-            L(g, pen, s, 26, 50, 74, 14);
-            L(g, pen, s, 26, 50, 74, 86);
+            Line(g, pen, s, 26, 14, 26, 86);
+            Line(g, pen, s, 26, 50, 74, 14);
+            Line(g, pen, s, 26, 50, 74, 86);
         }
 
         private static void BuildContainer(Graphics g, float s, Color color)
@@ -621,21 +621,21 @@ namespace Krill.UI
             box.LineTo(76 * s, 38 * s);
             g.DrawPath(pen, box);
             // Ellipse lid.
-            SE(g, pen, s, 46, 38, 30, 5);
+            StrokeEllipse(g, pen, s, 46, 38, 30, 5);
             // Three tiny dots inside.
-            FC(g, color, s, 30, 48, 3);
-            FC(g, color, s, 46, 44, 3);
-            FC(g, color, s, 60, 48, 3);
+            FillCircle(g, color, s, 30, 48, 3);
+            FillCircle(g, color, s, 46, 44, 3);
+            FillCircle(g, color, s, 60, 48, 3);
         }
 
         private static void BuildSplatObject(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 3f);
-            SE(g, pen, s, 32, 40, 14, 7);
-            SE(g, pen, s, 58, 48, 12, 6);
-            SE(g, pen, s, 40, 72, 16, 7);
-            SE(g, pen, s, 70, 66, 10, 5);
-            SE(g, pen, s, 22, 62, 8, 4);
+            StrokeEllipse(g, pen, s, 32, 40, 14, 7);
+            StrokeEllipse(g, pen, s, 58, 48, 12, 6);
+            StrokeEllipse(g, pen, s, 40, 72, 16, 7);
+            StrokeEllipse(g, pen, s, 70, 66, 10, 5);
+            StrokeEllipse(g, pen, s, 22, 62, 8, 4);
         }
 
         private static void BuildCutVolume(Graphics g, float s, Color color)
@@ -644,18 +644,18 @@ namespace Krill.UI
             // Isometric cube.
             DrawIsometricCube(g, pen, s);
             // Three dots inside.
-            FC(g, color, s, 28, 58, 3);
-            FC(g, color, s, 44, 64, 3);
-            FC(g, color, s, 38, 76, 3);
+            FillCircle(g, color, s, 28, 58, 3);
+            FillCircle(g, color, s, 44, 64, 3);
+            FillCircle(g, color, s, 38, 76, 3);
         }
 
         private static void BuildCropVolume(Graphics g, float s, Color color)
         {
             var pen = new Pen(color, 6f * s) { LineJoin = PenLineJoin.Round, LineCap = PenLineCap.Round, DashStyle = new DashStyle(0, new float[] { 2f, 1.5f }) };
             DrawIsometricCube(g, pen, s);
-            FC(g, color, s, 28, 58, 3);
-            FC(g, color, s, 44, 64, 3);
-            FC(g, color, s, 38, 76, 3);
+            FillCircle(g, color, s, 28, 58, 3);
+            FillCircle(g, color, s, 44, 64, 3);
+            FillCircle(g, color, s, 38, 76, 3);
         }
 
         private static void BuildEmpty(Graphics g, float s, Color color)
@@ -666,28 +666,28 @@ namespace Krill.UI
         private static void BuildVisible(Graphics g, float s, Color color)
         {
             var pen = Stroke(color, s, 7f);
-            SE(g, pen, s, 50, 50, 38, 20);
-            SE(g, pen, s, 50, 50, 11, 11);
-            FC(g, color, s, 50, 50, 4);
+            StrokeEllipse(g, pen, s, 50, 50, 38, 20);
+            StrokeEllipse(g, pen, s, 50, 50, 11, 11);
+            FillCircle(g, color, s, 50, 50, 4);
         }
 
         private static void BuildHidden(Graphics g, float s, Color color)
         {
             var pen = new Pen(new Color(color.R, color.G, color.B, 0.45f), 6f * s) { LineJoin = PenLineJoin.Round, LineCap = PenLineCap.Round };
-            SE(g, pen, s, 50, 50, 38, 20);
-            SE(g, pen, s, 50, 50, 11, 11);
+            StrokeEllipse(g, pen, s, 50, 50, 38, 20);
+            StrokeEllipse(g, pen, s, 50, 50, 11, 11);
             var strike = Stroke(color, s, 9f);
-            L(g, strike, s, 18, 82, 82, 18);
+            Line(g, strike, s, 18, 82, 82, 18);
         }
 
         private static void DrawIsometricCube(Graphics g, Pen pen, float s)
         {
-            SR(g, pen, s, 14, 40, 48, 46);
-            L(g, pen, s, 14, 40, 28, 26);
-            L(g, pen, s, 28, 26, 76, 26);
-            L(g, pen, s, 76, 26, 62, 40);
-            L(g, pen, s, 76, 26, 76, 72);
-            L(g, pen, s, 62, 86, 76, 72);
+            StrokeRect(g, pen, s, 14, 40, 48, 46);
+            Line(g, pen, s, 14, 40, 28, 26);
+            Line(g, pen, s, 28, 26, 76, 26);
+            Line(g, pen, s, 76, 26, 62, 40);
+            Line(g, pen, s, 76, 26, 76, 72);
+            Line(g, pen, s, 62, 86, 76, 72);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace App.Mathematics
             {
                 return FrameCacheState.NotReady;
             }
-            SceneOverlay overlay = renderFrame.Overlay;
+            SceneOverlay overlay = renderFrame.Plan;
             long timestamp = Stopwatch.GetTimestamp();
             ulong newSceneKey = NonZero(ComputeSceneHash(overlay, nativeSceneSnapshot.Generation) ^ invalidationSalt);
             buildTicks += Stopwatch.GetTimestamp() - timestamp;
@@ -194,7 +194,7 @@ namespace App.Mathematics
             }
 
             IReadOnlyList<KrillAssetSourceMap> assetSources = renderFrame.AssetSourceMaps;
-            ReadOnlySpan<RecordEntry> ranges = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
+            ReadOnlySpan<RecordEntry> ranges = renderFrame.Plan.ObjectRecords().AsReadOnlySpan();
             uint[] assetSourceLeafObbSorted;
             int[] assetSourceLegacyObjectIndex;
             int[] assetSourceSplatCount;
@@ -360,7 +360,7 @@ namespace App.Mathematics
                 return;
             }
 
-            ReadOnlySpan<RecordEntry> sources = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
+            ReadOnlySpan<RecordEntry> sources = renderFrame.Plan.ObjectRecords().AsReadOnlySpan();
             if (sources.Length != assetSources.Count)
             {
                 return;
@@ -516,7 +516,7 @@ namespace App.Mathematics
 
         private static ulong ComputeTopologyHash(RenderFrame renderFrame)
         {
-            ReadOnlySpan<RecordEntry> ranges = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
+            ReadOnlySpan<RecordEntry> ranges = renderFrame.Plan.ObjectRecords().AsReadOnlySpan();
             IReadOnlyList<KrillAssetSourceMap> sources = renderFrame.AssetSourceMaps;
             ulong hash = Fnv1aHash.HashPair(ranges.Length, sources.Count);
             for (int i = 0; i < ranges.Length; i++)
@@ -533,7 +533,7 @@ namespace App.Mathematics
 
         private static void LogHistoryContext(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, bool generationChanged)
         {
-            ReadOnlySpan<RecordEntry> ranges = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
+            ReadOnlySpan<RecordEntry> ranges = renderFrame.Plan.ObjectRecords().AsReadOnlySpan();
             IReadOnlyList<KrillAssetSourceMap> sources = renderFrame.AssetSourceMaps;
             IReadOnlyList<ObjectDescriptor> objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
             StringBuilder stringBuilder = new StringBuilder(400);
@@ -706,7 +706,7 @@ namespace App.Mathematics
                 return false;
             }
 
-            ReadOnlySpan<RecordEntry> ranges = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
+            ReadOnlySpan<RecordEntry> ranges = renderFrame.Plan.ObjectRecords().AsReadOnlySpan();
             if (ranges.Length != assetSources.Count ||
                 nativeSceneSnapshot.ObjectDescriptors == null ||
                 nativeSceneSnapshot.ObjectDescriptors.Count < assetSources.Count)
@@ -763,7 +763,7 @@ namespace App.Mathematics
                 blockReason = "no asset source map";
                 return false;
             }
-            ReadOnlySpan<RecordEntry> ranges = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
+            ReadOnlySpan<RecordEntry> ranges = renderFrame.Plan.ObjectRecords().AsReadOnlySpan();
             if (ranges.Length != sources.Count)
             {
                 blockReason = $"asset source ranges={ranges.Length}, sources={sources.Count}";
@@ -814,7 +814,7 @@ namespace App.Mathematics
                 blockReason = "no asset source map";
                 return false;
             }
-            ReadOnlySpan<RecordEntry> ranges = renderFrame.Overlay.ObjectRecords().AsReadOnlySpan();
+            ReadOnlySpan<RecordEntry> ranges = renderFrame.Plan.ObjectRecords().AsReadOnlySpan();
             IReadOnlyList<ObjectDescriptor> objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
             if (ranges.Length != sources.Count || objectDescriptors == null || objectDescriptors.Count < sources.Count)
             {
@@ -913,12 +913,12 @@ namespace App.Mathematics
         {
             if (chunkPlan != null && chunkPlan.IsStopReasonBlank() && chunkPlan.Groups.Length != 0)
             {
-                bool useOverlayMetas = chunkPlan.IsSingleGroup() && renderFrame.Overlay.ChunkMetas().Count == chunkPlan.CandidateCount;
+                bool useOverlayMetas = chunkPlan.IsSingleGroup() && renderFrame.Plan.ChunkMetas().Count == chunkPlan.CandidateCount;
                 if (useOverlayMetas || chunkPlan.OrderedSlots.Length != 0)
                 {
                     if (useOverlayMetas)
                     {
-                        Upload(renderFrame.Overlay.ChunkMetas().AsReadOnlySpan(), ref chunkMetas);
+                        Upload(renderFrame.Plan.ChunkMetas().AsReadOnlySpan(), ref chunkMetas);
                     }
                     else
                     {
@@ -940,14 +940,14 @@ namespace App.Mathematics
                     return;
                 }
             }
-            ReadOnlySpan<ChunkMeta> metas = renderFrame.Overlay.ChunkMetas().AsReadOnlySpan();
+            ReadOnlySpan<ChunkMeta> metas = renderFrame.Plan.ChunkMetas().AsReadOnlySpan();
             Upload(metas, ref chunkMetas);
             if (metas.Length == 0)
             {
                 Upload(ReadOnlySpan<ChunkKey>.Empty, ref chunkKeys);
                 return;
             }
-            uint splatTotal = SumChunkSplats(metas, renderFrame.Overlay.ChunkTransforms().AsReadOnlySpan());
+            uint splatTotal = SumChunkSplats(metas, renderFrame.Plan.ChunkTransforms().AsReadOnlySpan());
             ReadOnlySpan<ChunkKey> singleKey = new ReadOnlySpan<ChunkKey>(new ChunkKey[1]
             {
                 new ChunkKey

@@ -133,7 +133,7 @@ internal static class VolumeClipping
 
     /// <summary>True when the point is clipped away: inside any cut volume, or outside every crop
     /// volume while at least one crop volume exists.</summary>
-    internal static bool IsPointInside(List<PreparedVolume> volumes, Point3d point)
+    internal static bool IsPointClipped(List<PreparedVolume> volumes, Point3d point)
     {
         var hasCrop = false;
         var insideCrop = false;
@@ -262,7 +262,7 @@ internal static class VolumeClipping
             var cz = (positions[(a * 3) + 2] + positions[(b * 3) + 2] + positions[(c * 3) + 2]) / 3d;
             var centroid = new Point3d(cx, cy, cz);
             centroid.Transform(toWorld);
-            if (!IsPointInside(volumes, centroid))
+            if (!IsPointClipped(volumes, centroid))
             {
                 kept.Add(t);
             }

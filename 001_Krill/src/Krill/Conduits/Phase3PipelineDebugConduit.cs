@@ -133,7 +133,7 @@ public sealed class Phase3PipelineDebugConduit : DisplayConduit, IDisposable
                 0,
                 false,
                 0ul);
-            var volumeEditCounters = volumeEditTint.Overlay.GetDiagnostics();
+            var volumeEditCounters = volumeEditTint.Plan.GetDiagnostics();
             var activeVolumeCount = volumeEditCounters.ActiveVolumeCount;
 
             var normalCull = EnableVolumeCulling
@@ -151,7 +151,7 @@ public sealed class Phase3PipelineDebugConduit : DisplayConduit, IDisposable
             var elapsed = Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
             _lastPipelineError = null;
 
-            var normalCounters = normalCull.Overlay.GetDiagnostics();
+            var normalCounters = normalCull.Plan.GetDiagnostics();
             return ViewportStats.CreateStats(
                 viewport.Id,
                 viewport.Name,

@@ -41,7 +41,7 @@ public partial class SplatConduit : DisplayConduit
     private const float CalmAngularDegPerSec = 12f;
     private const double BytesPerGiB = 1024d * 1024d * 1024d;
 
-    private float[]? _splat_data;
+    private float[]? _splatPositions;
     private SplatData[]? _splatDatas;
     private bool _gpu_initialized;
     private bool _native_render_disabled;
@@ -279,7 +279,7 @@ public partial class SplatConduit : DisplayConduit
     /// Set splat data for rendering (positions only)
     public void SetSplatData(float[] positions)
     {
-        _splat_data = positions;
+        _splatPositions = positions;
         _splatDatas = null;
     }
 
@@ -287,7 +287,7 @@ public partial class SplatConduit : DisplayConduit
     public void SetSplatData(SplatData[] splats, int leafCount = -1)
     {
         _splatDatas = splats;
-        _splat_data = null;
+        _splatPositions = null;
         MarkMergedDataDirty();
 
         if (_gpu_initialized && _gpu_renderer != null && splats != null && splats.Length > 0)
@@ -835,16 +835,16 @@ public partial class SplatConduit : DisplayConduit
                     KrillLogger.Warn(StringTable.WU());
                 }
             }
-            else if (_gpu_renderer != null && _splat_data != null && _splat_data.Length > 0)
+            else if (_gpu_renderer != null && _splatPositions != null && _splatPositions.Length > 0)
             {
                 // Convert positions-only to SplatData[] with defaults
-                int count = _splat_data.Length / 3;
+                int count = _splatPositions.Length / 3;
                 SplatData[] splats = new SplatData[count];
                 for (int i = 0; i < count; i++)
                 {
                     int j = i * 3;
                     splats[i] = SplatData.Create(
-                        _splat_data[j], _splat_data[j + 1], _splat_data[j+2],  // position
+                        _splatPositions[j], _splatPositions[j + 1], _splatPositions[j+2],  // position
                         0f, 0f, 0f,                             // scale (1,1,1) in log-space
                         1f, 0f, 0f, 0f,                        // rotation (identity quaternion)
                         1f, 1f, 1f, 1f                          // RGBA (white, full alpha)
@@ -938,7 +938,7 @@ public partial class SplatConduit : DisplayConduit
                 _gpu_needs_update = false;
                 _merge_data_dirty = false;
                 _splatDatas = null;
-                _splat_data = null;
+                _splatPositions = null;
             }
         }
         catch (System.Exception ex)
@@ -1283,7 +1283,7 @@ public partial class SplatConduit : DisplayConduit
                 _merge_data_dirty = false;
                 _gpu_renderer.UpdateTransforms(new List<ObjectDescriptor>());
                 _splatDatas = null;
-                _splat_data = null;
+                _splatPositions = null;
             }
             doc.Views.Redraw();
         }
@@ -2353,7 +2353,7 @@ public partial class SplatConduit : DisplayConduit
                     continue;
 
                 Guid sourceId = obj.Id != Guid.Empty ? obj.Id : obj.ProxyObjectId;
-                if (!_roster.TryGetValue(sourceId, out RosterEntry entry) || entry.Version != obj.SplatData.Length)
+                if (!_roster.TryGetValue(sourceId, out RosterEntry entry) || entry.SplatCount != obj.SplatData.Length)
                 {
                     MarkMergedDataDirty();
                     break;

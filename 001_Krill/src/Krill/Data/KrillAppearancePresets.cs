@@ -176,17 +176,17 @@ namespace Krill.Data
 
                     var values = new KrillAppearanceSettings
                     {
-                        WbTemp = NF(dict, "wb_temp"),
-                        WbTint = NF(dict, "wb_tint"),
-                        ExposureEv = NF(dict, "exposure_ev"),
-                        Contrast = NF(dict, "contrast"),
-                        Gamma = NF(dict, "gamma"),
-                        Saturation = NF(dict, "saturation"),
-                        Vibrance = NF(dict, "vibrance"),
+                        WbTemp = GetFloat(dict, "wb_temp"),
+                        WbTint = GetFloat(dict, "wb_tint"),
+                        ExposureEv = GetFloat(dict, "exposure_ev"),
+                        Contrast = GetFloat(dict, "contrast"),
+                        Gamma = GetFloat(dict, "gamma"),
+                        Saturation = GetFloat(dict, "saturation"),
+                        Vibrance = GetFloat(dict, "vibrance"),
                         ColorizeHex = KrillAppearanceSettings.NormalizeHex(GetStr(dict, "colorize_hex")),
-                        ColorizeAmount = NF(dict, "colorize_amount"),
-                        Monochrome = NF(dict, "monochrome"),
-                        OpacityMultiplier = NF(dict, "opacity_multiplier")
+                        ColorizeAmount = GetFloat(dict, "colorize_amount"),
+                        Monochrome = GetFloat(dict, "monochrome"),
+                        OpacityMultiplier = GetFloat(dict, "opacity_multiplier")
                     };
 
                     list.Add(new Preset { Name = nm.Trim(), Values = values });
@@ -314,7 +314,7 @@ namespace Krill.Data
         static string? GetStr(Dictionary<string, string> d, string key) =>
             d.TryGetValue(key, out var v) ? v : null;
 
-        static float? NF(Dictionary<string, string> d, string k)
+        static float? GetFloat(Dictionary<string, string> d, string k)
         {
             var t = GetStr(d, k);
             if (string.IsNullOrEmpty(t))

@@ -9,7 +9,7 @@ namespace App.Mathematics
 {
     internal sealed class ModeSnapshotTracker
     {
-        private readonly List<ModeEntry> hidden = new List<ModeEntry>();
+        private readonly List<ModeEntry> _capturedModes = new List<ModeEntry>();
 
         private readonly struct ModeEntry
         {
@@ -18,11 +18,11 @@ namespace App.Mathematics
             public ModeEntry(Guid id, ObjectMode mode) { ObjectId = id; Mode = mode; }
         }
 
-        public int EntryCount => hidden.Count;
+        public int EntryCount => _capturedModes.Count;
 
         public void CaptureModes(RhinoDoc doc)
         {
-            hidden.Clear();
+            _capturedModes.Clear();
             if (doc == null) return;
             try
             {
@@ -39,15 +39,15 @@ namespace App.Mathematics
                 {
                     if (obj == null || obj.IsDeleted || obj.Attributes == null) continue;
                     if (!LooksLikeInsertedKrillBlock(obj)) continue;
-                    hidden.Add(new ModeEntry(obj.Id, obj.Attributes.Mode));
+                    _capturedModes.Add(new ModeEntry(obj.Id, obj.Attributes.Mode));
                 }
                 if (KrillLogger.IsDebugEnabled)
-                    KrillLogger.Debug($"{StringTable.QN()}{hidden.Count}{StringTable.Qn()}");
+                    KrillLogger.Debug($"{StringTable.QN()}{_capturedModes.Count}{StringTable.Qn()}");
             }
             catch (Exception ex)
             {
                 KrillLogger.Warn(StringTable.QO() + ex.Message);
-                hidden.Clear();
+                _capturedModes.Clear();
             }
         }
 
@@ -57,7 +57,7 @@ namespace App.Mathematics
             int restored = 0;
             try
             {
-                foreach (var entry in hidden)
+                foreach (var entry in _capturedModes)
                 {
                     var obj = doc.Objects.FindId(entry.ObjectId);
                     if (obj == null || obj.IsDeleted || obj.Attributes == null) continue;
@@ -67,7 +67,7 @@ namespace App.Mathematics
                     if (doc.Objects.ModifyAttributes(obj, attr, true)) restored++;
                 }
                 if (KrillLogger.IsDebugEnabled)
-                    KrillLogger.Debug($"{StringTable.Qo()}{restored}{StringTable.GetText548()}{hidden.Count}{StringTable.Qn()}");
+                    KrillLogger.Debug($"{StringTable.Qo()}{restored}{StringTable.GetText548()}{_capturedModes.Count}{StringTable.Qn()}");
             }
             catch (Exception ex)
             {
@@ -77,7 +77,7 @@ namespace App.Mathematics
 
         public void Clear()
         {
-            hidden.Clear();
+            _capturedModes.Clear();
         }
 
         private static bool LooksLikeInsertedKrillBlock(RhinoObject obj)

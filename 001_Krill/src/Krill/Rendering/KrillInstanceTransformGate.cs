@@ -7,12 +7,12 @@ namespace Clipping
     internal readonly struct RosterEntry
     {
         internal readonly int Index;     // roster sort index
-        internal readonly int Version;   // the proxy's expected splat count
+        internal readonly int SplatCount;   // the proxy's expected splat count
 
         internal RosterEntry(int index, int version)
         {
             this.Index = index;
-            Version = version;
+            SplatCount = version;
         }
     }
 
@@ -29,7 +29,7 @@ namespace Clipping
             for (int i = 0; i < renderables.Count; i++)
             {
                 (Guid proxyId, int renderedSplats) = renderables[i];
-                if (proxyId == Guid.Empty || !roster.TryGetValue(proxyId, out RosterEntry entry) || entry.Version != renderedSplats)
+                if (proxyId == Guid.Empty || !roster.TryGetValue(proxyId, out RosterEntry entry) || entry.SplatCount != renderedSplats)
                     return false;
                 indices[i] = entry.Index;
             }

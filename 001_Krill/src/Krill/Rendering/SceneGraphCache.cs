@@ -37,7 +37,7 @@ namespace Krill.Rendering
         private long builtAt = -1;
         private List<IRefSubmitEntry> entries;
         private readonly Dictionary<Guid, string> blockTypeMemo = new();
-        private readonly Dictionary<int, List<Guid>> layerToLeafIdMemo = new();
+        private readonly Dictionary<int, List<Guid>> leafIRefIdsByDefIndex = new();
         private bool capHitWarnedOnce;
 
         public SceneGraphCache(RhinoDoc doc, KrillDefRegistry registry)
@@ -70,7 +70,7 @@ namespace Krill.Rendering
         /// </summary>
         internal IReadOnlyDictionary<int, List<Guid>> GetInstanceIdsByDefIndex()
         {
-            return layerToLeafIdMemo;
+            return leafIRefIdsByDefIndex;
         }
 
         /// <summary>Internal access to the BlockType memo dict.</summary>
@@ -97,7 +97,7 @@ namespace Krill.Rendering
         public void InvalidateAll()
         {
             blockTypeMemo.Clear();
-            layerToLeafIdMemo.Clear();
+            leafIRefIdsByDefIndex.Clear();
             entries = null;
             builtAt = -1;
             BumpDirty();
@@ -168,7 +168,7 @@ namespace Krill.Rendering
         private void Rebuild()
         {
             entries = new List<IRefSubmitEntry>();
-            layerToLeafIdMemo.Clear();
+            leafIRefIdsByDefIndex.Clear();
             capHitWarnedOnce = false;
 
             if (doc == null)
@@ -243,10 +243,10 @@ namespace Krill.Rendering
 
                 if (string.Equals(blockType, KrillBlockTypes.LeafIRef, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!layerToLeafIdMemo.TryGetValue(idef.Index, out var bucket))
+                    if (!leafIRefIdsByDefIndex.TryGetValue(idef.Index, out var bucket))
                     {
                         bucket = new List<Guid>();
-                        layerToLeafIdMemo[idef.Index] = bucket;
+                        leafIRefIdsByDefIndex[idef.Index] = bucket;
                     }
                     bucket.Add(io.Id);
 
@@ -335,7 +335,7 @@ namespace Krill.Rendering
         {
             entries = null;
             blockTypeMemo.Clear();
-            layerToLeafIdMemo.Clear();
+            leafIRefIdsByDefIndex.Clear();
         }
     }
 }

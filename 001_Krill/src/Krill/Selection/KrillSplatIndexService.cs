@@ -189,7 +189,7 @@ namespace Krill.Data.Selection
                             var pt = new Point3d(splat.PositionX, splat.PositionY, splat.PositionZ);
                             if (!isIdentity) pt.Transform(transform);
 
-                            if (hasClipVolumes && VolumeClipping.IsPointInside(clipVolumes, pt))
+                            if (hasClipVolumes && VolumeClipping.IsPointClipped(clipVolumes, pt))
                             {
                                 skippedClipped++;
                                 continue;

@@ -980,7 +980,7 @@ namespace App.Mathematics
                             Point3d world = centre;
                             if (!identity)
                                 world.Transform(instance.ToWorld);
-                            if (VolumeClipping.IsPointInside(instance.Volumes, world))
+                            if (VolumeClipping.IsPointClipped(instance.Volumes, world))
                                 continue;
                         }
                         if (index.TryGetSourceIndex(leaf, out uint sourceIndex) && picked.Add(sourceIndex))
@@ -1039,14 +1039,14 @@ namespace App.Mathematics
             Point3d centre = index.GetLocalCentre(leafIndex);
             if (!context.Xform.IsIdentity)
                 centre.Transform(context.Xform);
-            return VolumeClipping.IsPointInside(context.Regions, centre);
+            return VolumeClipping.IsPointClipped(context.Regions, centre);
         }
 
         private static bool IsSelectable(SelectionContext context, bool[] hidden, int leaf, in Point3d worldCentre)
         {
             if (hidden != null && hidden[leaf])
                 return false;
-            return context.Regions.Count == 0 || !VolumeClipping.IsPointInside(context.Regions, worldCentre);
+            return context.Regions.Count == 0 || !VolumeClipping.IsPointClipped(context.Regions, worldCentre);
         }
 
         private static bool ContainsEditingEntry(IReadOnlyList<IRefSubmitEntry> entries, Guid irefId)

@@ -45,10 +45,10 @@ namespace Krill.Data
         private static bool _isPerformingTransform = false;
 
         // Container transforms recorded before the transform, keyed by container id
-        private static Dictionary<Guid, Transform> _originalInDefTransforms = new Dictionary<Guid, Transform>();
+        private static Dictionary<Guid, Transform> _pendingContainerTransforms = new Dictionary<Guid, Transform>();
 
         // Cutters and crop volumes whose GPU cache entry must be invalidated after the transform
-        private static HashSet<Guid> _copiedCuttersAndCrops = new HashSet<Guid>();
+        private static HashSet<Guid> _transformedVolumeIds = new HashSet<Guid>();
 
         private static bool _isInUndoRedoEventHandler = false;
         private static bool _isUndoRedoInProgress = false;
@@ -286,11 +286,11 @@ namespace Krill.Data
                     anyContainerTransformed = true;
                     if (previewTransform.HasValue)
                     {
-                        _originalInDefTransforms[rhinoObject.Id] = previewTransform.Value;
+                        _pendingContainerTransforms[rhinoObject.Id] = previewTransform.Value;
                     }
                     else
                     {
-                        _originalInDefTransforms[rhinoObject.Id] = Transform.Identity;
+                        _pendingContainerTransforms[rhinoObject.Id] = Transform.Identity;
                     }
                 }
             }
@@ -313,7 +313,7 @@ namespace Krill.Data
                     if (isCutterStatus | isCutterRole || cutIds.Contains(rhinoObj.Id) || cropIds.Contains(rhinoObj.Id)
                         || globalCutIds.Contains(rhinoObj.Id) || globalCropIds.Contains(rhinoObj.Id))
                     {
-                        _copiedCuttersAndCrops.Add(rhinoObj.Id);
+                        _transformedVolumeIds.Add(rhinoObj.Id);
                     }
                 }
             }
@@ -350,9 +350,9 @@ namespace Krill.Data
                 }
             }
 
-            if (!anyActiveDrag && _originalInDefTransforms.Count > 0)
+            if (!anyActiveDrag && _pendingContainerTransforms.Count > 0)
             {
-                foreach (var kvp in _originalInDefTransforms)
+                foreach (var kvp in _pendingContainerTransforms)
                 {
                     RhinoObject? c = doc.Objects.FindId(kvp.Key);
                     if (c != null && c.HasDynamicTransform)
@@ -436,8 +436,8 @@ namespace Krill.Data
             // Mark that an InDefTransform-changing drag happened during this edit session.
             try
             {
-                KrillBlockEditState? should = KrillPlugin.GetEditState(doc);
-                if (should != null) should.AnyInDefDragOccurred = true;
+                KrillBlockEditState? editState = KrillPlugin.GetEditState(doc);
+                if (editState != null) editState.AnyInDefDragOccurred = true;
             }
             catch { }
 
@@ -976,7 +976,7 @@ namespace Krill.Data
         /// actual points, using two orthonormal frames built from the most distant centered point pairs.
         /// Falls back to a translation between centroids for degenerate point sets.
         /// </summary>
-        private static Transform SolveAffineTransform(Point3d[] originalPoints, Point3d[] actualPoints)
+        private static Transform SolveRigidTransform(Point3d[] originalPoints, Point3d[] actualPoints)
         {
             if (originalPoints == null || actualPoints == null ||
                 originalPoints.Length == 0 || actualPoints.Length == 0 ||
@@ -1373,8 +1373,8 @@ namespace Krill.Data
                 KrillLogger.Debug(StringTable.CachedString2124());
             }
 
-            bool refreshVolumes = anyVolumeTransformed || _copiedCuttersAndCrops.Count > 0;
-            foreach (Guid id in _copiedCuttersAndCrops)
+            bool refreshVolumes = anyVolumeTransformed || _transformedVolumeIds.Count > 0;
+            foreach (Guid id in _transformedVolumeIds)
                 idsToRefresh.Add(id);
 
             if (refreshVolumes && idsToRefresh.Count > 0)
@@ -1391,7 +1391,7 @@ namespace Krill.Data
                 LogTransactionSelectionState(doc, StringTable.CachedString2126());
             }
 
-            _copiedCuttersAndCrops.Clear();
+            _transformedVolumeIds.Clear();
             _originalTransforms.Clear();
             _originalBoundingBoxes.Clear();
             LogTransactionSelectionState(doc, StringTable.CachedString2127());
@@ -2213,7 +2213,7 @@ namespace Krill.Data
                 Point3d[] points = cloud.GetPoints().ToArray();
                 if (points.Length == 0 || points.Length != source.OriginalPoints.Length)
                     return;
-                Transform solved = SolveAffineTransform(source.OriginalPoints, points);
+                Transform solved = SolveRigidTransform(source.OriginalPoints, points);
                 if (!solved.IsValid)
                     return;
                 resolved = solved;
@@ -2279,7 +2279,7 @@ namespace Krill.Data
                 sampledTo[i] = to[sampledIndex].Location;
             }
 
-            transform = SolveAffineTransform(sampledFrom, sampledTo);
+            transform = SolveRigidTransform(sampledFrom, sampledTo);
             return transform.IsValid;
         }
 
@@ -2515,16 +2515,16 @@ namespace Krill.Data
         /// </summary>
         private static void ApplyContainerTransforms(RhinoDoc doc, RhinoAfterTransformObjectsEventArgs e)
         {
-            if (_originalInDefTransforms.Count == 0)
+            if (_pendingContainerTransforms.Count == 0)
                 return;
             if (_isCurrentTransformCopy)
             {
-                _originalInDefTransforms.Clear();
+                _pendingContainerTransforms.Clear();
                 return;
             }
 
-            var containerTransforms = new Dictionary<Guid, Transform>(_originalInDefTransforms);
-            _originalInDefTransforms.Clear();
+            var containerTransforms = new Dictionary<Guid, Transform>(_pendingContainerTransforms);
+            _pendingContainerTransforms.Clear();
 
             Transform? previewTransform = null;
             var argsType = e.GetType();

@@ -156,7 +156,7 @@ namespace Krill.Rendering.Relight
             }
         }
 
-        private static readonly Dictionary<Guid, CachedMesh> s_rhinoProxies = new Dictionary<Guid, CachedMesh>();
+        private static readonly Dictionary<Guid, CachedMesh> s_objectMeshes = new Dictionary<Guid, CachedMesh>();
 
         public static void Start(RhinoDoc doc)
         {
@@ -209,7 +209,7 @@ namespace Krill.Rendering.Relight
                 s_idleAttached = false;
             }
 
-            s_rhinoProxies.Clear();
+            s_objectMeshes.Clear();
             s_groupCache.Clear();
             s_lastFingerprint = 0;
             s_contentGeneration = 0;
@@ -226,7 +226,7 @@ namespace Krill.Rendering.Relight
             }
             if (e.TheObject is not null)
             {
-                s_rhinoProxies.Remove(((ModelComponent)e.TheObject).Id);
+                s_objectMeshes.Remove(((ModelComponent)e.TheObject).Id);
             }
             MarkDirty();
         }
@@ -245,11 +245,11 @@ namespace Krill.Rendering.Relight
             }
             if (e.ObjectId != Guid.Empty)
             {
-                s_rhinoProxies.Remove(e.ObjectId);
+                s_objectMeshes.Remove(e.ObjectId);
             }
             if (e.NewRhinoObject is not null)
             {
-                s_rhinoProxies.Remove(((ModelComponent)e.NewRhinoObject).Id);
+                s_objectMeshes.Remove(((ModelComponent)e.NewRhinoObject).Id);
             }
             MarkDirty();
         }
@@ -266,7 +266,7 @@ namespace Krill.Rendering.Relight
                 {
                     if (objectValue is not null)
                     {
-                        s_rhinoProxies.Remove(((ModelComponent)objectValue).Id);
+                        s_objectMeshes.Remove(((ModelComponent)objectValue).Id);
                     }
                 }
             }
@@ -424,7 +424,7 @@ namespace Krill.Rendering.Relight
                 Guid guidKey = ((ModelComponent)objectValue).Id;
                 live.Add(guidKey);
                 BoundingBox currentBbox = objectValue.Geometry?.GetBoundingBox(false) ?? BoundingBox.Empty;
-                if (!s_rhinoProxies.TryGetValue(guidKey, out CachedMesh cached) || !BoundsMatch(cached.Bounds, currentBbox))
+                if (!s_objectMeshes.TryGetValue(guidKey, out CachedMesh cached) || !BoundsMatch(cached.Bounds, currentBbox))
                 {
                     var accumulator = new MeshAccumulator(PayloadBudget - triangles);
                     Mesh[] meshes = ShadedMeshes(objectValue);
@@ -438,14 +438,14 @@ namespace Krill.Rendering.Relight
                     truncated |= accumulator.BudgetExceeded;
                     cached = accumulator.Build();
                     cached.Bounds = currentBbox;
-                    s_rhinoProxies[guidKey] = cached;
+                    s_objectMeshes[guidKey] = cached;
                     s_contentGeneration++;
                 }
                 triangles += cached.TriangleCount;
             }
 
-            PruneStaleProxies(live);
-            RegisterGroups(doc, live, stopwatch);
+            PruneStaleObjectMeshes(live);
+            ShipLooseObjects(doc, live, stopwatch);
             ShipGroups(groupTransforms, seenDefinitions);
 
             if (truncated)
@@ -472,15 +472,15 @@ namespace Krill.Rendering.Relight
         }
 
         // Drops cached meshes of objects no longer harvested once the cache outgrows the live set.
-        private static void PruneStaleProxies(List<Guid> live)
+        private static void PruneStaleObjectMeshes(List<Guid> live)
         {
-            if (s_rhinoProxies.Count <= live.Count * 2 + 64)
+            if (s_objectMeshes.Count <= live.Count * 2 + 64)
             {
                 return;
             }
             var liveSet = new HashSet<Guid>(live);
             var stale = new List<Guid>();
-            foreach (Guid key in s_rhinoProxies.Keys)
+            foreach (Guid key in s_objectMeshes.Keys)
             {
                 if (!liveSet.Contains(key))
                 {
@@ -489,14 +489,14 @@ namespace Krill.Rendering.Relight
             }
             foreach (Guid key in stale)
             {
-                s_rhinoProxies.Remove(key);
+                s_objectMeshes.Remove(key);
             }
         }
 
         // Concatenates the cached per-object meshes into one occluder payload. Change detection
         // hashes the cached buffer sizes plus the content generation; an unchanged fingerprint
         // skips the upload.
-        private static void RegisterGroups(RhinoDoc doc, List<Guid> live, Stopwatch stopwatch)
+        private static void ShipLooseObjects(RhinoDoc doc, List<Guid> live, Stopwatch stopwatch)
         {
             int fingerprint = 17;
             long meshObjects = 0;
@@ -504,7 +504,7 @@ namespace Krill.Rendering.Relight
             fingerprint = fingerprint * 31 + (int)(s_contentGeneration ^ (s_contentGeneration >> 32));
             foreach (Guid guid in live)
             {
-                if (s_rhinoProxies.TryGetValue(guid, out CachedMesh entry))
+                if (s_objectMeshes.TryGetValue(guid, out CachedMesh entry))
                 {
                     fingerprint = fingerprint * 31 + guid.GetHashCode();
                     fingerprint = fingerprint * 31 + entry.Positions.Length;
@@ -534,7 +534,7 @@ namespace Krill.Rendering.Relight
             float maxX = float.MinValue, maxY = float.MinValue, maxZ = float.MinValue;
             foreach (Guid guid in live)
             {
-                if (!s_rhinoProxies.TryGetValue(guid, out CachedMesh entry) || entry.TriangleCount == 0)
+                if (!s_objectMeshes.TryGetValue(guid, out CachedMesh entry) || entry.TriangleCount == 0)
                 {
                     continue;
                 }

@@ -124,8 +124,8 @@ namespace Krill.Data.Selection
                     {
                         SplatId = splat.Id,
                         ProxyId = splat.ProxyObjectId,
-                        HiddenIndices = priorMask,
-                        UnhiddenIndices = newMask,
+                        PriorMask = priorMask,
+                        NewMask = newMask,
                     });
             }
             catch (Exception ex)
@@ -225,9 +225,9 @@ namespace Krill.Data.Selection
         {
             public required Guid    SplatId;
             public required Guid    ProxyId;
-            public required uint[]  HiddenIndices;
-            public required uint[]  UnhiddenIndices;
-            public bool    IsHideAction = true;
+            public required uint[]  PriorMask;
+            public required uint[]  NewMask;
+            public bool    RestoresPrior = true;
         }
 
         private static void OnUndoableMaskEdit(object sender, CustomUndoEventArgs e)
@@ -259,7 +259,7 @@ namespace Krill.Data.Selection
             }
 
             var mask = splat.DeletionMask ??= new KrillSplatDeletionMask();
-            var targetMask = tag.IsHideAction ? tag.HiddenIndices : tag.UnhiddenIndices;
+            var targetMask = tag.RestoresPrior ? tag.PriorMask : tag.NewMask;
             var current = new HashSet<uint>(mask.Snapshot());
             var targetSet = new HashSet<uint>(targetMask);
             var newlyHidden = new List<uint>();
@@ -270,7 +270,7 @@ namespace Krill.Data.Selection
             mask.Restore(targetMask);
             {
                 KrillLogger.Info(
-                    $"KrillSplatMaskEditor.OnUndoableMaskEdit: {(tag.IsHideAction ? "undo-replay" : "redo-replay")} " +
+                    $"KrillSplatMaskEditor.OnUndoableMaskEdit: {(tag.RestoresPrior ? "undo-replay" : "redo-replay")} " +
                     $"on {splat.DisplayName} — " +
                     $"target {targetMask.Length}, +hidden {newlyHidden.Count}, +unhidden {newlyUnhidden.Count}");
 
@@ -286,9 +286,9 @@ namespace Krill.Data.Selection
                         {
                             SplatId = tag.SplatId,
                             ProxyId = tag.ProxyId,
-                            HiddenIndices = tag.HiddenIndices,
-                            UnhiddenIndices = tag.UnhiddenIndices,
-                            IsHideAction = !(tag.IsHideAction),
+                            PriorMask = tag.PriorMask,
+                            NewMask = tag.NewMask,
+                            RestoresPrior = !(tag.RestoresPrior),
                         });
                 }
                 catch (Exception ex)

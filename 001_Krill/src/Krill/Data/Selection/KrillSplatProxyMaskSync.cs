@@ -75,7 +75,7 @@ public static class KrillSplatProxyMaskSync
                 {
                     var world = pLocal;
                     if (!toWorld.IsIdentity) world.Transform(toWorld);
-                    if (boxes.Count == 0 || !VolumeClipping.IsPointInside(boxes, world))
+                    if (boxes.Count == 0 || !VolumeClipping.IsPointClipped(boxes, world))
                         return true; // visible in at least one active placement of this splat
                 }
                 return false;

@@ -14,7 +14,7 @@ namespace App.Mathematics
     /// </summary>
     internal static class SplatMaskCodec
     {
-        private const string IntKey = "KDM1:";
+        private const string MaskPrefix = "KDM1:";
 
         // ── Packed UserData mask (delta-varint vs bitset, smaller wins) ──
         //
@@ -58,7 +58,7 @@ namespace App.Mathematics
             }
 
             var chosen = bitsetBlob ?? varintBlob.ToArray();
-            return IntKey + Convert.ToBase64String(chosen);
+            return MaskPrefix + Convert.ToBase64String(chosen);
         }
 
         /// <summary>
@@ -69,11 +69,11 @@ namespace App.Mathematics
         {
             if (string.IsNullOrEmpty(value))
                 return null;
-            if (!value.StartsWith(IntKey, StringComparison.Ordinal))
+            if (!value.StartsWith(MaskPrefix, StringComparison.Ordinal))
                 return null;
             try
             {
-                var blob = Convert.FromBase64String(value.Substring(IntKey.Length));
+                var blob = Convert.FromBase64String(value.Substring(MaskPrefix.Length));
                 if (blob.Length < 5) return null;  // need at least enc + count
 
                 if (blob[0] == 0)

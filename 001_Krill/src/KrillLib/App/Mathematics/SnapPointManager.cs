@@ -457,9 +457,9 @@ internal static class SnapPointManager
 			return;
 		}
 		double? limit = null;
-		if (pendingRequest.B == 2)
+		if (pendingRequest.Kind == 2)
 		{
-			float depth = BitConverter.UInt32BitsToSingle(pendingRequest.d);
+			float depth = BitConverter.UInt32BitsToSingle(pendingRequest.DepthBits);
 			if (depth > 0f && float.IsFinite(depth))
 			{
 				Vector3d rayDirection = line.To - line.From;

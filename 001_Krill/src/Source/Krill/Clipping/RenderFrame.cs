@@ -21,5 +21,5 @@ internal sealed class RenderFrame
     public required KrillTraversalContext TraversalContext { get; init; }
     public required KrillRuntimeSnapshot RuntimeSnapshot { get; init; }
     public required KrillActivePacketList PacketList { get; init; }
-    public required SplitPathPlan Overlay { get; init; }
+    public required SplitPathPlan Plan { get; init; }
 }

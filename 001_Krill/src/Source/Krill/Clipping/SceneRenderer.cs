@@ -111,7 +111,7 @@ internal sealed class SceneRenderer : IDisposable
             TraversalContext = traversalContext,
             RuntimeSnapshot = _runtimeSnapshot,
             PacketList = _activePacketList,
-            Overlay = _splitPathPlan,
+            Plan = _splitPathPlan,
         };
     }
 
@@ -141,7 +141,7 @@ internal sealed class SceneRenderer : IDisposable
             TraversalContext = traversalContext,
             RuntimeSnapshot = _runtimeSnapshot,
             PacketList = _activePacketList,
-            Overlay = _splitPathPlan,
+            Plan = _splitPathPlan,
         };
     }
 
