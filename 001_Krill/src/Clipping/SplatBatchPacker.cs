@@ -238,7 +238,7 @@ internal static class SplatBatchPacker
 	{
 		BoundsChunkWorker worker = new BoundsChunkWorker();
 		worker.splats = splats;
-		if (worker.splats.Length < 262144)
+		if (worker.splats.Length < ParallelThreshold)
 		{
 			ComputeBoundsSerial(worker.splats, posMin, posMax, scaleMin, scaleMax);
 			return;
@@ -344,7 +344,7 @@ internal static class SplatBatchPacker
 		{
 			throw new ArgumentException(StringTable.GetText414(), StringTable.GetString245());
 		}
-		if (worker.splats.Length < 262144)
+		if (worker.splats.Length < ParallelThreshold)
 		{
 			PackAllSerial(worker.splats, worker.destination, worker.posMin, worker.posMax, worker.scaleMin, worker.scaleMax, worker.hidden);
 		}
@@ -377,7 +377,7 @@ internal static class SplatBatchPacker
 		int count = worker.splats.Length;
 		worker.applyGiantDrop = KrillPrecisionProbes.GiantSplatDrop;
 		worker.hidden = ((hiddenBySource != null && hiddenBySource.Length == worker.splats.Length) ? hiddenBySource : null);
-		if (count < 262144)
+		if (count < ParallelThreshold)
 		{
 			for (int i = 0; i < count; i++)
 			{
@@ -548,7 +548,7 @@ internal static class SplatBatchPacker
 		{
 			total += worker.plan.Counts[i];
 		}
-		if (total < 262144 || packetCount < 2)
+		if (total < ParallelThreshold || packetCount < 2)
 		{
 			for (int j = 0; j < packetCount; j++)
 			{
@@ -585,7 +585,7 @@ internal static class SplatBatchPacker
 		worker.destination = destination;
 		int end = start + count;
 		worker.applyGiantDrop = KrillPrecisionProbes.GiantSplatDrop;
-		if (count < 262144)
+		if (count < ParallelThreshold)
 		{
 			for (int i = start; i < end; i++)
 			{

@@ -8,7 +8,7 @@ internal static class Fnv1aHash
     private const UInt64 Prime = 0x100000001B3UL;
 
     public static UInt64 HashPair(Int32 first, Int32 second) =>
-        Fold(Fold(0xCBF29CE484222325UL, (UInt32)first), (UInt32)second);
+        Fold(Fold(OffsetBasis, (UInt32)first), (UInt32)second);
 
     public static UInt64 MixWord(UInt64 hash, UInt32 word) => Fold(hash, word);
 
@@ -20,7 +20,7 @@ internal static class Fnv1aHash
         for (var shift = 0; shift < 32; shift += 8)
         {
             hash ^= (Byte) (word >> shift);
-            hash *= 0x100000001B3UL;
+            hash *= Prime;
         }
 
         return hash;

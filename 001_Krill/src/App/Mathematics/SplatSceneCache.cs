@@ -123,7 +123,7 @@ namespace App.Mathematics
             Upload(overlay.ChunkRefs(), ref chunkRefs);
             Upload(overlay.ChunkTransforms(), ref chunkTransforms);
             KrillStatus status = KrillStatus.Create(newSceneKey, overlay.Counts());
-            ulong frameKey = nativeSceneSnapshot.Generation ^ topologyKey * 1099511628211UL ^ invalidationSalt;
+            ulong frameKey = nativeSceneSnapshot.Generation ^ topologyKey * FnvPrime ^ invalidationSalt;
             status.PackedSplats = packedSplats?.View(frameKey) ?? default(SurfaceFrame);
             status.ShCoefficients = shCoefficients?.View(frameKey) ?? default(SurfaceFrame);
             status.ObjectRecords = objectRecords?.View(newSceneKey) ?? default(SurfaceFrame);
@@ -488,7 +488,7 @@ namespace App.Mathematics
 
         private static ulong ComputeSceneHash(SceneOverlay overlay, ulong generation)
         {
-            ulong hash = 14695981039346656037uL;
+            ulong hash = FnvOffsetBasis;
             HashValue(ref hash, generation);
             HashValue(ref hash, overlay.Counts().ObjectCount);
             HashValue(ref hash, overlay.Counts().SceneCount);
@@ -656,7 +656,7 @@ namespace App.Mathematics
                 shCoefficients = null;
                 return;
             }
-            if ((long)count * 48L > 2147483647L)
+            if ((long)count * KrillShStream.GpuStrideBytes > 2147483647L)
             {
                 if (!shOverflowWarned)
                 {
@@ -675,7 +675,7 @@ namespace App.Mathematics
             Span<byte> span = MemoryMarshal.AsBytes(shCoefficients.Span());
             span.Clear();
             bool copied = packedCopy.Sorted
-                ? CopyShPreserved(renderFrame, in nativeSceneSnapshot, shRest, span.Slice(0, packedCopy.Count * 48))
+                ? CopyShPreserved(renderFrame, in nativeSceneSnapshot, shRest, span.Slice(0, packedCopy.Count * KrillShStream.GpuStrideBytes))
                 : CopyShWhole(shRest, packedCopy.Count, span);
             if (!copied)
             {
@@ -686,14 +686,14 @@ namespace App.Mathematics
 
         private static bool CopyShWhole(byte[] shSource, int count, Span<byte> destination)
         {
-            if (count < 0 || (long)count * 45L > shSource.Length || (long)count * 48L > destination.Length)
+            if (count < 0 || (long)count * KrillShStream.CoeffsPerSplat > shSource.Length || (long)count * KrillShStream.GpuStrideBytes > destination.Length)
             {
                 return false;
             }
             ReadOnlySpan<byte> sourceBytes = shSource;
             for (int i = 0; i < count; i++)
             {
-                sourceBytes.Slice(i * 45, 45).CopyTo(destination.Slice(i * 48, 45));
+                sourceBytes.Slice(i * KrillShStream.CoeffsPerSplat, KrillShStream.CoeffsPerSplat).CopyTo(destination.Slice(i * KrillShStream.GpuStrideBytes, KrillShStream.CoeffsPerSplat));
             }
             return true;
         }
@@ -715,7 +715,7 @@ namespace App.Mathematics
             }
 
             int perLeafSplatCount = nativeSceneSnapshot.SplatCount;
-            int destinationCapacity = destination.Length / 48;
+            int destinationCapacity = destination.Length / KrillShStream.GpuStrideBytes;
             if (perLeafSplatCount < destinationCapacity)
             {
                 return false;
@@ -745,9 +745,9 @@ namespace App.Mathematics
 
                 for (int k = 0; k < splatCount; k++)
                 {
-                    int sourceOffset = (objectDescriptor.StartIndex + k) * 45;
-                    int destinationOffset = (start + k) * 48;
-                    shBytes.Slice(sourceOffset, 45).CopyTo(destination.Slice(destinationOffset, 45));
+                    int sourceOffset = (objectDescriptor.StartIndex + k) * KrillShStream.CoeffsPerSplat;
+                    int destinationOffset = (start + k) * KrillShStream.GpuStrideBytes;
+                    shBytes.Slice(sourceOffset, KrillShStream.CoeffsPerSplat).CopyTo(destination.Slice(destinationOffset, KrillShStream.CoeffsPerSplat));
                 }
             }
             return true;
@@ -1077,7 +1077,7 @@ namespace App.Mathematics
             for (int i = 0; i < bytes.Length; i++)
             {
                 hash ^= bytes[i];
-                hash *= 1099511628211uL;
+                hash *= FnvPrime;
             }
         }
 
@@ -1100,7 +1100,7 @@ namespace App.Mathematics
             for (int i = 0; i < bytes.Length; i++)
             {
                 hash ^= bytes[i];
-                hash *= 1099511628211uL;
+                hash *= FnvPrime;
             }
         }
     }

@@ -36,7 +36,7 @@ public static class KrillAppearanceRuntime
     }
 
     private static SlotEntry[] slots = Array.Empty<SlotEntry>();
-    private static readonly float[] gradeTable = new float[3072];
+    private static readonly float[] gradeTable = new float[KrillAppearanceSettings.MaxSlots * KrillAppearanceSettings.GradeRecordFloats];
     private static Guid previewProxyId = Guid.Empty;
     private static Guid previewIRefId = Guid.Empty;
     private static Guid editTargetIRefId = Guid.Empty;
@@ -125,7 +125,7 @@ public static class KrillAppearanceRuntime
         for (int i = 0; i < entries.Length; i++)
         {
             int slot = entries[i].SlotIndex;
-            if (slot <= 0 || slot >= 96) continue;
+            if (slot <= 0 || slot >= KrillAppearanceSettings.MaxSlots) continue;
             bool isInstance = entries[i].IRefId != Guid.Empty;
             Krill.Data.KrillAppearanceSettings effective;
             Krill.Data.KrillAppearanceSettings? live = preview;
@@ -146,10 +146,10 @@ public static class KrillAppearanceRuntime
                 if (isInstance) { effective = Krill.Data.KrillAppearanceSettings.MergeEffective(Krill.Data.KrillAppearanceSettings.Read(doc?.Objects.FindId(entries[i].IRefId)), assetSettings); }
                 else { effective = assetSettings; }
             }
-            effective.WriteGradeRecord(gradeTable, slot * 32);
+            effective.WriteGradeRecord(gradeTable, slot * KrillAppearanceSettings.GradeRecordFloats);
             if (slot > maxSlot) maxSlot = slot;
         }
-        int length = (maxSlot + 1) * 32;
+        int length = (maxSlot + 1) * KrillAppearanceSettings.GradeRecordFloats;
         if (handle.SetGrades(gradeTable, length) == 0) lastSignature = signature;
     }
 }

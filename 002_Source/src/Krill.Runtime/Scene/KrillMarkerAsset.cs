@@ -19,7 +19,7 @@ public static class KrillMarkerAsset
 
     private static byte[] ComponentBytes(int points)
     {
-        var data = new byte[points * 45];
+        var data = new byte[points * KrillShStream.CoeffsPerSplat];
         data.AsSpan().Fill(KrillShStream.ZeroByte);
         return data;
     }

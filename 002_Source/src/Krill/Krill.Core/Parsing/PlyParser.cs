@@ -280,7 +280,7 @@ public class PlyParser
             // SH discovery: count the contiguous f_rest_N properties,
             // starting at 0 and stopping at 45.
             int propSh = 0;
-            while (propSh < 45 && propNameToIndex.ContainsKey(StringTable.CachedString112() + propSh.ToString(CultureInfo.InvariantCulture)))
+            while (propSh < KrillShStream.CoeffsPerSplat && propNameToIndex.ContainsKey(StringTable.CachedString112() + propSh.ToString(CultureInfo.InvariantCulture)))
                 propSh++;
 
             // ----- SH layout gate ------------------------------------
@@ -289,9 +289,9 @@ public class PlyParser
             // Any other layout is treated as "no SH".
             int coeffsPerChannel = 0;
             int[]? shSrcOffsets = null;
-            if (propSh > 0 && propSh % 3 == 0)
+            if (propSh > 0 && propSh % KrillShStream.Channels == 0)
             {
-                int cc = propSh / 3;
+                int cc = propSh / KrillShStream.Channels;
                 var offs = new int[propSh];
                 bool canonical = true;
                 for (int j = 0; j < propSh; j++)
@@ -373,15 +373,15 @@ public class PlyParser
 
                     if (shRest != null)
                     {
-                        int dstBase = (written + k) * 45;
+                        int dstBase = (written + k) * KrillShStream.CoeffsPerSplat;
 
                         // One 15-byte block per channel. Coefficients beyond
                         // the file's count are zero-filled.
-                        for (int channel = 0; channel < 3; channel++)
+                        for (int channel = 0; channel < KrillShStream.Channels; channel++)
                         {
-                            int dstChannel = dstBase + (channel * 15);
+                            int dstChannel = dstBase + (channel * KrillShStream.CoeffsPerChannel);
                             int srcChannelBase = channel * coeffsPerChannel;
-                            for (int kIdx = 0; kIdx < 15; kIdx++)
+                            for (int kIdx = 0; kIdx < KrillShStream.CoeffsPerChannel; kIdx++)
                             {
                                 if (kIdx < coeffsPerChannel)
                                 {

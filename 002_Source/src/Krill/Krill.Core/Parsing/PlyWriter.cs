@@ -66,10 +66,10 @@ public static partial class PlyWriter
         if (string.IsNullOrWhiteSpace(filePath))
             throw new ArgumentException(StringTable.CachedString119(), StringTable.CachedString120());
         // The SH-rest stream must hold exactly 45 bytes per vertex.
-        if (shRest != null && shRest.Length != splats.Length * 45L)
+        if (shRest != null && shRest.Length != splats.Length * (long)KrillShStream.CoeffsPerSplat)
             throw new ArgumentException(
                 StringTable.CachedString121() + shRest.Length + StringTable.CachedString122() +
-                splats.Length + StringTable.CachedString123() + 45 + StringTable.CachedString45(),
+                splats.Length + StringTable.CachedString123() + KrillShStream.CoeffsPerSplat + StringTable.CachedString45(),
                 StringTable.CachedString124());
 
         // Write to a sibling temp file and move it into place afterwards,
@@ -142,7 +142,7 @@ public static partial class PlyWriter
         sb.Append(StringTable.CachedString136());
         sb.Append(StringTable.CachedString137());
         // SH rest (45 entries)
-        for (int i = 0; i < 45; i++) sb.Append(StringTable.CachedString138()).Append(i).Append('\n');
+        for (int i = 0; i < KrillShStream.CoeffsPerSplat; i++) sb.Append(StringTable.CachedString138()).Append(i).Append('\n');
         sb.Append(StringTable.CachedString139());
         sb.Append(StringTable.CachedString140());
         sb.Append(StringTable.CachedString141());

@@ -239,7 +239,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
                     volumeExpansion = snapshot.AssetCutBoundsExpansions[instance.AssetIndex];
                 }
 
-                int lodBase = instance.AssetIndex * 7;
+                int lodBase = instance.AssetIndex * KrillRuntimeSnapshot.MaxLodLevels;
                 int level = SelectInstanceLevel(snapshot, in context, in instance, lodBase);
                 bool forceLeaf = instance.AssetIndex >= 0
                     && instance.AssetIndex < snapshot.AssetForceLeafLevels.Count
@@ -606,7 +606,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
                             int slot = entry.BaseSlot + region;
                             int baseLevel = baseLevels[slot];
                             int decayed = sticky - 1;
-                            while (decayed > baseLevel && decayed > 0 && float.IsNegativeInfinity(levelErrors[region * 7 + decayed]))
+                            while (decayed > baseLevel && decayed > 0 && float.IsNegativeInfinity(levelErrors[region * KrillRuntimeSnapshot.MaxLodLevels + decayed]))
                             {
                                 decayed--;
                             }
@@ -656,11 +656,11 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
                             && sticky >= 0
                             && sticky > selected
                             && sticky < entry.LevelCount
-                            && !float.IsNegativeInfinity(levelErrors[region * 7 + sticky])
+                            && !float.IsNegativeInfinity(levelErrors[region * KrillRuntimeSnapshot.MaxLodLevels + sticky])
                             && !IsEditedRegion(in entry, region))
                         {
                             float distance = MathF.Max(slotDistances[slot], 0.0001f);
-                            if (levelErrors[region * 7 + sticky] * entry.MaxScale * projectionScale / distance > RelaxEndSize)
+                            if (levelErrors[region * KrillRuntimeSnapshot.MaxLodLevels + sticky] * entry.MaxScale * projectionScale / distance > RelaxEndSize)
                             {
                                 stickyLevels[region] = -1;
                                 stickyRecordCount--;
@@ -730,7 +730,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
                     int coarser = -1;
                     for (int level = current + 1; level < entry.LevelCount; level++)
                     {
-                        if (!float.IsNegativeInfinity(levelErrors[region * 7 + level]))
+                        if (!float.IsNegativeInfinity(levelErrors[region * KrillRuntimeSnapshot.MaxLodLevels + level]))
                         {
                             coarser = level;
                             break;
@@ -740,7 +740,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
                     if (coarser >= 0)
                     {
                         float distance = MathF.Max(slotDistances[slot], 0.0001f);
-                        if (!(levelErrors[region * 7 + coarser] * entry.MaxScale * projectionScale / distance > RelaxEndSize))
+                        if (!(levelErrors[region * KrillRuntimeSnapshot.MaxLodLevels + coarser] * entry.MaxScale * projectionScale / distance > RelaxEndSize))
                         {
                             postTotal -= RegionSplats(in entry, region, current) - RegionSplats(in entry, region, coarser);
                             candidateLevels[slot] = coarser;
@@ -799,7 +799,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
         int level = previous >= 0
             ? Math.Clamp(previous, lowest, highest)
             : CoarsestRegionLevelWithin(in context.Camera, levelErrors, region, levelCount, maxScale, distance, revealStep);
-        if (level != 0 && float.IsNegativeInfinity(levelErrors[region * 7 + level]))
+        if (level != 0 && float.IsNegativeInfinity(levelErrors[region * KrillRuntimeSnapshot.MaxLodLevels + level]))
         {
             level = CoarsestRegionLevelWithin(in context.Camera, levelErrors, region, levelCount, maxScale, distance, revealStep);
         }
@@ -815,7 +815,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
         looseLevel = 0;
         tightLevel = 0;
         bool foundLoose = false;
-        int rowStart = region * 7;
+        int rowStart = region * KrillRuntimeSnapshot.MaxLodLevels;
         for (int level = levelCount - 1; level >= 1; level--)
         {
             float error = levelErrors[rowStart + level];
@@ -844,7 +844,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
 
     private static int CoarsestRegionLevelWithin(in KrillCameraProjection camera, float[] levelErrors, int region, int levelCount, float maxScale, float distance, float limit)
     {
-        int rowStart = region * 7;
+        int rowStart = region * KrillRuntimeSnapshot.MaxLodLevels;
         for (int level = levelCount - 1; level >= 1; level--)
         {
             float error = levelErrors[rowStart + level];
@@ -1039,7 +1039,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
             return fallback;
         }
 
-        for (int level = Math.Min(snapshot.AssetLodLevelCounts[assetIndex], 7) - 1; level >= 1; level--)
+        for (int level = Math.Min(snapshot.AssetLodLevelCounts[assetIndex], KrillRuntimeSnapshot.MaxLodLevels) - 1; level >= 1; level--)
         {
             int slot = lodBase + level;
             if (slot < snapshot.AssetLodPacketCounts.Count && snapshot.AssetLodPacketCounts[slot] > 0)
@@ -1434,7 +1434,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
         }
 
         int[] splatCounts = entry.Scratch.LevelSplatCounts;
-        int index = region * 7 + level;
+        int index = region * KrillRuntimeSnapshot.MaxLodLevels + level;
         return (uint)index < (uint)splatCounts.Length ? splatCounts[index] : 0;
     }
 
