@@ -26,7 +26,7 @@ namespace Krill.Rendering.Relight
         private const ObjectType MeshObjectTypes =
             ObjectType.Mesh | ObjectType.Extrusion | ObjectType.SubD | ObjectType.Brep;
 
-        // IL v0.9.12: quiet window after the last doc mutation before shipping — live drags fire
+        // Quiet window after the last doc mutation before shipping — live drags fire
         // hundreds of events a second and every pass enumerates the document.
         private const double DebounceMilliseconds = 400.0;
 
@@ -419,7 +419,7 @@ namespace Krill.Rendering.Relight
                     continue;
                 }
 
-                // v0.9.12: per-object cache — a static building is extracted once per session;
+                // Per-object cache — a static building is extracted once per session;
                 // only objects whose bbox changed (and new objects) re-extract this pass.
                 Guid guidKey = ((ModelComponent)objectValue).Id;
                 live.Add(guidKey);
@@ -650,7 +650,7 @@ namespace Krill.Rendering.Relight
             }
         }
 
-        // ----------------------------- v0.9.18 per-definition groups -----------------------------
+        // ----------------------------- per-definition groups -----------------------------
 
         /// <summary>
         /// One keyed RhinoOccluder group per block DEFINITION: its flattened mesh ships once;

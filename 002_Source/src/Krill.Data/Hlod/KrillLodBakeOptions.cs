@@ -1,7 +1,7 @@
 namespace Krill.Data.Hlod;
 
 /// <summary>
-/// Bake parameters for the generalized multi-level LOD (phase 7.6.3). A LOD level set is user-configurable: the
+/// Bake parameters for the generalized multi-level LOD. A LOD level set is user-configurable: the
 /// reductions list defines how many levels the .lod file holds and the reduction factor for each. A 2-reduction
 /// set reproduces the old two-level bake; a larger set gives a finer ladder of simplification tiers.
 /// </summary>
@@ -24,10 +24,10 @@ public sealed class KrillLodBakeOptions
     }
 
     /// <summary>
-    /// Neighbor-discovery cap for the ROTATION-AWARE merge step (phase 7.7 of the spatial redesign): a LOD
+    /// Neighbor-discovery cap for the ROTATION-AWARE merge step: a LOD
     /// packet is never merged across more than this multiple of the median leaf visible diameter, regardless
     /// of orientation. Defaults to 32x; the bigger the value, the faster the per-packet
-    /// neighbor scan but the looser the merge (the pre-7.7 SPHERE cap was twice this value each step).
+    /// neighbor scan but the looser the merge (the earlier SPHERE cap was twice this value each step).
     /// </summary>
     public double ExtentCapMultiplier
     {
@@ -36,7 +36,7 @@ public sealed class KrillLodBakeOptions
     }
 
     /// <summary>
-    /// Max anisotropy ratio for accepting a merge candidate (phase 7.8 of the spatial redesign):
+    /// Max anisotropy ratio for accepting a merge candidate:
     /// max(semi-axes) / min(semi-axes) of the merged splat must stay strictly below this value.
     /// Rejects cross-surface blobs that the sphere-planarity test lets through (a 50 cm thin wall
     /// has planarity 0.5 < 0.8, yet merging it with its own 2 m tabletop floor neighbor yields a

@@ -49,7 +49,7 @@ public sealed class KrillLodBakeResult
     }
 
     /// <summary>
-    /// The shared nested-cluster hierarchy (phase 7.6.3) the ladder levels were mapped from. Null when the source model's
+    /// The shared nested-cluster hierarchy the ladder levels were mapped from. Null when the source model's
     /// density was not baked (the bake falls back to the per-level scalar path) or the source has no walkable partition.
     /// </summary>
     public KrillLodNestedClusteringResult? Clustering
@@ -58,7 +58,7 @@ public sealed class KrillLodBakeResult
     }
 
     /// <summary>
-    /// The queue-format nesting relation over the WALKABLE partition cells of the SOURCE model (phase 7.6.3). Null when the
+    /// The queue-format nesting relation over the WALKABLE partition cells of the SOURCE model. Null when the
     /// source is non-walkable.
     /// </summary>
     public KrillLodNesting? Nesting

@@ -2,9 +2,9 @@ namespace Krill.Data.Hlod;
 
 /// <summary>
 /// Per-stage wall-clock breakdown of one LOD bake (the bench's profile path). Stages:
-/// sigmaPrecompute is the shared per-splat density + KD cell-sort (the phase-7.6.5 win: each
+/// sigmaPrecompute is the shared per-splat density + KD cell-sort (each
 /// splat's sqrt(det(Σ)) is computed exactly once and reused by the leaf median, the extent
-/// cap and the world-space merge volume); leafMedian is the flat med-of-sorted tail; bbox / cluster are the 7.7 rotation-aware
+/// cap and the world-space merge volume); leafMedian is the flat med-of-sorted tail; bbox / cluster are the rotation-aware
 /// world-space merge; mergeReduce is kept for JSON shape stability. proxyMedian is the per-bucket
 /// proxy build; nesting is the widened frustum-stable nesting pass. Times are
 /// wall-clock seconds. `clusterStages` and `nestingClusterStages` are the

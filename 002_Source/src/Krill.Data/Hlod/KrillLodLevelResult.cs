@@ -1,7 +1,7 @@
 namespace Krill.Data.Hlod;
 
 /// <summary>
-/// One simplified LOD level produced by the bake (phase 7.6.3): its reduction factor and its representative proxies,
+/// One simplified LOD level produced by the bake: its reduction factor and its representative proxies,
 /// whose median visible diameter (ellipse-area derived) and per-proxy visible diameters drive the writer's
 /// efficiency mark and this level's center radius. ProxyShRest, when present, carries the d = 3 view-dependent
 /// color residual (zigzag varint, 45 bytes per proxy) for the level's compressed counterpart; null keeps the level a

@@ -2,8 +2,7 @@ namespace Krill.Data.Hlod;
 
 /// <summary>
 /// The frustum-stable nesting relation, computed once over the WALKABLE partition cells,
-/// used by both .lod writers (the queue format, phase 7.6.3, and the packet format,
-/// phase 7.7). Cell indices refer to KrillWalkableKdBuilder storage order (the same space as the header's
+/// used by both .lod writers (the queue format and the packet format). Cell indices refer to KrillWalkableKdBuilder storage order (the same space as the header's
 /// CellIndex/UnitCellIndex/UnitSplatCounts). Every coarser unit's CellId is the UNION
 /// of every finer unit nested inside it: the cell-granularity rules (coarse cell ⊃ the
 /// unit, or coarse cell inside it after a per-axis refine) plus the in-level partition

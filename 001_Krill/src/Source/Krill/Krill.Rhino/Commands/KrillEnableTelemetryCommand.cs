@@ -7,7 +7,7 @@ using Rhino.Commands;
 namespace Krill.Commands;
 
 /// <summary>
-/// Toggles native telemetry level (off / all). Controls TP5 duplication detection,
+/// Toggles native telemetry level (off / all). Controls native duplication detection,
 /// tile-range logging, and stage timing logs for the shared-surface path.
 /// </summary>
 [Guid("63643880-94e4-4c41-a402-8a2b00e7b761")]

@@ -9,10 +9,10 @@ public enum KrillTreeNodeKind
     GlobalVolumesRoot,
     SplatContainersRoot,
     Block,
-    [Obsolete("Renamed to Block in block-pivot. Remove in 3c Panel rewrite.")]
+    [Obsolete("Renamed to Block.")]
     Folder=Block,
     SplatObject,
-    [Obsolete("Renamed to SplatObject in block-pivot. Remove in 3c Panel rewrite.")]
+    [Obsolete("Renamed to SplatObject.")]
     SplatProxy=SplatObject,
     SplatInstance,
     Volume,
