@@ -660,7 +660,6 @@ namespace Krill
         /// </summary>
         static void ReloadDocumentProxies(RhinoDoc doc, string openFilePath)
         {
-            var docBox = new Box2<RhinoDoc>(doc);
             try
             {
                 KrillLogger.Info("[OpenLinkChain] PostOpen scan begin");
@@ -668,7 +667,7 @@ namespace Krill
                 if (KrillLogger.IsDebugEnabled)
                 {
                     KrillLogger.Debug($"[Commands] Document path: {(!string.IsNullOrEmpty(openFilePath) ? openFilePath : "NULL")}");
-                    KrillLogger.Debug($"[Commands] Total objects in document: {docBox.GetItem().Objects.Count}");
+                    KrillLogger.Debug($"[Commands] Total objects in document: {doc.Objects.Count}");
                 }
 
                 int reloadedCount = 0;
@@ -682,12 +681,12 @@ namespace Krill
                 // Proxies held inside registered block definitions
                 try
                 {
-                    var registry = GetDefRegistry(docBox.GetItem());
+                    var registry = GetDefRegistry(doc);
                     if (registry != null)
                     {
                         foreach (KrillDefIdentity identity in registry.EnumerateAll())
                         {
-                            InstanceDefinition def = docBox.GetItem().InstanceDefinitions.FindId(identity.DefId);
+                            InstanceDefinition def = doc.InstanceDefinitions.FindId(identity.DefId);
                             if (def == null || def.IsDeleted) continue;
                             RhinoObject[] members = def.GetObjects();
                             if (members == null) continue;
@@ -713,7 +712,7 @@ namespace Krill
                 }
 
                 // Proxies listed in the document string
-                string registryValue = docBox.GetItem().Strings.GetValue(StringTable.GetString48());
+                string registryValue = doc.Strings.GetValue(StringTable.GetString48());
                 if (!string.IsNullOrEmpty(registryValue))
                 {
                     foreach (string part in registryValue.Split(',', StringSplitOptions.None))
@@ -727,7 +726,7 @@ namespace Krill
 
                 // Top-level point cloud proxies
                 int looseProxyCount = 0;
-                foreach (RhinoObject ro in docBox.GetItem().Objects)
+                foreach (RhinoObject ro in doc.Objects)
                 {
                     if (ro == null || !(ro.Geometry is PointCloud)) continue;
                     string objectType = ro.Attributes.GetUserString(StringTable.GetString50());
@@ -742,7 +741,7 @@ namespace Krill
 
                 foreach (Guid proxyId in proxyIds)
                 {
-                    RhinoObject proxy = docBox.GetItem().Objects.FindId(proxyId);
+                    RhinoObject proxy = doc.Objects.FindId(proxyId);
                     if (proxy == null)
                     {
                         KrillLogger.Debug(StringTable.GetString64() + proxyId + StringTable.GetString65());
@@ -776,7 +775,7 @@ namespace Krill
                     if (!string.IsNullOrEmpty(optionText))
                         bool.TryParse(optionText, out optionEnabled);
 
-                    string resolvedPath = ResolveProxyPathOnOpen(filePath, relativePath, docBox.GetItem(), openFilePath);
+                    string resolvedPath = ResolveProxyPathOnOpen(filePath, relativePath, doc, openFilePath);
                     if (string.IsNullOrEmpty(resolvedPath))
                     {
                         KrillLogger.Warn(StringTable.GetString78() + displayName
@@ -792,7 +791,7 @@ namespace Krill
                     try { ProxyFileStatusHelper.SetMissingState(proxy, false); } catch { }
                     try
                     {
-                        if (ImportPlyCommand.ImportPlyFile(resolvedPath, docBox.GetItem(), proxy.Id, optionEnabled, sourceUnits, false, false))
+                        if (ImportPlyCommand.ImportPlyFile(resolvedPath, doc, proxy.Id, optionEnabled, sourceUnits, false, false))
                         {
                             reloadedCount++;
                             string mode = optionEnabled ? StringTable.GetString84() : StringTable.GetString83();
@@ -814,13 +813,13 @@ namespace Krill
                 // Re-attach splat records to their definitions and first block instance
                 try
                 {
-                    var registry = GetDefRegistry(docBox.GetItem());
+                    var registry = GetDefRegistry(doc);
                     if (registry != null)
                     {
-                        SplatObjectManager manager = SplatObjectManager.ForDoc(docBox.GetItem());
+                        SplatObjectManager manager = SplatObjectManager.ForDoc(doc);
                         foreach (KrillDefIdentity identity in registry.EnumerateAll())
                         {
-                            InstanceDefinition def = docBox.GetItem().InstanceDefinitions.FindId(identity.DefId);
+                            InstanceDefinition def = doc.InstanceDefinitions.FindId(identity.DefId);
                             if (def == null || def.IsDeleted) continue;
                             RhinoObject[] members = def.GetObjects();
                             if (members == null) continue;
@@ -849,14 +848,14 @@ namespace Krill
 
                 try
                 {
-                    SplatObjectManager manager = SplatObjectManager.ForDoc(docBox.GetItem());
+                    SplatObjectManager manager = SplatObjectManager.ForDoc(doc);
                     int transformedCount = 0;
                     foreach (SplatObject splat in manager.GetAllObjects())
                     {
                         if (splat == null || splat.IsDeleted || splat.DefId == Guid.Empty) continue;
-                        InstanceDefinition def = docBox.GetItem().InstanceDefinitions.FindId(splat.DefId);
+                        InstanceDefinition def = doc.InstanceDefinitions.FindId(splat.DefId);
                         if (def == null || def.IsDeleted) continue;
-                        Transform defTransform = TransformEventHandler.ResolveDefinitionTransform(docBox.GetItem(), splat, def);
+                        Transform defTransform = TransformEventHandler.ResolveDefinitionTransform(doc, splat, def);
                         if (!defTransform.IsIdentity)
                             transformedCount++;
                     }
@@ -872,17 +871,17 @@ namespace Krill
                     + StringTable.GetString96() + missingCount + StringTable.GetString97() + failedCount);
                 if (reloadedCount > 0)
                 {
-                    docBox.GetItem().Views.Redraw();
+                    doc.Views.Redraw();
                     try
                     {
-                        KrillSplatIndexService.EnsureWorldIndexBuild(docBox.GetItem());
+                        KrillSplatIndexService.EnsureWorldIndexBuild(doc);
                     }
                     catch (Exception ex)
                     {
                         KrillLogger.Warn(StringTable.GetString98() + ex.Message);
                     }
                 }
-                PruneProxyListString(docBox.GetItem());
+                PruneProxyListString(doc);
 
                 if (missingProxyIds.Count > 0)
                 {
@@ -907,8 +906,8 @@ namespace Krill
                         {
                             try
                             {
-                                if (docBox.GetItem().Objects.FindId(id) == null) continue;
-                                if (ProxyFileStatusHelper.RelinkFromFolder(docBox.GetItem(), id, folder, true))
+                                if (doc.Objects.FindId(id) == null) continue;
+                                if (ProxyFileStatusHelper.RelinkFromFolder(doc, id, folder, true))
                                     relinked++;
                                 else
                                     notRelinked++;
@@ -918,7 +917,7 @@ namespace Krill
                                 KrillLogger.Error(StringTable.GetString105() + ex.Message);
                             }
                         }
-                        docBox.GetItem().Views.Redraw();
+                        doc.Views.Redraw();
                         KrillLogger.Info(StringTable.GetString106() + relinked + StringTable.GetString107() + notRelinked);
                     }
                     else if (choice == Eto.Forms.DialogResult.No)
@@ -927,7 +926,7 @@ namespace Krill
                         {
                             try
                             {
-                                RhinoObject proxy = docBox.GetItem().Objects.FindId(id);
+                                RhinoObject proxy = doc.Objects.FindId(id);
                                 if (proxy == null) continue;
                                 string name = proxy.Attributes.GetUserString(StringTable.GetString75()) ?? proxy.Attributes.Name ?? StringTable.GetString108();
                                 var fileDialog = new Rhino.UI.OpenFileDialog
@@ -938,7 +937,7 @@ namespace Krill
                                 if (!fileDialog.ShowOpenDialog()) continue;
                                 string selectedFile = fileDialog.FileName;
                                 if (string.IsNullOrEmpty(selectedFile) || !File.Exists(selectedFile)) continue;
-                                if (ProxyFileStatusHelper.RelinkAndReload(docBox.GetItem(), id, selectedFile))
+                                if (ProxyFileStatusHelper.RelinkAndReload(doc, id, selectedFile))
                                     KrillLogger.Info(StringTable.GetString112() + name + StringTable.GetString113() + selectedFile);
                                 else
                                     KrillLogger.Warn(StringTable.GetString114() + name + StringTable.GetString111());
@@ -948,7 +947,7 @@ namespace Krill
                                 KrillLogger.Error(StringTable.GetString105() + ex.Message);
                             }
                         }
-                        docBox.GetItem().Views.Redraw();
+                        doc.Views.Redraw();
                     }
                     else
                     {
@@ -963,8 +962,8 @@ namespace Krill
 
             try
             {
-                CutterVisibilityHelper.RefreshKrillVolumeColors(docBox.GetItem());
-                ApplyScopedLayerVisibility(docBox.GetItem());
+                CutterVisibilityHelper.RefreshKrillVolumeColors(doc);
+                ApplyScopedLayerVisibility(doc);
             }
             catch (Exception ex)
             {
