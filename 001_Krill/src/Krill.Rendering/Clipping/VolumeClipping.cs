@@ -58,8 +58,7 @@ internal static class VolumeClipping
         }
 
         var localToWorld = scopeTransform * volume.LocalToScope;
-        var worldToLocal = localToWorld;
-        var hasInverse = worldToLocal.TryGetInverse(out worldToLocal);
+        var hasInverse = localToWorld.TryGetInverse(out var worldToLocal);
         var bounds = BoundingBox.Empty;
         if (volume.EvalKind == KrillVolumeEvalKind.Aabb && volume.LocalBounds.IsValid)
         {

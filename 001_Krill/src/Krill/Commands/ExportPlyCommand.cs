@@ -620,7 +620,7 @@ namespace Krill.Commands
 
                 // The baked splats are in Rhino model units; convert in place to
                 // the export unit and coordinate frame.
-                SplatCoordinateConversion.RhinoTo3DGS(writeArr, (Krill.Host.KrillUnitSystem)(int)doc.ModelUnitSystem, (Krill.Host.KrillUnitSystem)(int)targetUnit);
+                SplatCoordinateConversion.RhinoTo3DGS(writeArr, (Krill.Host.KrillUnitSystem)doc.ModelUnitSystem, (Krill.Host.KrillUnitSystem)targetUnit);
                 PlyWriter.Write(writeArr, writeSh, targetPath);
 
                 // With volume culling enabled, a sidecar is built next to the

@@ -89,8 +89,7 @@ namespace App.Mathematics
                 {
                     var idef = iref.InstanceDefinition;
                     if (idef == null || idef.IsDeleted) return false;
-                    var type = Krill.Data.KrillUserStringKeys.ReadKrillBlockType(idef);
-                    return type != null;
+                    return Krill.Data.KrillUserStringKeys.ReadKrillBlockType(idef) != null;
                 }
                 if (obj.Attributes == null) return false;
                 if (!string.IsNullOrEmpty(obj.Attributes.GetUserString(StringTable.GetText501()))) return true;

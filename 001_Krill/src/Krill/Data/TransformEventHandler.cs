@@ -1122,8 +1122,7 @@ namespace Krill.Data
             }
 
             // Fallback: if the PointCloud is extremely small or degenerate, use simple translation-only
-            Transform fallbackTranslation = Transform.Translation(centroidActual - centroidOrig);
-            return fallbackTranslation;
+            return Transform.Translation(centroidActual - centroidOrig);
         }
 
         /// <summary>
