@@ -36,7 +36,7 @@ public class KrillPanel : Panel
 {
     private ObservableCollection<SplatObjectViewModel> _splatObjects;
     private TreeGridItemCollection _treeData;
-    private HashSet<Guid> _lastViewportSelectedProxyIds = new HashSet<Guid>();
+    private HashSet<Guid> _lastSyncedSelectionIds = new HashSet<Guid>();
     private Dictionary<Guid, KrillTreeNode> _nodesByRhinoObjectId = new Dictionary<Guid, KrillTreeNode>();
     private Dictionary<Guid, KrillTreeNode> _blockNodesByDefId = new Dictionary<Guid, KrillTreeNode>();
     private readonly HashSet<Guid> _expandedBlockDefIds = new HashSet<Guid>();
@@ -70,9 +70,9 @@ public class KrillPanel : Panel
     private List<(Control Control, bool IsCompact)> _toolbarSlots = new List<(Control, bool)>();
     private int _lastToolbarWidth = -1;
     private const int ToolbarWidthQuantum = 30;
-    private const int Compact = 6;
-    private const int Normal = 28;
-    private const int Gap = 2;
+    private const int CompactSlotWidth = 6;
+    private const int ButtonSlotWidth = 28;
+    private const int SlotSpacing = 2;
     private bool _suppressSelectionSync;
     private bool _dragActive;
     private bool _selectionChangedSinceMouseDown;
@@ -512,7 +512,7 @@ public class KrillPanel : Panel
                 KrillPlugin.ApplyScopedLayerVisibility(doc);
                 Krill.Data.CutterVisibilityHelper.RefreshKrillVolumeColors(doc);
                 DeselectAllKrillObjects(doc);
-                _lastViewportSelectedProxyIds.Clear();
+                _lastSyncedSelectionIds.Clear();
                 try
                 {
                     _suppressSelectionSync = true;
@@ -1352,7 +1352,7 @@ public class KrillPanel : Panel
         catch (Exception ex) { KrillLogger.Warn($"KrillPanel: def.GetObjects threw for '{def.Name}': {ex.Message}"); }
         if (objects == null) return blockNode;
 
-        var nested = KrillPlugin.GetDefRegistry(doc);
+        var registry = KrillPlugin.GetDefRegistry(doc);
 
         foreach (var obj in objects)
         {
@@ -1363,7 +1363,7 @@ public class KrillPanel : Panel
             {
                 var nestedDef = nestedInstance.InstanceDefinition;
                 if (nestedDef == null) continue;
-                var nestedIdentity = nested?.TryGet(nestedDef.Id);
+                var nestedIdentity = registry?.TryGet(nestedDef.Id);
                 if (nestedIdentity == null) continue; // skip non-Krill blocks
 
                 var childBlock = BuildBlockNode(doc, nestedDef, nestedIdentity.Value,
@@ -2519,8 +2519,8 @@ public class KrillPanel : Panel
                 if (def != null && !def.IsDeleted)
                 {
                     doc.InstanceDefinitions.Modify(def, newName, def.Description, true);
-                    var nestedReg = KrillPlugin.GetDefRegistry(doc);
-                    nestedReg?.Refresh(node.DomainId);
+                    var registry = KrillPlugin.GetDefRegistry(doc);
+                    registry?.Refresh(node.DomainId);
                 }
             }
             else if (node.NodeKind == KrillTreeNodeKind.SplatObject && node.RhinoObjectId != Guid.Empty)
@@ -3228,8 +3228,8 @@ public class KrillPanel : Panel
 
         foreach (var (control, isCompact) in _toolbarSlots)
         {
-            int slotW = isCompact ? Compact : Normal;
-            int addW = (currentUsed == 0) ? slotW : currentUsed + Gap + slotW;
+            int slotW = isCompact ? CompactSlotWidth : ButtonSlotWidth;
+            int addW = (currentUsed == 0) ? slotW : currentUsed + SlotSpacing + slotW;
             if (addW > usableWidth && currentRow.Count > 0)
             {
                 rows.Add(currentRow);
@@ -3249,7 +3249,7 @@ public class KrillPanel : Panel
             var rowStack = new StackLayout
             {
                 Orientation = Orientation.Horizontal,
-                Spacing = Gap,
+                Spacing = SlotSpacing,
                 VerticalContentAlignment = VerticalAlignment.Center,
             };
             foreach (var c in row) rowStack.Items.Add(c);
@@ -3323,7 +3323,7 @@ public class KrillPanel : Panel
             }
             // The viewport now holds the tree's selection: the viewport → tree sync has nothing to bring back.
             tracked.UnionWith(desiredCopy);
-            _lastViewportSelectedProxyIds = tracked;
+            _lastSyncedSelectionIds = tracked;
             doc2.Views.Redraw();
             RhinoApp.SetFocusToMainWindow();
         });
@@ -3364,7 +3364,7 @@ public class KrillPanel : Panel
                     selectedViewModelIds.Add(instanceObj.Id);
                     if (_blockNodesByDefId.TryGetValue(instDef.Id, out var blockNode))
                     {
-                        if (!_lastViewportSelectedProxyIds.Contains(instanceObj.Id)) blockNode.ViewportIRefId = instanceObj.Id;
+                        if (!_lastSyncedSelectionIds.Contains(instanceObj.Id)) blockNode.ViewportIRefId = instanceObj.Id;
                         inspectorNodes.Add(blockNode);
                     }
                     else
@@ -3405,8 +3405,8 @@ public class KrillPanel : Panel
         // to what we last applied.
         var combinedTracked = new HashSet<Guid>(selectedViewModelIds);
         foreach (var dId in selectedBlockDefIds) combinedTracked.Add(dId);
-        if (_lastViewportSelectedProxyIds.SetEquals(combinedTracked)) return;
-        _lastViewportSelectedProxyIds = combinedTracked;
+        if (_lastSyncedSelectionIds.SetEquals(combinedTracked)) return;
+        _lastSyncedSelectionIds = combinedTracked;
 
         var viewModelSnapshot = new HashSet<Guid>(selectedViewModelIds);
         var blockDefSnapshot = new HashSet<Guid>(selectedBlockDefIds);

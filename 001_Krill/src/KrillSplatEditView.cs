@@ -267,7 +267,7 @@ public sealed class KrillSplatEditView : Panel {
     _accept.Click += (_, _) => OnAccept();
     _restoreAll.Click += (_, _) => OnRestoreAll();
 
-    var minRow = new StackLayout {
+    var rangeRow = new StackLayout {
       Orientation = Orientation.Horizontal,
       Spacing = 4,
       VerticalContentAlignment = VerticalAlignment.Center,
@@ -288,7 +288,7 @@ public sealed class KrillSplatEditView : Panel {
         Divider(),
         new Label { Text = "SIZE FILTER", Font = SystemFonts.Bold(8) },
         _slider,
-        minRow,
+        rangeRow,
         buttonRow,
       }
     };

@@ -256,9 +256,9 @@ public sealed class KrillRelightSpikeOpacityWeightCommand : Command
     {
         bool weighted = KrillRelightState.OpacityWeightReception =
             !KrillRelightState.OpacityWeightReception;
-        string mode_ = weighted ? "COVERAGE-WEIGHTED" : "FULL (all pixels)";
-        KrillLogger.Info($"Relight opacity-weighted reception: {mode_}.");
-        RhinoApp.WriteLine($"Krill: relight opacity-weighted reception = {mode_}.");
+        string receptionLabel = weighted ? "COVERAGE-WEIGHTED" : "FULL (all pixels)";
+        KrillLogger.Info($"Relight opacity-weighted reception: {receptionLabel}.");
+        RhinoApp.WriteLine($"Krill: relight opacity-weighted reception = {receptionLabel}.");
         doc.Views.Redraw();
         return Result.Success;
     }
@@ -450,15 +450,15 @@ public sealed class KrillSplatEditCommand : Command
             return Result.Cancel;
         }
 
-        var set = SplatObjectManager.ForDoc(doc).GetAllObjects()
+        var splatObject = SplatObjectManager.ForDoc(doc).GetAllObjects()
             .FirstOrDefault(o => o != null && !o.IsDeleted && o.DefId == defId && o.SplatData is { Length: > 0 });
-        if (set == null)
+        if (splatObject == null)
         {
             Rhino.RhinoApp.WriteLine("KrillSplatEdit: the selected block carries no loaded splat data.");
             return Result.Cancel;
         }
 
-        if (!SplatSelectionManager.StartSelection(doc, set)) return Result.Cancel;
+        if (!SplatSelectionManager.StartSelection(doc, splatObject)) return Result.Cancel;
         return Result.Success;
     }
 }

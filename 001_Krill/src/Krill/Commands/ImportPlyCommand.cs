@@ -624,8 +624,8 @@ namespace Krill.Commands
                 }
 
                 // Use KrillPlugin.GetDefRegistry so commit/import share the same registry instance.
-                var blockReg = KrillPlugin.GetDefRegistry(doc);
-                KrillDefWriter.Set(def, "Krill_BlockType", "splat", blockReg);
+                var registry = KrillPlugin.GetDefRegistry(doc);
+                KrillDefWriter.Set(def, "Krill_BlockType", "splat", registry);
 
                 // Capture def ids on the SplatObject.
                 splatObject.DefId = def.Id;

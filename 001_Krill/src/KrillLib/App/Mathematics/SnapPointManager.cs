@@ -223,14 +223,14 @@ internal static class SnapPointManager
 			{
 				inExcludedCommand = string.Equals(e?.CommandEnglishName, StringTable.nB(), StringComparison.OrdinalIgnoreCase);
 			}
-			RhinoDoc rhinoDoc = e?.Document ?? RhinoDoc.ActiveDoc;
-			if (!IsSnapActive(rhinoDoc, requireGetPoint: false))
+			RhinoDoc doc = e?.Document ?? RhinoDoc.ActiveDoc;
+			if (!IsSnapActive(doc, requireGetPoint: false))
 			{
 				return;
 			}
-			if (rhinoDoc != null)
+			if (doc != null)
 			{
-				KrillSplatIndexService.EnsureWorldIndexBuild(rhinoDoc);
+				KrillSplatIndexService.EnsureWorldIndexBuild(doc);
 			}
 		}
 		catch (Exception ex)
@@ -291,8 +291,8 @@ internal static class SnapPointManager
 		}
 		if (requireGetPoint)
 		{
-			RhinoDoc? rhinoDoc = doc ?? RhinoDoc.ActiveDoc;
-			if (rhinoDoc == null || !rhinoDoc.InGetPoint)
+			RhinoDoc? document = doc ?? RhinoDoc.ActiveDoc;
+			if (document == null || !document.InGetPoint)
 			{
 				return false;
 			}
@@ -373,8 +373,8 @@ internal static class SnapPointManager
 		{
 			return;
 		}
-		KrillSplatWorldIndex krillSplatWorldIndex = KrillSplatIndexService.TryGetWorldIndex(document);
-		if (krillSplatWorldIndex == null)
+		KrillSplatWorldIndex index = KrillSplatIndexService.TryGetWorldIndex(document);
+		if (index == null)
 		{
 			KrillSplatIndexService.EnsureWorldIndexBuild(document);
 			return;
@@ -407,7 +407,7 @@ internal static class SnapPointManager
 		{
 			limit = depthLimit;
 		}
-		PickAndShow(document, mainViewport, line, x, y, limit, sticky: false, krillSplatWorldIndex);
+		PickAndShow(document, mainViewport, line, x, y, limit, sticky: false, index);
 		if (IdleDispatcher.CanPick())
 		{
 			if (probePending)
@@ -433,24 +433,24 @@ internal static class SnapPointManager
 	private static void ProcessRequest()
 	{
 		probePending = false;
-		RhinoView? rhinoView = probeView;
-		if (rhinoView == null)
+		RhinoView? view = probeView;
+		if (view == null)
 		{
 			return;
 		}
-		RhinoDoc document = rhinoView.Document;
+		RhinoDoc document = view.Document;
 		if (document == null)
 		{
 			return;
 		}
-		KrillSplatWorldIndex krillSplatWorldIndex = KrillSplatIndexService.TryGetWorldIndex(document);
-		if (krillSplatWorldIndex == null)
+		KrillSplatWorldIndex index = KrillSplatIndexService.TryGetWorldIndex(document);
+		if (index == null)
 		{
 			return;
 		}
 		int x = probeX;
 		int y = probeY;
-		RhinoViewport mainViewport = rhinoView.MainViewport;
+		RhinoViewport mainViewport = view.MainViewport;
 		Line line;
 		if (mainViewport == null || !TryGetCursorLine(mainViewport, x, y, out line))
 		{
@@ -505,16 +505,16 @@ internal static class SnapPointManager
 		bool snapBeyondLimit = snapCloudId != Guid.Empty && snapDepth > limit.Value;
 		if (noSnapOrMissed || snapBeyondLimit)
 		{
-			PickAndShow(document, mainViewport, line, x, y, limit, sticky: true, krillSplatWorldIndex);
+			PickAndShow(document, mainViewport, line, x, y, limit, sticky: true, index);
 		}
 	}
 
-	private static void PickAndShow(RhinoDoc document, RhinoViewport viewport, Line cursorLine, int x, int y, double? aabbLimit, bool sticky, KrillSplatWorldIndex index)
+	private static void PickAndShow(RhinoDoc document, RhinoViewport viewport, Line cursorLine, int x, int y, double? maxRayDepth, bool sticky, KrillSplatWorldIndex index)
 	{
 		double searchRadius;
-		Point3d? pick = FindPickPoint(index, cursorLine, viewport, aabbLimit, out searchRadius);
+		Point3d? pick = FindPickPoint(index, cursorLine, viewport, maxRayDepth, out searchRadius);
 		bool usedFallback = false;
-		if (!pick.HasValue && aabbLimit.HasValue)
+		if (!pick.HasValue && maxRayDepth.HasValue)
 		{
 			usedFallback = true;
 			depthLimit = null;
@@ -529,7 +529,7 @@ internal static class SnapPointManager
 		}
 		if (KrillLogger.IsDebugEnabled)
 		{
-			KrillLogger.Debug(string.Concat(StringTable.ng(), x, StringTable.GetString118(), y, StringTable.nd(), StringTable.nE(), aabbLimit.HasValue ? aabbLimit.Value.ToString(StringTable.nF()) : StringTable.mv(), StringTable.GetString153(), StringTable.nH(), usedFallback, StringTable.nh(), sticky, StringTable.GetString153(), StringTable.nI(), pick.HasValue ? (StringTable.GetText563() + pick.Value.X.ToString(StringTable.nF()) + StringTable.GetString118() + pick.Value.Y.ToString(StringTable.nF()) + StringTable.GetString118() + pick.Value.Z.ToString(StringTable.nF()) + StringTable.nJ() + searchRadius.ToString(StringTable.nj())) : StringTable.ni()));
+			KrillLogger.Debug(string.Concat(StringTable.ng(), x, StringTable.GetString118(), y, StringTable.nd(), StringTable.nE(), maxRayDepth.HasValue ? maxRayDepth.Value.ToString(StringTable.nF()) : StringTable.mv(), StringTable.GetString153(), StringTable.nH(), usedFallback, StringTable.nh(), sticky, StringTable.GetString153(), StringTable.nI(), pick.HasValue ? (StringTable.GetText563() + pick.Value.X.ToString(StringTable.nF()) + StringTable.GetString118() + pick.Value.Y.ToString(StringTable.nF()) + StringTable.GetString118() + pick.Value.Z.ToString(StringTable.nF()) + StringTable.nJ() + searchRadius.ToString(StringTable.nj())) : StringTable.ni()));
 		}
 		if (!pick.HasValue)
 		{
@@ -614,7 +614,7 @@ internal static class SnapPointManager
 		}
 	}
 
-	private static Point3d? FindPickPoint(KrillSplatWorldIndex index, Line cursorLine, RhinoViewport viewport, double? aabbLimit, out double searchRadius)
+	private static Point3d? FindPickPoint(KrillSplatWorldIndex index, Line cursorLine, RhinoViewport viewport, double? maxRayDepth, out double searchRadius)
 	{
 		Point3d origin;
 		Vector3d direction;
@@ -656,7 +656,7 @@ internal static class SnapPointManager
 		int hitIndex = -1;
 		double hitDepth = double.MaxValue;
 		double hitDistance = double.MaxValue;
-		double maxDepth = Math.Min(length, aabbLimit ?? double.MaxValue);
+		double maxDepth = Math.Min(length, maxRayDepth ?? double.MaxValue);
 		for (int i = 0; i < coarseCentres.Length; i++)
 		{
 			Vector3d offset = coarseCentres[i] - origin;
@@ -783,12 +783,12 @@ internal static class SnapPointManager
 		return samples;
 	}
 
-	private static void ShowSnapCloud(RhinoDoc document, List<Point3d> sortedCandidates, Point3d snapPointValue, double searchRadius)
+	private static void ShowSnapCloud(RhinoDoc document, List<Point3d> candidates, Point3d snapPointValue, double searchRadius)
 	{
 		PointCloud pointCloud = new PointCloud();
-		foreach (Point3d sortedCandidate in sortedCandidates)
+		foreach (Point3d candidate in candidates)
 		{
-			pointCloud.Add(sortedCandidate);
+			pointCloud.Add(candidate);
 		}
 		bool undoRecordingEnabled = document.UndoRecordingEnabled;
 		bool modified = document.Modified;
@@ -829,7 +829,7 @@ internal static class SnapPointManager
 		SnapPointDisplay? snapPointDisplay = display;
 		if (snapPointDisplay != null)
 		{
-			snapPointDisplay.Show(sortedCandidates, snapPointValue);
+			snapPointDisplay.Show(candidates, snapPointValue);
 		}
 	}
 

@@ -272,8 +272,8 @@ namespace Krill.Rendering.Cutters {
             var triangleVertices = new List<float>(1024);
             var triangleIndices = new List<int>(1024);
             int nodeOffset = 0;
-            int triangleOffset = 0;
-            int triangleIndexOffset = 0;
+            int indexOffset = 0;
+            int triangleBase = 0;
 
             foreach (var id in orderedCutterIds) {
                 if (doc.Objects.FindId(id) is not RhinoObject cutterObj || cutterObj.IsDeleted) {
@@ -296,20 +296,20 @@ namespace Krill.Rendering.Cutters {
                     triangleVertices.Add(tri.VertexC.X); triangleVertices.Add(tri.VertexC.Y); triangleVertices.Add(tri.VertexC.Z); triangleVertices.Add(0f);
                 }
                 for (int i = 0; i < result.TriangleIndices.Length; i++) {
-                    triangleIndices.Add(result.TriangleIndices[i] + triangleIndexOffset);
+                    triangleIndices.Add(result.TriangleIndices[i] + triangleBase);
                 }
 
                 for (int i = 0; i < result.Nodes.Length; i++) {
                     var node = result.Nodes[i];
                     int left = node.Left >= 0 ? node.Left + nodeOffset : -1;
                     int right = node.Right >= 0 ? node.Right + nodeOffset : -1;
-                    int firstTri = node.FirstTri >= 0 ? node.FirstTri + triangleOffset : -1;
+                    int firstTri = node.FirstTri >= 0 ? node.FirstTri + indexOffset : -1;
                     AppendCutterNode(nodeBytes, node.Min, left, node.Max, right, firstTri, node.TriCount);
                 }
 
                 nodeOffset += result.Nodes.Length;
-                triangleOffset += result.TriangleIndices.Length;
-                triangleIndexOffset += result.Triangles.Length;
+                indexOffset += result.TriangleIndices.Length;
+                triangleBase += result.Triangles.Length;
             }
 
             UploadBufferData(nodesBufferId, nodeBytes.ToArray());
@@ -325,7 +325,7 @@ namespace Krill.Rendering.Cutters {
             long totalBytesCount = nodeBytesCount + descBytesCount + triVerticesBytesCount + triIndicesBytesCount;
 
             KrillLogger.Info(
-                $"[CUTTER] Prepared {orderedCutterIds.Count} cutter objects | nodes={nodeOffset:N0} tris={triangleIndexOffset:N0} | " +
+                $"[CUTTER] Prepared {orderedCutterIds.Count} cutter objects | nodes={nodeOffset:N0} tris={triangleBase:N0} | " +
                 $"BVH build={totalCutterBvhBuildTimeMs:0.#}ms upload={(totalUploadTimeMs - totalCutterBvhBuildTimeMs):0.#}ms VRAM={(totalBytesCount / 1024)}KB");
         }
 
@@ -355,8 +355,8 @@ namespace Krill.Rendering.Cutters {
         private void UploadCutterDescriptors(RhinoDoc doc, IReadOnlyList<SplatObject> descriptorObjects, List<Guid> orderedCutterIds, int maxCuttersPerObject) {
             EnsureBuffer(ref objectCuttersBufferId);
 
-            var cutterObjects = new int[Math.Max(1, descriptorObjects.Count * 20)];
-            Array.Fill(cutterObjects, -1);
+            var objectCutters = new int[Math.Max(1, descriptorObjects.Count * 20)];
+            Array.Fill(objectCutters, -1);
 
             var cutterIndices = new Dictionary<Guid, int>();
             for (int i = 0; i < orderedCutterIds.Count; i++) {
@@ -368,7 +368,7 @@ namespace Krill.Rendering.Cutters {
                 int offset = i * 20;
 
                 if (obj == null || obj.IsDeleted || !obj.IsEnabled) {
-                    cutterObjects[offset] = 0;
+                    objectCutters[offset] = 0;
                     continue;
                 }
 
@@ -379,14 +379,14 @@ namespace Krill.Rendering.Cutters {
                     }
 
                     if (cutterIndices.TryGetValue(cutterId, out int idx)) {
-                        cutterObjects[offset + 1 + count] = idx;
+                        objectCutters[offset + 1 + count] = idx;
                         count++;
                     }
                 }
-                cutterObjects[offset] = count;
+                objectCutters[offset] = count;
             }
 
-            UploadIndexBuffer(objectCuttersBufferId, cutterObjects);
+            UploadIndexBuffer(objectCuttersBufferId, objectCutters);
         }
 
         private void UploadCutterInvDynamicMatrices(RhinoDoc doc, List<Guid> orderedCutterIds) {

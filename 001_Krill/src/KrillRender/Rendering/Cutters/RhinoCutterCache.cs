@@ -14,7 +14,7 @@ namespace Krill.Rendering.Cutters {
             public required CutterBvhBuilder.Result Result { get; init; }
             public required BoundingBox Bounds { get; init; }
             public required int VertexCount { get; init; }
-            public required int faceCount { get; init; }
+            public required int FaceCount { get; init; }
         }
 
         public bool TryGet(Guid id, out CutterBvhBuilder.Result? result) {
@@ -45,7 +45,7 @@ namespace Krill.Rendering.Cutters {
             var (vertexCount, faceCount, bb) = GetGeometryMetrics(obj);
 
             if (cache.TryGetValue(id, out var entry)) {
-                if (entry.VertexCount == vertexCount && entry.faceCount == faceCount && entry.Bounds.IsValid && bb.IsValid) {
+                if (entry.VertexCount == vertexCount && entry.FaceCount == faceCount && entry.Bounds.IsValid && bb.IsValid) {
                     if (entry.Bounds.Min.DistanceTo(bb.Min) < 0.001 && entry.Bounds.Max.DistanceTo(bb.Max) < 0.001) {
                         return entry.Result;
                     }
@@ -60,7 +60,7 @@ namespace Krill.Rendering.Cutters {
                 Result = bvhResult,
                 Bounds = bb,
                 VertexCount = vertexCount,
-                faceCount = faceCount
+                FaceCount = faceCount
             };
 
             return bvhResult;
