@@ -6,32 +6,32 @@ namespace Krill.Data.Hlod;
 /// </summary>
 public sealed class KrillLodMortonBasis
 {
-    private readonly int bitsPerAxis;
-    private readonly int depth;
-    private readonly bool[] flags;
-    private readonly int[] offsets;
+    private readonly int splatCount;
+    private readonly int exemptCount;
+    private readonly bool[] exempt;
+    private readonly int[] mortonOrder;
     private readonly ulong[] codes;
-    private readonly int[] order;
+    private readonly int[] storageOrder;
 
-    internal KrillLodMortonBasis(int bitsPerAxis,
-                                 int depth,
-                                 bool[] flags,
-                                 int[] offsets,
+    internal KrillLodMortonBasis(int splatCount,
+                                 int exemptCount,
+                                 bool[] exempt,
+                                 int[] mortonOrder,
                                  ulong[] codes,
-                                 int[] order)
+                                 int[] storageOrder)
     {
-        this.bitsPerAxis = bitsPerAxis;
-        this.depth = depth;
-        this.flags = flags;
-        this.offsets = offsets;
+        this.splatCount = splatCount;
+        this.exemptCount = exemptCount;
+        this.exempt = exempt;
+        this.mortonOrder = mortonOrder;
         this.codes = codes;
-        this.order = order;
+        this.storageOrder = storageOrder;
     }
 
-    internal int BitsPerAxis => bitsPerAxis;
-    internal int Depth => depth;
-    internal bool[] Flags => flags;
-    internal int[] Offsets => offsets;
+    internal int SplatCount => splatCount;
+    internal int ExemptCount => exemptCount;
+    internal bool[] Exempt => exempt;
+    internal int[] MortonOrder => mortonOrder;
     internal ulong[] Codes => codes;
-    internal int[] Order => order;
+    internal int[] StorageOrder => storageOrder;
 }

@@ -25,36 +25,36 @@ public static class KrillLodNestedClusterer
 
         long start = Stopwatch.GetTimestamp();
         bool[] exempt;
-        int leafCount;
+        int exemptCount;
         int eligible;
         int[] mortonOrder;
         ulong[] mortonCodes;
-        int[] identityOrder;
+        int[] storageOrder;
         KrillLodMortonBasis basis;
-        if (reuseBasis != null && reuseBasis.BitsPerAxis == count)
+        if (reuseBasis != null && reuseBasis.SplatCount == count)
         {
             basis = reuseBasis;
-            exempt = reuseBasis.Flags;
-            leafCount = reuseBasis.Depth;
-            eligible = count - leafCount;
-            mortonOrder = reuseBasis.Offsets;
+            exempt = reuseBasis.Exempt;
+            exemptCount = reuseBasis.ExemptCount;
+            eligible = count - exemptCount;
+            mortonOrder = reuseBasis.MortonOrder;
             mortonCodes = reuseBasis.Codes;
-            identityOrder = reuseBasis.Order;
+            storageOrder = reuseBasis.StorageOrder;
         }
         else
         {
             bool cull = selfDiameterCap > 0 && leafVisibleDiameters.Length >= count;
             exempt = new bool[count];
-            leafCount = 0;
+            exemptCount = 0;
             if (cull)
                 for (int i = 0; i < count; i++)
                     if (leafVisibleDiameters[i] > selfDiameterCap)
                     {
                         exempt[i] = true;
-                        leafCount++;
+                        exemptCount++;
                     }
 
-            eligible = count - leafCount;
+            eligible = count - exemptCount;
             double minX = double.MaxValue, minY = double.MaxValue, minZ = double.MaxValue;
             double maxX = double.MinValue, maxY = double.MinValue, maxZ = double.MinValue;
             for (int i = 0; i < count; i++)
@@ -98,25 +98,25 @@ public static class KrillLodNestedClusterer
                 StableSortRunsByInputIndex(mortonCodes, mortonOrder);
             }
 
-            identityOrder = new int[count];
-            Array.Copy(mortonOrder, identityOrder, eligible);
-            if (leafCount > 0)
+            storageOrder = new int[count];
+            Array.Copy(mortonOrder, storageOrder, eligible);
+            if (exemptCount > 0)
             {
                 int next = eligible;
                 for (int i = 0; i < count; i++)
                     if (exempt[i])
-                        identityOrder[next++] = i;
+                        storageOrder[next++] = i;
             }
             if (stageTimings != null) stageTimings.SortSeconds += ElapsedSeconds(ref start);
-            basis = new KrillLodMortonBasis(count, leafCount, exempt, mortonOrder, mortonCodes, identityOrder);
+            basis = new KrillLodMortonBasis(count, exemptCount, exempt, mortonOrder, mortonCodes, storageOrder);
         }
 
-        int[] sortedTargets = new int[levelCount];
-        for (int level = 0; level < levelCount; level++) sortedTargets[level] = level;
-        int[] sortedByTarget = targets.ToArray();
-        Array.Sort(sortedTargets, (left, right) => sortedByTarget[left] == sortedByTarget[right]
+        int[] levelsByTarget = new int[levelCount];
+        for (int level = 0; level < levelCount; level++) levelsByTarget[level] = level;
+        int[] targetValues = targets.ToArray();
+        Array.Sort(levelsByTarget, (left, right) => targetValues[left] == targetValues[right]
             ? left.CompareTo(right)
-            : sortedByTarget[left].CompareTo(sortedByTarget[right]));
+            : targetValues[left].CompareTo(targetValues[right]));
 
         PriorityQueue<ClusterNode, (int NegativeCount, int Creation)> heap = new();
         List<ClusterNode> unsplittable = new();
@@ -129,7 +129,7 @@ public static class KrillLodNestedClusterer
 
         List<ClusterNode> partitionChildren = new();
 
-        foreach (int targetIndex in sortedTargets)
+        foreach (int targetIndex in levelsByTarget)
         {
             int target = Math.Max(1, targets[targetIndex]);
             while (heap.Count > 0 && heap.Count + unsplittable.Count < target)
@@ -196,7 +196,7 @@ public static class KrillLodNestedClusterer
                 });
 
             int slotCounter = nodeCount;
-            if (leafCount > 0)
+            if (exemptCount > 0)
                 for (int i = 0; i < count; i++)
                     if (exempt[i])
                         memberships[i] = slotCounter++;
@@ -206,7 +206,7 @@ public static class KrillLodNestedClusterer
             if (stageTimings != null) stageTimings.SnapshotSeconds += ElapsedSeconds(ref start);
         }
 
-        return new KrillLodNestedClusteringResult(levelMemberships, levelClusterCounts, identityOrder, basis);
+        return new KrillLodNestedClusteringResult(levelMemberships, levelClusterCounts, storageOrder, basis);
     }
 
     private static double ElapsedSeconds(ref long marker)

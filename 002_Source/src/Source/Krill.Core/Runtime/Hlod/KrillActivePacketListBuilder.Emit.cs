@@ -17,18 +17,18 @@ public sealed partial class KrillActivePacketListBuilder
     /// when the asset's packet span moved or changed length. Packets without a region or with a level
     /// outside 0..6, or a region without leaf packets, make the asset use the fallback.
     /// </summary>
-    private InstanceScratch GetInstanceScratch(in RuntimeAssetRecord asset, ReadOnlySpan<RuntimePacketRecord> packets, int firstPacket, int endPacket)
+    private AssetRegionTable GetAssetRegionTable(in RuntimeAssetRecord asset, ReadOnlySpan<RuntimePacketRecord> packets, int firstPacket, int endPacket)
     {
         int packetCount = endPacket - firstPacket;
-        if (candidateData.TryGetValue(asset.AssetId, out InstanceScratch? cached)
-            && cached.SourceIndex == firstPacket
-            && cached.ChildIndices.Length == packetCount)
+        if (assetRegionTables.TryGetValue(asset.AssetId, out AssetRegionTable? cached)
+            && cached.FirstPacket == firstPacket
+            && cached.PacketOffsets.Length == packetCount)
         {
             return cached;
         }
 
-        var scratch = new InstanceScratch { SourceIndex = firstPacket, ChildIndices = new int[packetCount] };
-        candidateData[asset.AssetId] = scratch;
+        var scratch = new AssetRegionTable { FirstPacket = firstPacket, PacketOffsets = new int[packetCount] };
+        assetRegionTables[asset.AssetId] = scratch;
         int regionCount = 0;
         for (int i = firstPacket; i < endPacket; i++)
         {
@@ -43,22 +43,22 @@ public sealed partial class KrillActivePacketListBuilder
         }
 
         int slots = regionCount * KrillRuntimeSnapshot.MaxLodLevels;
-        scratch.PacketCount = regionCount;
-        scratch.PacketBounds = new KrillAabb[regionCount];
-        Array.Fill(scratch.PacketBounds, KrillAabb.Empty);
+        scratch.RegionCount = regionCount;
+        scratch.RegionBounds = new KrillAabb[regionCount];
+        Array.Fill(scratch.RegionBounds, KrillAabb.Empty);
         scratch.LevelErrors = new float[slots];
         Array.Fill(scratch.LevelErrors, float.NegativeInfinity);
         scratch.LevelSplatCounts = new int[slots];
-        scratch.ScratchLevels = new int[slots + 1];
+        scratch.RunStarts = new int[slots + 1];
         for (int i = firstPacket; i < endPacket; i++)
         {
             RuntimePacketRecord packet = packets[i];
             int slot = packet.RegionId * KrillRuntimeSnapshot.MaxLodLevels + packet.LodLevel;
-            scratch.ScratchLevels[slot + 1]++;
+            scratch.RunStarts[slot + 1]++;
             scratch.LevelSplatCounts[slot] += Math.Max(0, packet.SourceCount);
             scratch.LevelErrors[slot] = MathF.Max(scratch.LevelErrors[slot], packet.ErrorMetric);
-            KrillAabb bounds = scratch.PacketBounds[packet.RegionId];
-            scratch.PacketBounds[packet.RegionId] = !bounds.IsValid
+            KrillAabb bounds = scratch.RegionBounds[packet.RegionId];
+            scratch.RegionBounds[packet.RegionId] = !bounds.IsValid
                 ? packet.LocalBounds
                 : packet.LocalBounds.IsValid
                     ? new KrillAabb(KrillVector3.Min(bounds.Min, packet.LocalBounds.Min), KrillVector3.Max(bounds.Max, packet.LocalBounds.Max))
@@ -67,7 +67,7 @@ public sealed partial class KrillActivePacketListBuilder
 
         for (int region = 0; region < regionCount; region++)
         {
-            if (scratch.ScratchLevels[region * KrillRuntimeSnapshot.MaxLodLevels + 1] == 0)
+            if (scratch.RunStarts[region * KrillRuntimeSnapshot.MaxLodLevels + 1] == 0)
             {
                 scratch.UseFallback = true;
                 return scratch;
@@ -77,14 +77,14 @@ public sealed partial class KrillActivePacketListBuilder
         // Prefix sums: ScratchLevels[slot] .. ScratchLevels[slot + 1] is the slot's run in ChildIndices.
         for (int slot = 0; slot < slots; slot++)
         {
-            scratch.ScratchLevels[slot + 1] += scratch.ScratchLevels[slot];
+            scratch.RunStarts[slot + 1] += scratch.RunStarts[slot];
         }
 
-        int[] cursor = scratch.ScratchLevels[..slots];
+        int[] cursor = scratch.RunStarts[..slots];
         for (int i = firstPacket; i < endPacket; i++)
         {
             RuntimePacketRecord packet = packets[i];
-            scratch.ChildIndices[cursor[packet.RegionId * KrillRuntimeSnapshot.MaxLodLevels + packet.LodLevel]++] = i - firstPacket;
+            scratch.PacketOffsets[cursor[packet.RegionId * KrillRuntimeSnapshot.MaxLodLevels + packet.LodLevel]++] = i - firstPacket;
         }
 
         return scratch;
@@ -110,7 +110,7 @@ public sealed partial class KrillActivePacketListBuilder
         {
             InstanceEntry entry = regionalEntries[entryIndex];
             RuntimeInstanceRecord instance = snapshot.Instances[entry.InstanceIndex];
-            InstanceScratch scratch = entry.Scratch;
+            AssetRegionTable scratch = entry.Scratch;
             for (int region = 0; region < entry.SlotCount; region++)
             {
                 int slot = entry.BaseSlot + region;
@@ -121,9 +121,9 @@ public sealed partial class KrillActivePacketListBuilder
                 }
 
                 int run = region * KrillRuntimeSnapshot.MaxLodLevels + level;
-                for (int i = scratch.ScratchLevels[run]; i < scratch.ScratchLevels[run + 1]; i++)
+                for (int i = scratch.RunStarts[run]; i < scratch.RunStarts[run + 1]; i++)
                 {
-                    int packetIndex = entry.AssetFirstPacket + scratch.ChildIndices[i];
+                    int packetIndex = entry.AssetFirstPacket + scratch.PacketOffsets[i];
                     KrillAabb worldBounds = packets[packetIndex].LocalBounds.Transform(in instance.LocalToWorld);
                     if (slotFullyVisible[slot] || context.Frustum.Intersects(in worldBounds))
                     {

@@ -24,12 +24,12 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
 
     private const float FullnessRatioFloor = 0.03f;
 
-    private const int MinimalSplatTargetFloor = 4096;
+    private const int StickyLodPruneMinEntries = 4096;
 
-    private const int MinimalRegionCountFloor = 16;
+    private const int StickyLodPruneEntriesPerInstance = 16;
 
     /// <summary>Minimum leaf packet count for the per-region path.</summary>
-    private const int InstanceStickyRecordCountFloor = 256;
+    private const int RegionalPathMinLeafPackets = 256;
 
     private const int RequestedDetailBudgetSplatsDefault = 1048576;
 
@@ -84,7 +84,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
 
     private long[] sortScratch = [];
 
-    private readonly Dictionary<Guid, InstanceScratch> candidateData = [];
+    private readonly Dictionary<Guid, AssetRegionTable> assetRegionTables = [];
 
     /// <summary>Last path and level per instance and viewport, for flip statistics.</summary>
     private readonly Dictionary<(Guid Id, int Viewport), (byte Path, short Level)> lastPathAndLevel = [];
@@ -103,7 +103,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
 
     private long[] packetCoarsenKeys = [];
 
-    private int[] packetCoarsenItems = [];
+    private int[] packetCoarsenEntries = [];
 
     private int[] packetCoarsenRegions = [];
 
@@ -185,9 +185,9 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
             levelIndexHintSlots = 0;
         }
 
-        if (candidateData.Count > ScratchCachePruneThreshold)
+        if (assetRegionTables.Count > ScratchCachePruneThreshold)
         {
-            candidateData.Clear();
+            assetRegionTables.Clear();
         }
 
         regionalEntries.Clear();
@@ -377,7 +377,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
         }
 
         int leafSlot = lodBase;
-        if (leafSlot >= snapshot.AssetLodPacketCounts.Count || snapshot.AssetLodPacketCounts[leafSlot] < InstanceStickyRecordCountFloor)
+        if (leafSlot >= snapshot.AssetLodPacketCounts.Count || snapshot.AssetLodPacketCounts[leafSlot] < RegionalPathMinLeafPackets)
         {
             return false;
         }
@@ -456,8 +456,8 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
         }
 
         float maxScale = MaxAxisScale(in instance.LocalToWorld);
-        InstanceScratch scratch = GetInstanceScratch(in asset, packets, firstPacket, endPacket);
-        int regionCount = scratch.PacketCount;
+        AssetRegionTable scratch = GetAssetRegionTable(in asset, packets, firstPacket, endPacket);
+        int regionCount = scratch.RegionCount;
         if (scratch.UseFallback || regionCount <= 0)
         {
             EmitAssetPackets(snapshot, in context, in instance, instanceIndex, packets, firstPacket, endPacket, volumeExpansion, destination);
@@ -469,7 +469,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
         float[] levelErrors = scratch.LevelErrors;
         KrillVector3 cameraPosition = context.Camera.Position;
         bool orthographic = context.Camera.IsOrthographic;
-        KrillAabb[] regionBounds = scratch.PacketBounds;
+        KrillAabb[] regionBounds = scratch.RegionBounds;
         for (int region = 0; region < regionCount; region++)
         {
             KrillAabb localBounds = regionBounds[region];
@@ -696,14 +696,14 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
                     {
                         int size = Math.Max(coarsenCount + 1, Math.Max(64, packetCoarsenKeys.Length * 2));
                         Array.Resize(ref packetCoarsenKeys, size);
-                        Array.Resize(ref packetCoarsenItems, size);
+                        Array.Resize(ref packetCoarsenEntries, size);
                         Array.Resize(ref packetCoarsenRegions, size);
                     }
 
                     float distance = slotDistances[slot];
                     uint distanceBits = BitConverter.SingleToUInt32Bits(float.IsFinite(distance) ? MathF.Max(distance, 0f) : float.MaxValue);
                     packetCoarsenKeys[coarsenCount] = ((long)~distanceBits << 24) | (uint)(coarsenCount & 0xFFFFFF);
-                    packetCoarsenItems[coarsenCount] = entryIndex;
+                    packetCoarsenEntries[coarsenCount] = entryIndex;
                     packetCoarsenRegions[coarsenCount] = region;
                     coarsenCount++;
                 }
@@ -717,7 +717,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
                 for (int order = 0; order < coarsenCount && postTotal > fitBudget; order++)
                 {
                     int item = (int)(packetCoarsenKeys[order] & 0xFFFFFFL);
-                    InstanceEntry entry = regionalEntries[packetCoarsenItems[item]];
+                    InstanceEntry entry = regionalEntries[packetCoarsenEntries[item]];
                     int region = packetCoarsenRegions[item];
                     int slot = entry.BaseSlot + region;
                     int current = candidateLevels[slot];
@@ -1070,7 +1070,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
     private void PruneStickyLodLevels(KrillRuntimeSnapshot snapshot)
     {
         int instanceCount = snapshot.Instances.Count;
-        if (stickyLodLevels.Count <= MinimalSplatTargetFloor || stickyLodLevels.Count <= MinimalRegionCountFloor * Math.Max(1, instanceCount))
+        if (stickyLodLevels.Count <= StickyLodPruneMinEntries || stickyLodLevels.Count <= StickyLodPruneEntriesPerInstance * Math.Max(1, instanceCount))
         {
             return;
         }
@@ -1443,16 +1443,16 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
         public int[] Levels = [];
     }
 
-    private sealed class InstanceScratch
+    private sealed class AssetRegionTable
     {
-        public int SourceIndex;
-        public int PacketCount;
+        public int FirstPacket;
+        public int RegionCount;
         public bool UseFallback;
-        public KrillAabb[] PacketBounds = [];
+        public KrillAabb[] RegionBounds = [];
         public float[] LevelErrors = [];
         public int[] LevelSplatCounts = [];
-        public int[] ScratchLevels = [];
-        public int[] ChildIndices = [];
+        public int[] RunStarts = [];
+        public int[] PacketOffsets = [];
     }
 
     private readonly struct VolumeVerdict
@@ -1481,7 +1481,7 @@ public sealed partial class KrillActivePacketListBuilder : IDisposable
         public float MaxScale;
         public float VolumeExpansion;
         public int AssetFirstPacket;
-        public InstanceScratch Scratch;
+        public AssetRegionTable Scratch;
         public bool[]? EditedRegions;
     }
 
