@@ -683,7 +683,7 @@ namespace Clipping
                 return string.Empty;
             if (SogSidecarStore.TryGetPreparedSidecarPath(sourcePath, out string preparedPath))
                 return preparedPath;
-            SogSidecarStore.TryGetMetadataPath(sourcePath, out string metadataPath);
+            SogSidecarStore.TryGetCachedSidecarPath(sourcePath, out string metadataPath);
             return string.Empty;
         }
 

@@ -596,7 +596,7 @@ public partial class SplatConduit : DisplayConduit
         if (doc == null)
             return;
 
-        string? cookFn = null;
+        string? optimizingName = null;
         KrillDisplayOptimizationPhase phase = KrillDisplayOptimizationPhase.None;
         int inFlightCount = 0;
         foreach (var s in SplatObjectManager.ForDoc(doc).GetAllObjects())
@@ -609,16 +609,16 @@ public partial class SplatConduit : DisplayConduit
                 continue;
 
             inFlightCount++;
-            if (cookFn != null)
+            if (optimizingName != null)
                 continue;
 
             phase = testPhase;
-            cookFn = !string.IsNullOrWhiteSpace(s.DisplayName)
+            optimizingName = !string.IsNullOrWhiteSpace(s.DisplayName)
                 ? s.DisplayName
                 : Path.GetFileNameWithoutExtension(s.FilePath);
         }
 
-        if (inFlightCount <= 0 || cookFn == null)
+        if (inFlightCount <= 0 || optimizingName == null)
             return;
 
         bool isActivation = phase == KrillDisplayOptimizationPhase.Activating
@@ -630,11 +630,11 @@ public partial class SplatConduit : DisplayConduit
         string message;
         if (!isActivation)
         {
-            message = $"{StringTable.WO()}{cookFn}{StringTable.Wo()}{extra}{StringTable.WP()}";
+            message = $"{StringTable.WO()}{optimizingName}{StringTable.Wo()}{extra}{StringTable.WP()}";
         }
         else
         {
-            message = $"{StringTable.Wp()}{cookFn}{StringTable.qP()}{extra}{StringTable.WQ()}";
+            message = $"{StringTable.Wp()}{optimizingName}{StringTable.qP()}{extra}{StringTable.WQ()}";
         }
 
         string sub = isActivation ? StringTable.WR() : StringTable.Wq();

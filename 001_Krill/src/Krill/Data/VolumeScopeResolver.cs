@@ -25,13 +25,13 @@ public static class VolumeScopeResolver
         foreach (var obj in doc.Objects)
         {
             if (obj is null || obj.IsDeleted) continue;
-            var wkt = obj.Attributes.GetUserString(StringTable.GetText501());
-            if (string.IsNullOrEmpty(wkt)) continue;
-            var vk = KrillUserStringKeys.ReadVolumeScopeKind(obj);
-            if (!string.Equals(vk, StringTable.GetVolumeScopeKindText(), StringComparison.OrdinalIgnoreCase))
+            var volumeKind = obj.Attributes.GetUserString(StringTable.GetText501());
+            if (string.IsNullOrEmpty(volumeKind)) continue;
+            var scopeKind = KrillUserStringKeys.ReadVolumeScopeKind(obj);
+            if (!string.Equals(scopeKind, StringTable.GetVolumeScopeKindText(), StringComparison.OrdinalIgnoreCase))
                 continue;
             if (!seen.Add(obj.Id)) continue;
-            AppendScopedVolume(wkt, obj.Id, cut, crop);
+            AppendScopedVolume(volumeKind, obj.Id, cut, crop);
         }
 
         if (entry.BlockLocalVolumeIds != null)
@@ -42,9 +42,9 @@ public static class VolumeScopeResolver
                 if (!seen.Add(id)) continue;
                 var o = doc.Objects.FindId(id);
                 if (o is null) continue;
-                var wkt = o.Attributes.GetUserString(StringTable.GetText501());
-                if (string.IsNullOrEmpty(wkt)) continue;
-                AppendScopedVolume(wkt, id, cut, crop);
+                var volumeKind = o.Attributes.GetUserString(StringTable.GetText501());
+                if (string.IsNullOrEmpty(volumeKind)) continue;
+                AppendScopedVolume(volumeKind, id, cut, crop);
             }
         }
 
@@ -52,19 +52,19 @@ public static class VolumeScopeResolver
     }
 
     private static void AppendScopedVolume(
-        string wkt,
+        string volumeKind,
         Guid id,
         List<Guid> cut,
         List<Guid> crop)
     {
-        if (string.Equals(wkt, StringTable.GetCutVolumeText(),
+        if (string.Equals(volumeKind, StringTable.GetCutVolumeText(),
             StringComparison.OrdinalIgnoreCase))
         {
             cut.Add(id);
             return;
         }
 
-        if (string.Equals(wkt, StringTable.GetText517(),
+        if (string.Equals(volumeKind, StringTable.GetText517(),
             StringComparison.OrdinalIgnoreCase))
             crop.Add(id);
     }
@@ -101,13 +101,13 @@ public static class VolumeScopeResolver
         foreach (var obj in doc.Objects)
         {
             if (obj is null || obj.IsDeleted) continue;
-            var wkt = obj.Attributes.GetUserString(StringTable.GetText501());
-            if (string.IsNullOrEmpty(wkt)) continue;
-            var vk = KrillUserStringKeys.ReadVolumeScopeKind(obj);
-            if (!string.Equals(vk, StringTable.GetVolumeScopeKindText(), StringComparison.OrdinalIgnoreCase))
+            var volumeKind = obj.Attributes.GetUserString(StringTable.GetText501());
+            if (string.IsNullOrEmpty(volumeKind)) continue;
+            var scopeKind = KrillUserStringKeys.ReadVolumeScopeKind(obj);
+            if (!string.Equals(scopeKind, StringTable.GetVolumeScopeKindText(), StringComparison.OrdinalIgnoreCase))
                 continue;
             if (!seen.Add(obj.Id)) continue;
-            AppendScopedVolume(wkt, obj.Id, cut, crop);
+            AppendScopedVolume(volumeKind, obj.Id, cut, crop);
         }
 
         // Walk containing definitions: any object inside a containing instance definition is
@@ -131,10 +131,10 @@ public static class VolumeScopeResolver
                 foreach (var obj in inner)
                 {
                     if (obj is null || obj.IsDeleted) continue;
-                    var wkt = obj.Attributes.GetUserString(StringTable.GetText501());
-                    if (string.IsNullOrEmpty(wkt)) continue;
+                    var volumeKind = obj.Attributes.GetUserString(StringTable.GetText501());
+                    if (string.IsNullOrEmpty(volumeKind)) continue;
                     if (!seen.Add(obj.Id)) continue;
-                    AppendScopedVolume(wkt, obj.Id, cut, crop);
+                    AppendScopedVolume(volumeKind, obj.Id, cut, crop);
                 }
             }
 

@@ -215,17 +215,17 @@ namespace Krill.Data.Selection
 
                     var allTree = RTree.CreateFromPointArray(allPoints);
 
-                    int voxelStride = allPoints.Length > MaxIndexPoints ? (int)Math.Ceiling((double)allPoints.Length / MaxIndexPoints) : 1;
-                    var voxelPoints = new Point3d[(allPoints.Length + voxelStride - 1) / voxelStride];
-                    int vi = 0;
-                    for (int ii = 0; ii < allPoints.Length; ii += voxelStride)
-                        voxelPoints[vi++] = allPoints[ii];
-                    if (vi != voxelPoints.Length)
-                        Array.Resize(ref voxelPoints, vi);
+                    int coarseStride = allPoints.Length > MaxIndexPoints ? (int)Math.Ceiling((double)allPoints.Length / MaxIndexPoints) : 1;
+                    var coarsePoints = new Point3d[(allPoints.Length + coarseStride - 1) / coarseStride];
+                    int coarseCount = 0;
+                    for (int ii = 0; ii < allPoints.Length; ii += coarseStride)
+                        coarsePoints[coarseCount++] = allPoints[ii];
+                    if (coarseCount != coarsePoints.Length)
+                        Array.Resize(ref coarsePoints, coarseCount);
 
                     RhinoApp.InvokeOnUiThread((Action)(() =>
                     {
-                        _worldIndex = new KrillSplatWorldIndex(allPoints, voxelPoints, allTree);
+                        _worldIndex = new KrillSplatWorldIndex(allPoints, coarsePoints, allTree);
                         _worldIndexVersion = version;
                         _worldIndexSerialNumber = serialNumber;
                         _isBuilding = false;

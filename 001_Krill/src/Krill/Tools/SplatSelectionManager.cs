@@ -599,7 +599,7 @@ namespace App.Mathematics
 
             int regionCount = 0;
             for (int i = 0; i < contexts.Count; i++)
-                regionCount += contexts[i].Regions.Count;
+                regionCount += contexts[i].Volumes.Count;
             KrillLogger.Info(StringTable.GetString1339() + contexts.Count + StringTable.GetString1340() + regionCount
                 + StringTable.GetString1341() + StringTable.GetString1342()
                 + (hidden != null ? StringTable.GetString1344() : StringTable.GetString1343()) + StringTable.GetString9());
@@ -681,7 +681,7 @@ namespace App.Mathematics
 
             var pending = new PendingSelection
             {
-                Version = requestId,
+                RequestId = requestId,
                 View = view,
                 IsClick = isClick,
                 CurrentX = x,
@@ -692,14 +692,14 @@ namespace App.Mathematics
                 MaxY = maxY,
                 ShiftKeyDown = additive,
                 CtrlKeyDown = subtractive,
-                hitRegions = new uint[capacity * 2L],
+                HitWords = new uint[capacity * 2L],
                 IsProxyMode = proxyMode,
-                ProxyVersion = proxyVersion,
+                ProxyGeneration = proxyVersion,
             };
             RhinoViewport viewport = view?.MainViewport;
             if (viewport != null)
             {
-                pending.viewportTransform = viewport.GetTransform(CoordinateSystem.World, CoordinateSystem.Screen);
+                pending.WorldToScreen = viewport.GetTransform(CoordinateSystem.World, CoordinateSystem.Screen);
                 pending.HasViewport = true;
             }
             _pending = pending;
@@ -750,8 +750,8 @@ namespace App.Mathematics
                 return;
             }
 
-            if (IdleDispatcher.TryReadPickResult(pending.hitRegions, out ulong requestId, out ulong generation, out int hitCount, out int totalCount)
-                && requestId == pending.Version)
+            if (IdleDispatcher.TryReadPickResult(pending.HitWords, out ulong requestId, out ulong generation, out int hitCount, out int totalCount)
+                && requestId == pending.RequestId)
             {
                 CancelPending();
                 CompletePending(pending, generation, hitCount, totalCount);
@@ -798,11 +798,11 @@ namespace App.Mathematics
             if (index == null || !index.HasStableIdentity)
                 return;
 
-            if (pending.IsProxyMode && generation != pending.ProxyVersion)
+            if (pending.IsProxyMode && generation != pending.ProxyGeneration)
             {
                 RhinoApp.WriteLine(StringTable.GetString1337());
                 KrillLogger.Info(StringTable.GetString1378()
-                    + StringTable.GetString1379() + pending.ProxyVersion + StringTable.GetString1380()
+                    + StringTable.GetString1379() + pending.ProxyGeneration + StringTable.GetString1380()
                     + StringTable.GetString1381() + generation + StringTable.GetString1382());
                 return;
             }
@@ -819,8 +819,8 @@ namespace App.Mathematics
 
             for (int i = 0; i < hitCount; i++)
             {
-                uint first = pending.hitRegions[i * 2];
-                uint second = pending.hitRegions[i * 2 + 1];
+                uint first = pending.HitWords[i * 2];
+                uint second = pending.HitWords[i * 2 + 1];
                 if (!IdleDispatcher.TryResolveHit(generation, first, second, out Guid objectId, out int leafIndex))
                 {
                     unresolved++;
@@ -948,7 +948,7 @@ namespace App.Mathematics
                             resolved = true;
                         }
                         if (resolved)
-                            instance = (true, pending.viewportTransform * toWorld, toWorld, volumes);
+                            instance = (true, pending.WorldToScreen * toWorld, toWorld, volumes);
                     }
                     instances[key] = instance;
                 }
@@ -1015,7 +1015,7 @@ namespace App.Mathematics
                         context = new SelectionContext
                         {
                             Xform = instanceObject.InstanceXform * obj.InDefTransform,
-                            Regions = VolumeClipping.CollectVolumes(doc, objectId, instanceObject.InstanceXform, obj, viewportMap),
+                            Volumes = VolumeClipping.CollectVolumes(doc, objectId, instanceObject.InstanceXform, obj, viewportMap),
                         };
                     }
                     else if (objectId == obj.ProxyObjectId)
@@ -1023,7 +1023,7 @@ namespace App.Mathematics
                         context = new SelectionContext
                         {
                             Xform = obj.ModelTransform,
-                            Regions = VolumeClipping.CollectVolumes(doc, objectId, obj.ModelTransform, obj, viewportMap),
+                            Volumes = VolumeClipping.CollectVolumes(doc, objectId, obj.ModelTransform, obj, viewportMap),
                         };
                     }
                 }
@@ -1034,19 +1034,19 @@ namespace App.Mathematics
                 contexts[objectId] = context;
             }
 
-            if (context == null || context.Regions.Count == 0)
+            if (context == null || context.Volumes.Count == 0)
                 return false;
             Point3d centre = index.GetLocalCentre(leafIndex);
             if (!context.Xform.IsIdentity)
                 centre.Transform(context.Xform);
-            return VolumeClipping.IsPointClipped(context.Regions, centre);
+            return VolumeClipping.IsPointClipped(context.Volumes, centre);
         }
 
         private static bool IsSelectable(SelectionContext context, bool[] hidden, int leaf, in Point3d worldCentre)
         {
             if (hidden != null && hidden[leaf])
                 return false;
-            return context.Regions.Count == 0 || !VolumeClipping.IsPointClipped(context.Regions, worldCentre);
+            return context.Volumes.Count == 0 || !VolumeClipping.IsPointClipped(context.Volumes, worldCentre);
         }
 
         private static bool ContainsEditingEntry(IReadOnlyList<IRefSubmitEntry> entries, Guid irefId)
@@ -1108,7 +1108,7 @@ namespace App.Mathematics
                         contexts.Add(new SelectionContext
                         {
                             Xform = entry.WorldXform * obj.InDefTransform,
-                            Regions = withVolumes
+                            Volumes = withVolumes
                                 ? VolumeClipping.CollectVolumesForEntry(doc, entry, obj, viewportMap)
                                 : new List<VolumeClipping.PreparedVolume>(),
                         });
@@ -1265,7 +1265,7 @@ namespace App.Mathematics
                         continue;
                     if (screenX < minX || screenX > maxX || screenY < minY || screenY > maxY)
                         continue;
-                    if (hidden != null || context.Regions.Count > 0)
+                    if (hidden != null || context.Volumes.Count > 0)
                     {
                         Point3d world = centre;
                         if (!identity)
@@ -1336,7 +1336,7 @@ namespace App.Mathematics
 
         private sealed class PendingSelection
         {
-            public ulong Version;
+            public ulong RequestId;
             public RhinoView View;
             public bool IsClick;
             public int CurrentX;
@@ -1348,17 +1348,17 @@ namespace App.Mathematics
             public bool ShiftKeyDown;
             public bool CtrlKeyDown;
             public bool IsProxyMode;
-            public ulong ProxyVersion;
+            public ulong ProxyGeneration;
             public bool HasViewport;
-            public uint[] hitRegions = Array.Empty<uint>();
-            public Transform viewportTransform = Transform.Identity;
+            public uint[] HitWords = Array.Empty<uint>();
+            public Transform WorldToScreen = Transform.Identity;
             public readonly Stopwatch elapsedTimer = Stopwatch.StartNew();
         }
 
         private sealed class SelectionContext
         {
             public Transform Xform;
-            public List<VolumeClipping.PreparedVolume> Regions = new List<VolumeClipping.PreparedVolume>();
+            public List<VolumeClipping.PreparedVolume> Volumes = new List<VolumeClipping.PreparedVolume>();
         }
 
         /// <summary>Thread keyboard hook: Delete hides the selection, ESC clears it or leaves the mode.</summary>

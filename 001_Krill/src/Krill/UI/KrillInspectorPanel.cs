@@ -310,16 +310,16 @@ namespace Krill.UI
 
             switch (node.NodeKind)
             {
-                case KrillTreeNodeKind.SplatObject: ShowContainerInfo(node); break;
+                case KrillTreeNodeKind.SplatObject: ShowSplatObjectInfo(node); break;
                 case KrillTreeNodeKind.SplatInstance: ShowSplatInstanceInfo(node); break;
                 case KrillTreeNodeKind.Volume: ShowVolumeInfo(node); break;
-                case KrillTreeNodeKind.Block: ShowFolderInfo(node); break;
+                case KrillTreeNodeKind.Block: ShowBlockInfo(node); break;
                 case KrillTreeNodeKind.GlobalVolumesRoot:
                 case KrillTreeNodeKind.SplatContainersRoot: ShowRootInfo(node); break;
             }
         }
 
-        void ShowContainerInfo(KrillTreeNode node)
+        void ShowSplatObjectInfo(KrillTreeNode node)
         {
             _currentBlockDefId = Guid.Empty;
             SetRowVisible(_displayNameRow, true);
@@ -410,7 +410,7 @@ namespace Krill.UI
             _roleValue.Text = "";
         }
 
-        void ShowFolderInfo(KrillTreeNode node)
+        void ShowBlockInfo(KrillTreeNode node)
         {
             SetRowVisible(_displayNameRow, true);
             SetRowVisible(_filePathRow, false);

@@ -499,8 +499,8 @@ namespace Krill.Rendering.Relight
         private static void ShipLooseObjects(RhinoDoc doc, List<Guid> live, Stopwatch stopwatch)
         {
             int fingerprint = 17;
-            long meshObjects = 0;
-            long totalTriangles = 0;
+            long positionCount = 0;
+            long indexCount = 0;
             fingerprint = fingerprint * 31 + (int)(s_contentGeneration ^ (s_contentGeneration >> 32));
             foreach (Guid guid in live)
             {
@@ -509,8 +509,8 @@ namespace Krill.Rendering.Relight
                     fingerprint = fingerprint * 31 + guid.GetHashCode();
                     fingerprint = fingerprint * 31 + entry.Positions.Length;
                     fingerprint = fingerprint * 31 + entry.Indices.Length;
-                    meshObjects += entry.Positions.Length;
-                    totalTriangles += entry.Indices.Length;
+                    positionCount += entry.Positions.Length;
+                    indexCount += entry.Indices.Length;
                 }
             }
             if (fingerprint == 0)
@@ -525,8 +525,8 @@ namespace Krill.Rendering.Relight
 
             var payload = new KrillRelightState.OccluderPayload
             {
-                Positions = new float[meshObjects],
-                Indices = new uint[totalTriangles],
+                Positions = new float[positionCount],
+                Indices = new uint[indexCount],
             };
             long positionsWritten = 0;
             long indicesWritten = 0;

@@ -121,7 +121,7 @@ namespace Krill.Data
             sidecarPath = string.Empty;
             string path = Normalize(sourcePath);
             if (path == null) return false;
-            if (TryGetPreparedSidecarPath(path, out sidecarPath) || TryGetMetadataPath(path, out sidecarPath)) return true;
+            if (TryGetPreparedSidecarPath(path, out sidecarPath) || TryGetCachedSidecarPath(path, out sidecarPath)) return true;
             sidecarPath = path + SidecarExtension;
             return false;
         }
@@ -135,7 +135,7 @@ namespace Krill.Data
         }
 
         /// <summary>The sidecar in the per-user cache folder; true when one with a valid header is there.</summary>
-        public static bool TryGetMetadataPath(string sourcePath, out string sidecarPath)
+        public static bool TryGetCachedSidecarPath(string sourcePath, out string sidecarPath)
         {
             string path = Normalize(sourcePath);
             sidecarPath = path == null ? string.Empty : CachePath(path);

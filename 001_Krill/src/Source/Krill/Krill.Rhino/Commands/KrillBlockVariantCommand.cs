@@ -40,10 +40,10 @@ public sealed class KrillBlockVariantCommand : Rhino.Commands.Command
         { RhinoApp.WriteLine("Krill: the selected block is not a Krill splat block."); return Rhino.Commands.Result.Failure; }
 
         var manager = SplatObjectManager.ForDoc(doc);
-        SplatObject facets = null;
+        SplatObject sourceSplat = null;
         foreach (var so in manager.GetAllObjects())
-            if (so != null && !so.IsDeleted && so.DefId == def.Id) { facets = so; break; }
-        if (facets == null || facets.SplatData == null || facets.SplatData.Length == 0)
+            if (so != null && !so.IsDeleted && so.DefId == def.Id) { sourceSplat = so; break; }
+        if (sourceSplat == null || sourceSplat.SplatData == null || sourceSplat.SplatData.Length == 0)
         { RhinoApp.WriteLine("Krill: the block's splat data is not loaded — load it first."); return Rhino.Commands.Result.Failure; }
 
         var newName = UniqueDefName(doc, def.Name + " variant");
@@ -59,20 +59,20 @@ public sealed class KrillBlockVariantCommand : Rhino.Commands.Command
         try
         {
             // Shared-data SplatObject, not yet registered with the manager.
-            var newSplat = new SplatObject(facets.FilePath, facets.SplatData)
+            var newSplat = new SplatObject(sourceSplat.FilePath, sourceSplat.SplatData)
             {
                 DisplayName = baseName,
-                ShRest = facets.ShRest,
-                LeafCount = facets.LeafCount,
-                LeavesInStoredOrder = facets.LeavesInStoredOrder,
-                LeafOrderVersion = facets.LeafOrderVersion,
-                BoundingBox = facets.BoundingBox,
-                OriginalBoundingBox = facets.OriginalBoundingBox,
-                InDefTransform = facets.InDefTransform,
+                ShRest = sourceSplat.ShRest,
+                LeafCount = sourceSplat.LeafCount,
+                LeavesInStoredOrder = sourceSplat.LeavesInStoredOrder,
+                LeafOrderVersion = sourceSplat.LeafOrderVersion,
+                BoundingBox = sourceSplat.BoundingBox,
+                OriginalBoundingBox = sourceSplat.OriginalBoundingBox,
+                InDefTransform = sourceSplat.InDefTransform,
                 IsEnabled = true,
             };
-            newSplat.PacketQuantRanges = facets.PacketQuantRanges;
-            newSplat.SourceIndices = facets.SourceIndices;
+            newSplat.PacketQuantRanges = sourceSplat.PacketQuantRanges;
+            newSplat.SourceIndices = sourceSplat.SourceIndices;
 
             var instXform = iref.InstanceXform;
 
