@@ -42,7 +42,7 @@ namespace Clipping
         private static ulong _sceneGeneration;
         private static ulong _sceneTransforms;
         private static int _sceneSplats;
-        private static EngineCreateOptions _view;
+        private static SceneExecutionView _view;
         private static bool _lastFrameRendered;
         private static ulong _frameKey;
         private static ulong _nextRequestId;
@@ -94,7 +94,7 @@ namespace Clipping
         internal static ulong CurrentGeneration() => _sceneUploaded ? _sceneGeneration : 0UL;
 
         /// <summary>The per-object splat ranges of the scene the engine holds.</summary>
-        internal static EngineCreateOptions ExecutionView() => _view;
+        internal static SceneExecutionView ExecutionView() => _view;
 
         /// <summary>Nothing to draw: the engine drops its scene.</summary>
         internal static void DropScene()
@@ -482,7 +482,7 @@ namespace Clipping
             return new NativeSurfaceInfo { Data = data, Width = (uint)elementSize, Height = (uint)count, Cookie = cookie };
         }
 
-        private static EngineCreateOptions BuildView(IReadOnlyList<ObjectDescriptor> objects, int splatCount)
+        private static SceneExecutionView BuildView(IReadOnlyList<ObjectDescriptor> objects, int splatCount)
         {
             int[] starts = new int[objects.Count];
             int[] counts = new int[objects.Count];
@@ -491,7 +491,7 @@ namespace Clipping
                 starts[i] = objects[i].StartIndex;
                 counts[i] = objects[i].Count;
             }
-            return new EngineCreateOptions
+            return new SceneExecutionView
             {
                 PackedSplatsAreSortedByLeafObb = false,
                 LeafObbSplatsSpanCount = splatCount,

@@ -30,7 +30,7 @@ namespace App.Mathematics
         const ulong FnvOffsetBasis = 14695981039346656037UL;
         const ulong FnvPrime = 1099511628211UL;
         NativeBuffer<PackedSplatData>? packedSplats;
-        NativeBuffer<EngineHandleOut>? shCoefficients;
+        NativeBuffer<ShCoefficientBlock>? shCoefficients;
         private bool shOverflowWarned;
         NativeBuffer<RecordEntry>? objectRecords;
         NativeBuffer<SceneDesc>? sceneDescs;
@@ -48,7 +48,7 @@ namespace App.Mathematics
         uint chunkCapacity;
         ulong topologyHash;
         internal static long BuildCount;
-        private EngineCreateOptions? executionView;
+        private SceneExecutionView? executionView;
         private bool packedSorted;
         private int packedSpanCount;
         /// <summary>
@@ -60,7 +60,7 @@ namespace App.Mathematics
 
         public ulong LastKey() => sceneKey;
 
-        internal EngineCreateOptions? CachedPlan() => executionView;
+        internal SceneExecutionView? CachedPlan() => executionView;
 
         public FrameCacheState ResolveFrame(RenderBackend renderer, RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot, ChunkPlan? chunkPlan = default(ChunkPlan?), uint minimumChunkCapacity = 0U)
         {
@@ -177,7 +177,7 @@ namespace App.Mathematics
         /// <summary>
         /// Packages the already uploaded per-splat ranges as an execution view.
         /// </summary>
-        private EngineCreateOptions? BuildExecutionView(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
+        private SceneExecutionView? BuildExecutionView(RenderFrame renderFrame, in Krill.Rendering.NativeSceneSnapshot nativeSceneSnapshot)
         {
             IReadOnlyList<ObjectDescriptor>? objectDescriptors = nativeSceneSnapshot.ObjectDescriptors;
             if (objectDescriptors == null || objectDescriptors.Count == 0)
@@ -217,7 +217,7 @@ namespace App.Mathematics
                 assetSourceSplatCount = Array.Empty<int>();
             }
 
-            return new EngineCreateOptions
+            return new SceneExecutionView
             {
                 PackedSplatsAreSortedByLeafObb = packedSorted,
                 LeafObbSplatsSpanCount = packedSpanCount,
@@ -670,7 +670,7 @@ namespace App.Mathematics
             if (shCoefficients == null || shCoefficients.Count() != count)
             {
                 shCoefficients?.Dispose();
-                shCoefficients = new NativeBuffer<EngineHandleOut>(count, 16u);
+                shCoefficients = new NativeBuffer<ShCoefficientBlock>(count, 16u);
             }
             Span<byte> span = MemoryMarshal.AsBytes(shCoefficients.Span());
             span.Clear();
