@@ -496,18 +496,15 @@ namespace Krill.Data
         }
 
         /// <summary>
-        /// Definition deleted hook. Releases the file refs tracked for the
-        /// definition (or the hinted file when nothing is tracked) and
-        /// tombstones its splat objects.
+        /// Definition deleted hook. Drops the file refs tracked for the
+        /// definition, which its instances released as they were removed (or
+        /// releases the hinted file when nothing is tracked), and tombstones
+        /// its splat objects.
         /// </summary>
         public void OnDefDeleted(Guid defId, string fileHint)
         {
-            if(_definitionToIRefs.TryGetValue(defId, out var list))
+            if(_definitionToIRefs.ContainsKey(defId))
             {
-                foreach((Guid _, string path) in list)
-                {
-                    DecrementBlockRef(path);
-                }
                 _definitionToIRefs.Remove(defId);
             }
             else if(!string.IsNullOrEmpty(fileHint))
