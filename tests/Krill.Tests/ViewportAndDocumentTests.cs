@@ -256,6 +256,22 @@ public class DocumentEventTests
     }
 
     [Fact]
+    public void DeletingOneOfTwoBlockDefinitionsOfAFileKeepsTheFileForTheOther()
+    {
+        using var scratch = new ScratchDoc();
+        string path = ScratchDoc.WriteGridPly(6);
+        Assert.True(ImportPlyCommand.ImportPlyFile(path, scratch.Doc));
+        Assert.True(ImportPlyCommand.ImportPlyFile(path, scratch.Doc));
+        SplatObjectManager manager = SplatObjectManager.ForDoc(scratch.Doc);
+        Guid[] defIds = manager.GetAllObjects().Where(s => s.FilePath == path).Select(s => s.DefId).Distinct().ToArray();
+        Assert.Equal(2, defIds.Length);
+
+        Assert.True(scratch.Doc.InstanceDefinitions.Delete(scratch.Doc.InstanceDefinitions.FindId(defIds[0]).Index, true, false));
+
+        Assert.NotNull(manager.TryGetBuffer(path));
+    }
+
+    [Fact]
     public void MovingAKrillBlockInstanceCarriesItsSplatsAlongAndUndoBringsThemBack()
     {
         using var scratch = new ScratchDoc();
@@ -274,6 +290,26 @@ public class DocumentEventTests
 
         Assert.True(splat.ModelTransform.IsIdentity);
         Assert.Equal(before.Min.X, SplatConduit.Instance.GetBoundingBox().Value.Min.X, 6);
+    }
+
+    [Fact]
+    public void TurningAndStretchingAKrillBlockInstanceTurnsAndSizesItsSplats()
+    {
+        using var scratch = new ScratchDoc();
+        string path = KrillHost.WritePly(new[] { SplatData.Create(0.5f, 0f, 0f, 0f, 0f, 0f, 1f, -1f, -3f, -3f, 0.2f, 0.4f, 0.6f, 0.9f) });
+        SplatObject splat = KrillHost.Import(scratch.Doc, path);
+        double[] Sizes(SplatData s) => new double[] { s.ScaleX, s.ScaleY, s.ScaleZ }.Select(Math.Exp).OrderBy(v => v).ToArray();
+        double[] before = Sizes(splat.SplatData[0]);
+
+        // A quarter turn about Z lays the long axis along Y, so stretching X by 2 doubles a short axis.
+        Transform stretch = Transform.Identity;
+        stretch.M00 = 2;
+        scratch.Doc.Objects.Transform(splat.IRefObjectId, stretch * Transform.Rotation(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin), true);
+        double[] after = Sizes(splat.GetTransformedSplatData()[0]);
+
+        Assert.Equal(1, after[0] / before[0], 4);
+        Assert.Equal(2, after[1] / before[1], 4);
+        Assert.Equal(1, after[2] / before[2], 4);
     }
 
     [Theory]

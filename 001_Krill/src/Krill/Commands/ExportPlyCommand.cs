@@ -878,7 +878,7 @@ namespace Krill.Commands
         /// new rotation (A * V * diag(1/sqrt(w)), written as a quaternion) and
         /// the new per-axis scales sqrt(w_i).
         /// </summary>
-        private static void BakeRotationScale(
+        internal static void BakeRotationScale(
             float rx, float ry, float rz, float rw,
             float sxLog, float syLog, float szLog,
             double l00, double l01, double l02,

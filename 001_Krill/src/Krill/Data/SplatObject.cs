@@ -374,6 +374,14 @@ namespace Krill.Data
                 transformed[i].PositionX = (float)pos.X;
                 transformed[i].PositionY = (float)pos.Y;
                 transformed[i].PositionZ = (float)pos.Z;
+
+                var t = Transform;
+                Krill.Commands.ExportPlyCommand.BakeRotationScale(
+                    SplatData[i].RotationX, SplatData[i].RotationY, SplatData[i].RotationZ, SplatData[i].RotationW,
+                    SplatData[i].ScaleX, SplatData[i].ScaleY, SplatData[i].ScaleZ,
+                    t.M00, t.M01, t.M02, t.M10, t.M11, t.M12, t.M20, t.M21, t.M22,
+                    out transformed[i].RotationX, out transformed[i].RotationY, out transformed[i].RotationZ, out transformed[i].RotationW,
+                    out transformed[i].ScaleX, out transformed[i].ScaleY, out transformed[i].ScaleZ);
             }
 
             return transformed;
