@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Rhino.Geometry;
 using Krill;
+using Krill.Commands;
 using Krill.Data.Selection;
 using Krill.Parsing;
 
@@ -375,11 +376,10 @@ namespace Krill.Data
                 transformed[i].PositionY = (float)pos.Y;
                 transformed[i].PositionZ = (float)pos.Z;
 
-                var t = Transform;
-                Krill.Commands.ExportPlyCommand.BakeRotationScale(
+                ExportPlyCommand.BakeRotationScale(
                     SplatData[i].RotationX, SplatData[i].RotationY, SplatData[i].RotationZ, SplatData[i].RotationW,
                     SplatData[i].ScaleX, SplatData[i].ScaleY, SplatData[i].ScaleZ,
-                    t.M00, t.M01, t.M02, t.M10, t.M11, t.M12, t.M20, t.M21, t.M22,
+                    Transform.M00, Transform.M01, Transform.M02, Transform.M10, Transform.M11, Transform.M12, Transform.M20, Transform.M21, Transform.M22,
                     out transformed[i].RotationX, out transformed[i].RotationY, out transformed[i].RotationZ, out transformed[i].RotationW,
                     out transformed[i].ScaleX, out transformed[i].ScaleY, out transformed[i].ScaleZ);
             }
